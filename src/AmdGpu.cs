@@ -81,7 +81,7 @@ namespace BeastTuner
         /// </summary>
         static void V(nint obj)
         {
-            if (obj != nint.Zero)
+            if (obj != IntPtr.Zero)
             {
                 try { D<Release>(obj, 1)(obj); } catch { }
             }
@@ -93,9 +93,9 @@ namespace BeastTuner
         /// </summary>
         static nint Cast(nint obj, string iid)
         {
-            if (obj == nint.Zero) return nint.Zero;
+            if (obj == IntPtr.Zero) return IntPtr.Zero;
             nint r;
-            return D<Obj_Get>(obj, 2)(obj, iid, out r) != 0 ? nint.Zero : r;
+            return D<Obj_Get>(obj, 2)(obj, iid, out r) != 0 ? IntPtr.Zero : r;
         }
         /// <summary>
         /// Result codes 0, 1 and 2 ("OK", "already enabled", "already initialized") all count as
@@ -119,26 +119,26 @@ namespace BeastTuner
             try
             {
                 _dll = LoadLibrary("amdadlx64.dll");
-                if (_dll == nint.Zero) { LastError = "amdadlx64.dll not found (no AMD Adrenalin driver)"; return false; }
+                if (_dll == IntPtr.Zero) { LastError = "amdadlx64.dll not found (no AMD Adrenalin driver)"; return false; }
                 nint init = GetProcAddress(_dll, "ADLXInitialize");
                 nint queryVer = GetProcAddress(_dll, "ADLXQueryFullVersion");
                 nint term = GetProcAddress(_dll, "ADLXTerminate");
                 // ADLXQueryFullVersion is optional; the fallback version constant on the next line
                 // is used when it is missing. Initialize and Terminate are required.
-                if (init == nint.Zero || term == nint.Zero) { LastError = "ADLX entry points missing (driver too old?)"; return false; }
+                if (init == IntPtr.Zero || term == IntPtr.Zero) { LastError = "ADLX entry points missing (driver too old?)"; return false; }
                 _term = (dTerm)Marshal.GetDelegateForFunctionPointer(term, typeof(dTerm));
                 ulong ver = 562949953421437UL;
                 ulong full;
                 // The version the driver reports wins over the built-in constant whenever the
                 // query succeeds and returns a nonzero value.
-                if (queryVer != nint.Zero && ((dQueryVer)Marshal.GetDelegateForFunctionPointer(queryVer, typeof(dQueryVer)))(out full) == 0 && full != 0) ver = full;
+                if (queryVer != IntPtr.Zero && ((dQueryVer)Marshal.GetDelegateForFunctionPointer(queryVer, typeof(dQueryVer)))(out full) == 0 && full != 0) ver = full;
                 int hr = ((dInit)Marshal.GetDelegateForFunctionPointer(init, typeof(dInit)))(ver, out _sys);
-                if (!Succeeded(hr) || _sys == nint.Zero) { LastError = "ADLXInitialize: " + Err(hr); return false; }
+                if (!Succeeded(hr) || _sys == IntPtr.Zero) { LastError = "ADLXInitialize: " + Err(hr); return false; }
                 nint list;
                 hr = D<GetPtr>(_sys, 1)(_sys, out list);
-                if (!Succeeded(hr) || list == nint.Zero) { LastError = "GetGPUs: " + Err(hr); return false; }
+                if (!Succeeded(hr) || list == IntPtr.Zero) { LastError = "GetGPUs: " + Err(hr); return false; }
                 uint count = D<List_Size>(list, 3)(list);
-                nint best = nint.Zero;
+                nint best = IntPtr.Zero;
                 bool bestDiscrete = false;
                 // Keeps the first GPU found unless a later one has type 2, which is treated as
                 // discrete. The GPU that loses each comparison is released right away, so only one
@@ -147,23 +147,23 @@ namespace BeastTuner
                 for (uint i = 0; i < count; i++)
                 {
                     nint g;
-                    if (!Succeeded(D<List_At>(list, 11)(list, i, out g)) || g == nint.Zero) continue;
+                    if (!Succeeded(D<List_At>(list, 11)(list, i, out g)) || g == IntPtr.Zero) continue;
                     int type;
                     D<GetInt>(g, 5)(g, out type);
                     bool discrete = type == 2;
-                    if (best == nint.Zero || discrete && !bestDiscrete)
+                    if (best == IntPtr.Zero || discrete && !bestDiscrete)
                     {
-                        if (best != nint.Zero) V(best);
+                        if (best != IntPtr.Zero) V(best);
                         best = g;
                         bestDiscrete = discrete;
                     }
                     else V(g);
                 }
                 V(list);
-                if (best == nint.Zero) { LastError = "no AMD GPU found"; return false; }
+                if (best == IntPtr.Zero) { LastError = "no AMD GPU found"; return false; }
                 _gpu = best;
                 nint name;
-                if (Succeeded(D<GetPtr>(_gpu, 7)(_gpu, out name)) && name != nint.Zero) Name = Marshal.PtrToStringAnsi(name);
+                if (Succeeded(D<GetPtr>(_gpu, 7)(_gpu, out name)) && name != IntPtr.Zero) Name = Marshal.PtrToStringAnsi(name);
                 Driver = DriverVersion();
                 // RX 9000-series cards report their clock and voltage ranges as offsets, not
                 // absolute values. This flag switches every later conversion between those two
@@ -173,7 +173,7 @@ namespace BeastTuner
                 try
                 {
                     nint support;
-                    if (_perfProfiling != nint.Zero && Succeeded(D<Svc_Get>(_perfProfiling, SlotSupportedGpuMetrics)(_perfProfiling, _gpu, out support)) && support != nint.Zero)
+                    if (_perfProfiling != IntPtr.Zero && Succeeded(D<Svc_Get>(_perfProfiling, SlotSupportedGpuMetrics)(_perfProfiling, _gpu, out support)) && support != IntPtr.Zero)
                     {
                         byte fanOk;
                         int fanLo, fanHi;
@@ -186,9 +186,9 @@ namespace BeastTuner
                 }
                 catch { _fanMax = 0; }
                 try { D<GetPtr>(_sys, 7)(_sys, out _gameSettingsSvc); }
-                catch { _gameSettingsSvc = nint.Zero; }
+                catch { _gameSettingsSvc = IntPtr.Zero; }
                 hr = D<GetPtr>(_sys, 8)(_sys, out _tuningSvc);
-                if (Succeeded(hr) && _tuningSvc != nint.Zero) Tuning();
+                if (Succeeded(hr) && _tuningSvc != IntPtr.Zero) Tuning();
                 else LastError = "GPU tuning services: " + Err(hr);
                 // The power ranges from the driver are percentages relative to a reference board
                 // power. For example, 304 W with a range of -10..+15 gives limits of 273.6 W to
@@ -197,7 +197,7 @@ namespace BeastTuner
                 DefaultPowerW = ReferencePowerW(Name);
                 MinPowerW = DefaultPowerW * (1 + _powRange.Min / 100.0);
                 MaxPowerW = DefaultPowerW * (1 + _powRange.Max / 100.0);
-                if (_powerTuning == nint.Zero) MinPowerW = MaxPowerW = DefaultPowerW;
+                if (_powerTuning == IntPtr.Zero) MinPowerW = MaxPowerW = DefaultPowerW;
                 Ok = true;
                 return true;
             }
@@ -218,7 +218,7 @@ namespace BeastTuner
             {
                 nint p; D<Svc_Get>(_tuningSvc, 14)(_tuningSvc, _gpu, out p);
                 _manualTuning = Cast(p, "IADLXManualGraphicsTuning2"); V(p);
-                if (_manualTuning != nint.Zero)
+                if (_manualTuning != IntPtr.Zero)
                 {
                     D<GetRange>(_manualTuning, 6)(_manualTuning, out _coreRange);
                     D<GetInt>(_manualTuning, 7)(_manualTuning, out _defCoreClock);
@@ -227,7 +227,7 @@ namespace BeastTuner
                     // The 2_1 interface's defaults replace the ones just read, where it is
                     // available.
                     nint t21 = Cast(_manualTuning, "IADLXManualGraphicsTuning2_1");
-                    if (t21 != nint.Zero)
+                    if (t21 != IntPtr.Zero)
                     {
                         int v;
                         if (Succeeded(D<GetInt>(t21, 13)(t21, out v))) _defCoreClock = v;
@@ -265,7 +265,7 @@ namespace BeastTuner
             {
                 nint p; D<Svc_Get>(_tuningSvc, 15)(_tuningSvc, _gpu, out p);
                 _vramTuning = Cast(p, "IADLXManualVRAMTuning2"); V(p);
-                if (_vramTuning != nint.Zero)
+                if (_vramTuning != IntPtr.Zero)
                 {
                     D<GetRange>(_vramTuning, 7)(_vramTuning, out _memRange);
                     D<GetInt>(_vramTuning, 8)(_vramTuning, out _vramBase);
@@ -282,7 +282,7 @@ namespace BeastTuner
             {
                 nint p; D<Svc_Get>(_tuningSvc, 17)(_tuningSvc, _gpu, out p);
                 _powerTuning = Cast(p, "IADLXManualPowerTuning"); V(p);
-                if (_powerTuning != nint.Zero) D<GetRange>(_powerTuning, 3)(_powerTuning, out _powRange);
+                if (_powerTuning != IntPtr.Zero) D<GetRange>(_powerTuning, 3)(_powerTuning, out _powRange);
             }
             if (Succeeded(D<Svc_IsSupported>(_tuningSvc, 10)(_tuningSvc, _gpu, out b)) && b != 0)
             {
@@ -291,7 +291,7 @@ namespace BeastTuner
                 // be released right away.
                 _fanTuning = Cast(p, "IADLXManualFanTuning");
                 V(p);
-                if (_fanTuning != nint.Zero)
+                if (_fanTuning != IntPtr.Zero)
                 {
                     D<GetRanges>(_fanTuning, 3)(_fanTuning, out _fanRange, out _fanTempRange);
                     FanCount = 1;
@@ -353,7 +353,7 @@ namespace BeastTuner
             lock (_lock)
             {
                 try { if (_term != null) _term(); } catch { }
-                _sys = _gpu = _tuningSvc = _perfProfiling = _manualTuning = _vramTuning = _powerTuning = _fanTuning = _gameSettingsSvc = nint.Zero;
+                _sys = _gpu = _tuningSvc = _perfProfiling = _manualTuning = _vramTuning = _powerTuning = _fanTuning = _gameSettingsSvc = IntPtr.Zero;
                 Ok = false;
             }
         }
@@ -376,20 +376,20 @@ namespace BeastTuner
                     lock (_lock)
                     {
                         try { if (_term != null) _term(); } catch { }
-                        _sys = _gpu = _tuningSvc = _perfProfiling = _manualTuning = _vramTuning = _powerTuning = _fanTuning = _gameSettingsSvc = nint.Zero;
+                        _sys = _gpu = _tuningSvc = _perfProfiling = _manualTuning = _vramTuning = _powerTuning = _fanTuning = _gameSettingsSvc = IntPtr.Zero;
                         Ok = false;
                     }
                     try { if (Init()) _reconnected = true; } catch { }
                 }
             }
             var s = new GpuSample();
-            if (!Ok || _perfProfiling == nint.Zero) return s;
+            if (!Ok || _perfProfiling == IntPtr.Zero) return s;
             lock (_lock)
             {
-                nint cur = nint.Zero;
+                nint cur = IntPtr.Zero;
                 try
                 {
-                    if (!Succeeded(D<Svc_Get>(_perfProfiling, SlotCurrentGpuMetrics)(_perfProfiling, _gpu, out cur)) || cur == nint.Zero)
+                    if (!Succeeded(D<Svc_Get>(_perfProfiling, SlotCurrentGpuMetrics)(_perfProfiling, _gpu, out cur)) || cur == IntPtr.Zero)
                     {
                         _sampleFails++;
                         return s;
@@ -415,7 +415,7 @@ namespace BeastTuner
                     // The driver reports VRAM use in MB. For example, 8192 becomes 8 GB.
                     if (Succeeded(D<GetInt>(cur, SlotVramUsed)(cur, out clk))) s.VramUsedGB = clk / 1024.0;
                     int lim = 0;
-                    if (_powerTuning != nint.Zero) D<GetInt>(_powerTuning, 4)(_powerTuning, out lim);
+                    if (_powerTuning != IntPtr.Zero) D<GetInt>(_powerTuning, 4)(_powerTuning, out lim);
                     // The power limit is a percentage read from the driver and turned into watts.
                     // For example, +10% on 300 W gives 330 W.
                     s.PowerLimitW = DefaultPowerW * (1 + lim / 100.0);
@@ -442,7 +442,7 @@ namespace BeastTuner
         bool ApplyCore()
         {
             // Without manual tuning, the call succeeds only if nothing was actually asked for.
-            if (_manualTuning == nint.Zero) return _coreOffset == 0 && _lockedMaxMHz == 0;
+            if (_manualTuning == IntPtr.Zero) return _coreOffset == 0 && _lockedMaxMHz == 0;
             int mhz = !_rx9000 ? _defCoreClock + _coreOffset : _coreOffset;
             if (!_rx9000 && _lockedMaxMHz > 0) mhz = Math.Min(mhz, _lockedMaxMHz);
             mhz = Math.Max(_coreRange.Min, Math.Min(_coreRange.Max, mhz));
@@ -456,8 +456,8 @@ namespace BeastTuner
             lock (_lock)
             {
                 int v;
-                if (memory) return _vramTuning != nint.Zero && Succeeded(D<GetInt>(_vramTuning, 8)(_vramTuning, out v)) ? v - _vramBase : 0;
-                if (_manualTuning == nint.Zero || !Succeeded(D<GetInt>(_manualTuning, 7)(_manualTuning, out v))) return 0;
+                if (memory) return _vramTuning != IntPtr.Zero && Succeeded(D<GetInt>(_vramTuning, 8)(_vramTuning, out v)) ? v - _vramBase : 0;
+                if (_manualTuning == IntPtr.Zero || !Succeeded(D<GetInt>(_manualTuning, 7)(_manualTuning, out v))) return 0;
                 // While a lock is active, the driver holds the locked clock, so the stored offset
                 // is returned instead of a value derived from the driver.
                 return !_rx9000 ? (_lockedMaxMHz <= 0 ? v - _defCoreClock : _coreOffset) : v;
@@ -470,7 +470,7 @@ namespace BeastTuner
             {
                 if (memory)
                 {
-                    if (_vramTuning == nint.Zero) return mhz == 0;
+                    if (_vramTuning == IntPtr.Zero) return mhz == 0;
                     _memOffset = Math.Max(MemOffMin, Math.Min(MemOffMax, mhz));
                     int target = Math.Max(_memRange.Min, Math.Min(_memRange.Max, _vramBase + _memOffset));
                     int r = D<SetInt>(_vramTuning, 9)(_vramTuning, target);
@@ -520,7 +520,7 @@ namespace BeastTuner
         public override bool SetPowerLimitW(double w)
         {
             if (!Ok) return false;
-            if (_powerTuning == nint.Zero) return true;
+            if (_powerTuning == IntPtr.Zero) return true;
             lock (_lock)
             {
                 // Converts watts into a percent change from the reference power. For example, 330
@@ -541,7 +541,7 @@ namespace BeastTuner
             speeds = new int[0];
             temps = new int[0];
             nint curve;
-            if (!Succeeded(D<GetPtr>(_fanTuning, 4)(_fanTuning, out curve)) || curve == nint.Zero) return;
+            if (!Succeeded(D<GetPtr>(_fanTuning, 4)(_fanTuning, out curve)) || curve == IntPtr.Zero) return;
             try
             {
                 uint n = D<List_Size>(curve, 3)(curve);
@@ -550,7 +550,7 @@ namespace BeastTuner
                 for (uint i = 0; i < n; i++)
                 {
                     nint pt;
-                    if (!Succeeded(D<List_At>(curve, 11)(curve, i, out pt)) || pt == nint.Zero) continue;
+                    if (!Succeeded(D<List_At>(curve, 11)(curve, i, out pt)) || pt == IntPtr.Zero) continue;
                     D<GetInt>(pt, 3)(pt, out speeds[i]);
                     D<GetInt>(pt, 5)(pt, out temps[i]);
                     V(pt);
@@ -566,14 +566,14 @@ namespace BeastTuner
         {
             nint curve;
             int r = D<GetPtr>(_fanTuning, 4)(_fanTuning, out curve);
-            if (!Succeeded(r) || curve == nint.Zero) { LastError = "Fan curve: " + Err(r); return false; }
+            if (!Succeeded(r) || curve == IntPtr.Zero) { LastError = "Fan curve: " + Err(r); return false; }
             try
             {
                 uint n = D<List_Size>(curve, 3)(curve);
                 for (uint i = 0; i < n; i++)
                 {
                     nint pt;
-                    if (!Succeeded(D<List_At>(curve, 11)(curve, i, out pt)) || pt == nint.Zero) continue;
+                    if (!Succeeded(D<List_At>(curve, 11)(curve, i, out pt)) || pt == IntPtr.Zero) continue;
                     int speed = Math.Max(_fanRange.Min, Math.Min(_fanRange.Max, speedAt((int)i)));
                     D<SetInt>(pt, 4)(pt, speed);
                     V(pt);
@@ -597,7 +597,7 @@ namespace BeastTuner
         }
         public override bool SetFanPct(int pct)
         {
-            if (!Ok || _fanTuning == nint.Zero) return false;
+            if (!Ok || _fanTuning == IntPtr.Zero) return false;
             lock (_lock)
             {
                 // Zero-RPM is turned off first, because otherwise the fan could stay stopped below
@@ -608,7 +608,7 @@ namespace BeastTuner
         }
         public override bool FanAuto()
         {
-            if (!Ok || _fanTuning == nint.Zero) return false;
+            if (!Ok || _fanTuning == IntPtr.Zero) return false;
             lock (_lock)
             {
                 // Writes the stock curve back only if one was captured. Zero-RPM is restored even
@@ -622,12 +622,12 @@ namespace BeastTuner
         nint Gs(int slot)
         {
             nint gs;
-            return _gameSettingsSvc != nint.Zero && Succeeded(D<Svc_Get>(_gameSettingsSvc, slot)(_gameSettingsSvc, _gpu, out gs)) ? gs : nint.Zero;
+            return _gameSettingsSvc != IntPtr.Zero && Succeeded(D<Svc_Get>(_gameSettingsSvc, slot)(_gameSettingsSvc, _gpu, out gs)) ? gs : IntPtr.Zero;
         }
         static bool Flag(nint obj, int slot)
         {
             byte b;
-            return obj != nint.Zero && Succeeded(D<GetByte>(obj, slot)(obj, out b)) && b != 0;
+            return obj != IntPtr.Zero && Succeeded(D<GetByte>(obj, slot)(obj, out b)) && b != 0;
         }
         /// <summary>
         /// Prefers Radeon Chill, with both minimum and maximum set to the cap. It falls back to
@@ -637,10 +637,10 @@ namespace BeastTuner
         public override bool SetFrameCap(int fps, out string how)
         {
             how = string.Empty;
-            if (!Ok || _gameSettingsSvc == nint.Zero || fps <= 0) { how = "AMD game settings aren't available"; return false; }
+            if (!Ok || _gameSettingsSvc == IntPtr.Zero || fps <= 0) { how = "AMD game settings aren't available"; return false; }
             lock (_lock)
             {
-                nint gs = Gs(Chill), antiLag = Gs(AntiLag), gs14 = nint.Zero;
+                nint gs = Gs(Chill), antiLag = Gs(AntiLag), gs14 = IntPtr.Zero;
                 try
                 {
                     if (Flag(gs, 3))
@@ -690,18 +690,18 @@ namespace BeastTuner
         public override bool ClearFrameCap(string saved)
         {
             string s = !string.IsNullOrEmpty(saved) ? saved : targetSaved;
-            if (string.IsNullOrEmpty(s) || !Ok || _gameSettingsSvc == nint.Zero) return false;
+            if (string.IsNullOrEmpty(s) || !Ok || _gameSettingsSvc == IntPtr.Zero) return false;
             var q = s.Split('|');
             lock (_lock)
             {
-                nint gs = nint.Zero, antiLag = nint.Zero;
+                nint gs = IntPtr.Zero, antiLag = IntPtr.Zero;
                 try
                 {
                     if (q[0] == "chill" && q.Length >= 5)
                     {
                         gs = Gs(Chill);
                         antiLag = Gs(AntiLag);
-                        if (gs != nint.Zero)
+                        if (gs != IntPtr.Zero)
                         {
                             int minFps, maxFps;
                             int.TryParse(q[2], out minFps);
@@ -714,12 +714,12 @@ namespace BeastTuner
                         }
                         // Anti-Lag is switched back on only if it was on before. It is never
                         // switched off here.
-                        if (antiLag != nint.Zero && q[4] == "1") D<SetByte>(antiLag, 5)(antiLag, 1);
+                        if (antiLag != IntPtr.Zero && q[4] == "1") D<SetByte>(antiLag, 5)(antiLag, 1);
                     }
                     else if (q[0] == "frtc" && q.Length >= 3)
                     {
                         gs = Gs(Frtc);
-                        if (gs != nint.Zero)
+                        if (gs != IntPtr.Zero)
                         {
                             int prev;
                             if (int.TryParse(q[2], out prev) && prev > 0) D<SetInt>(gs, 8)(gs, prev);
@@ -739,7 +739,7 @@ namespace BeastTuner
         /// </summary>
         public override string GameSettingsText()
         {
-            if (!Ok || _gameSettingsSvc == nint.Zero) return string.Empty;
+            if (!Ok || _gameSettingsSvc == IntPtr.Zero) return string.Empty;
             var bits = new List<string>();
             lock (_lock)
             {
@@ -777,7 +777,7 @@ namespace BeastTuner
         /// Resets all tuning to factory and clears the stored offsets and lock, so later Apply
         /// calls start from zero. The fan curve and frame cap are left as they are.
         /// </summary>
-        public override void ResetToStock() { if (Ok && _tuningSvc != nint.Zero) lock (_lock) { int r = D<Svc_ResetAll>(_tuningSvc, 5)(_tuningSvc, _gpu); if (!Succeeded(r)) LastError = "Reset to factory: " + Err(r); _coreOffset = _memOffset = _lockedMaxMHz = _voltOffsetMv = 0; } }
+        public override void ResetToStock() { if (Ok && _tuningSvc != IntPtr.Zero) lock (_lock) { int r = D<Svc_ResetAll>(_tuningSvc, 5)(_tuningSvc, _gpu); if (!Succeeded(r)) LastError = "Reset to factory: " + Err(r); _coreOffset = _memOffset = _lockedMaxMHz = _voltOffsetMv = 0; } }
         /// <summary>
         /// An index past the end of the stock curve reuses its last point. The stock curve must be
         /// nonempty, which FanAuto checks.

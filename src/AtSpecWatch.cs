@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Management;
 using System.Web.Script.Serialization;
-using IntelOverclockingSDK;
-using XtuCommon.DataBase;
 
 namespace BeastTuner
 {

@@ -17,7 +17,6 @@ using System.Web.Script.Serialization;
 using System.Management;
 using System.ServiceProcess;
 using Microsoft.Win32;
-using IntelOverclockingSDK;
 
 namespace BeastTuner
 {

@@ -8,8 +8,6 @@ using System.Linq;
 using System.Management;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using XtC = XtuCoreClient;
-using XtuCommon;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;

@@ -11,9 +11,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Web.Script.Serialization;
 using Timer = System.Timers.Timer;
-using XtuCore;
-using XtuCore.Types;
-using PciAccess = Intel.OverclockingSDK.Hardware.PciAccess;
 using SysOverlay = BeastTuner.SysOverlay;
 
 namespace BeastTuner {

@@ -26,6 +26,21 @@ namespace BeastTuner
         public string CpuPreset { get; set; }    // CpuPreset NAME to switch on entering this stage; empty = stock
     }
 
+    // A named set of CPU control changes; Settings are matched to XTU controls by XtuBridge.Resolve.
+    public class CpuPreset
+    {
+        public CpuPreset() { Settings = new List<CpuSetting>(); }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public List<CpuSetting> Settings { get; set; }
+    }
+
+    public class CpuSetting
+    {
+        public string Control { get; set; }     // case-insensitive regex on the XTU control name
+        public string Value { get; set; }       // "-30mV", "200W", "+1", "default"
+    }
+
     // An extra program EveryRig starts with a game (and can stop when the game exits).
     public class Addon
     {
