@@ -2,6 +2,7 @@
 # Builds everything (the program, its stand-ins, the tests) and runs the tests under Mono in Xvfb.
 set -e
 cd "$(dirname "$0")"
+make -C stubs/native
 dotnet build tests/EveryRig.Tests.csproj
 pkgs=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-xvfb-run -a mono "$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/EveryRig.Tests.dll "$@"
+xvfb-run -a mono "$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/EveryRig.Tests.dll -noshadow "$@"
