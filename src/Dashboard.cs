@@ -1606,7 +1606,7 @@ namespace BeastTuner
                             ((!wantLink || ClaudeReport.LastLink != null) ? "" :
                                  "\n\n(No helper link this time: " + ClaudeReport.LastLinkWhy + ". Claude can still read the report.)") +
                             (!Learn.Available ? "" :
-                                 "\n\nWhen Claude gives you a tune, ask for its TELLAVAN-TUNE block: download it, or click Copy and then tray icon > Import tune from Claude - TellaVan™ asks before applying it.") +
+                                 "\n\nWhen Claude gives you a tune, ask for its EVERYRIG-TUNE block: download it, or click Copy and then tray icon > Import tune from Claude - TellaVan™ asks before applying it.") +
                             "\n\nGood things to ask about:\n" + ClaudeHelpTopics +
                             "\nClaude replies with the stage, in-game and Windows changes to make.",
                             "TellaVan™");
