@@ -19,7 +19,7 @@ public class BigButton : System.Windows.Forms.Button {
     public float FontPt = 12f;
     public string Badge = string.Empty;
 
-    public BigButton(string text, string glyph) {
+    public BigButton(string text, string glyph = "") {
         Text = text;
         Glyph = glyph ?? string.Empty;
         SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
@@ -28,8 +28,8 @@ public class BigButton : System.Windows.Forms.Button {
         SetStyle(ControlStyles.Selectable, false);
         FlatStyle = FlatStyle.Flat;
         FlatAppearance.BorderSize = 0;
-        BackColor = C.avn;
-        ForeColor = C.B;
+        BackColor = IconFactory.Surface;
+        ForeColor = IconFactory.TextColor;
         Cursor = Cursors.Hand;
         Margin = new Padding(4);
         Dock = DockStyle.Fill;
@@ -61,33 +61,33 @@ public class BigButton : System.Windows.Forms.Button {
 
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
-        c.A(g);
+        Ui.HighQuality(g);
         // Clearing with the parent's colour lets the rounded corners blend into the surrounding
         // background.
         g.Clear(Parent == null ? BackColor : Parent.BackColor);
-        float s = c.A(this);
+        float s = Ui.DpiScale(this);
         bool lit = Primary || Selected;
 
         // Lit buttons use FillColor when one is set, otherwise the accent colour. Unlit buttons
         // always use the neutral fill.
-        Color fill = lit ? FillColor ?? C.avo : c.bia;
+        Color fill = lit ? FillColor ?? IconFactory.Accent : Ui.TileBack;
         if (!Enabled) fill = Color.FromArgb(34, 37, 44);
         else if (down) fill = lit ? ControlPaint.Dark(fill, 0.10f) : Color.FromArgb(34, 37, 44);
         else if (hover) fill = lit ? ControlPaint.Light(fill, 0.25f) : Color.FromArgb(54, 59, 70);
 
         Color text = Enabled
-            ? lit ? FillColor == null ? Color.FromArgb(4, 18, 26) : Color.White : C.B
-            : C.b;
+            ? lit ? FillColor == null ? Color.FromArgb(4, 18, 26) : Color.White : IconFactory.TextColor
+            : IconFactory.MutedText;
         RectangleF r = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
-        using (GraphicsPath path = c.A(r, 10 * s))
+        using (GraphicsPath path = Ui.RoundedRect(r, 10 * s))
         {
             using (SolidBrush b = new SolidBrush(fill))
                 g.FillPath(b, path);
             if (!lit)
-                using (Pen p = Outline && Enabled ? new Pen(C.avo, 2f * s) : new Pen(c.bib))
+                using (Pen p = Outline && Enabled ? new Pen(IconFactory.Accent, 2f * s) : new Pen(Ui.InputBack))
                     g.DrawPath(p, path);
         }
-        if (Outline && !lit && Enabled) text = C.avo;
+        if (Outline && !lit && Enabled) text = IconFactory.Accent;
 
         float scale = FontPt;
         using (Font fBody = new Font(Primary || Selected ? "Segoe UI Semibold" : "Segoe UI",
@@ -132,9 +132,9 @@ public class BigButton : System.Windows.Forms.Button {
             {
                 SizeF bs = g.MeasureString(Badge, bf);
                 RectangleF br = new RectangleF(r.X + 5 * s, r.Y + 2 * s, bs.Width + 2 * s, bs.Height - 1 * s);
-                Color bg = lit ? Color.FromArgb(4, 18, 26) : c.b;
-                Color bt = lit ? C.avo : Color.FromArgb(30, 24, 4);
-                using (GraphicsPath bp = c.A(br, 4 * s))
+                Color bg = lit ? Color.FromArgb(4, 18, 26) : Ui.Accent;
+                Color bt = lit ? IconFactory.Accent : Color.FromArgb(30, 24, 4);
+                using (GraphicsPath bp = Ui.RoundedRect(br, 4 * s))
                 using (SolidBrush bb = new SolidBrush(bg))
                     g.FillPath(bb, bp);
                 using (SolidBrush btb = new SolidBrush(bt))
@@ -144,7 +144,7 @@ public class BigButton : System.Windows.Forms.Button {
 
         if (Focused && ShowFocusCues)
             using (Pen fp = new Pen(Color.FromArgb(120, 255, 255, 255)) { DashStyle = DashStyle.Dot })
-            using (GraphicsPath fpth = c.A(new RectangleF(3 * s, 3 * s, Width - 6 * s - 1, Height - 6 * s - 1), 8 * s))
+            using (GraphicsPath fpth = Ui.RoundedRect(new RectangleF(3 * s, 3 * s, Width - 6 * s - 1, Height - 6 * s - 1), 8 * s))
                 g.DrawPath(fp, fpth);
     }
 }
@@ -154,24 +154,24 @@ public class ToggleSwitch : CheckBox {
         AutoSize = false;
         Cursor = Cursors.Hand;
         SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-        ForeColor = C.B;
-        BackColor = C.avn;
+        ForeColor = IconFactory.TextColor;
+        BackColor = IconFactory.Surface;
         Font = new Font("Segoe UI", 11, FontStyle.Regular);
         Margin = new Padding(4, 6, 4, 2);
         Dock = DockStyle.Fill;
     }
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
-        c.A(g);
+        Ui.HighQuality(g);
         g.Clear(Parent == null ? BackColor : Parent.BackColor);
-        float s = c.A(this);
+        float s = Ui.DpiScale(this);
         float tw = 46 * s, th = 24 * s;
         // The track is centred vertically. Its size scales with the control, not with the text
         // font.
         float ty = (Height - th) / 2;
         RectangleF tr = new RectangleF(1, ty, tw, th);
-        using (GraphicsPath path = c.A(tr, th / 2))
-        using (SolidBrush b = new SolidBrush(Checked ? C.avo : Color.FromArgb(70, 74, 86)))
+        using (GraphicsPath path = Ui.RoundedRect(tr, th / 2))
+        using (SolidBrush b = new SolidBrush(Checked ? IconFactory.Accent : Color.FromArgb(70, 74, 86)))
             g.FillPath(b, path);
         float knob = th - 6 * s;
         using (SolidBrush kb = new SolidBrush(Color.White))
@@ -188,8 +188,8 @@ public class DarkCombo : ComboBox
         DropDownStyle = ComboBoxStyle.DropDownList;
         FlatStyle = FlatStyle.Flat;
         DrawMode = DrawMode.OwnerDrawFixed;
-        BackColor = c.bia;
-        ForeColor = C.B;
+        BackColor = Ui.TileBack;
+        ForeColor = IconFactory.TextColor;
         Font = new Font("Segoe UI", 13f);
         MaxDropDownItems = 20;
         Dock = DockStyle.Fill;
@@ -206,7 +206,7 @@ public class DarkCombo : ComboBox
         if (header)
         {
             // Group divider: a bold teal caption row with a faint underline.
-            using (SolidBrush db = new SolidBrush(c.bia))
+            using (SolidBrush db = new SolidBrush(Ui.TileBack))
                 e.Graphics.FillRectangle(db, e.Bounds);
             float fh = this.Font.Size * 1.15f;
             var hb = e.Bounds;
@@ -216,22 +216,22 @@ public class DarkCombo : ComboBox
             float hfit = (hb.Height - 2) * 72f / e.Graphics.DpiY / 1.35f;
             if (fh > hfit) fh = Math.Max(this.Font.Size * 1.02f, hfit);
             using (Font hf = new Font("Segoe UI", fh, FontStyle.Bold))
-            using (SolidBrush ht = new SolidBrush(C.avo))
+            using (SolidBrush ht = new SolidBrush(IconFactory.Accent))
             using (StringFormat sf = new StringFormat
                 { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
                 e.Graphics.DrawString(Items[e.Index].ToString(), hf, ht,
                     new RectangleF(e.Bounds.X + 4, e.Bounds.Y, e.Bounds.Width - 6, e.Bounds.Height - 1), sf);
-            using (Pen lp = new Pen(c.bib))
+            using (Pen lp = new Pen(Ui.InputBack))
                 e.Graphics.DrawLine(lp, e.Bounds.X + 4, e.Bounds.Bottom - 1, e.Bounds.Right - 4, e.Bounds.Bottom - 1);
             return;
         }
         bool sel = (e.State & DrawItemState.Selected) != 0 && (e.State & DrawItemState.ComboBoxEdit) == 0;
         // Clear the whole row before drawing the text, or stale pixels remain
         // where the previous (wider) entry was.
-        using (SolidBrush bb = new SolidBrush(sel ? C.avo : c.bia))
+        using (SolidBrush bb = new SolidBrush(sel ? IconFactory.Accent : Ui.TileBack))
             e.Graphics.FillRectangle(bb, e.Bounds);
 
-        Color fg = sel ? Color.FromArgb(4, 18, 26) : C.B;
+        Color fg = sel ? Color.FromArgb(4, 18, 26) : IconFactory.TextColor;
         using (StringFormat sf = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
         using (SolidBrush b = new SolidBrush(fg))
             e.Graphics.DrawString(Items[e.Index].ToString(), Font, b,
@@ -251,7 +251,7 @@ public class CardLabel : Label {
         Text = text;
         AutoSize = true;
         ForeColor = c;
-        BackColor = C.avn;
+        BackColor = IconFactory.Surface;
         UseMnemonic = false;
         Font = new Font(bold ? "Segoe UI Semibold" : "Segoe UI", pt);
         Margin = new Padding(4, 2, 4, 2);
@@ -264,7 +264,7 @@ public class VStack : Panel {
 
     public VStack() {
         AutoScroll = true;
-        BackColor = C.avn;
+        BackColor = IconFactory.Surface;
         Margin = new Padding(0);
     }
 
@@ -350,7 +350,7 @@ public class VStack : Panel {
     }
 
     protected override void OnLayout(LayoutEventArgs e) {
-        float s = c.A(this);
+        float s = Ui.DpiScale(this);
         int gap = (int)(ColGap * s);
 
         // Total natural height and total flexible height.
@@ -454,7 +454,7 @@ public class GaugeCard : RoundPanel {
     }
 
     protected override void OnLayout(LayoutEventArgs e) {
-        float s = c.A(this);
+        float s = Ui.DpiScale(this);
         int pad = (int)(14 * s), w = Width - 2 * pad;
         int innerGap = (int)(8 * s);
         int headerH = (int)(30 * s); int stripH = (int)(60 * s);
@@ -496,7 +496,7 @@ public class ButtonGrid : Panel {
     public int Gap = 6;
 
     public ButtonGrid() {
-        BackColor = C.avn;
+        BackColor = IconFactory.Surface;
         Margin = new Padding(0);
     }
     /// <summary>
@@ -511,7 +511,7 @@ public class ButtonGrid : Panel {
 
     // Lay out from the live client size so a shrink or grow re-places every row.
     protected override void OnLayout(LayoutEventArgs e) {
-        float s = c.A(this);
+        float s = Ui.DpiScale(this);
         int gap = (int)(Gap * s);
         int nRows = Math.Max(1, Rows);
         // Rows share the live client height evenly, each at least 10 pixels, so the grid can

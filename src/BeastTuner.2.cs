@@ -258,11 +258,11 @@ namespace BeastTuner
     {
         public ReadmeForm(bool accept)
         {
-            Dpi.Prepare(this);
+            A.Ui.FitToScreen(this);
             Text = "EveryRig™ - Read me & terms";
-            Icon = Theme.AppIcon(0);
+            Icon = IconFactory.LoadAppIcon(0);
             AutoScaleMode = AutoScaleMode.None;
-            float scale = Dpi.Scale(this);
+            float scale = A.Ui.DpiScale(this);
             var screen = Screen.PrimaryScreen.WorkingArea;
             // The window is capped at 92% by 90% of the primary working area so the buttons stay
             // on screen on small displays.
@@ -276,14 +276,14 @@ namespace BeastTuner
             // Kept above other windows only when acceptance is required.
             TopMost = accept; // first run stays up until accepted
             ShowInTaskbar = true;
-            BackColor = Theme.Window;
-            ForeColor = Theme.Text;
+            BackColor = IconFactory.Background;
+            ForeColor = IconFactory.TextColor;
             Font = new Font("Segoe UI", 11f);
 
             var head = new Label();
             head.Dock = DockStyle.Top;
             head.Height = (int)(52 * scale);
-            head.ForeColor = Theme.Text;
+            head.ForeColor = IconFactory.TextColor;
             head.Font = new Font("Segoe UI Semibold", 11.5f);
             head.Padding = new Padding((int)(16 * scale), (int)(10 * scale), (int)(16 * scale), 0);
             head.Text = !accept ? "What EveryRig™ does, how to use it, and the terms."
@@ -308,7 +308,7 @@ namespace BeastTuner
             var bottom = new Panel();
             bottom.Dock = DockStyle.Bottom;
             bottom.Height = (int)(72 * scale);
-            bottom.BackColor = Theme.Window;
+            bottom.BackColor = IconFactory.Background;
 
             Controls.Add(bodyPad);
             Controls.Add(head);
@@ -333,7 +333,7 @@ namespace BeastTuner
             var foot = new Label();
             foot.UseMnemonic = false;
             foot.AutoSize = false;
-            foot.ForeColor = Theme.Faint;
+            foot.ForeColor = IconFactory.MutedText;
             foot.Font = new Font("Segoe UI", 9.5f);
             foot.TextAlign = ContentAlignment.MiddleLeft;
             foot.Text = !accept

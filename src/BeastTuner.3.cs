@@ -41,7 +41,7 @@ namespace BeastTuner
             // events; the border style set below is read later, at Load, and turned sizable there.
             A.Ui.FitToScreen(this);
             Text = "VR hotkeys";
-            Icon = A.C.A(0);
+            Icon = IconFactory.LoadAppIcon(0);
             // Without this, WinForms would scale the hand-scaled sizes a second time on high-DPI
             // screens.
             AutoScaleMode = AutoScaleMode.None;   // coordinates are DPI-scaled by hand
@@ -51,10 +51,10 @@ namespace BeastTuner
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent;
-            BackColor = A.C.avm; ForeColor = A.C.B;
+            BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor;
             Font = new Font("Segoe UI", 12f);
 
-            Label info = new Label { AutoSize = false, ForeColor = A.C.b, Font = new Font("Segoe UI", 11f),
+            Label info = new Label { AutoSize = false, ForeColor = IconFactory.MutedText, Font = new Font("Segoe UI", 11f),
                 Text = "These keys work everywhere, also inside a game with the headset on, and the app answers by voice.\r\nClick a box, then press the new combination. It must include Ctrl, Alt or Shift." };
             info.SetBounds((int)(20 * f), (int)(14 * f), (int)(580 * f), (int)(56 * f));
             Controls.Add(info);
@@ -63,7 +63,7 @@ namespace BeastTuner
             {
                 Label l = new Label { Text = names[i], AutoSize = false, TextAlign = ContentAlignment.MiddleLeft };
                 l.SetBounds((int)(20 * f), (int)((84 + i * 52) * f), (int)(250 * f), (int)(38 * f));
-                TextBox b = new TextBox { ReadOnly = true, BackColor = A.C.avn, ForeColor = A.C.B,
+                TextBox b = new TextBox { ReadOnly = true, BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor,
                     Font = new Font("Segoe UI", 13f), BorderStyle = BorderStyle.FixedSingle,
                     ShortcutsEnabled = false, Cursor = Cursors.Hand };
                 // A missing, short or blank entry in current falls back to that row's default, so
@@ -78,7 +78,7 @@ namespace BeastTuner
                 Controls.Add(l); Controls.Add(b);
             }
 
-            status = new Label { AutoSize = false, ForeColor = A.C.c, Font = new Font("Segoe UI", 10.5f) };
+            status = new Label { AutoSize = false, ForeColor = IconFactory.Warning, Font = new Font("Segoe UI", 10.5f) };
             status.SetBounds((int)(20 * f), (int)(296 * f), (int)(580 * f), (int)(46 * f));
             Controls.Add(status);
 
@@ -371,13 +371,13 @@ namespace BeastTuner
 {
     public class RoundPanel : Panel
     {
-        public Color Fill = A.C.avn;
+        public Color Fill = IconFactory.Surface;
         public float Radius = 14f;
 
         public RoundPanel()
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            BackColor = A.C.avm;
+            BackColor = IconFactory.Background;
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -397,13 +397,13 @@ namespace BeastTuner
     {
         public double Value = 0, Max = 100;
         public string ValueText = "-", Caption = string.Empty;
-        public Color Color = A.C.d;
+        public Color Color = IconFactory.Good;
         public float MaxDiameter = 132f;
 
         public Gauge()
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            BackColor = A.C.avn; ForeColor = A.C.B;
+            BackColor = IconFactory.Surface; ForeColor = IconFactory.TextColor;
         }
 
         public void Set(double v, double max, string text, Color c)
@@ -446,21 +446,21 @@ namespace BeastTuner
             float fontPt = Math.Max(10, d * 0.17f / f);
             if (ValueText.Length > 5) fontPt *= 0.85f;
             using (Font vf = new Font("Segoe UI Semibold", fontPt))
-                A.Ui.DrawCentered(g, ValueText, vf, A.C.B, new RectangleF(0, rect.Y, Width, rect.Height));
+                A.Ui.DrawCentered(g, ValueText, vf, IconFactory.TextColor, new RectangleF(0, rect.Y, Width, rect.Height));
             using (Font cf = new Font("Segoe UI", 10f))
-                A.Ui.DrawCentered(g, Caption, cf, A.C.b, new RectangleF(0, rect.Y + rect.Height * 0.84f, Width, pad));
+                A.Ui.DrawCentered(g, Caption, cf, IconFactory.MutedText, new RectangleF(0, rect.Y + rect.Height * 0.84f, Width, pad));
         }
     }
 
     public class Tile : Control
     {
         public string Caption = string.Empty, Value = "-";
-        public Color ValueColor = A.C.B;
+        public Color ValueColor = IconFactory.TextColor;
 
         public Tile()
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            BackColor = A.C.avn;
+            BackColor = IconFactory.Surface;
         }
 
         public void Set(string v, Color c)
@@ -478,7 +478,7 @@ namespace BeastTuner
             using (var path = A.Ui.RoundedRect(new RectangleF(0, 0, Width - 1, Height - 1), 10 * f))
             using (var b = new SolidBrush(A.Ui.TileBack)) g.FillPath(b, path);
             using (Font cf = new Font("Segoe UI", 9.5f))
-            using (var b = new SolidBrush(A.C.b))
+            using (var b = new SolidBrush(IconFactory.MutedText))
                 g.DrawString(Caption, cf, b, 10 * f, 6 * f);
             float pt = 14f; // shrink to fit the tile width so a long value never overflows the box
             float maxW = Width - 14 * f;

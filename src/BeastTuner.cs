@@ -244,17 +244,17 @@ namespace BeastTuner
 
 		public RunningTasksForm(Engine engine, IEnumerable<string> already)
 		{
-			UiH.Prepare(this);
+			A.Ui.FitToScreen(this);
 			Text = "EveryRig™ - pick from running tasks";
-			Icon = UiH.Icon(0);
+			Icon = IconFactory.LoadAppIcon(0);
 			AutoScaleMode = AutoScaleMode.None;
-			float s = UiH.S(this);
+			float s = A.Ui.DpiScale(this);
 			ClientSize = new Size((int)(900 * s), (int)(660 * s));
 			FormBorderStyle = FormBorderStyle.Sizable;
 			MinimizeBox = false;
 			StartPosition = FormStartPosition.CenterParent;
-			BackColor = UiH.BackCol;
-			ForeColor = UiH.TextColor;
+			BackColor = IconFactory.Background;
+			ForeColor = IconFactory.TextColor;
 			Font = new Font("Segoe UI", 10.5f);
 
 			foreach (string name in already ?? new string[0])
@@ -262,16 +262,16 @@ namespace BeastTuner
 
 			Label blurb = new Label
 			{
-				Dock = DockStyle.Top, Height = (int)(104 * s), ForeColor = UiH.TextColor,
+				Dock = DockStyle.Top, Height = (int)(104 * s), ForeColor = IconFactory.TextColor,
 				Padding = new Padding((int)(16 * s), (int)(10 * s), (int)(16 * s), 0),
 				Text = "Everything running that EveryRig™ may close while you play - like Task Manager, including programs without a window and Windows services (for example a VPN's service). Tick what you want closed. Services are stopped and started again when the game closes; other programs are reopened the way they were started when possible.\r\n" +
 					"Only tick what you know: Windows itself, games, launchers, VR, graphics, audio, RGB, wheel / stick and anti-virus / anti-cheat software are never listed."
 			};
 			Panel top = new Panel { Dock = DockStyle.Top, Height = (int)(40 * s), Padding = new Padding((int)(16 * s), (int)(4 * s), (int)(16 * s), (int)(4 * s)) };
-			Label flabel = new Label { Text = "Find:", AutoSize = false, Dock = DockStyle.Left, Width = (int)(52 * s), TextAlign = ContentAlignment.MiddleLeft, ForeColor = UiH.TextColor };
+			Label flabel = new Label { Text = "Find:", AutoSize = false, Dock = DockStyle.Left, Width = (int)(52 * s), TextAlign = ContentAlignment.MiddleLeft, ForeColor = IconFactory.TextColor };
 			_filter.Dock = DockStyle.Fill;
-			_filter.BackColor = UiH.FieldColor;
-			_filter.ForeColor = UiH.TextColor;
+			_filter.BackColor = IconFactory.Surface;
+			_filter.ForeColor = IconFactory.TextColor;
 			_filter.BorderStyle = BorderStyle.FixedSingle;
 			top.Controls.Add(_filter);
 			top.Controls.Add(flabel);
@@ -281,8 +281,8 @@ namespace BeastTuner
 			_list.CheckBoxes = true;
 			_list.FullRowSelect = true;
 			_list.HideSelection = false;
-			_list.BackColor = UiH.FieldColor;
-			_list.ForeColor = UiH.TextColor;
+			_list.BackColor = IconFactory.Surface;
+			_list.ForeColor = IconFactory.TextColor;
 			_list.BorderStyle = BorderStyle.None;
 			_list.HeaderStyle = ColumnHeaderStyle.Nonclickable;
 			_list.Columns.Add("Program", (int)(330 * s));
@@ -306,7 +306,7 @@ namespace BeastTuner
 			};
 
 			int bH = (int)(44 * s), gap = (int)(16 * s);
-			Panel buttons = new Panel { Dock = DockStyle.Bottom, Height = (int)(68 * s), BackColor = UiH.BackCol };
+			Panel buttons = new Panel { Dock = DockStyle.Bottom, Height = (int)(68 * s), BackColor = IconFactory.Background };
 			BigButton refresh = new BigButton("Refresh", "↻") { Dock = DockStyle.None, FontPt = 11f };
 			BigButton apply = new BigButton("Add ticked", "✓") { Dock = DockStyle.None, Primary = true, FontPt = 11.5f };
 			BigButton cancel = new BigButton("Cancel", string.Empty) { Dock = DockStyle.None, FontPt = 11.5f };
@@ -380,7 +380,7 @@ namespace BeastTuner
 				li.Tag = t;
 				li.Checked = _ticked.Contains(t.Name);
 				if (t.IsService)
-					li.ForeColor = UiH.AccentCol;
+					li.ForeColor = IconFactory.Accent;
 				_list.Items.Add(li);
 			}
 			// The placeholder text tells apart an empty snapshot from a filter that hides

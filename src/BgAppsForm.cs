@@ -16,26 +16,26 @@ namespace BeastTuner
 
         public BgAppsForm(Engine e)
         {
-            this.RTL();
+            A.Ui.FitToScreen(this);
             engine = e;
             Text = "EveryRig™ - background apps";
-            Icon = AppIcon.Load();
+            Icon = IconFactory.LoadAppIcon(0);
             AutoScaleMode = AutoScaleMode.None; // fixed pixel layout; buttons are sized from the DPI factor
-            float f = Tune.UiFactor();
+            float f = A.Ui.DpiScale(this);
             ClientSize = new Size((int)(900*f), (int)(640*f));
             FormBorderStyle = FormBorderStyle.Sizable; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent;
 
-            BackColor = Tune.Bg2; ForeColor = Tune.FgPri; Font = new Font("Segoe UI", 11.5f);
+            BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor; Font = new Font("Segoe UI", 11.5f);
 
             Label head = new Label { Text = "Ticked apps are closed when a game starts and reopened when it closes (only while 'Close Windows background apps while playing' is on in Settings).\r\n'safe' = known to lose nothing and carry on by itself when reopened. Anything else: only tick it if you never leave unsaved work open in it. Game launchers, VR, graphics, audio, RGB, wheel / stick / pedal, anti-virus and anti-cheat software are never closed and aren't listed.\r\nNot in the list? 'Add a program' takes the program or its shortcut; 'Pick from running tasks' shows everything running, background helpers and services included.",
-                Dock = DockStyle.Top, Height = (int)(162f * f), ForeColor = Tune.FgPri, Padding = new Padding((int)(16f * f), (int)(12f * f), (int)(16f * f), 0) };
+                Dock = DockStyle.Top, Height = (int)(162f * f), ForeColor = IconFactory.TextColor, Padding = new Padding((int)(16f * f), (int)(12f * f), (int)(16f * f), 0) };
 
             cand = BgApps.Candidates(engine);
             // Saved choices are matched case-insensitively, the same way the candidate keys are.
             HashSet<string> ticked = new HashSet<string>(engine.Cfg.Settings.CloseInGames ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
             list.Dock = DockStyle.Fill; list.CheckOnClick = true;
-            list.BackColor = Tune.Panel; list.ForeColor = Tune.FgPri; list.BorderStyle = BorderStyle.None;
+            list.BackColor = IconFactory.Surface; list.ForeColor = IconFactory.TextColor; list.BorderStyle = BorderStyle.None;
             list.IntegralHeight = false;
             // Items are added in the same order as cand, so list index i + offset always maps to
             // cand[i]; every handler relies on this.
@@ -45,7 +45,7 @@ namespace BeastTuner
             if (addedPlaceholder) list.Items.Add("(nothing that can be closed is running right now - open the apps you want listed and come back, or use Add a program)");
 
             // Buttons are placed by hand on every layout pass, scaled by the UI factor.
-            Panel buttons = new Panel { Dock = DockStyle.Bottom, Height = (int)(72f * f), BackColor = Tune.Bg2 };
+            Panel buttons = new Panel { Dock = DockStyle.Bottom, Height = (int)(72f * f), BackColor = IconFactory.Background };
             BigButton tickSafe = new BigButton("Tick the safe ones", string.Empty) { Dock = DockStyle.None, FontPt = 11.5f };
             BigButton add = new BigButton("Add a program...", "+") { Dock = DockStyle.None, FontPt = 11.5f };
             BigButton browse = new BigButton("Pick from running tasks...", "☰") { Dock = DockStyle.None, FontPt = 11f };

@@ -201,7 +201,7 @@ namespace BeastTuner
             return data;
         }
 
-        static string Temp(double t, bool f) { return global::A.C.a(t, f); }
+        static string Temp(double t, bool f) { return IconFactory.FormatTemperature(t, f); }
         double Pct(int p) { return samples == 0 ? 0 : 100.0 * p / samples; }
 
         public double CpuBoundPct { get { return Pct(cpuBound); } }

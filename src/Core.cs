@@ -16,7 +16,7 @@ namespace BeastTuner {
     // The trial is over: buy it, enter a key, or exit EveryRig.
     public class TrialEndedForm : Form {
         public TrialEndedForm(Engine e) {
-            P.Down(this);
+            A.Ui.FitToScreen(this);
             // Closes with OK only while the form is alive and the licence is actually unlocked; a
             // purchase event that still leaves it locked keeps the dialog open.
             Action buyn = delegate { if (!IsDisposed && !License.Locked) { DialogResult = DialogResult.OK; Close(); } };
@@ -30,23 +30,23 @@ namespace BeastTuner {
             // kept alive or closed again.
             FormClosed += delegate { License.Purchased -= buyn; License.Changed -= chng; };
             Text = "EveryRig\u2122 - trial ended";
-            Icon = C.Icon(0);
+            Icon = IconFactory.LoadAppIcon(0);
             // Layout is placed by hand in scaled pixels, so automatic scaling is turned off to
             // avoid scaling twice.
-            AutoScaleMode = AutoScaleMode.None; float uh = P.Scale(this);
+            AutoScaleMode = AutoScaleMode.None; float uh = A.Ui.DpiScale(this);
             Func<int, int> px = delegate(int v) { return (int)(v * uh); };
 
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             ShowInTaskbar = true;
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = C.PanelColor; ForeColor = C.Ink; Font = new Font("Segoe UI", 11.5f);
+            BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor; Font = new Font("Segoe UI", 11.5f);
 
             int x = px(28), w = px(560), y = px(24);
             var h = new Label { AutoSize = false, Font = new Font("Segoe UI Semibold", 17f),
                 Text = "Your 14-day trial has ended" };
             h.SetBounds(x, y, w, px(40)); Controls.Add(h);
             y += px(48);
-            var body = new Label { AutoSize = false, ForeColor = C.InkSoft,
+            var body = new Label { AutoSize = false, ForeColor = IconFactory.MutedText,
                 Text = "EveryRig\u2122 is paused: it isn't tuning anything, and your graphics card and CPU are back at their normal stock settings.\n\n" +
                        "Buy EveryRig\u2122 Pro once to switch everything back on - your games, stages and settings are all still here. One key covers 2 of your PCs." };
             body.SetBounds(x, y, w, px(130)); Controls.Add(body);
@@ -77,14 +77,14 @@ namespace BeastTuner {
     // A newer build is available: "Update now" closes this window and hands over to the installer.
     public class UpdateForm : Form {
         public UpdateForm(Engine e, Action installNow) {
-            P.Down(this);
+            A.Ui.FitToScreen(this);
             Text = "EveryRig\u2122 update";
-            Icon = C.Icon(0);
-            AutoScaleMode = AutoScaleMode.None; float uh = P.Scale(this);
+            Icon = IconFactory.LoadAppIcon(0);
+            AutoScaleMode = AutoScaleMode.None; float uh = A.Ui.DpiScale(this);
             Func<int, int> px = delegate(int v) { return (int)(v * uh); };
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             ShowInTaskbar = true; StartPosition = FormStartPosition.CenterScreen; TopMost = true;
-            BackColor = C.PanelColor; ForeColor = C.Ink; Font = new Font("Segoe UI", 11.5f);
+            BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor; Font = new Font("Segoe UI", 11.5f);
 
             int x = px(28), w = px(520), y = px(24);
             var h = new Label { AutoSize = false, Font = new Font("Segoe UI Semibold", 17f),
@@ -95,16 +95,16 @@ namespace BeastTuner {
             // the layout moves up.
             string notes = (Updater.Notes ?? string.Empty).Trim();
             if (notes.Length > 0) {
-                var ht = new Label { AutoSize = false, ForeColor = C.InkSoft, Font = new Font("Segoe UI Semibold", 11f), Text = "What's new" };
+                var ht = new Label { AutoSize = false, ForeColor = IconFactory.MutedText, Font = new Font("Segoe UI Semibold", 11f), Text = "What's new" };
                 ht.SetBounds(x, y, w, px(22)); Controls.Add(ht);
                 y += px(26);
                 var bx = new TextBox { Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.FixedSingle,
-                    ScrollBars = ScrollBars.Vertical, BackColor = C.PanelColor, ForeColor = C.Ink,
+                    ScrollBars = ScrollBars.Vertical, BackColor = IconFactory.Background, ForeColor = IconFactory.TextColor,
                     Text = notes, TabStop = false };
                 bx.SetBounds(x, y, w, px(150)); Controls.Add(bx);
                 y += px(162);
             }
-            var body = new Label { AutoSize = false, ForeColor = C.InkSoft,
+            var body = new Label { AutoSize = false, ForeColor = IconFactory.MutedText,
                 Text = "Updating takes a moment. Your games, stages and settings are all kept. EveryRig\u2122 closes, the installer runs, and it starts again by itself." };
             body.SetBounds(x, y, w, px(52)); Controls.Add(body);
             y += px(60);

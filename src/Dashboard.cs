@@ -64,7 +64,7 @@ namespace BeastTuner
         {
             eng = e; tray = t;
             Text = Brand.Title(eng.Cfg.Settings.PcName) + "   " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
-            Icon = AppIcon.Get(0);
+            Icon = IconFactory.LoadAppIcon(0);
             AutoScaleDimensions = new SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(1120, 810);
@@ -98,14 +98,14 @@ namespace BeastTuner
                 if (startupBoundsDone && Visible && WindowState != FormWindowState.Minimized)
                     PreferMaximized = WindowState == FormWindowState.Maximized;
             };
-            BackColor = C.BG; ForeColor = C.FG;
+            BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor;
             Font = new Font("Segoe UI", 9.5F);
 
             cpuModel = DetectCpuModel();
 
             TableLayoutPanel root = new TableLayoutPanel
             {
-                Dock = DockStyle.Fill, Padding = new Padding(10), BackColor = C.BG,
+                Dock = DockStyle.Fill, Padding = new Padding(10), BackColor = IconFactory.Background,
                 ColumnCount = 2, RowCount = 1
             };
             root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -116,7 +116,7 @@ namespace BeastTuner
             // Keep the controls column about a third of the form width, between 300 and 360 px (scaled).
             root.Layout += delegate
             {
-                float s = Ui.Scale(this);
+                float s = A.Ui.DpiScale(this);
                 // Column width is 34% of the root width, clamped to 300..360 scaled pixels; at
                 // 100% scale and a 1200 px wide root, 408 is clamped to 360.
                 float col = Math.Max(300 * s, Math.Min(360 * s, root.ClientSize.Width * 0.34F));
@@ -130,33 +130,33 @@ namespace BeastTuner
             TableLayoutPanel left = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill, Margin = new Padding(0),
-                ColumnCount = 1, RowCount = 3, BackColor = C.BG
+                ColumnCount = 1, RowCount = 3, BackColor = IconFactory.Background
             };
             left.RowStyles.Add(new RowStyle(SizeType.Percent, 39F));
             left.RowStyles.Add(new RowStyle(SizeType.Percent, 39F));
             left.RowStyles.Add(new RowStyle(SizeType.Percent, 22F));
             root.Controls.Add(left, 0, 0);
 
-            gHot = new Gauge { Caption = "Temperature", Color = C.GPU1 };
-            gLoad = new Gauge { Caption = "Load", Color = C.GPU1 };
-            gPwr = new Gauge { Caption = "Power", Color = C.GPU1 };
+            gHot = new Gauge { Caption = "Temperature", Color = IconFactory.TopRowColor };
+            gLoad = new Gauge { Caption = "Load", Color = IconFactory.TopRowColor };
+            gPwr = new Gauge { Caption = "Power", Color = IconFactory.TopRowColor };
             tClk = new Tile { Caption = "Core clock" }; tMem = new Tile { Caption = "Memory clock" }; tFan = new Tile { Caption = "Fan" };
             tVram = new Tile { Caption = "VRAM used" }; tFps = new Tile { Caption = "Frame rate" };
-            gpuCard = new CardLabel("●  GPU", 13F, true, C.GPU1);
-            gpuLimit = new CardLabel("", 10F, false, C.FGDim);
+            gpuCard = new CardLabel("●  GPU", 13F, true, IconFactory.TopRowColor);
+            gpuLimit = new CardLabel("", 10F, false, IconFactory.MutedText);
             GaugeCard gpuCardPanel = new GaugeCard(gpuCard, gpuLimit, new[] { gHot, gLoad, gPwr },
                                                    new[] { tClk, tMem, tFan, tVram, tFps });
             gpuCardPanel.Dock = DockStyle.Fill; gpuCardPanel.Margin = new Padding(0, 0, 5, 5);
             left.Controls.Add(gpuCardPanel, 0, 0);
 
-            cHot = new Gauge { Caption = "Temperature", Color = C.CPU1 };
-            cLoad = new Gauge { Caption = "Busy", Color = C.CPU1 };
-            cHot2 = new Gauge { Caption = "Busiest thread", Color = C.CPU1 };
+            cHot = new Gauge { Caption = "Temperature", Color = IconFactory.BottomRowColor };
+            cLoad = new Gauge { Caption = "Busy", Color = IconFactory.BottomRowColor };
+            cHot2 = new Gauge { Caption = "Busiest thread", Color = IconFactory.BottomRowColor };
             tCClk = new Tile { Caption = "Clock (effective)" }; tCPwr = new Tile { Caption = "CPU power" }; tRam = new Tile { Caption = "RAM used" };
             tLimit = new Tile { Caption = "Bottleneck" }; tCpuFan = new Tile { Caption = "Fan / pump rpm" };
             cpuCard = new CardLabel("●  CPU" + (cpuModel != "CPU" ? "  ·  " + cpuModel : ""),
-                                    13F, true, C.CPU1);
-            cpuPreset = new CardLabel("", 10F, false, C.FGDim);
+                                    13F, true, IconFactory.BottomRowColor);
+            cpuPreset = new CardLabel("", 10F, false, IconFactory.MutedText);
             GaugeCard cpuCardPanel = new GaugeCard(cpuCard, cpuPreset, new[] { cHot, cLoad, cHot2 },
                                                    new[] { tCClk, tCPwr, tRam, tCpuFan, tLimit });
             cpuCardPanel.Dock = DockStyle.Fill; cpuCardPanel.Margin = new Padding(0, 5, 5, 5);
@@ -187,9 +187,9 @@ namespace BeastTuner
             right.Controls.Add(v);
 
             hdrMode = new Label { Font = new Font("Segoe UI Semibold", 9.5F), Padding = new Padding(8, 0, 8, 0) };
-            headCard = new CardLabel("Desktop", 16F, true, C.FG);
-            stageLine = new CardLabel("", 9.5F, false, C.FGDim);
-            safeLine = new CardLabel("", 9.5F, false, C.Warn);
+            headCard = new CardLabel("Desktop", 16F, true, IconFactory.TextColor);
+            stageLine = new CardLabel("", 9.5F, false, IconFactory.MutedText);
+            safeLine = new CardLabel("", 9.5F, false, IconFactory.Warning);
 
             BigButton updateInstallBtn = new BigButton("Update available", "⬇");
             updateInstallBtn.FontPt = 10.5F; updateInstallBtn.Primary = true;
@@ -214,8 +214,8 @@ namespace BeastTuner
             };
 
             combo = new DarkCombo { Font = new Font("Segoe UI", 12F) };
-            combo.ItemHeight = (int)(28 * Ui.Scale(this));
-            combo.DropDownWidth = (int)(340 * Ui.Scale(this));
+            combo.ItemHeight = (int)(28 * A.Ui.DpiScale(this));
+            combo.DropDownWidth = (int)(340 * A.Ui.DpiScale(this));
 
             stageGrid = new ButtonGrid { Columns = 3, RowH = 34 };
 
@@ -292,11 +292,11 @@ namespace BeastTuner
             v.Add(38, 8, safeLine);
             v.Add(38, 4, safeResetBtn);
             v.Add(38, 6, updateBtn);
-            v.AddSplit((int)(combo.Height / Ui.Scale(this)) + 2, 10, combo, addonsBtn, 100);
+            v.AddSplit((int)(combo.Height / A.Ui.DpiScale(this)) + 2, 10, combo, addonsBtn, 100);
             v.SetFixed(combo);
             v.AddSplit(42, 6, launchBtn, apply, 100);
 
-            stageHdr = new CardLabel("Overclock stage  (GPU + CPU)", 10F, false, C.FGDim);
+            stageHdr = new CardLabel("Overclock stage  (GPU + CPU)", 10F, false, IconFactory.MutedText);
             editBtn = new BigButton("Monitor", "");
             editBtn.FontPt = 9F;
             vrBtn = new BigButton("VR", "");
@@ -846,7 +846,7 @@ namespace BeastTuner
         {
             AppSettings s = eng.Cfg.Settings;
             SetTip(tVramSw, "Empties Windows' standby memory when a game starts and whenever free RAM drops below " + s.FreeRamBelowGB + " GB in a game - helps against stutter. Programs keep their memory.");
-            SetTip(gHot, "GPU temperature. Above the limit (" + C.TempLabel(s.GpuTempLimitC, s.Fahrenheit) + ") the app lowers that game's GPU overclock step by step.");
+            SetTip(gHot, "GPU temperature. Above the limit (" + IconFactory.FormatTemperature(s.GpuTempLimitC, s.Fahrenheit) + ") the app lowers that game's GPU overclock step by step.");
         }
 
         public void RefreshAutostart()
@@ -1692,25 +1692,25 @@ namespace BeastTuner
             if (eng.Testing)
             {
                 mode = "●  TESTING";
-                fg = C.Blue;
+                fg = IconFactory.Accent;
                 bg = Color.FromArgb(19, 48, 61);
             }
             else if (eng.State.SafeMode)
             {
                 mode = "⚠  SAFE MODE";
-                fg = C.Warn;
+                fg = IconFactory.Warning;
                 bg = Color.FromArgb(64, 44, 14);
             }
             else if (eng.IsGame)
             {
                 mode = eng.Active.IsApp ? "●  RUNNING" : (eng.VrMode(eng.Active) ? "●  PLAYING · VR" : "●  PLAYING");
-                fg = Ui.Amber;
+                fg = A.Ui.Accent;
                 bg = Color.FromArgb(58, 50, 18);
             }
             else
             {
                 mode = "●  DESKTOP";
-                fg = C.FGDim;
+                fg = IconFactory.MutedText;
                 bg = Color.FromArgb(44, 48, 57);
             }
             if (hdrMode.Text != mode)
@@ -1758,27 +1758,27 @@ namespace BeastTuner
                 // The temperature gauge runs to the limit plus 5; the colour is normal below
                 // limit-8, a warning up to the limit, hot at or above it. With a limit of 83:
                 // below 75, 75..82, 83 and up.
-                gHot.Set(g.TempC, limit + 5, C.Temp(g.TempC, fahrenheit) + unit,
-                         g.TempC < limit ? (g.TempC < limit - 8 ? C.GPU1 : C.Warn) : C.Hot);
-                gLoad.Set(g.UtilPct, 100, g.UtilPct + "%", C.GPU1);
+                gHot.Set(g.TempC, limit + 5, IconFactory.ToDisplayTemperature(g.TempC, fahrenheit) + unit,
+                         g.TempC < limit ? (g.TempC < limit - 8 ? IconFactory.TopRowColor : IconFactory.Warning) : IconFactory.Danger);
+                gLoad.Set(g.UtilPct, 100, g.UtilPct + "%", IconFactory.TopRowColor);
                 bool hasLimit = g.PowerLimitW > 0;
                 // With no known power limit the gauge range is 0..1 with value 0, so the bar stays
                 // empty and only the watts are shown.
                 double powerMax = hasLimit ? g.PowerLimitW : 1;
                 if (hasLimit)
-                    gPwr.Set(g.PowerW, powerMax, string.Format("{0:0} W", g.PowerW), g.PowerW >= powerMax * 0.97 ? C.Warn : C.GPU1);
+                    gPwr.Set(g.PowerW, powerMax, string.Format("{0:0} W", g.PowerW), g.PowerW >= powerMax * 0.97 ? IconFactory.Warning : IconFactory.TopRowColor);
                 else
-                    gPwr.Set(0, 1, string.Format("{0:0} W", g.PowerW), C.GPU1);
+                    gPwr.Set(0, 1, string.Format("{0:0} W", g.PowerW), IconFactory.TopRowColor);
                 string powerCap = hasLimit ? string.Format("Power of {0:0} W", g.PowerLimitW) : "Power limit unknown";
                 if (gPwr.Caption != powerCap) { gPwr.Caption = powerCap; gPwr.Invalidate(); }
-                tClk.Set(g.CoreMHz + " MHz", C.FG);
-                tMem.Set(g.MemMHz + " MHz", C.FG);
-                tFan.Set(g.FanPct < 0 ? (g.FanRpm < 0 ? "-" : g.FanRpm + " rpm") : g.FanPct + " %", C.FG);
+                tClk.Set(g.CoreMHz + " MHz", IconFactory.TextColor);
+                tMem.Set(g.MemMHz + " MHz", IconFactory.TextColor);
+                tFan.Set(g.FanPct < 0 ? (g.FanRpm < 0 ? "-" : g.FanRpm + " rpm") : g.FanPct + " %", IconFactory.TextColor);
                 double vramTotal = eng.Gpu == null ? 0 : eng.Gpu.VramGB;
                 // VRAM warns above 90% of the card's total (12 GB warns above 10.8 GB); with no
                 // known total the line is 15 GB.
                 double vramWarn = vramTotal > 0 ? vramTotal * 0.9 : 15;
-                tVram.Set(string.Format("{0:0.0} GB", g.VramUsedGB), g.VramUsedGB > vramWarn ? C.Warn : C.FG);
+                tVram.Set(string.Format("{0:0.0} GB", g.VramUsedGB), g.VramUsedGB > vramWarn ? IconFactory.Warning : IconFactory.TextColor);
                 if (s.InVr && eng.Cfg.Settings.VrFpsLayer)
                 {
                     // With both headset rate and game render rate, the headset rate is the big
@@ -1787,44 +1787,44 @@ namespace BeastTuner
                     string cap = both ? string.Format("Headset  ·  game renders {0:0}", s.VrFps) : "VR frame rate";
                     if (tFps.Caption != cap) { tFps.Caption = cap; tFps.Invalidate(); }
                     tFps.Set(both ? string.Format("VR {0:0} fps", s.VrHz)
-                                  : (s.VrFps > 0 ? string.Format("VR {0:0} fps", s.VrFps) : "not measured"), C.FG);
+                                  : (s.VrFps > 0 ? string.Format("VR {0:0} fps", s.VrFps) : "not measured"), IconFactory.TextColor);
                 }
                 else
                 {
                     if (tFps.Caption != "Frame rate") { tFps.Caption = "Frame rate"; tFps.Invalidate(); }
-                    tFps.Set(s.Fps >= 0 ? string.Format("{0:0} fps", s.Fps) : "-", C.FG);
+                    tFps.Set(s.Fps >= 0 ? string.Format("{0:0} fps", s.Fps) : "-", IconFactory.TextColor);
                 }
                 string why = g.LimitText;
                 string held = "held back by: " + why;
                 if (gpuLimit.Text != held) gpuLimit.Text = held;
-                gpuLimit.ForeColor = why.Contains("thermal") || why.Contains("brake") ? C.Hot
-                                   : why.Contains("power") ? C.Warn : C.FGDim;
+                gpuLimit.ForeColor = why.Contains("thermal") || why.Contains("brake") ? IconFactory.Danger
+                                   : why.Contains("power") ? IconFactory.Warning : IconFactory.MutedText;
             }
             else
             {
                 gpuLimit.Text = "GPU control unavailable";
-                gpuLimit.ForeColor = C.Hot;
+                gpuLimit.ForeColor = IconFactory.Danger;
             }
 
             if (s.CpuTempC >= 0)
-                cHot.Set(s.CpuTempC, 100, C.Temp(s.CpuTempC, fahrenheit) + unit,
-                         s.CpuTempC >= 95 ? C.Hot : (s.CpuTempC >= 85 ? C.Warn : C.CPU1));
+                cHot.Set(s.CpuTempC, 100, IconFactory.ToDisplayTemperature(s.CpuTempC, fahrenheit) + unit,
+                         s.CpuTempC >= 95 ? IconFactory.Danger : (s.CpuTempC >= 85 ? IconFactory.Warning : IconFactory.BottomRowColor));
             else
-                cHot.Set(0, 100, "-", C.CPU1);
-            cLoad.Set(s.CpuBusyPct, 100, string.Format("{0:0}%", s.CpuBusyPct), C.CPU1);
-            cHot2.Set(s.BusiestCorePct, 100, string.Format("{0:0}%", s.BusiestCorePct), s.BusiestCorePct >= 90 ? C.Warn : C.CPU1);
+                cHot.Set(0, 100, "-", IconFactory.BottomRowColor);
+            cLoad.Set(s.CpuBusyPct, 100, string.Format("{0:0}%", s.CpuBusyPct), IconFactory.BottomRowColor);
+            cHot2.Set(s.BusiestCorePct, 100, string.Format("{0:0}%", s.BusiestCorePct), s.BusiestCorePct >= 90 ? IconFactory.Warning : IconFactory.BottomRowColor);
             // Below 1000 MHz the clock shows in MHz, otherwise as GHz with two decimals: 4650
             // shows "4.65 GHz".
-            tCClk.Set(s.CpuMHz < 1000 ? s.CpuMHz + " MHz" : string.Format("{0:0.00} GHz", s.CpuMHz / 1000d), C.FG);
-            tCPwr.Set(s.CpuPowerW < 0 ? "-" : string.Format("{0:0} W", s.CpuPowerW), C.FG);
-            tRam.Set(string.Format("{0:0.0} GB", s.RamUsedGB), C.FG);
+            tCClk.Set(s.CpuMHz < 1000 ? s.CpuMHz + " MHz" : string.Format("{0:0.00} GHz", s.CpuMHz / 1000d), IconFactory.TextColor);
+            tCPwr.Set(s.CpuPowerW < 0 ? "-" : string.Format("{0:0} W", s.CpuPowerW), IconFactory.TextColor);
+            tRam.Set(string.Format("{0:0.0} GB", s.RamUsedGB), IconFactory.TextColor);
             // Shown as "fan / pump" with '-' for either reading that is missing, and a single '-'
             // when both are missing.
             tCpuFan.Set(s.CaseFanRpm >= 0 || s.PumpRpm >= 0
                             ? (s.CaseFanRpm >= 0 ? s.CaseFanRpm.ToString() : "-") + " / " + (s.PumpRpm >= 0 ? s.PumpRpm.ToString() : "-")
                             : "-",
-                        eng.FansMax ? C.Blue : C.FG);
-            tLimit.Set(s.Bottleneck.Length != 0 ? s.Bottleneck : "-", s.Bottleneck.StartsWith("CPU") ? C.Warn : C.FG);
+                        eng.FansMax ? IconFactory.Accent : IconFactory.TextColor);
+            tLimit.Set(s.Bottleneck.Length != 0 ? s.Bottleneck : "-", s.Bottleneck.StartsWith("CPU") ? IconFactory.Warning : IconFactory.TextColor);
             string cpuText = HardwareScan.CpuPresetsHidden()
                 ? "CPU preset: n/a (AMD" + (RyzenTune.Supported ? " - Ryzen tuning (beta) is off in Settings)" : ")")
                 : "CPU preset: " + (string.IsNullOrEmpty(s.CpuPreset) ? "n/a" : s.CpuPreset) +

@@ -67,7 +67,7 @@ namespace BeastTuner
                 Text = "EveryRig™ - feature test",
                 Width = 560, Height = 150,
                 StartPosition = FormStartPosition.CenterScreen,
-                BackColor = C.Bg, ForeColor = C.Fg, TopMost = true,
+                BackColor = IconFactory.Background, ForeColor = IconFactory.TextColor, TopMost = true,
                 FormBorderStyle = FormBorderStyle.FixedDialog
             };
             var msg = new Label

@@ -11,7 +11,7 @@ namespace BeastTuner
 {
     // Generates the live-reading icons used for the title bar and the tray, plus the
     // shared colour palette and button style of the dark UI.
-    internal static class IconFactory
+    public static class IconFactory
     {
         [DllImport("user32.dll")]
         private static extern bool DestroyIcon(IntPtr hIcon);
@@ -289,6 +289,35 @@ namespace BeastTuner
             button.Padding = new Padding(6, 2, 6, 2);
             button.Margin = new Padding(4);
             return button;
+        }
+
+        // For forms built from plain WinForms controls: once the form has loaded, buttons still
+        // in the standard style get the CreateButton look, and lists and text boxes still on the
+        // Windows background get the dark surface. Colours the form set itself are kept.
+        public static void ApplyDarkStyle(Form form)
+        {
+            form.Load += delegate { ApplyDarkStyle(form.Controls); };
+        }
+
+        private static void ApplyDarkStyle(Control.ControlCollection controls)
+        {
+            foreach (Control c in controls)
+            {
+                Button button = c as Button;
+                if (button != null && button.FlatStyle == FlatStyle.Standard)
+                {
+                    button.FlatStyle = FlatStyle.Flat;
+                    button.BackColor = Surface;
+                    button.ForeColor = TextColor;
+                    button.FlatAppearance.BorderColor = Color.FromArgb(70, 75, 88);
+                }
+                else if ((c is TextBoxBase || c is ListView || c is ListBox || c is ComboBox) && c.BackColor == SystemColors.Window)
+                {
+                    c.BackColor = Surface;
+                    c.ForeColor = TextColor;
+                }
+                ApplyDarkStyle(c.Controls);
+            }
         }
 
         public static Color Background = Color.FromArgb(24, 26, 31);

@@ -328,21 +328,21 @@ public class InstallerForm : Form {
     public bool Installed;
 
     public InstallerForm() {
-        Text = "Install EveryRig™"; Icon = Pal.AppIcon(0);
+        Text = "Install EveryRig™"; Icon = IconFactory.LoadAppIcon(0);
         AutoScaleMode = AutoScaleMode.None;
-        float dpi = Dpi.Scale(this);
+        float dpi = A.Ui.DpiScale(this);
         bool wasBeast = Installer.OldBeastExe != null;
         // Height is the base 440, or 500 with a copy notice, plus 60 for the Beast row and 144 for
         // the warning, all scaled; at dpi 1.0 with neither extra that gives 584 px.
         ClientSize = new System.Drawing.Size((int)(640 * dpi), (int)(((Brand.CopyNotice.Length > 0) ? 500 : 440) * dpi
                      + ((wasBeast) ? 60 * dpi : 0) + 144 * dpi));
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
-        BackColor = Pal.Bg; ForeColor = Pal.Text; Font = new System.Drawing.Font("Segoe UI", 11f);
+        BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor; Font = new System.Drawing.Font("Segoe UI", 11f);
         int mg = (int)(24 * dpi), w = ClientSize.Width - 2 * mg, y = mg;
 
-        var img = new PictureBox { Image = Pal.AppIcon(64).ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Bounds = new System.Drawing.Rectangle(mg, y, (int)(56 * dpi), (int)(56 * dpi)) };
+        var img = new PictureBox { Image = IconFactory.LoadAppIcon(64).ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Bounds = new System.Drawing.Rectangle(mg, y, (int)(56 * dpi), (int)(56 * dpi)) };
         var title = new Label { Text = "EveryRig™", Font = new System.Drawing.Font("Segoe UI Semibold", 20f), AutoSize = true, Location = new System.Drawing.Point(mg + (int)(70 * dpi), y) };
-        var sub = new Label { Text = "Every game, tuned automatically", ForeColor = Pal.Dim, AutoSize = true, Location = new System.Drawing.Point(mg + (int)(72 * dpi), y + (int)(40 * dpi)) };
+        var sub = new Label { Text = "Every game, tuned automatically", ForeColor = IconFactory.MutedText, AutoSize = true, Location = new System.Drawing.Point(mg + (int)(72 * dpi), y + (int)(40 * dpi)) };
         y += (int)(84 * dpi);
 
         bool already = File.Exists(Installer.InstalledExe);
@@ -350,11 +350,11 @@ public class InstallerForm : Form {
                    ? "Installs to your user folder (no admin files elsewhere). On first start a setup wizard scans this PC and sizes every setting for it.\n\n"
                    : "Updates the installed copy. Your profiles and settings are kept.\n\n")
                  + "Folder: " + Installer.InstallDir,
-                 Bounds = new System.Drawing.Rectangle(mg, y, w, (int)(((Brand.CopyNotice.Length > 0) ? 150 : 96) * dpi)), ForeColor = Pal.Text };
+                 Bounds = new System.Drawing.Rectangle(mg, y, w, (int)(((Brand.CopyNotice.Length > 0) ? 150 : 96) * dpi)), ForeColor = IconFactory.TextColor };
         y += (int)(((Brand.CopyNotice.Length > 0) ? 158 : 104) * dpi);
         var support = new Label {   // the warning the user must see before anything installs
             Text = "⚠  Overclocking warning: EveryRig™ changes your graphics card's and CPU's clocks, voltages, power limits and fan speeds. That can cause crashes, extra heat and, in rare cases, hardware damage, and may affect your warranty. It keeps changes modest and returns to stock when you quit, but you use it entirely at your own risk.",
-            Bounds = new System.Drawing.Rectangle(mg, y, w, (int)(130 * dpi)), ForeColor = Pal.Warn, BackColor = Pal.BgAlt,
+            Bounds = new System.Drawing.Rectangle(mg, y, w, (int)(130 * dpi)), ForeColor = IconFactory.Warning, BackColor = IconFactory.Surface,
             Padding = new Padding((int)(10 * dpi)), Font = new System.Drawing.Font("Segoe UI", 10.5f) };
         Controls.Add(support);
         y += (int)(144 * dpi);
@@ -367,7 +367,7 @@ public class InstallerForm : Form {
         if (havePawn) {
             pawn.Checked = false;
             doneLbl = new Label { Text = "✔  PawnIO driver already installed - motherboard fans and AMD CPU temperatures are ready. Nothing to do.",
-                                  ForeColor = Pal.Good, AutoSize = false, Bounds = new System.Drawing.Rectangle(mg, y, w, (int)(48 * dpi)) };
+                                  ForeColor = IconFactory.Good, AutoSize = false, Bounds = new System.Drawing.Rectangle(mg, y, w, (int)(48 * dpi)) };
             Controls.Add(doneLbl);
         } else {
             pawn.Text = "Install the PawnIO driver (motherboard fans, AMD CPU temperatures) - downloads the official setup";
@@ -376,7 +376,7 @@ public class InstallerForm : Form {
         y += (int)(56 * dpi);
         if (wasBeast) { beast.Text = "Replace Beast Tuner: move its game profiles into EveryRig™ and remove it (its old folder is kept as a backup)";
             beast.Checked = true; beast.AutoSize = false; beast.Bounds = new System.Drawing.Rectangle(mg, y, w, (int)(52 * dpi)); y += (int)(60 * dpi); }
-        status.Bounds = new System.Drawing.Rectangle(mg, y, w, (int)(30 * dpi)); status.ForeColor = Pal.Accent;
+        status.Bounds = new System.Drawing.Rectangle(mg, y, w, (int)(30 * dpi)); status.ForeColor = IconFactory.Accent;
 
         go = new BigButton(already ? "Update" : "Install", "↓") { Dock = DockStyle.None, Primary = true, FontPt = 12.5f };
         cancel = new BigButton("Cancel") { Dock = DockStyle.None, FontPt = 12f };
@@ -413,7 +413,7 @@ public class InstallerForm : Form {
             BeginInvoke(new Action(() => {
                 // On failure only Install and Cancel are enabled again; the option checkboxes stay
                 // disabled.
-                if (err != null) { status.ForeColor = Pal.Danger; status.Text = "Install failed: " + err; go.Enabled = cancel.Enabled = true; }
+                if (err != null) { status.ForeColor = IconFactory.Danger; status.Text = "Install failed: " + err; go.Enabled = cancel.Enabled = true; }
                 else { Installed = true; Close(); }
             }));
         }); t.IsBackground = true; t.Start();

@@ -15,21 +15,21 @@ namespace BeastTuner
 
         public PcHealthForm(Engine e)
         {
-            Ui.Init(this);
+            A.Ui.FitToScreen(this);
             eng = e;
             Text = "TellaVan™ - PC check";
-            this.Icon = BrandArt.GetIcon();
+            this.Icon = IconFactory.LoadAppIcon(0);
             AutoScaleMode = AutoScaleMode.None;
-            var s = Ui.Scale(this);
+            var s = A.Ui.DpiScale(this);
             var wa = Screen.PrimaryScreen.WorkingArea;
             ClientSize = new Size(Math.Min((int)(900 * s), (int)(wa.Width * 0.92)), Math.Min((int)(760 * s), (int)(wa.Height * 0.90)));
             FormBorderStyle = FormBorderStyle.Sizable;
             MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent;
-            BackColor = Theme.BgDark; ForeColor = Theme.Text;
+            BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor;
             Font = new Font("Segoe UI", 11.5f);
 
-            var foot = new Panel { Dock = DockStyle.Bottom, Height = (int)(72 * s), BackColor = Theme.BgDark };
+            var foot = new Panel { Dock = DockStyle.Bottom, Height = (int)(72 * s), BackColor = IconFactory.Background };
 
             var recheck = new BigButton("Check again", "↻") { Dock = DockStyle.None, FontPt = 12f };
 
@@ -48,8 +48,8 @@ namespace BeastTuner
             tips.SetToolTip(recheck, "Run every check again.");
             tips.SetToolTip(fix, "Opens the Windows fixes with the recommended ones already switched on - review them, then Save changes. Each can be switched back (Undo all).");
 
-            heading = new Label { Dock = DockStyle.Top, Height = (int)(40 * s), ForeColor = Theme.Dim, Padding = new Padding((int)(18 * s), (int)(12 * s), 0, 0), Text = "Checking this PC..." };
-            list = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.BgDark };
+            heading = new Label { Dock = DockStyle.Top, Height = (int)(40 * s), ForeColor = IconFactory.MutedText, Padding = new Padding((int)(18 * s), (int)(12 * s), 0, 0), Text = "Checking this PC..." };
+            list = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = IconFactory.Background };
             Controls.Add(list);
             Controls.Add(heading);
             Controls.Add(foot);
@@ -77,20 +77,20 @@ namespace BeastTuner
 
         private void ShowItems(List<HealthItem> items)
         {
-            float s = Ui.Scale(this);
+            float s = A.Ui.DpiScale(this);
             list.SuspendLayout();
             list.Controls.Clear();
             int y = (int)(6 * s);
             int innerW = list.ClientSize.Width - (int)(40 * s);
             foreach (var it in items.OrderByDescending(i => i.Level))
             {
-                Color c = it.Level == 2 ? Theme.Red : it.Level == 1 ? Theme.Gold : Theme.Green;
+                Color c = it.Level == 2 ? IconFactory.Danger : it.Level == 1 ? IconFactory.Warning : IconFactory.Good;
                 var dot = new Label { Text = it.Level == 0 ? "✓" : "!", ForeColor = c, Font = new Font("Segoe UI Symbol", 15f, FontStyle.Bold), AutoSize = false, TextAlign = ContentAlignment.MiddleCenter };
                 dot.SetBounds((int)(14 * s), y, (int)(30 * s), (int)(30 * s));
-                var title = new Label { Text = it.Title, Font = new Font("Segoe UI Semibold", 12f), AutoSize = false, ForeColor = Theme.Text };
+                var title = new Label { Text = it.Title, Font = new Font("Segoe UI Semibold", 12f), AutoSize = false, ForeColor = IconFactory.TextColor };
                 int tw = innerW - (int)(60 * s) - (it.ActionText == null ? 0 : (int)(170 * s));
                 title.SetBounds((int)(52 * s), y, tw, (int)(26 * s));
-                var det = new Label { Text = it.Detail, ForeColor = Theme.Dim, AutoSize = false, Font = new Font("Segoe UI", 10.5f) };
+                var det = new Label { Text = it.Detail, ForeColor = IconFactory.MutedText, AutoSize = false, Font = new Font("Segoe UI", 10.5f) };
                 int dh = TextRenderer.MeasureText(it.Detail, det.Font, new Size(tw, 1000), TextFormatFlags.WordBreak).Height + (int)(4 * s);
                 det.SetBounds((int)(52 * s), y + (int)(26 * s), tw, dh);
                 list.Controls.Add(dot); list.Controls.Add(title); list.Controls.Add(det);
@@ -113,7 +113,7 @@ namespace BeastTuner
             heading.Text = "Rig score " + score + "/100     " +
                 (bad + warn == 0 ? "- all good, nothing to fix." :
                 "- " + (bad > 0 ? bad + " to fix, " : "") + warn + " worth a look. Clear the red items and check again to raise it.");
-            heading.ForeColor = score >= 90 ? Theme.Green : score >= 70 ? Theme.Gold : Theme.Red;
+            heading.ForeColor = score >= 90 ? IconFactory.Good : score >= 70 ? IconFactory.Warning : IconFactory.Danger;
             eng.Log("PC check: rig score " + score + "/100, " + bad + " to fix, " + warn + " worth a look.");
         }
     }

@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using C = global::A.C;
-using c = global::A.c;
 
 namespace BeastTuner
 {
@@ -19,16 +17,16 @@ namespace BeastTuner
 
         public ReportForm(Engine e)
         {
-            c.A(this);
+            A.Ui.FitToScreen(this);
             engine = e;
             Text = "EveryRig™ - Report a problem";
-            Icon = C.A(0);
+            Icon = IconFactory.LoadAppIcon(0);
             AutoScaleMode = AutoScaleMode.None;
-            float scale = c.A((Control)this);
+            float scale = A.Ui.DpiScale(this);
             Func<int, int> scaled = v => (int)(v * scale);
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent;
-            BackColor = C.avm; ForeColor = C.B;
+            BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor;
             Font = new Font("Segoe UI", 11f);
 
             // x, y and w are captured by the add lambda, and every call to it moves y down, so the
@@ -36,11 +34,11 @@ namespace BeastTuner
             int x = scaled(22), y = scaled(18), w = scaled(640);
             Func<string, int, TextBox> add = (label, h) =>
             {
-                Label l = new Label { Text = label, AutoSize = false, ForeColor = C.b };
+                Label l = new Label { Text = label, AutoSize = false, ForeColor = IconFactory.MutedText };
                 l.SetBounds(x, y, w, scaled(24)); Controls.Add(l); y += scaled(26);
                 // Boxes taller than 34 pixels become multi-line with a vertical scrollbar; the
                 // 30-pixel email box stays a single line.
-                TextBox t = new TextBox { Multiline = h > 34, ScrollBars = h > 34 ? ScrollBars.Vertical : ScrollBars.None, BackColor = C.avn, ForeColor = C.B, BorderStyle = BorderStyle.FixedSingle };
+                TextBox t = new TextBox { Multiline = h > 34, ScrollBars = h > 34 ? ScrollBars.Vertical : ScrollBars.None, BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.FixedSingle };
                 t.SetBounds(x, y, w, h); Controls.Add(t); y += h + scaled(12);
                 return t;
             };
@@ -51,7 +49,7 @@ namespace BeastTuner
             attachBox = new CheckBox { Text = "Attach logs (sent with the report):", Checked = true, AutoSize = true }; attachBox.Location = new Point(x, y);
             Controls.Add(attachBox);
             y += scaled(30);
-            attachInfo = new Label { AutoSize = false, ForeColor = C.b, Font = new Font("Segoe UI", 9.5f),
+            attachInfo = new Label { AutoSize = false, ForeColor = IconFactory.MutedText, Font = new Font("Segoe UI", 9.5f),
                 Text = "events.log (end), app-errors.log, the newest 2 session reports, self-test and feature-test results, profiles.json and the PC check.\r\nPasswords, login tokens, e-mail addresses and your Windows user name are removed. The machine code and app version are always included." };
             attachInfo.SetBounds(x + scaled(20), y, w - scaled(20), scaled(62)); Controls.Add(attachInfo);
             y += scaled(72);

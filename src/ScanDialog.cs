@@ -8,11 +8,11 @@ public class ScanDialog : Form {
     private ListView _list;
     public List<FoundGame> Selected = new List<FoundGame>();
     public ScanDialog(List<FoundGame> found, int covered, AppConfig cfg, Action<string> log) {
-        C.Style(this); Text = "Games and programs found";
+        A.Ui.FitToScreen(this); Text = "Games and programs found";
         AutoScaleDimensions = new SizeF(96f, 96f); AutoScaleMode = AutoScaleMode.Dpi;
         ClientSize = new Size(860, 560);
         StartPosition = FormStartPosition.CenterParent; MinimizeBox = false;
-        BackColor = C.panel; ForeColor = C.bright; Font = new Font("Segoe UI", 9.5f);
+        BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor; Font = new Font("Segoe UI", 9.5f);
         var root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(12), ColumnCount = 1,
             RowStyles = { new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.Percent, 100), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize), new RowStyle(SizeType.AutoSize) } };
         Controls.Add(root);
@@ -22,16 +22,16 @@ public class ScanDialog : Form {
         // This counts over located, so the hint's game and program numbers always add up to the
         // number of rows shown.
         int programs = located.Count(z => GameDb.IsProgram(z.Value));
-        var hint = new Label { AutoSize = true, MaximumSize = new Size(820, 0), ForeColor = C.soft,
+        var hint = new Label { AutoSize = true, MaximumSize = new Size(820, 0), ForeColor = IconFactory.MutedText,
             Text = (located.Count - programs) + " game(s) and " + programs + " program(s) without their own profile (" + covered + " others are already covered). " +
                 "Each ticked one gets its own profile on the starting tune shown - its researched tune when EveryRig™ knows it. " +
                 "'Watches for' is the program name it switches on for. Untick anything you don't want." };
         root.Controls.Add(hint);
         _list = new ListView { Dock = DockStyle.Fill, View = View.Details, CheckBoxes = true, FullRowSelect = true, ShowGroups = true,
-            BackColor = C.panel2, ForeColor = C.bright, BorderStyle = BorderStyle.None, HeaderStyle = ColumnHeaderStyle.Nonclickable };
-        // C.Scale supplies the DPI factor, so at 1.5 the Name column is 420 px wide instead of
+            BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.None, HeaderStyle = ColumnHeaderStyle.Nonclickable };
+        // A.Ui.DpiScale supplies the DPI factor, so at 1.5 the Name column is 420 px wide instead of
         // 280.
-        float dpi = C.Scale(this);
+        float dpi = A.Ui.DpiScale(this);
         _list.Columns.Add("Name", (int)(280 * dpi));
         _list.Columns.Add("Starting tune", (int)(120 * dpi));
         _list.Columns.Add("Watches for", (int)(220 * dpi));
@@ -77,7 +77,7 @@ public class ScanDialog : Form {
         foreach (ListViewItem it in _list.Items) { var gg = it.Group; it.Group = null; it.Group = gg; }
         root.Controls.Add(_list);
         var btns = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
-        Button ok = C.Button("Add ticked"), all = C.Button("Tick all"), none = C.Button("Untick all"), cancel = C.Button("Cancel");
+        Button ok = IconFactory.CreateButton("Add ticked"), all = IconFactory.CreateButton("Tick all"), none = IconFactory.CreateButton("Untick all"), cancel = IconFactory.CreateButton("Cancel");
         btns.Controls.AddRange(new Control[] { ok, all, none, cancel });
         // 4.5.8: the game sprawl - your folders and the drives that were never scanned.
         // 4.5.10: + a game that was missed, for anyone to send.

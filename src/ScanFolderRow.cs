@@ -14,11 +14,11 @@ public class ScanFolderRow : FlowLayoutPanel {
 
     public ScanFolderRow(AppConfig cfg, Action<string> log) {
         AutoSize = true; WrapContents = false; Margin = new Padding(0, 8, 0, 0);
-        var add = C.Button("Add a folder to scan...");
+        var add = IconFactory.CreateButton("Add a folder to scan...");
         // FindForm makes whichever window hosts this row the owner of the picker and its messages.
         add.Click += delegate { if (ScanFolders.Pick(FindForm(), cfg, log) && Added != null) Added(); };
-        var mine = new LinkLabel { AutoSize = true, LinkColor = C.green, ActiveLinkColor = C.green, Margin = new Padding(10, 7, 0, 0) };
-        var hint = new Label { AutoSize = true, ForeColor = C.soft, Margin = new Padding(10, 7, 0, 0),
+        var mine = new LinkLabel { AutoSize = true, LinkColor = IconFactory.Good, ActiveLinkColor = IconFactory.Good, Margin = new Padding(10, 7, 0, 0) };
+        var hint = new Label { AutoSize = true, ForeColor = IconFactory.MutedText, Margin = new Padding(10, 7, 0, 0),
             Text = "for a game installed somewhere unusual" };
         // The link is hidden while no folders exist and shows the current count otherwise.
         Action setLink = delegate { int n = ScanFolders.All(cfg).Count; mine.Text = "Your folders (" + n + ")"; mine.Visible = n > 0; };
@@ -38,21 +38,21 @@ public class ScanFolderRow : FlowLayoutPanel {
 /// </summary>
 public class ScanFoldersForm : Form {
     public ScanFoldersForm(AppConfig cfg) {
-        Text = "Folders Scan games also looks in"; Icon = C.Mark(0);
+        Text = "Folders Scan games also looks in"; Icon = IconFactory.LoadAppIcon(0);
         AutoScaleDimensions = new SizeF(96f, 96f); AutoScaleMode = AutoScaleMode.Dpi;
         ClientSize = new Size(620, 300);
         StartPosition = FormStartPosition.CenterParent; MinimizeBox = false; MaximizeBox = false;
-        BackColor = C.panel; ForeColor = C.bright; Font = new Font("Segoe UI", 9.5f);
+        BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor; Font = new Font("Segoe UI", 9.5f);
         var root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(12), ColumnCount = 1,
             RowStyles = { new RowStyle(SizeType.Percent, 100), new RowStyle(SizeType.AutoSize) } };
-        var list = new ListBox { Dock = DockStyle.Fill, BackColor = C.panel2, ForeColor = C.bright, BorderStyle = BorderStyle.None,
+        var list = new ListBox { Dock = DockStyle.Fill, BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.None,
             IntegralHeight = false };
         // The list is rebuilt from the saved settings, so it always shows what is on disk after a
         // removal.
         Action refresh = delegate { list.Items.Clear(); foreach (string f in ScanFolders.All(cfg)) list.Items.Add(f); };
         refresh();
         var btns = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
-        Button remove = C.Button("Remove"), close = C.Button("Close");
+        Button remove = IconFactory.CreateButton("Remove"), close = IconFactory.CreateButton("Close");
         btns.Controls.AddRange(new Control[] { remove, close });
         // With nothing selected, the click does nothing.
         remove.Click += delegate { if (list.SelectedItem != null) { ScanFolders.Remove(cfg, list.SelectedItem.ToString()); refresh(); } };

@@ -19,18 +19,18 @@ namespace BeastTuner
 
         public SessionHistoryForm()
         {
-            Theme.Convert(this);
+            IconFactory.ApplyDarkStyle(this);
             Text = "TellaVan™ - Tune history and validation";
-            Icon = Brand.AppIcon();
-            BackColor = Th.Bg;
-            ForeColor = Th.Text;
+            Icon = IconFactory.LoadAppIcon(0);
+            BackColor = IconFactory.Background;
+            ForeColor = IconFactory.TextColor;
             Font = new Font("Segoe UI", 10.5f);
             StartPosition = FormStartPosition.CenterParent;
             MinimumSize = new Size(800, 540);
             ClientSize = new Size(980, 680);
 
             _scope.Text = "Choose two reports for the same game to compare. For a useful before/after test, keep the scene, resolution and game settings alike. Only saved sessions are compared; this never changes a profile or tune.";
-            _scope.ForeColor = Th.TextMuted;
+            _scope.ForeColor = IconFactory.MutedText;
             _scope.Dock = DockStyle.Top;
             _scope.Height = 54;
             _scope.Padding = new Padding(12, 8, 12, 4);
@@ -60,8 +60,8 @@ namespace BeastTuner
             _report.Multiline = true;
             _report.ReadOnly = true;
             _report.ScrollBars = ScrollBars.Vertical;
-            _report.BackColor = Th.InputBg;
-            _report.ForeColor = Th.Text;
+            _report.BackColor = IconFactory.Surface;
+            _report.ForeColor = IconFactory.TextColor;
             _report.BorderStyle = BorderStyle.FixedSingle;
             _report.Font = new Font("Consolas", 10f);
             Controls.Add(_report);

@@ -35,16 +35,16 @@ public class SettingsForm : Form
 
     public SettingsForm(Engine e)
     {
-        Dpi.Apply(this, true);
+        A.Ui.FitToScreen(this, true);
         engine = e;
         var s = engine.Cfg.Settings;
         // The order here must match ShowHotkeys and SaveSettings, and it is the array handed to
         // HotkeyForm.
         hotkeys = new[] { s.HotkeyFans, s.HotkeyFreeRam, s.HotkeyStageDown, s.HotkeyStageUp };
-        Text = "TellaVan™ - Settings"; Icon = Theme.AppIcon(0);
+        Text = "TellaVan™ - Settings"; Icon = IconFactory.LoadAppIcon(0);
         AutoScaleMode = AutoScaleMode.None; FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterParent;
-        BackColor = Theme.BgMid; ForeColor = Theme.TextPrimary;
+        BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor;
         Font = new Font("Segoe UI", 11.5f);
 
         AddToggle("Auto-detect games",
@@ -175,7 +175,7 @@ public class SettingsForm : Form
                 it.Name == "Games use the fast GPU" ||
                 it.Name == "Quiet tune on battery")
                 it.Paid = Brand.Licensing;
-        float sc = Dpi.Scale(this);
+        float sc = A.Ui.DpiScale(this);
         // S scales a 96-dpi pixel value and truncates it. At 150 %, S(31) gives 46.
         Func<int, int> S = v => (int)(v * sc);
 
@@ -187,7 +187,7 @@ public class SettingsForm : Form
             var lic = new Label { AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI Semibold", 12f), Text = "License:  TellaVan™ " + License.Status };
             // Green when licensed, amber during a trial with days left, otherwise the normal text
             // colour.
-            lic.ForeColor = License.Licensed ? Theme.Green : (License.TrialDaysLeft > 0 ? Theme.Amber : Theme.TextPrimary);
+            lic.ForeColor = License.Licensed ? IconFactory.Good : (License.TrialDaysLeft > 0 ? IconFactory.Warning : IconFactory.TextColor);
             lic.SetBounds(c1, y, lw + S(200), S(34));
             Controls.Add(lic);
             var key = new BigButton("License...", "★") { Dock = DockStyle.None, FontPt = 11f };
@@ -243,29 +243,29 @@ public class SettingsForm : Form
         AddSeparator(y - S(8));
         int yr = y;                                   // the right column runs alongside the left one
 
-        tempUnit = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Theme.BgCard, ForeColor = Theme.TextPrimary };
+        tempUnit = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor };
         tempUnit.Items.AddRange(new object[] { "Fahrenheit (°F)", "Celsius (°C)" });
         tempUnit.SelectedIndex = s.Fahrenheit ? 0 : 1;
         y = AddRow("Temperatures shown in", tempUnit, S(170), c1, y, S(250), "Tray, dashboard and tooltips. Limits and logs always stay in °C.");
 
         // NumericUpDown throws when Value is outside Minimum..Maximum, so the stored limit is
         // clamped first. A stored 95 shows as 90 and is saved as 90 on Save.
-        gpuLimit = new NumericUpDown { Minimum = 65, Maximum = 90, Value = Math.Max(65, Math.Min(90, s.GpuTempLimitC)), BackColor = Theme.BgCard, ForeColor = Theme.TextPrimary };
+        gpuLimit = new NumericUpDown { Minimum = 65, Maximum = 90, Value = Math.Max(65, Math.Min(90, s.GpuTempLimitC)), BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor };
         y = AddRow("GPU temperature limit (°C)", gpuLimit, S(90), c1, y, S(250), "Above this the app lowers the running game's GPU overclock step by step. 83 °C is a safe default.");
 
         // Clamped for the same reason, to 1..32 GB.
-        freeRamBelow = new NumericUpDown { Minimum = 1, Maximum = 32, Value = Math.Max(1, Math.Min(32, s.FreeRamBelowGB)), BackColor = Theme.BgCard, ForeColor = Theme.TextPrimary };
+        freeRamBelow = new NumericUpDown { Minimum = 1, Maximum = 32, Value = Math.Max(1, Math.Min(32, s.FreeRamBelowGB)), BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor };
         y = AddRow("Free RAM when less than (GB)", freeRamBelow, S(90), c1, y, S(250), "In a game, Auto free RAM empties the standby memory when free RAM drops below this.");
 
-        capGame = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Theme.BgCard, ForeColor = Theme.TextPrimary };
+        capGame = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor };
         // The Desktop profile gets no cap. Caps are keyed by profile name, so if two profiles
         // share a name, the later one's cap wins, and on Save both get that value.
         foreach (var p in engine.Cfg.Profiles)
             if (!ReferenceEquals(p, engine.Cfg.Desktop)) { capGame.Items.Add(p.Name); caps[p.Name] = p.FrameCapFps; }
-        capFps = new NumericUpDown { Minimum = 0, Maximum = 500, BackColor = Theme.BgCard, ForeColor = Theme.TextPrimary };
+        capFps = new NumericUpDown { Minimum = 0, Maximum = 500, BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor };
         yr = AddRow("Frame cap for game", capGame, S(250), c2, yr, S(170), "A frame-rate limit for one game - NVIDIA: set inside the driver (like the Max Frame Rate setting in the NVIDIA app); AMD: Radeon Chill. Only used when the 'Frame caps' switch is on. 0 = no cap. A cap a little under your average fps gives smoother, cooler, quieter play. NVIDIA: takes effect the next time the game starts. AMD: Radeon Chill holds the cap while the game runs.");
         yr = AddRow("Frame cap (fps, 0 = none)", capFps, S(90), c2, yr, S(250), "A frame-rate limit for one game - NVIDIA: set inside the driver (like the Max Frame Rate setting in the NVIDIA app); AMD: Radeon Chill. Only used when the 'Frame caps' switch is on. 0 = no cap. A cap a little under your average fps gives smoother, cooler, quieter play. NVIDIA: takes effect the next time the game starts. AMD: Radeon Chill holds the cap while the game runs.");
-        capHint = new Label { AutoSize = false, ForeColor = Theme.TextSecondary, Font = new Font("Segoe UI", 9.5f) };
+        capHint = new Label { AutoSize = false, ForeColor = IconFactory.MutedText, Font = new Font("Segoe UI", 9.5f) };
         capHint.SetBounds(c2, yr - S(4), lw, S(40));
         tips.SetToolTip(capHint, "A frame-rate limit for one game - NVIDIA: set inside the driver (like the Max Frame Rate setting in the NVIDIA app); AMD: Radeon Chill. Only used when the 'Frame caps' switch is on. 0 = no cap. A cap a little under your average fps gives smoother, cooler, quieter play. NVIDIA: takes effect the next time the game starts. AMD: Radeon Chill holds the cap while the game runs.");
         Controls.Add(capHint);
@@ -288,7 +288,7 @@ public class SettingsForm : Form
         // frame-cap rows with their hint.
         y = Math.Max(y, yr + S(36)) + S(8);
         AddSeparator(y - S(8));
-        hotkeyLabel = new Label { AutoSize = false, ForeColor = Theme.TextSecondary, Font = new Font("Segoe UI", 10.5f) };
+        hotkeyLabel = new Label { AutoSize = false, ForeColor = IconFactory.MutedText, Font = new Font("Segoe UI", 10.5f) };
         hotkeyLabel.SetBounds(c1, y, lw, S(118)); Controls.Add(hotkeyLabel);
         ShowHotkeys();
 
@@ -326,7 +326,7 @@ public class SettingsForm : Form
         y += Math.Max(S(118), ((btns.Count + 1) / 2) * (bh + S(8))) + S(10);
         if (Brand.CopyNotice.Length > 0)
         {
-            var copy = new Label { Text = Brand.CopyNotice, AutoSize = false, ForeColor = Theme.TextSecondary, Font = new Font("Segoe UI", 10f) };
+            var copy = new Label { Text = Brand.CopyNotice, AutoSize = false, ForeColor = IconFactory.MutedText, Font = new Font("Segoe UI", 10f) };
             copy.SetBounds(c1, y - S(6), lw * 2, S(26)); Controls.Add(copy); y += S(26);
         }
         // Save / Cancel live in a bottom panel that always shows the buttons,
@@ -334,16 +334,16 @@ public class SettingsForm : Form
         var save = new BigButton("Save", "✓") { Dock = DockStyle.None, Primary = true, FontPt = 12f };
         var cancel = new BigButton("Cancel", "") { Dock = DockStyle.None, FontPt = 12f };
         // Move existing content into a scrollable panel (the y values already accumulated above are reused as-is).
-        var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.BgMid };
+        var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = IconFactory.Background };
         // The list is copied with ToList because removing from Controls while enumerating it would
         // throw.
         foreach (Control ctl in Controls.Cast<Control>().ToList()) { Controls.Remove(ctl); scroll.Controls.Add(ctl); }
         // An AutoScroll panel only scrolls as far as its lowest child. This small label sits at
         // the final y so the last content keeps a margin.
-        var tail = new Label { AutoSize = false, BackColor = Theme.BgMid };      // forces the bottom margin after the last content
+        var tail = new Label { AutoSize = false, BackColor = IconFactory.Background };      // forces the bottom margin after the last content
         tail.SetBounds(c1, y, S(10), S(8));
         scroll.Controls.Add(tail);
-        var bottom = new Panel { Dock = DockStyle.Bottom, Height = S(66), BackColor = Theme.BgMid };
+        var bottom = new Panel { Dock = DockStyle.Bottom, Height = S(66), BackColor = IconFactory.Background };
         bottom.Controls.Add(save); bottom.Controls.Add(cancel);
         // Save and Cancel are placed from the panel's current width on every layout pass, so they
         // stay right-aligned.
@@ -365,7 +365,7 @@ public class SettingsForm : Form
 
     private void AddSeparator(int top)
     {
-        float fs = Dpi.Scale(this);
+        float fs = A.Ui.DpiScale(this);
         // The separator width is the unscaled two-column width times the dpi scale, for example
         // 886 becomes 1329 at 150 %.
         Controls.Add(new Label { BackColor = Color.FromArgb(52, 56, 66), AutoSize = false, Bounds = new Rectangle((int)(24 * fs), top, (int)(886 * fs), 1) });
@@ -418,7 +418,7 @@ public class SettingsForm : Form
 
     private int AddRow(string text, Control control, int width, int x, int top, int labelWidth, string tip)
     {
-        float fs = Dpi.Scale(this);
+        float fs = A.Ui.DpiScale(this);
         Label lb = new Label
         {
             Text = text,

@@ -59,20 +59,20 @@ namespace BeastTuner
 
         public SetupWizard(Engine e)
         {
-            global::A.c.A(this);
+            global::A.Ui.FitToScreen(this);
 
             engine = e;
             Text = "EveryRig™ setup";
-            Icon = global::A.C.A(0);         // the EveryRig™ app icon
+            Icon = IconFactory.LoadAppIcon(0);         // the EveryRig™ app icon
             AutoScaleMode = AutoScaleMode.None;
-            scale = global::A.c.A((Control)this);
+            scale = global::A.Ui.DpiScale(this);
             Rectangle work = Screen.PrimaryScreen.WorkingArea;
             // The window is 1000×740 (scaled) but never more than 94% of the primary screen's
             // working area. Example: at scale 1.5 on a 1366×728 work area, it is 1284×684.
             ClientSize = new Size(Math.Min((int)(1000f * scale), (int)(work.Width * 0.94)), Math.Min((int)(740f * scale), (int)(work.Height * 0.94)));
             MinimumSize = new Size((int)(760f * scale), (int)(560f * scale));
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = global::A.C.avm; ForeColor = global::A.C.B;
+            BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor;
             Font = new Font("Segoe UI", 11f);
             MaximizeBox = true;
 
@@ -81,7 +81,7 @@ namespace BeastTuner
             {
                 tabs[ext] = new Label { Text = (ext + 1) + "  " + stepNames[ext], AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI Semibold", 10.5f) };
                 Controls.Add(tabs[ext]);
-                pages[ext] = new Panel { BackColor = global::A.C.avm, Visible = false, AutoScroll = true };
+                pages[ext] = new Panel { BackColor = IconFactory.Background, Visible = false, AutoScroll = true };
                 Controls.Add(pages[ext]);
             }
             backButton = new BigButton("Back", "←") { Dock = DockStyle.None, FontPt = 12f, }; nextButton = new BigButton("Next", "→") { Dock = DockStyle.None, Primary = true, FontPt = 12.5f, };
@@ -107,7 +107,7 @@ namespace BeastTuner
             Shown += delegate { GoTo(0); StartHardwareScan(); };
         }
 
-        private Label AddLabel(Panel j, string k, float l = 11f, bool m = false, Color? n = null) { Label label = new Label { Text = k, AutoSize = false, Font = new Font(m ? "Segoe UI Semibold" : "Segoe UI", l), ForeColor = n ?? global::A.C.B, BackColor = Color.Transparent }; j.Controls.Add(label); return label; }
+        private Label AddLabel(Panel j, string k, float l = 11f, bool m = false, Color? n = null) { Label label = new Label { Text = k, AutoSize = false, Font = new Font(m ? "Segoe UI Semibold" : "Segoe UI", l), ForeColor = n ?? IconFactory.TextColor, BackColor = Color.Transparent }; j.Controls.Add(label); return label; }
         /// <summary>
         /// The height is measured with word wrap at the given width, plus a 4 px margin (scaled) so
         /// the last line is not cut off.
@@ -153,7 +153,7 @@ namespace BeastTuner
             for (int i = 0; i < 5; i++)
             {
                 tabs[i].SetBounds(pad + i * tabWidth, (int)(12f * scale), tabWidth, (int)(34f * scale));
-                tabs[i].ForeColor = (i == step) ? global::A.C.avo : (i < step ? global::A.C.B : global::A.C.b);
+                tabs[i].ForeColor = (i == step) ? IconFactory.Accent : (i < step ? IconFactory.TextColor : IconFactory.MutedText);
             }
             int m = (int)(56f * scale), n = (int)(76f * scale);
             for (int i = 0; i < 5; i++) pages[i].SetBounds(pad, m, w - 2 * pad, h - m - n);
@@ -181,9 +181,9 @@ namespace BeastTuner
                 "EveryRig™ switches your graphics card and CPU to a tuned setting for each game while it runs, and puts everything back to stock when the game closes or the app exits. It also handles power plans, fan curves, VR helpers, freeing RAM and launching games with their mods.\n\nThis setup scans your PC, asks three quick questions and then sizes every setting for your hardware - on the safe side. Nothing changes until you press Finish.",
                 11.5f);
             pcNameLabel = AddLabel(k, "What do you call this PC?", 11.5f, true);
-            pcNameBox.Font = new Font("Segoe UI", 13f); pcNameBox.BackColor = global::A.c.bia; pcNameBox.ForeColor = global::A.C.B; pcNameBox.BorderStyle = BorderStyle.FixedSingle; pcNameBox.Text = string.IsNullOrEmpty(engine.Cfg.Settings.PcName) ? Environment.MachineName : engine.Cfg.Settings.PcName;
+            pcNameBox.Font = new Font("Segoe UI", 13f); pcNameBox.BackColor = global::A.Ui.TileBack; pcNameBox.ForeColor = IconFactory.TextColor; pcNameBox.BorderStyle = BorderStyle.FixedSingle; pcNameBox.Text = string.IsNullOrEmpty(engine.Cfg.Settings.PcName) ? Environment.MachineName : engine.Cfg.Settings.PcName;
             k.Controls.Add(pcNameBox);
-            pcNameHint = AddLabel(k, "Shown in the title bar and in reports - e.g. \"Beast\", \"Sim rig\", \"Dad's PC\".", 10.5f, false, global::A.C.b);
+            pcNameHint = AddLabel(k, "Shown in the title bar and in reports - e.g. \"Beast\", \"Sim rig\", \"Dad's PC\".", 10.5f, false, IconFactory.MutedText);
         }
         private void LayoutWelcome()
         {
@@ -202,7 +202,7 @@ namespace BeastTuner
         {
             Panel j = pages[1];
             hwTitle = AddLabel(j, "Your PC", 18f, true);
-            hwStatus = AddLabel(j, "Scanning...", 11f, false, global::A.C.b);
+            hwStatus = AddLabel(j, "Scanning...", 11f, false, IconFactory.MutedText);
             rescanHwButton = new BigButton("Scan again", "↻") { Dock = DockStyle.None, FontPt = 10.5f, }; xtuButton = new BigButton("Get Intel XTU", "↗") { Dock = DockStyle.None, FontPt = 10.5f, Visible = false, }; specsButton = new BigButton("Enter / correct specs", "✎") { Dock = DockStyle.None, FontPt = 10.5f, };
             j.Controls.Add(rescanHwButton); j.Controls.Add(xtuButton); j.Controls.Add(specsButton);
             // The specs dialog edits hw itself. The rows are redrawn only when the user confirms
@@ -210,14 +210,14 @@ namespace BeastTuner
             specsButton.Click += delegate { if (hw == null) return; using (SpecsForm tmp = new SpecsForm(hw)) { if (tmp.ShowDialog(this) == DialogResult.OK) ShowHardware(); } };
             rescanHwButton.Click += delegate { StartHardwareScan(); };
             xtuButton.Click += delegate { Launcher.OpenUrl("https://www.intel.com/content/www/us/en/download/17881/intel-extreme-tuning-utility-intel-xtu.html"); };
-            hwPanel.BackColor = global::A.C.avm; hwPanel.AutoScroll = true;
+            hwPanel.BackColor = IconFactory.Background; hwPanel.AutoScroll = true;
             j.Controls.Add(hwPanel);
         }
         private void StartHardwareScan()
         {
             rescanHwButton.Enabled = false;
             hwStatus.Text = "Scanning your hardware...";
-            hwStatus.ForeColor = global::A.C.b;
+            hwStatus.ForeColor = IconFactory.MutedText;
             // The scan runs on a background thread so the wizard stays responsive. IsBackground
             // means the scan does not keep the process alive after the wizard closes.
             Thread thread = new Thread(ScanHardware) { IsBackground = true }; thread.Start();
@@ -240,7 +240,7 @@ namespace BeastTuner
                     if (found == null)
                     {
                         hwStatus.Text = "Scan failed: " + error;
-                        hwStatus.ForeColor = global::A.C.D;
+                        hwStatus.ForeColor = IconFactory.Danger;
                         return;
                     }
                     hw = found;
@@ -276,15 +276,15 @@ namespace BeastTuner
             rows.Add(Tuple.Create("Support", support.Level,
                 support.Level == "Fully supported" ? "Everything EveryRig™ does is available on this PC." :
                 support.Level == "Limited" ? "Some parts can't be tuned fully - see Processor and Graphics below." : "This PC's graphics card and CPU can't be tuned.",
-                support.Level == "Fully supported" ? global::A.C.d : support.Level == "Limited" ? global::A.C.c : global::A.C.D));
-            rows.Add(Tuple.Create("Processor", hw.CpuName + "  (" + hw.Cores + " cores / " + hw.Threads + " threads)", hw.CpuTuningText, !hw.CpuTunable ? global::A.C.c : global::A.C.d));
-            rows.Add(Tuple.Create("Graphics", hw.GpuName + (hw.GpuVramGB > 0 ? string.Format("  ({0:0} GB)", hw.GpuVramGB) : string.Empty), hw.GpuTuningText, !hw.GpuTuning ? global::A.C.c : global::A.C.d));
-            rows.Add(Tuple.Create("Motherboard", hw.Board, !hw.PawnIoInstalled ? "PawnIO driver missing: motherboard fans / some sensors off." : "Fans and sensors through LibreHardwareMonitor + PawnIO.", !hw.PawnIoInstalled ? global::A.C.c : global::A.C.d));
-            rows.Add(Tuple.Create("Memory", string.Format("{0:0} GB, {1} stick(s), {2} MHz", hw.RamGB, hw.RamSticks, hw.RamRunningMHz), !hw.XmpOff ? "OK" : "Running below its rated " + hw.RamRatedMHz + " MHz - turn on XMP / EXPO in the BIOS.", !hw.XmpOff ? global::A.C.d : global::A.C.c));
-            rows.Add(Tuple.Create("Storage", string.Join("\n", hw.Drives.ToArray()), !hw.HasHdd ? (hw.AnyHdd ? "Hard disk connected - keep games on the SSD." : "OK") : "A game is on a hard disk - keep games on the SSD.", !hw.HasHdd ? global::A.C.d : global::A.C.c));
-            rows.Add(Tuple.Create("Network", hw.NetLink.Length > 0 ? hw.NetLink : "not connected?", string.Empty, global::A.C.b));
-            rows.Add(Tuple.Create("Windows", hw.Os, "GPU scheduling " + (hw.Hags ? "on" : "off") + ", Game Mode " + (hw.GameMode ? "on" : "off"), !hw.Hags || !hw.GameMode ? global::A.C.c : global::A.C.d));
-            rows.Add(Tuple.Create("VR", hw.VrText(), string.Empty, global::A.C.b));
+                support.Level == "Fully supported" ? IconFactory.Good : support.Level == "Limited" ? IconFactory.Warning : IconFactory.Danger));
+            rows.Add(Tuple.Create("Processor", hw.CpuName + "  (" + hw.Cores + " cores / " + hw.Threads + " threads)", hw.CpuTuningText, !hw.CpuTunable ? IconFactory.Warning : IconFactory.Good));
+            rows.Add(Tuple.Create("Graphics", hw.GpuName + (hw.GpuVramGB > 0 ? string.Format("  ({0:0} GB)", hw.GpuVramGB) : string.Empty), hw.GpuTuningText, !hw.GpuTuning ? IconFactory.Warning : IconFactory.Good));
+            rows.Add(Tuple.Create("Motherboard", hw.Board, !hw.PawnIoInstalled ? "PawnIO driver missing: motherboard fans / some sensors off." : "Fans and sensors through LibreHardwareMonitor + PawnIO.", !hw.PawnIoInstalled ? IconFactory.Warning : IconFactory.Good));
+            rows.Add(Tuple.Create("Memory", string.Format("{0:0} GB, {1} stick(s), {2} MHz", hw.RamGB, hw.RamSticks, hw.RamRunningMHz), !hw.XmpOff ? "OK" : "Running below its rated " + hw.RamRatedMHz + " MHz - turn on XMP / EXPO in the BIOS.", !hw.XmpOff ? IconFactory.Good : IconFactory.Warning));
+            rows.Add(Tuple.Create("Storage", string.Join("\n", hw.Drives.ToArray()), !hw.HasHdd ? (hw.AnyHdd ? "Hard disk connected - keep games on the SSD." : "OK") : "A game is on a hard disk - keep games on the SSD.", !hw.HasHdd ? IconFactory.Good : IconFactory.Warning));
+            rows.Add(Tuple.Create("Network", hw.NetLink.Length > 0 ? hw.NetLink : "not connected?", string.Empty, IconFactory.MutedText));
+            rows.Add(Tuple.Create("Windows", hw.Os, "GPU scheduling " + (hw.Hags ? "on" : "off") + ", Game Mode " + (hw.GameMode ? "on" : "off"), !hw.Hags || !hw.GameMode ? IconFactory.Warning : IconFactory.Good));
+            rows.Add(Tuple.Create("VR", hw.VrText(), string.Empty, IconFactory.MutedText));
 
             // Rows are never narrower than 400 px (scaled). A narrower panel scrolls sideways
             // instead of squeezing the text.
@@ -294,13 +294,13 @@ namespace BeastTuner
             {
                 Label label = new Label();
                 label.Text = t.Item1;
-                label.ForeColor = global::A.C.b;
+                label.ForeColor = IconFactory.MutedText;
                 label.Font = new Font("Segoe UI", 10.5f);
                 label.AutoSize = false;
                 Label name = label;
                 label = new Label();
                 label.Text = t.Item2;
-                label.ForeColor = global::A.C.B;
+                label.ForeColor = IconFactory.TextColor;
                 label.Font = new Font("Segoe UI Semibold", 11f);
                 label.AutoSize = false;
                 Label val = label;
@@ -327,7 +327,7 @@ namespace BeastTuner
                 Label header = new Label
                 {
                     Text = "Worth fixing (the app can't change these itself)",
-                    ForeColor = global::A.C.B,
+                    ForeColor = IconFactory.TextColor,
                     Font = new Font("Segoe UI Semibold", 11.5f),
                     AutoSize = false
                 };
@@ -339,7 +339,7 @@ namespace BeastTuner
                     Label tipL = new Label
                     {
                         Text = "•  " + item,
-                        ForeColor = global::A.C.c,
+                        ForeColor = IconFactory.Warning,
                         Font = new Font("Segoe UI", 10.5f),
                         AutoSize = false
                     };
@@ -383,7 +383,7 @@ namespace BeastTuner
             levelLabel = AddLabel(j, "How bold should the tuning be?", 12f, true);
             levelButtons = new BigButton[3];
             for (int i = 0; i < 3; i++) { string k = levelKeys[i]; levelButtons[i] = new BigButton(levelNames[i], string.Empty) { Dock = DockStyle.None, FontPt = 11f, }; levelButtons[i].Click += delegate { tuneLevel = k; UpdateChoiceButtons(); }; j.Controls.Add(levelButtons[i]); }
-            levelHint = AddLabel(j, string.Empty, 10.5f, false, global::A.C.b);
+            levelHint = AddLabel(j, string.Empty, 10.5f, false, IconFactory.MutedText);
             focusLabel = AddLabel(j, "What do you mostly play?", 12f, true);
             focusButtons = new BigButton[2];
             focusButtons[0] = new BigButton("Flight / racing sims (CPU-heavy)", string.Empty) { Dock = DockStyle.None, FontPt = 11f, };
@@ -452,10 +452,10 @@ namespace BeastTuner
         {
             Panel j = pages[3];
             gamesTitle = AddLabel(j, "Your games", 18f, true);
-            gamesText = AddLabel(j, "Each ticked game gets its own profile. Known sims start on 'sim', GPU-heavy games on 'strong', everything else on your default. The name in brackets is the program EveryRig™ watches for. Untick anything that isn't a game.", 10.5f, false, global::A.C.b);
-            gamesStatus = AddLabel(j, string.Empty, 11f, false, global::A.C.avo);
+            gamesText = AddLabel(j, "Each ticked game gets its own profile. Known sims start on 'sim', GPU-heavy games on 'strong', everything else on your default. The name in brackets is the program EveryRig™ watches for. Untick anything that isn't a game.", 10.5f, false, IconFactory.MutedText);
+            gamesStatus = AddLabel(j, string.Empty, 11f, false, IconFactory.Accent);
             gameList.CheckOnClick = true;
-            gameList.BackColor = global::A.c.bia; gameList.ForeColor = global::A.C.B; gameList.BorderStyle = BorderStyle.None; gameList.IntegralHeight = false;
+            gameList.BackColor = global::A.Ui.TileBack; gameList.ForeColor = IconFactory.TextColor; gameList.BorderStyle = BorderStyle.None; gameList.IntegralHeight = false;
             gameList.Font = new Font("Segoe UI", 11f);
             j.Controls.Add(gameList);
             rescanGamesButton = new BigButton("Scan again", "⌕") { Dock = DockStyle.None, FontPt = 10.5f, }; addFolderButton = new BigButton("Add a games folder...", "➕") { Dock = DockStyle.None, FontPt = 10.5f, };
@@ -556,12 +556,12 @@ namespace BeastTuner
         {
             Panel j = pages[4];
             readyTitle = AddLabel(j, "Ready", 18f, true);
-            readyText = AddLabel(j, "This is the plan for your PC. Press Finish to save it; change anything later with Edit profiles, or run Setup again from the sidebar.", 10.5f, false, global::A.C.b);
-            planBox.Multiline = true; planBox.ReadOnly = true; planBox.ScrollBars = ScrollBars.Vertical; planBox.WordWrap = true; planBox.BackColor = global::A.c.bia; planBox.ForeColor = global::A.C.B; planBox.BorderStyle = BorderStyle.None;
+            readyText = AddLabel(j, "This is the plan for your PC. Press Finish to save it; change anything later with Edit profiles, or run Setup again from the sidebar.", 10.5f, false, IconFactory.MutedText);
+            planBox.Multiline = true; planBox.ReadOnly = true; planBox.ScrollBars = ScrollBars.Vertical; planBox.WordWrap = true; planBox.BackColor = global::A.Ui.TileBack; planBox.ForeColor = IconFactory.TextColor; planBox.BorderStyle = BorderStyle.None;
             planBox.Font = new Font("Consolas", 10.5f);
             j.Controls.Add(planBox);
-            autostartBox.Text = "Start EveryRig™ with Windows (in the tray)"; autostartBox.Checked = true; autostartBox.AutoSize = true; autostartBox.ForeColor = global::A.C.B;
-            selfTestBox.Text = "Test every profile now (applies each one for a few seconds and checks it took - about 5 s per profile)"; selfTestBox.Checked = true; selfTestBox.AutoSize = false; selfTestBox.ForeColor = global::A.C.B;
+            autostartBox.Text = "Start EveryRig™ with Windows (in the tray)"; autostartBox.Checked = true; autostartBox.AutoSize = true; autostartBox.ForeColor = IconFactory.TextColor;
+            selfTestBox.Text = "Test every profile now (applies each one for a few seconds and checks it took - about 5 s per profile)"; selfTestBox.Checked = true; selfTestBox.AutoSize = false; selfTestBox.ForeColor = IconFactory.TextColor;
             j.Controls.Add(autostartBox); j.Controls.Add(selfTestBox);
         }
         private void ShowPlan()

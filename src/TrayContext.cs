@@ -49,7 +49,7 @@ namespace BeastTuner {
             ListenForSecondStart();
             // All three states share one plain icon until samples arrive; after that OnSampleArt
             // marks the mode with a corner colour.
-            iconNormal = iconActive = iconSafe = GpuArt.Make(SystemInformation.SmallIconSize.Width);
+            iconNormal = iconActive = iconSafe = IconFactory.LoadAppIcon(SystemInformation.SmallIconSize.Width);
             tray.Icon = iconNormal;
             tray.Text = "EveryRig™";
             tray.Visible = true;
@@ -250,10 +250,10 @@ namespace BeastTuner {
         private void OnSampleArt(Snapshot s) {
             if (s == null || s.Gpu == null || !s.Gpu.Ok) return;
             bool fahrenheit = engine.Cfg.Settings.Fahrenheit;
-            int artTempNow = GpuArt.Degrees((double)s.Gpu.TempC, fahrenheit);
+            int artTempNow = IconFactory.ToDisplayTemperature((double)s.Gpu.TempC, fahrenheit);
             // A negative CPU reading means no CPU temperature; it becomes -1, which the CPU
             // tooltip shows as "--".
-            int cpu = !(s.CpuTempC < 0) ? GpuArt.Degrees(s.CpuTempC, fahrenheit) : -1;
+            int cpu = !(s.CpuTempC < 0) ? IconFactory.ToDisplayTemperature(s.CpuTempC, fahrenheit) : -1;
             string mode = engine.State.SafeMode ? "safe" : (engine.IsGame ? "game" : "idle");
             string stageNow = engine.Active != null ? engine.Active.Name : string.Empty;
             // Nothing is repainted or re-tooltipped unless the shown GPU degrees, CPU degrees or
@@ -263,15 +263,15 @@ namespace BeastTuner {
             artTemp = artTempNow; artCpu = cpu; artMode = mode + stageNow;
             try {
                 int sz = SystemInformation.SmallIconSize.Width;
-                Color corner = mode == "safe" ? GpuArt.SafeColor : mode == "game" ? Color.FromArgb(255, 205, 60) : Color.Empty;
+                Color corner = mode == "safe" ? IconFactory.Warning : mode == "game" ? Color.FromArgb(255, 205, 60) : Color.Empty;
                 // Each new icon is set on the tray before the previous one is disposed, so the
                 // tray never holds a disposed icon; the first icons from the constructor are never
                 // disposed here.
-                Icon g = GpuArt.Make(sz, artTempNow, GpuArt.GpuColor, corner);
+                Icon g = IconFactory.DrawValueIcon(sz, artTempNow, IconFactory.TopRowColor, corner);
                 tray.Icon = g;
                 if (artTempIcon != null) artTempIcon.Dispose();
                 artTempIcon = g;
-                Icon c = GpuArt.Make(sz, cpu, GpuArt.CpuColor, corner);
+                Icon c = IconFactory.DrawValueIcon(sz, cpu, IconFactory.BottomRowColor, corner);
                 trayCpu.Icon = c;
                 if (artCpuIcon != null) artCpuIcon.Dispose();
                 artCpuIcon = c;

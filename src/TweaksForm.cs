@@ -41,16 +41,16 @@ namespace BeastTuner
 
 		public TweaksForm(Engine e, bool recommendedMode)
 		{
-			Ui.prepare(this);
+			A.Ui.FitToScreen(this);
 			engine = e;
 			Text = "Windows optimizations";
-			Icon = Ui.brand(0);
+			Icon = IconFactory.LoadAppIcon(0);
 
 			// Automatic scaling is off, so every size below is multiplied by baseScale by hand.
 			// For example, at baseScale 1.5 the client asks for 1500 x 1260 but is capped at 92%
 			// of the primary work area.
 			AutoScaleMode = AutoScaleMode.None;
-			float baseScale = Ui.sc(this);
+			float baseScale = A.Ui.DpiScale(this);
 			Rectangle workArea = Screen.PrimaryScreen.WorkingArea;
 			ClientSize = new Size(Math.Min((int)(1000f * baseScale), (int)(workArea.Width * 0.92)),
 				Math.Min((int)(840f * baseScale), (int)(workArea.Height * 0.92)));
@@ -59,15 +59,15 @@ namespace BeastTuner
 			MaximizeBox = true;
 			MinimizeBox = false;
 			StartPosition = FormStartPosition.CenterParent;
-			BackColor = Ui.card;
-			ForeColor = Ui.text;
+			BackColor = IconFactory.Background;
+			ForeColor = IconFactory.TextColor;
 			Font = new Font("Segoe UI", 12f);
 
 			// Recommended fixes first, then the optional ones, then the services.
 			foreach (WinTweak t in WinTune.Available.OrderBy(w => w.Svc != null ? 2 : w.Recommended ? 0 : 1))
 				rows.Add(new Row { Tweak = t });
 
-			var footer = new Panel { Dock = DockStyle.Bottom, Height = (int)(76f * baseScale), BackColor = Ui.card };
+			var footer = new Panel { Dock = DockStyle.Bottom, Height = (int)(76f * baseScale), BackColor = IconFactory.Background };
 			var save = new BigButton("Save changes", "✓") { Primary = true, Dock = DockStyle.None, FontPt = 13f };
 			var close = new BigButton("Close", string.Empty) { Dock = DockStyle.None, FontPt = 13f };
 			var undo = new BigButton("Undo all", "↶") { Dock = DockStyle.None, FontPt = 13f };
@@ -86,12 +86,12 @@ namespace BeastTuner
 			};
 			undo.Click += delegate { Undo_Click(null, EventArgs.Empty); };
 
-			var body = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Ui.card };
+			var body = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = IconFactory.Background };
 			Controls.Add(body);
 			Controls.Add(footer); // added last = Dock order gives the footer the bottom strip
 			var intro = new Label
 			{
-				ForeColor = Ui.dim,
+				ForeColor = IconFactory.MutedText,
 				Font = new Font("Segoe UI", 12f),
 				Text = (recommendedMode
 					? "The recommended fixes are already switched on below - read them, untick any you don't want, then press Save changes. Further down are other options, each with a trade-off: read them before switching one on.\n\n"
@@ -103,9 +103,9 @@ namespace BeastTuner
 			};
 			body.Controls.Add(intro);
 			// Section headings make the groups explicit; a separate group lists the optional services.
-			var firstHeading = new Label { ForeColor = Ui.text, Font = new Font("Segoe UI Semibold", 14f) };
+			var firstHeading = new Label { ForeColor = IconFactory.TextColor, Font = new Font("Segoe UI Semibold", 14f) };
 			firstHeading.Text = "Recommended - safe, reversible gaming fixes";
-			var optionalHeading = new Label { ForeColor = Ui.text, Font = new Font("Segoe UI Semibold", 14f) };
+			var optionalHeading = new Label { ForeColor = IconFactory.TextColor, Font = new Font("Segoe UI Semibold", 14f) };
 			optionalHeading.Text = "Other options - each has a trade-off, read before switching on";
 			body.Controls.Add(firstHeading);
 			body.Controls.Add(optionalHeading);
@@ -121,7 +121,7 @@ namespace BeastTuner
 				t.Switch = new ToggleSwitch(t.Label)
 				{
 					Dock = DockStyle.None,
-					BackColor = Ui.card,
+					BackColor = IconFactory.Background,
 					Font = new Font("Segoe UI Semibold", 13.5f),
 					Checked = t.WasOn || (recommendedMode && t.Tweak.Recommended),
 				};
@@ -138,7 +138,7 @@ namespace BeastTuner
 				// trade-off.
 				Label why = new Label
 				{
-					ForeColor = (!t.Tweak.Recommended && t.Tweak.Svc == null) ? Ui.warn : Ui.dim,
+					ForeColor = (!t.Tweak.Recommended && t.Tweak.Svc == null) ? IconFactory.Warning : IconFactory.MutedText,
 					Font = new Font("Segoe UI", 12f),
 					Text = t.Why,
 				};
@@ -147,10 +147,10 @@ namespace BeastTuner
 				body.Controls.Add(why);
 				whyLabels.Add(why);
 			}
-			var servicesHeading = new Label { ForeColor = Ui.text, Font = new Font("Segoe UI Semibold", 14f) };
+			var servicesHeading = new Label { ForeColor = IconFactory.TextColor, Font = new Font("Segoe UI Semibold", 14f) };
 			servicesHeading.Text = "Windows services (optional - each one separately; switch on = that service is turned off and stopped)";
 			body.Controls.Add(servicesHeading);
-			var note = new Label { ForeColor = Ui.warn, Font = new Font("Segoe UI", 12f),
+			var note = new Label { ForeColor = IconFactory.Warning, Font = new Font("Segoe UI", 12f),
 				Text = "Not automated on purpose: page file size and the network cable / link speed - see PC check. Security, network, audio, driver and Windows Update services are never listed." };
 			body.Controls.Add(note);
 
@@ -230,7 +230,7 @@ namespace BeastTuner
 			bool changed = t.Switch.Checked != t.WasOn;
 			t.State.Text = (t.WasOn ? "now ON" : "now OFF") + (!changed ? string.Empty
 				: t.Switch.Checked ? "  ->  will turn ON" : "  ->  will turn OFF");
-			t.State.ForeColor = !changed ? (t.WasOn ? Ui.good : Ui.dim) : Ui.accent;
+			t.State.ForeColor = !changed ? (t.WasOn ? IconFactory.Good : IconFactory.MutedText) : IconFactory.Accent;
 		}
 
 		private void Apply_Click(object sender, EventArgs e)

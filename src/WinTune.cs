@@ -327,8 +327,8 @@ namespace BeastTuner
         {
             try
             {
-                List<A.F<WinTweak, string>> cur = st.TweakBackup
-                    .Select(kv => new A.F<WinTweak, string>(Find(kv.Key), kv.Value)).Where(x => x.T != null).ToList();
+                var cur = st.TweakBackup
+                    .Select(kv => new { T = Find(kv.Key), Old = kv.Value }).Where(x => x.T != null).ToList();
                 if (cur.Count == 0)
                 {
                     // With no backups left, an old batch file would only undo things that are
@@ -348,7 +348,7 @@ namespace BeastTuner
                     sb.AppendLine("net session >nul 2>&1");
                     sb.AppendLine("if errorlevel 1 ( echo Please right-click this file and choose 'Run as administrator'. & pause & exit /b 1 )");
                 }
-                foreach (A.F<WinTweak, string> x in cur)
+                foreach (var x in cur)
                 {
                     string full = "\"" + x.T.HiveName + "\\" + x.T.Path + "\"";
                     sb.AppendLine("echo " + x.T.Label.Replace("/", "-"));
