@@ -365,7 +365,7 @@ namespace BeastTuner
                 string json = "{\"access_token\":\"secret-access-value\",\"email\":\"person@example.com\",\"path\":\"C:\\\\Users\\\\alice\\\\Games\\\\Title\",\"install\":\"D:\\\\Apps\\\\EveryRig\\\\beast.exe\"}";
                 // The path with the user name must be masked while the install path without one
                 // stays, so both directions are checked.
-                string clean = ClaudeReport.Redact(json);
+                string clean = ClaudeReport.Scrub(json);
                 Check(clean.IndexOf("secret-access-value", StringComparison.Ordinal) < 0
                     && clean.IndexOf("person@example.com", StringComparison.Ordinal) < 0
                     && clean.IndexOf("Users\\\\alice", StringComparison.OrdinalIgnoreCase) < 0

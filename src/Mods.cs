@@ -5,7 +5,7 @@ namespace BeastTuner
 {
 	public static class Mods
 	{
-		private static readonly string[] ProxyDlls = new string[]
+		internal static readonly string[] ProxyDlls = new string[]
 		{
 			"dxgi.dll",
 			"d3d11.dll",
@@ -121,7 +121,7 @@ namespace BeastTuner
 			modInfo.Injects = injects;
 			found.Add(modInfo);
 		}
-		private static string VersionText(string path)
+		internal static string VersionText(string path)
 		{
 			string result;
 			try
