@@ -30,7 +30,7 @@ namespace BeastTuner
 				case ".exe": return file;   // run it as-is
 				case ".lnk":
 				{
-					String target = Installer.ResolveShortcut(file);
+					String target = Installer.ShortcutTarget(file);
 					// An empty target means the shortcut could not be read into a file path; that
 					// falls through to the message below.
 					if (target.Length > 0 && target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))

@@ -44,7 +44,7 @@ namespace BeastTuner
         }
 
         // inspection only; never writes anything
-        private static object R(RegistryHive hive, string keyPath, string name)
+        internal static object R(RegistryHive hive, string keyPath, string name)
         {
             try
             {

@@ -131,6 +131,17 @@ namespace BeastTuner {
             }
         }
 
+        /// <summary>
+        /// A copy built without the license key (see PublicKeyXml) can verify no code: it is a
+        /// development build, and the title says so.
+        /// </summary>
+        public static string DevTitleTag {
+            get {
+                if (!Brand.Licensing) return string.Empty;
+                return Assembly.GetExecutingAssembly().GetManifestResourceInfo("BeastTuner.license-public-key.xml") == null ? " (dev build)" : string.Empty;
+            }
+        }
+
         public static string KeyId {
             get {
                 LicenseInfo info = current;
