@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using BeastTuner;
+using Microsoft.Win32;
+using Xunit;
+
+// Starts the web service stand-in (stubs/WebService) on a free 127.0.0.1 port with a temp data folder and points
+// EVERYRIG_API at it; stops it and removes the folder after the tests.
+public class ApiService : IDisposable
+{
+    public readonly string Data = Path.Combine(Path.GetTempPath(), "everyrig-api-" + Guid.NewGuid().ToString("N"));
+    readonly string before = Environment.GetEnvironmentVariable("EVERYRIG_API");
+    readonly Process server;
+
+    public ApiService()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs", "WebService"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+        string exe = Directory.GetFiles(Path.Combine(dir, "stubs", "WebService", "bin"), "WebService.exe", SearchOption.AllDirectories)[0];
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port + " \"" + Data + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        // Its first line comes once it listens.
+        server.StandardOutput.ReadLine();
+        Environment.SetEnvironmentVariable("EVERYRIG_API", "http://127.0.0.1:" + port + "/");
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("EVERYRIG_API", before);
+        server.Kill();
+        server.WaitForExit();
+        Directory.Delete(Data, true);
+    }
+}
+
+public class ApiTests : IClassFixture<ApiService>
+{
+    readonly ApiService service;
+    readonly string tunes = Path.Combine(Store.Dir, "tunes.dat");
+
+    public ApiTests(ApiService s)
+    {
+        service = s;
+    }
+
+    [Fact]
+    public void TheServersTrialStartOnlyMovesTheLocalStartEarlier()
+    {
+        var start = typeof(License).GetProperty("trialStart", BindingFlags.NonPublic | BindingFlags.Static);
+        var renew = typeof(License).GetMethod("RenewOnce", BindingFlags.NonPublic | BindingFlags.Static);
+        object was = start.GetValue(null);
+        // The three places the trial start is saved, as they were.
+        string f1 = Path.Combine(Store.Dir, "trial.dat");
+        string f2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EveryRig", "t.dat");
+        string t1 = File.Exists(f1) ? File.ReadAllText(f1) : null, t2 = File.Exists(f2) ? File.ReadAllText(f2) : null;
+        bool hadDir = Directory.Exists(Path.GetDirectoryName(f2)), hadKey;
+        using (var k = Registry.CurrentUser.OpenSubKey(@"Software\EveryRig")) hadKey = k != null;
+        string reg = Registry.GetValue(@"HKEY_CURRENT_USER\Software\EveryRig", "t", null) as string;
+        try
+        {
+            DateTime server;
+            Assert.True(Api.TrialStart(out server));
+            start.SetValue(null, server.AddDays(3));
+            renew.Invoke(null, new object[] { new Action<string>(s => { }) });
+            Assert.Equal(server, start.GetValue(null));
+            start.SetValue(null, server.AddDays(-3));
+            renew.Invoke(null, new object[] { new Action<string>(s => { }) });
+            Assert.Equal(server.AddDays(-3), start.GetValue(null));
+        }
+        finally
+        {
+            start.SetValue(null, was);
+            if (t1 == null) File.Delete(f1); else File.WriteAllText(f1, t1);
+            if (t2 != null) File.WriteAllText(f2, t2); else if (File.Exists(f2)) File.Delete(f2);
+            if (!hadDir && Directory.Exists(Path.GetDirectoryName(f2))) Directory.Delete(Path.GetDirectoryName(f2), true);
+            if (!hadKey) Registry.CurrentUser.DeleteSubKeyTree(@"Software\EveryRig", false);
+            else using (var k = Registry.CurrentUser.CreateSubKey(@"Software\EveryRig"))
+                if (reg != null) k.SetValue("t", reg); else k.DeleteValue("t", false);
+        }
+    }
+
+    [Fact]
+    public void AKeyIsRefusedWithTheServicesError()
+    {
+        Assert.Equal("unknown key", License.Enter("EVRG-TEST-0000-0000-0001"));
+        Assert.False(License.Licensed);
+        Assert.StartsWith("Server: reachable", Api.ConnectionStatus);
+    }
+
+    [Fact]
+    public void UpdaterSeesANewerVersion()
+    {
+        byte[] setup = Encoding.ASCII.GetBytes("setup " + Guid.NewGuid());
+        File.WriteAllBytes(Path.Combine(service.Data, "EveryRig-Setup-99.1.0.exe"), setup);
+        File.WriteAllText(Path.Combine(service.Data, "EveryRig-Setup-99.1.0.txt"), "Faster scans.");
+        string sha;
+        using (var h = SHA256.Create()) sha = BitConverter.ToString(h.ComputeHash(setup)).Replace("-", string.Empty).ToLowerInvariant();
+        bool hadTunes = File.Exists(tunes);
+        try
+        {
+            typeof(Updater).GetMethod("pollOnce", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new Action<string>(s => { }) });
+            Assert.True(Updater.Available);
+            Assert.Equal("99.1.0", Updater.NewVersion);
+            Assert.Equal(sha, Updater.Sha);
+            Assert.Equal("Faster scans.", Updater.Notes);
+        }
+        finally
+        {
+            Updater.NewVersion = Updater.Notes = Updater.Url = Updater.Sha = string.Empty;
+            if (!hadTunes) File.Delete(tunes);
+        }
+    }
+
+    [Fact]
+    public void BaseTuneStoresTheTuneTheServiceReturns()
+    {
+        var eng = new Engine { Cfg = new AppConfig { Profiles = new List<Profile>() } };
+        var p = new Profile { Name = "DCS World " + Guid.NewGuid().ToString("N") };
+        p.Exes.Add("DCS.exe");
+        bool hadTunes = File.Exists(tunes);
+        try
+        {
+            typeof(BaseTune).GetMethod("Fetch", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { eng, p });
+            for (int i = 0; i < 100 && BaseTune.Cached(p) == null; i++)
+            {
+                Thread.Sleep(100);
+                BaseTune.Pump(eng);
+            }
+            TuneEntry e = BaseTune.Cached(p);
+            Assert.True(e != null, string.Join("\n", eng.LogLines));
+            Assert.True(e.found);
+            Assert.Equal("strong", e.stage);
+            Assert.Equal("sim", e.cpu);
+        }
+        finally
+        {
+            if (!hadTunes) File.Delete(tunes);
+        }
+    }
+
+    [Fact]
+    public void AProblemReportGetsAnIdFromTheService()
+    {
+        string error, id = Api.Report("The dashboard froze after a scan.", string.Empty, Convert.ToBase64String(new byte[] { 80, 75, 5, 6 }), string.Empty, out error);
+        Assert.True(id != null, error);
+        Assert.True(int.Parse(id) > 0);
+    }
+}
