@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BeastTuner;
+using Xunit;
+
+// One class, so nothing else drives the one stand-in card (stubs/native/nvml.c) at the same time.
+[Collection("Store.Dir")]
+public class GpuTests
+{
+    [Fact]
+    public void NvidiaCardTakesAPowerLimitAndOffsetsAndReadsThemBack()
+    {
+        Gpu gpu = Gpu.Detect(null);
+        try
+        {
+            Assert.IsType<NvidiaGpu>(gpu);
+            Assert.True(gpu.SetPowerLimitW(180));
+            Assert.True(gpu.SetOffset(false, 120));
+            Assert.True(gpu.SetOffset(true, 1000));
+            Assert.Equal(180, gpu.Sample().PowerLimitW);
+            Assert.Equal(120, gpu.GetOffset(false));
+            Assert.Equal(1000, gpu.GetOffset(true));
+        }
+        finally { gpu.SetPowerLimitW(gpu.DefaultPowerW); gpu.ResetToStock(); gpu.Shutdown(); }
+    }
+
+    [Fact]
+    public void RequestsPastTheCardsLimitsAreClampedAndTheClockLockHolds()
+    {
+        Gpu gpu = Gpu.Detect(null);
+        try
+        {
+            Assert.True(gpu.SetPowerLimitW(gpu.MaxPowerW + 100));
+            Assert.True(gpu.SetOffset(false, gpu.CoreOffMax + 500));
+            Assert.True(gpu.LockClocks(1500));
+            GpuSample s = gpu.Sample();
+            Assert.Equal(gpu.MaxPowerW, s.PowerLimitW);
+            Assert.Equal(gpu.CoreOffMax, gpu.GetOffset(false));
+            Assert.InRange(s.CoreMHz, 1, 1500);
+        }
+        finally { gpu.SetPowerLimitW(gpu.DefaultPowerW); gpu.ResetToStock(); gpu.Shutdown(); }
+    }
+
+    [Fact]
+    public void FrameCapIsSetReadBackRemovedAndItsProfileDeleted()
+    {
+        string exe = "capgame" + Guid.NewGuid().ToString("N").Substring(0, 8), info;
+        Assert.Contains("set to 90 fps", FrameCap.Set(new[] { exe }, 90, "Cap game"));
+        Assert.Equal(90, FrameCap.Get(exe + ".exe", out info));
+        Assert.Contains("removed", FrameCap.Set(new[] { exe }, 0, "Cap game"));
+        Assert.Equal(0, FrameCap.Get(exe + ".exe", out info));
+        Assert.Equal("deleted", FrameCap.DeleteProfileOf(exe + ".exe"));
+        Assert.Equal(-1, FrameCap.Get(exe + ".exe", out info));
+    }
+
+    // An engine started as TrayContext starts it, in test mode (no app closing or detection), on a folder of its own
+    // that holds the board-fan library the way the program's folder does.
+    sealed class Rig : IDisposable
+    {
+        readonly string _oldDir = Store.Dir, _dir = Path.Combine(Path.GetTempPath(), "everyrig-" + Guid.NewGuid().ToString("N"));
+        public readonly Engine Engine = new Engine();
+
+        public Rig()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "LHM"));
+            File.Copy(Path.Combine(_oldDir, "LHM", "LibreHardwareMonitorLib.dll"), Path.Combine(_dir, "LHM", "LibreHardwareMonitorLib.dll"));
+            Store.Dir = _dir;
+            Engine.Testing = true;
+            Engine.Start();
+            // the start-up scan (board fans, Ryzen check) runs in the background and writes to the folder
+            FieldInfo ready = typeof(Engine).GetField("_bgReady", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(SpinWait.SpinUntil(() => (bool)ready.GetValue(Engine), 30000));
+        }
+
+        // What the engine's one-second timer runs.
+        public void Tick(int n)
+        {
+            MethodInfo tick = typeof(Engine).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance);
+            for (int i = 0; i < n; i++) tick.Invoke(Engine, null);
+        }
+
+        public void Dispose()
+        {
+            Engine.Dispose();
+            Store.Dir = _oldDir;
+            Directory.Delete(_dir, true);
+        }
+    }
+
+    static Profile Game() { return new Profile { Name = "Stand-in game", Exes = { "standingame" }, Stage = "custom", CoreOffsetMHz = 150, MemOffsetMHz = 800, PowerLimitW = 210 }; }
+
+    [Fact]
+    public void GameProfileTunesTheGpuAndBackToDesktopRestoresStock()
+    {
+        using (var rig = new Rig())
+        {
+            Engine e = rig.Engine;
+            Assert.IsType<NvidiaGpu>(e.Gpu);
+            e.Apply(Game(), true);
+            Assert.Equal(150, e.Gpu.GetOffset(false));
+            Assert.Equal(800, e.Gpu.GetOffset(true));
+            Assert.Equal(210, e.Gpu.Sample().PowerLimitW);
+            e.UserBackToDesktop();
+            Assert.Equal(0, e.Gpu.GetOffset(false));
+            Assert.Equal(0, e.Gpu.GetOffset(true));
+            Assert.Equal(e.Gpu.DefaultPowerW, e.Gpu.Sample().PowerLimitW);
+        }
+    }
+
+    [Fact]
+    public void HeatGuardRaisesTheFansFirstThenBacksTheCoreOff()
+    {
+        using (var rig = new Rig())
+        {
+            Engine e = rig.Engine;
+            e.Cfg.Settings.GpuTempLimitC = 20;   // the stand-in card never runs cooler than its room
+            e.Apply(Game(), true);
+            rig.Tick(5);
+            Assert.Equal(100, e.Gpu.Sample().FanPct);
+            Assert.Equal(150, e.Gpu.GetOffset(false));
+            rig.Tick(35);   // 30 s for the fans, then 5 more hot seconds
+            Assert.Equal(150 - e.Cfg.Settings.TempBackoffStepMHz, e.Gpu.GetOffset(false));
+        }
+    }
+
+    // The board's fan controls as the program's own fans report shows them, after a fresh poll.
+    static string[] BoardControls(Engine e)
+    {
+        int caseMax, pump;
+        e.Board.ReadFans(out caseMax, out pump);
+        e.Board.SaveReport();
+        return File.ReadAllLines(Path.Combine(Store.LogDir, "fans.txt")).Where(l => l.TrimStart().StartsWith("Control")).ToArray();
+    }
+
+    [Fact]
+    public void AllFansFullSetsTheBoardFansAndOffHandsThemBackToTheBios()
+    {
+        using (var rig = new Rig())
+        {
+            Engine e = rig.Engine;
+            Assert.True(e.Board.Ok, e.Board.Status);
+            e.SetFansMax(true);
+            Assert.Equal(100, e.Gpu.Sample().FanPct);
+            Assert.NotEmpty(BoardControls(e));
+            Assert.All(BoardControls(e), l => Assert.EndsWith("100 %  (controllable, mode Software)", l));
+            e.SetFansMax(false);
+            Assert.All(BoardControls(e), l => Assert.Contains("mode Default", l));
+        }
+    }
+}
