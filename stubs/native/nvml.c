@@ -2,13 +2,15 @@
  * Only the entry points src/Interop/NvmlNative.cs declares, with the same C signatures and struct layouts.
  * One GPU, kept in memory for the process: its settings (power limit, clock offsets, locked clocks, fan speeds)
  * are kept and read back, and its readings follow them - the load swings slowly, power follows load and the limit,
- * clocks follow offsets, lock and power headroom, temperature drifts towards what power and fan speed allow. */
+ * clocks follow offsets, lock and power headroom, temperature drifts towards what power and fan speed allow.
+ * EVERYRIG_STUB_GPU=amd takes the card out (no NVIDIA driver), so the AMD stand-in is the one found. */
 #include <math.h>
+#include <stdlib.h>
 #include <pthread.h>
 #include <string.h>
 #include <time.h>
 
-enum { OK = 0, UNINITIALIZED = 1, INVALID_ARGUMENT = 2, NOT_SUPPORTED = 3, VERSION_MISMATCH = 25 };
+enum { OK = 0, UNINITIALIZED = 1, INVALID_ARGUMENT = 2, NOT_SUPPORTED = 3, DRIVER_NOT_LOADED = 9, VERSION_MISMATCH = 25 };
 enum { CLOCK_GRAPHICS = 0, CLOCK_SM = 1, CLOCK_MEM = 2, CLOCK_VIDEO = 3 };
 
 typedef struct { unsigned int gpu, memory; } nvmlUtilization_t;
@@ -103,7 +105,12 @@ static int copyStr(char *to, unsigned int len, const char *s)
     return OK;
 }
 
-int nvmlInit_v2(void) { LOCKED(g.inits++; reading()) return OK; }
+int nvmlInit_v2(void)
+{
+    const char *card = getenv("EVERYRIG_STUB_GPU");
+    if (card && strcmp(card, "amd") == 0) return DRIVER_NOT_LOADED;
+    LOCKED(g.inits++; reading()) return OK;
+}
 int nvmlShutdown(void) { if (!g.inits) return UNINITIALIZED; LOCKED(g.inits--) return OK; }
 
 const char *nvmlErrorString(int r)
@@ -113,6 +120,7 @@ const char *nvmlErrorString(int r)
     case UNINITIALIZED: return "Uninitialized";
     case INVALID_ARGUMENT: return "Invalid Argument";
     case NOT_SUPPORTED: return "Not Supported";
+    case DRIVER_NOT_LOADED: return "Driver Not Loaded";
     case VERSION_MISMATCH: return "Argument version mismatch";
     default: return "Unknown Error";
     }
