@@ -374,15 +374,15 @@ namespace BeastTuner
                 string tmp = Path.GetTempFileName();
                 try
                 {
-                    // The sample follows the session report layout; Parse reads values from these
+                    // The sample follows the session report layout; Load reads values from these
                     // labeled lines, such as 1.0 spikes per minute and a 75°C maximum.
                     File.WriteAllText(tmp, "Game:      Sample Game\r\nPlayed:    2026-01-02 12:00  for 10 min (600 samples)\r\nStage:     stock\r\nFrames: avg 100 fps   1% low 80   0.1% low 60   stutter spikes 6 (1.0 per minute)\r\nGPU:  temp avg 65°C / max 75°C\r\nAdvice: Balanced.\r\n");
-                    var before = SessionRecord.Parse(tmp);
+                    var before = Reports.SessionReport.Load(tmp);
                     Check(before.Game == "Sample Game" && before.Stage.StartsWith("stock") && before.AvgFps == 100
-                        && before.Low1Fps == 80 && before.SpikesPerMinute == 1 && Math.Abs(before.GpuTempMax - 75) < 0.01,
+                        && before.Low1Fps == 80 && before.SpikesPerMinute == 1 && Math.Abs(before.GpuMaxTemp - 75) < 0.01,
                         "session history reads comparison metrics from the existing report format");
                     File.WriteAllText(tmp, "Game:      Sample Game\r\nPlayed:    2026-01-02 12:10  for 11 min (660 samples)\r\nStage:     strong\r\nFrames: avg 106 fps   1% low 90   0.1% low 70   stutter spikes 3 (0.5 per minute)\r\nGPU:  temp avg 64°C / max 72°C\r\nAdvice: Balanced.\r\n");
-                    var later = SessionRecord.Parse(tmp);
+                    var later = Reports.SessionReport.Load(tmp);
                     // BuildComparison is private and is reached through reflection; if it is
                     // renamed, build is null, cmp is empty, and the check fails.
                     MethodInfo build = typeof(SessionHistoryForm).GetMethod("BuildComparison", BindingFlags.Static | BindingFlags.NonPublic);

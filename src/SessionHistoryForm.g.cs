@@ -1,4 +1,4 @@
-using BeastTuner.Services;
+using BeastTuner.Reports;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -15,7 +15,7 @@ namespace BeastTuner
         private readonly TextBox _report = new TextBox();
         private readonly Label _scope = new Label();
         private readonly Button _compareButton = new Button();
-        private readonly List<SessionHistory.Entry> _entries = new List<SessionHistory.Entry>();
+        private readonly List<SessionReport> _entries = new List<SessionReport>();
 
         public SessionHistoryForm()
         {
@@ -96,18 +96,18 @@ namespace BeastTuner
             // Bounded selection/display set only; all valid reports remain on disk.
             foreach (string file in files)
             {
-                try { _entries.Add(SessionHistory.LoadReport(file)); }
+                try { _entries.Add(SessionReport.Load(file)); }
                 catch (IOException) { unreadable++; }
                 catch (UnauthorizedAccessException) { unreadable++; }
             }
 
-            foreach (SessionHistory.Entry entry in _entries)
+            foreach (SessionReport entry in _entries)
             {
-                ListViewItem item = new ListViewItem(entry.StartedUtc.ToString("yyyy-MM-dd HH:mm"));
-                item.SubItems.Add(entry.ComparisonScope);
-                item.SubItems.Add(entry.StageDisplay);
-                item.SubItems.Add(entry.AverageFps > 0 ? entry.AverageFps.ToString("0", System.Globalization.CultureInfo.InvariantCulture) : "-");
-                item.SubItems.Add(entry.OnePercentLow > 0 ? entry.OnePercentLow.ToString("0", System.Globalization.CultureInfo.InvariantCulture) : "-");
+                ListViewItem item = new ListViewItem(entry.Played.ToString("yyyy-MM-dd HH:mm"));
+                item.SubItems.Add(entry.Game);
+                item.SubItems.Add(entry.Stage);
+                item.SubItems.Add(entry.AvgFps > 0 ? entry.AvgFps.ToString("0", System.Globalization.CultureInfo.InvariantCulture) : "-");
+                item.SubItems.Add(entry.Low1Fps > 0 ? entry.Low1Fps.ToString("0", System.Globalization.CultureInfo.InvariantCulture) : "-");
                 item.Tag = entry;
                 _list.Items.Add(item);
             }
@@ -125,8 +125,8 @@ namespace BeastTuner
         private void ShowSelectedReport()
         {
             if (_list.SelectedItems.Count != 1) return;
-            SessionHistory.Entry entry = _list.SelectedItems[0].Tag as SessionHistory.Entry;
-            if (entry != null) _report.Text = entry.ReportText;
+            SessionReport entry = _list.SelectedItems[0].Tag as SessionReport;
+            if (entry != null) _report.Text = entry.Text;
         }
 
         private void CompareSelected()
@@ -136,48 +136,48 @@ namespace BeastTuner
                 MessageBox.Show(this, "Select exactly two saved sessions to compare.", "TellaVan™", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            SessionHistory.Entry a = _list.SelectedItems[0].Tag as SessionHistory.Entry;
-            SessionHistory.Entry b = _list.SelectedItems[1].Tag as SessionHistory.Entry;
+            SessionReport a = _list.SelectedItems[0].Tag as SessionReport;
+            SessionReport b = _list.SelectedItems[1].Tag as SessionReport;
             if (a == null || b == null) return;
-            if (!string.Equals(a.ComparisonScope, b.ComparisonScope, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(a.Game, b.Game, StringComparison.OrdinalIgnoreCase))
             {
                 MessageBox.Show(this, "Choose two reports for the same game.", "TellaVan™", MessageBoxButtons.OK, MessageBoxIcon.Information); return;
             }
 
-            if (a.StartedUtc > b.StartedUtc) { SessionHistory.Entry temp = a; a = b; b = temp; }
+            if (a.Played > b.Played) { SessionReport temp = a; a = b; b = temp; }
             _report.Text = BuildComparison(a, b);
         }
 
-        private static string BuildComparison(SessionHistory.Entry before, SessionHistory.Entry after)
+        private static string BuildComparison(SessionReport before, SessionReport after)
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("GUIDED BEFORE / AFTER REVIEW");
-            sb.AppendLine(before.ComparisonScope + "  |  same scene/settings recommended");
-            sb.AppendLine("Before: " + before.StartedUtc.ToString("yyyy-MM-dd HH:mm") + "  |  " + before.StageDisplay + "  |  " + before.MinutesMeasured + " min");
-            sb.AppendLine("After:  " + after.StartedUtc.ToString("yyyy-MM-dd HH:mm") + "  |  " + after.StageDisplay + "  |  " + after.MinutesMeasured + " min");
+            sb.AppendLine(before.Game + "  |  same scene/settings recommended");
+            sb.AppendLine("Before: " + before.Played.ToString("yyyy-MM-dd HH:mm") + "  |  " + before.Stage + "  |  " + before.Minutes + " min");
+            sb.AppendLine("After:  " + after.Played.ToString("yyyy-MM-dd HH:mm") + "  |  " + after.Stage + "  |  " + after.Minutes + " min");
             sb.AppendLine();
 
-            AppendDelta(sb, "Average FPS", before.AverageFps, after.AverageFps, "fps");
-            AppendDelta(sb, "1% low", before.OnePercentLow, after.OnePercentLow, "fps");
-            AppendDelta(sb, "0.1% low", before.ZeroPointOnePercentLow, after.ZeroPointOnePercentLow, "fps");
-            AppendDelta(sb, "Stutter spikes / minute", before.StutterSpikesPerMinute, after.StutterSpikesPerMinute, "");
-            AppendDelta(sb, "GPU maximum temperature", before.GpuMaximumTemperatureC, after.GpuMaximumTemperatureC, "°C");
+            AppendDelta(sb, "Average FPS", before.AvgFps, after.AvgFps, "fps");
+            AppendDelta(sb, "1% low", before.Low1Fps, after.Low1Fps, "fps");
+            AppendDelta(sb, "0.1% low", before.Low01Fps, after.Low01Fps, "fps");
+            AppendDelta(sb, "Stutter spikes / minute", before.SpikesPerMinute, after.SpikesPerMinute, "");
+            AppendDelta(sb, "GPU maximum temperature", before.GpuMaxTemp, after.GpuMaxTemp, "°C");
 
             sb.AppendLine();
-            if (before.MinutesMeasured > 0 && after.MinutesMeasured > 0)
+            if (before.Minutes > 0 && after.Minutes > 0)
             {
-                if (after.MinutesMeasured < before.MinutesMeasured / 2 || after.MinutesMeasured > before.MinutesMeasured * 2) sb.AppendLine("Caution: session lengths differ substantially, so compare results carefully.");
+                if (after.Minutes < before.Minutes / 2 || after.Minutes > before.Minutes * 2) sb.AppendLine("Caution: session lengths differ substantially, so compare results carefully.");
             }
 
-            if (before.AverageFps <= 0 || after.AverageFps <= 0)
+            if (before.AvgFps <= 0 || after.AvgFps <= 0)
             {
                 sb.AppendLine("Recommendation: no frame-rate result is available for both runs. Enable frame-rate measuring and repeat the same scene.");
             }
-            else if (PercentChange(before.AverageFps, after.AverageFps) <= -3)
+            else if (PercentChange(before.AvgFps, after.AvgFps) <= -3)
             {
                 sb.AppendLine("Recommendation: the newer session averaged at least 3% lower FPS. Consider returning to the earlier stage, then repeat the test.");
             }
-            else if (PercentChange(before.AverageFps, after.AverageFps) >= 3)
+            else if (PercentChange(before.AvgFps, after.AvgFps) >= 3)
             {
                 sb.AppendLine("Recommendation: average FPS improved by at least 3%. Check 1% lows, stutter and temperature before keeping the new stage.");
             }
@@ -186,12 +186,12 @@ namespace BeastTuner
                 sb.AppendLine("Recommendation: average FPS changed by less than 3%. Prefer the stage with better lows, less stutter, and lower temperature.");
             }
 
-            if (before.ReviewerNote.Length > 0 || after.ReviewerNote.Length > 0)
+            if (before.Advice.Length > 0 || after.Advice.Length > 0)
             {
                 sb.AppendLine();
                 sb.AppendLine("Existing session guidance:");
-                if (before.ReviewerNote.Length > 0) sb.AppendLine("Before: " + before.ReviewerNote);
-                if (after.ReviewerNote.Length > 0) sb.AppendLine("After:  " + after.ReviewerNote);
+                if (before.Advice.Length > 0) sb.AppendLine("Before: " + before.Advice);
+                if (after.Advice.Length > 0) sb.AppendLine("After:  " + after.Advice);
             }
 
             sb.AppendLine();

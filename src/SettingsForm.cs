@@ -401,7 +401,7 @@ public class SettingsForm : Form
             {
                 string text = File.ReadAllText(dlg.FileName); var qx = Store.ParseImport(text);
                 // If the confirmation is declined, nothing is written and the dialog stays open.
-                if (!ImportGuard.Confirm(this, engine, qx)) return;
+                if (!HardwareReview.ConfirmImport(this, engine, qx)) return;
                 // an imported file never switches the telemetry overlay on
                 if (qx.Settings != null) qx.Settings.TelemetryOverlay = false;
                 string back = Path.Combine(Store.Dir, "backups"); Directory.CreateDirectory(back);

@@ -422,6 +422,7 @@ namespace BeastTuner {
                 ShowDashboard();
                 dashboard.RefreshAutostart();
                 dashboard.Reload();
+                HardwareReview.MarkReviewed(engine);
                 Sounds.Apply(engine);
                 SetHotkeys(engine.Cfg.Settings.VrHotkeys);
                 if (setup.RunSelfTest) {
