@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Reflection;
+using System.Threading.Tasks;
 using BeastTuner;
 using Microsoft.Win32;
 using Xunit;
@@ -53,9 +54,12 @@ public class DialogsTests
     }
 
     [Fact]
-    public void SelfTestAppliesEveryProfileAndReportsEach()
+    public async Task SelfTestAppliesEveryProfileAndReportsEach()
     {
-        InTempStore(dir =>
+        string old = Store.Dir;
+        Store.Dir = Path.Combine(Path.GetTempPath(), "everyrig-dialogs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Store.Dir);
+        try
         {
             Engine engine = new Engine();
             string err;
@@ -66,7 +70,7 @@ public class DialogsTests
             engine.Cfg.Profiles.Add(new Profile { Name = "Beta Sim", Exes = { "betasim" } });
             List<string> shown = new List<string>();
 
-            string path = SelfTest.Run(engine, (done, total, name) => shown.Add(done + "/" + total + " " + name)).GetAwaiter().GetResult();
+            string path = await SelfTest.Run(engine, (done, total, name) => shown.Add(done + "/" + total + " " + name));
 
             Assert.Equal(new[] { "1/2 Alpha Game", "2/2 Beta Sim" }, shown);
             Assert.StartsWith(Path.Combine(Store.LogDir, "selftest-"), path);
@@ -75,7 +79,12 @@ public class DialogsTests
             Assert.Contains("Beta Sim", text);
             Assert.False(engine.Testing);
             Assert.Same(engine.Cfg.Desktop, engine.Active);
-        });
+        }
+        finally
+        {
+            Directory.Delete(Store.Dir, true);
+            Store.Dir = old;
+        }
     }
 
     [Fact]
