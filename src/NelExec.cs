@@ -462,7 +462,7 @@ namespace BeastTuner
             get { return Find(Settings.DesktopProfile) ?? Profiles[0]; }
         }
 
-        private static StagePreset MakeStage(string name, int core, int mem, int maxClock, string description)
+        internal static StagePreset MakeStage(string name, int core, int mem, int maxClock, string description)
         {
             StagePreset st = new StagePreset();
             st.Name = name;
