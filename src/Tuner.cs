@@ -19,7 +19,7 @@ namespace BeastTuner
     public static class Tuner
     {
         // Stamped on a finished setup; 0 means setup never finished.
-        public const int SetupVersion = 1;
+        const int SetupVersion = 1;
 
         // Against "balanced": the cautious level halves every overclock and undervolt, performance goes a quarter further.
         static double Factor(string level)
@@ -123,7 +123,7 @@ namespace BeastTuner
                 if (!stages.Any(x => string.Equals(x.Name, st.Name, StringComparison.OrdinalIgnoreCase))) stages.Add(st);
             c.Stages = stages;
             List<CpuPreset> presets = CpuPresets(hw, level);
-            foreach (CpuPreset cp in c.CpuPresets ?? new List<CpuPreset>())
+            foreach (CpuPreset cp in c.CpuPresets)
                 if (!presets.Any(x => string.Equals(x.Name, cp.Name, StringComparison.OrdinalIgnoreCase))) presets.Add(cp);
             c.CpuPresets = presets;
 
@@ -166,7 +166,7 @@ namespace BeastTuner
                     string.IsNullOrEmpty(st.CpuPreset) ? "left to you" : st.CpuPreset));
                 if (detailed && !string.IsNullOrEmpty(st.Description)) b.Append("             ").Append(st.Description).Append('\n');
             }
-            if (detailed && cfg.CpuPresets != null)
+            if (detailed)
             {
                 b.Append("\nCPU presets:\n");
                 foreach (CpuPreset cp in cfg.CpuPresets)
