@@ -2,6 +2,8 @@
 # Builds everything (the program, its stand-ins, the tests) and runs the tests under Mono in Xvfb.
 set -e
 cd "$(dirname "$0")"
+# Windows paths with backslashes stay as they are under Mono
+export MONO_IOMAP=all
 make -C stubs/native
 dotnet build tests/EveryRig.Tests.csproj
 pkgs=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')

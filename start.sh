@@ -2,6 +2,8 @@
 # Starts the web service stand-in on 127.0.0.1 and the program from the build output (portable), under Xvfb where
 # there is no display. Run ./build.sh first. EVERYRIG_STUB_GPU=amd ./start.sh starts it with the AMD card stand-in.
 cd "$(dirname "$0")"
+# Windows paths with backslashes stay as they are under Mono
+export MONO_IOMAP=all
 port=${EVERYRIG_PORT:-8787}
 mono stubs/WebService/bin/Debug/net48/WebService.exe "$port" stubs/WebService/bin/data &
 web=$!
