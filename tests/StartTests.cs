@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using BeastTuner;
+using Xunit;
+
+public class StartTests
+{
+    // Start as Program.Main does after its checks, in a fresh folder: the profiles are created, the
+    // Desktop profile is applied and the hotkeys are taken until the program exits.
+    [Fact]
+    public void TheTrayStartsTheEngineOnAFreshFolder()
+    {
+        string oldDir = Store.Dir, dir = Path.Combine(Path.GetTempPath(), "everyrig-start-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Store.Dir = dir;
+        var probe = new Hotkeys();
+        try
+        {
+            var tray = new TrayContext(true);
+            try
+            {
+                Assert.True(File.Exists(Store.ConfigPath));
+                Assert.Contains("GPU set for 'Desktop'", File.ReadAllText(Path.Combine(Store.LogDir, "events.log")));
+                Assert.Equal("Ctrl+Shift+F9 is already used by another program", probe.Add("Ctrl+Shift+F9", "fans", () => { }));
+            }
+            finally { tray.Shutdown(); }
+            Assert.Null(probe.Add("Ctrl+Shift+F9", "fans", () => { }));
+        }
+        finally
+        {
+            probe.Dispose();
+            Store.Dir = oldDir;
+            Directory.Delete(dir, true);
+        }
+    }
+}
