@@ -11,7 +11,7 @@ namespace BeastTuner
 {
     // Generates the live-reading icons used for the title bar and the tray, plus the
     // shared colour palette and button style of the dark UI.
-    public static class IconFactory
+    internal static class IconFactory
     {
         [DllImport("user32.dll")]
         private static extern bool DestroyIcon(IntPtr hIcon);

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Windows.Forms;
 using BeastTuner;
 using Xunit;
@@ -7,12 +8,14 @@ public class PaletteTests
     [Fact]
     public void HotkeyFormOpensWithTheDarkPalette()
     {
+        // IconFactory is internal to the program: its colours are read by name.
+        var palette = typeof(HotkeyForm).Assembly.GetType("BeastTuner.IconFactory");
         using (var form = new HotkeyForm(null))
         {
             form.Show();
             Application.DoEvents();
-            Assert.Equal(IconFactory.Background, form.BackColor);
-            Assert.Equal(IconFactory.TextColor, form.ForeColor);
+            Assert.Equal((Color)palette.GetField("Background").GetValue(null), form.BackColor);
+            Assert.Equal((Color)palette.GetField("TextColor").GetValue(null), form.ForeColor);
             form.Close();
         }
     }
