@@ -86,11 +86,8 @@ namespace Intel.Overclocking.SDK.Tuning
         public decimal Value { get; set; }
     }
 
-    public class ClientTuningProposalResult
-    {
-        public uint Id;
-        public TuningCode Code;
-    }
+    // XtuBridge reads the general and per-control codes from TuningResult, not these.
+    public class ClientTuningProposalResult { }
 
     public class TuningResult
     {
@@ -159,7 +156,6 @@ namespace Intel.Overclocking.SDK.Tuning
                     var code = c == null ? TuningCode.UnknownControl : !c.SupportedValues.Contains(p.Value) ? TuningCode.InvalidValue : TuningCode.Success;
                     if (code == TuningCode.Success) { _pending[p.Id] = p.Value; needsReboot |= c.RequiresReboot; }
                     r.AllCodes[p.Id] = code;
-                    results.Add(new ClientTuningProposalResult { Id = p.Id, Code = code });
                 }
             r.GeneralCode = r.AllCodes.Values.All(c => c == TuningCode.Success) ? TuningCode.Success : TuningCode.InvalidValue;
             return r;
