@@ -47,7 +47,7 @@ namespace BeastTuner
             return isAmdCachedCount == 1;
         }
         // WMI query helper: query + optional \\root\... scope, returns results; never throws.
-        static IEnumerable<ManagementObject> Wmi(string cls, string scope = null)
+        internal static IEnumerable<ManagementObject> Wmi(string cls, string scope = null)
         {
             var list = new List<ManagementObject>();
             // Any WMI failure, including a missing namespace or class, yields whatever was
@@ -55,9 +55,9 @@ namespace BeastTuner
             try { using (var s = scope != null ? new ManagementObjectSearcher(scope, cls) : new ManagementObjectSearcher(cls)) foreach (ManagementObject mo in s.Get()) list.Add(mo); } catch { }
             return list;
         }
-        static string Prop(ManagementObject o, string k)
+        internal static string Prop(ManagementObject o, string k)
         { try { return (Convert.ToString(o[k]) ?? "").Trim(); } catch { return ""; } }
-        static long PropL(ManagementObject o, string k)
+        internal static long PropL(ManagementObject o, string k)
         { try { return Convert.ToInt64(o[k]); } catch { return 0; } }
         // Memory channel letter encoded in a DIMM's WMI locator, e.g. DeviceLocator 'P0 CHANNEL A DIMM 1'.
         static string ChanOf(string deviceLocator, string bankLabel)
