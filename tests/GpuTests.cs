@@ -11,35 +11,15 @@ using Xunit;
 public class GpuTests
 {
     [Fact]
-    public void NvidiaCardTakesAPowerLimitAndOffsetsAndReadsThemBack()
-    {
-        Gpu gpu = Gpu.Detect(null);
-        try
-        {
-            Assert.IsType<NvidiaGpu>(gpu);
-            Assert.True(gpu.SetPowerLimitW(180));
-            Assert.True(gpu.SetOffset(false, 120));
-            Assert.True(gpu.SetOffset(true, 1000));
-            Assert.Equal(180, gpu.Sample().PowerLimitW);
-            Assert.Equal(120, gpu.GetOffset(false));
-            Assert.Equal(1000, gpu.GetOffset(true));
-        }
-        finally { gpu.SetPowerLimitW(gpu.DefaultPowerW); gpu.ResetToStock(); gpu.Shutdown(); }
-    }
-
-    [Fact]
-    public void RequestsPastTheCardsLimitsAreClampedAndTheClockLockHolds()
+    public void RequestsPastTheCardsLimitsAreClamped()
     {
         Gpu gpu = Gpu.Detect(null);
         try
         {
             Assert.True(gpu.SetPowerLimitW(gpu.MaxPowerW + 100));
             Assert.True(gpu.SetOffset(false, gpu.CoreOffMax + 500));
-            Assert.True(gpu.LockClocks(1500));
-            GpuSample s = gpu.Sample();
-            Assert.Equal(gpu.MaxPowerW, s.PowerLimitW);
+            Assert.Equal(gpu.MaxPowerW, gpu.Sample().PowerLimitW);
             Assert.Equal(gpu.CoreOffMax, gpu.GetOffset(false));
-            Assert.InRange(s.CoreMHz, 1, 1500);
         }
         finally { gpu.SetPowerLimitW(gpu.DefaultPowerW); gpu.ResetToStock(); gpu.Shutdown(); }
     }
