@@ -240,7 +240,7 @@ namespace BeastTuner
             }
         }
 
-        private static IEnumerable<string> SmallFiles(string folder, string[] patterns, int maxDepth, long maxBytes)
+        internal static IEnumerable<string> SmallFiles(string folder, string[] patterns, int maxDepth, long maxBytes)
         {
             var all = new List<FileInfo>();
             try
@@ -258,7 +258,7 @@ namespace BeastTuner
                       .OrderByDescending(f => f.LastWriteTimeUtc).Select(f => f.FullName).Distinct();
         }
 
-        private static string ReadAll(string path)
+        internal static string ReadAll(string path)
         {
             // vrserver/settings files may be open - allow sharing reads so a running service doesn't block this
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))

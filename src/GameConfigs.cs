@@ -24,8 +24,6 @@ namespace BeastTuner
         static readonly Regex WebTokens = new Regex(@"\beyJ[\w\-]{8,}\.[\w\-]{8,}\.[\w\-]{8,}");
         static readonly Regex PlayerPairs = new Regex(@"(?i)(""?\b" + PlayerKey + Value);
         static readonly Regex SteamIds = new Regex(@"\b7656119\d{10}\b");
-        // Settings files named like these hold logins, not settings - left out, as DeepScan does.
-        static readonly Regex PrivateFiles = new Regex("token|account|login|credential|password|secret|cookie|license|key", RegexOptions.IgnoreCase);
         static readonly string[] SettingsPatterns = { "*.ini", "*.cfg", "*.conf", "*.opt", "*.json", "*.xml" };
 
         // Tokens, keys and passwords out of any settings text; the quotes around a value stay.
@@ -100,7 +98,7 @@ namespace BeastTuner
                     string name = dir + Path.GetFileName(f);
                     if (!names.Add(name)) continue;
                     string text;
-                    try { text = ReadText(f); }
+                    try { text = DeepScan.ReadAll(f); }
                     catch (Exception ex) { text = "(not included: " + ex.GetType().Name + ")"; }
                     Write(zip, name, text);
                     index.AppendLine("  settings file " + name + " (from " + f + ")");
@@ -125,21 +123,11 @@ namespace BeastTuner
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) })
                 try { if (Directory.Exists(parent)) roots.AddRange(Directory.GetDirectories(parent).Where(d => keys.Contains(key(Path.GetFileName(d))))); }
                 catch { }
-            var files = new List<FileInfo>();
             if (folder != null) roots.Insert(0, folder);
-            foreach (string r in roots.Distinct(StringComparer.OrdinalIgnoreCase))
-                foreach (string pattern in SettingsPatterns)
-                    try { files.AddRange(new DirectoryInfo(r).GetFiles(pattern, r == folder ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories).Where(f => f.Length > 0 && f.Length <= 262144)); }
-                    catch { }
-            return files.Where(f => !PrivateFiles.IsMatch(f.Name)).OrderByDescending(f => f.LastWriteTimeUtc)
-                        .Select(f => f.FullName).Distinct(StringComparer.OrdinalIgnoreCase).Take(8).ToList();
-        }
-
-        // The game may have the file open.
-        static string ReadText(string path)
-        {
-            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var r = new StreamReader(fs)) return r.ReadToEnd();
+            // Files named like logins (token, account, key...) are left out, as in the system scan.
+            return roots.Distinct(StringComparer.OrdinalIgnoreCase)
+                        .SelectMany(r => DeepScan.SmallFiles(r, SettingsPatterns, r == folder ? 1 : int.MaxValue, 262144))
+                        .Distinct(StringComparer.OrdinalIgnoreCase).OrderByDescending(File.GetLastWriteTimeUtc).Take(8).ToList();
         }
 
         // UTF-8 without a BOM, like the report's other entries, with the report's personal-data scrub.
