@@ -14,10 +14,8 @@ namespace BeastTuner
     {
         public class Snap
         {
-            public string Game { get; set; }
             public string Folder { get; set; }
             public string Taken { get; set; }
-            public string Print { get; set; }
             public List<SnapFile> Files { get; set; }
             public string Declined { get; set; }   // the damage the user said No to
         }
@@ -91,7 +89,7 @@ namespace BeastTuner
         {
             if (scan == null || scan.Folder == null) return;
             Snap old = Load(p);
-            var s = new Snap { Game = p.Name, Folder = scan.Folder, Taken = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), Print = scan.Print, Files = new List<SnapFile>() };
+            var s = new Snap { Folder = scan.Folder, Taken = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), Files = new List<SnapFile>() };
             foreach (string f in ModFilesIn(scan.Folder))
             {
                 var i = new FileInfo(f);
