@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using BeastTuner;
-using Microsoft.Win32;
 using Xunit;
 
 // Starts the web service stand-in (stubs/WebService) on a free 127.0.0.1 port with a temp data folder and points
@@ -60,13 +59,7 @@ public class ApiTests : IClassFixture<ApiService>
         var start = typeof(License).GetProperty("trialStart", BindingFlags.NonPublic | BindingFlags.Static);
         var renew = typeof(License).GetMethod("RenewOnce", BindingFlags.NonPublic | BindingFlags.Static);
         object was = start.GetValue(null);
-        // The three places the trial start is saved, as they were.
-        string f1 = Path.Combine(Store.Dir, "trial.dat");
-        string f2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EveryRig", "t.dat");
-        string t1 = File.Exists(f1) ? File.ReadAllText(f1) : null, t2 = File.Exists(f2) ? File.ReadAllText(f2) : null;
-        bool hadDir = Directory.Exists(Path.GetDirectoryName(f2)), hadKey;
-        using (var k = Registry.CurrentUser.OpenSubKey(@"Software\EveryRig")) hadKey = k != null;
-        string reg = Registry.GetValue(@"HKEY_CURRENT_USER\Software\EveryRig", "t", null) as string;
+        var records = new OutsideRecords();
         try
         {
             DateTime server;
@@ -81,12 +74,7 @@ public class ApiTests : IClassFixture<ApiService>
         finally
         {
             start.SetValue(null, was);
-            if (t1 == null) File.Delete(f1); else File.WriteAllText(f1, t1);
-            if (t2 != null) File.WriteAllText(f2, t2); else if (File.Exists(f2)) File.Delete(f2);
-            if (!hadDir && Directory.Exists(Path.GetDirectoryName(f2))) Directory.Delete(Path.GetDirectoryName(f2), true);
-            if (!hadKey) Registry.CurrentUser.DeleteSubKeyTree(@"Software\EveryRig", false);
-            else using (var k = Registry.CurrentUser.CreateSubKey(@"Software\EveryRig"))
-                if (reg != null) k.SetValue("t", reg); else k.DeleteValue("t", false);
+            records.Dispose();
         }
     }
 

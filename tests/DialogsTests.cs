@@ -57,6 +57,7 @@ public class DialogsTests
     public async Task SelfTestAppliesEveryProfileAndReportsEach()
     {
         string old = Store.Dir;
+        var records = new OutsideRecords();
         Store.Dir = Path.Combine(Path.GetTempPath(), "everyrig-dialogs-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Store.Dir);
         try
@@ -84,6 +85,7 @@ public class DialogsTests
         {
             Directory.Delete(Store.Dir, true);
             Store.Dir = old;
+            records.Dispose();
         }
     }
 

@@ -9,16 +9,12 @@ public class GpuPrefTests
     public void HighPerformanceIsSetOnceForAGame()
     {
         string exe = "/games/" + Guid.NewGuid().ToString("N") + "/game.exe";
-        try
+        using (new OutsideRecords())
         {
             Assert.True(GpuPref.SetHighPerformance(exe));
             Assert.False(GpuPref.SetHighPerformance(exe));
             using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\DirectX\UserGpuPreferences"))
                 Assert.Equal("GpuPreference=2;", k.GetValue(exe));
-        }
-        finally
-        {
-            using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\DirectX\UserGpuPreferences", true)) k.DeleteValue(exe, false);
         }
     }
 }

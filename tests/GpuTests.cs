@@ -41,6 +41,7 @@ public class GpuTests
     sealed class Rig : IDisposable
     {
         readonly string _oldDir = Store.Dir, _dir = Path.Combine(Path.GetTempPath(), "everyrig-" + Guid.NewGuid().ToString("N"));
+        readonly OutsideRecords _records = new OutsideRecords();
         public readonly Engine Engine = new Engine();
 
         public Rig()
@@ -67,6 +68,7 @@ public class GpuTests
             Engine.Dispose();
             Store.Dir = _oldDir;
             Directory.Delete(_dir, true);
+            _records.Dispose();
         }
     }
 

@@ -16,6 +16,7 @@ public class Win32Tests
         string old = Store.Dir, dir = Path.Combine(Path.GetTempPath(), "everyrig-start-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Store.Dir = dir;
+        var records = new OutsideRecords();
         var engine = new Engine { Testing = true };
         var first = new Hotkeys();
         var second = new Hotkeys();
@@ -38,6 +39,7 @@ public class Win32Tests
             first.Dispose(); second.Dispose(); engine.Dispose();
             Store.Dir = old;
             Directory.Delete(dir, true);
+            records.Dispose();
         }
     }
 }
