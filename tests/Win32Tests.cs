@@ -1,7 +1,4 @@
-using System;
 using System.IO;
-using System.Reflection;
-using System.Threading;
 using BeastTuner;
 using Xunit;
 
@@ -13,33 +10,18 @@ public class Win32Tests
     [Fact]
     public void TheEngineStartsInAFreshFolderAndTakesItsHotkeys()
     {
-        string old = Store.Dir, dir = Path.Combine(Path.GetTempPath(), "everyrig-start-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Store.Dir = dir;
-        var records = new OutsideRecords();
-        var engine = new Engine { Testing = true };
-        var first = new Hotkeys();
-        var second = new Hotkeys();
-        try
+        using (var rig = new Rig())
+        using (var first = new Hotkeys())
+        using (var second = new Hotkeys())
         {
-            engine.Start();
-            Assert.True(File.Exists(Path.Combine(dir, "profiles.json")));
-            Assert.Same(engine.Cfg.Desktop, engine.Active);
-            string key = engine.Cfg.Settings.HotkeyFreeRam;
+            Engine e = rig.Engine;
+            Assert.True(File.Exists(Path.Combine(Store.Dir, "profiles.json")));
+            Assert.Same(e.Cfg.Desktop, e.Active);
+            string key = e.Cfg.Settings.HotkeyFreeRam;
             Assert.Null(first.Add(key, "Free RAM", () => { }));
             Assert.Equal(key + " is already used by another program", second.Add(key, "Free RAM", () => { }));
             first.Dispose();
             Assert.Null(second.Add(key, "Free RAM", () => { }));
-            // the start-up scan runs in the background and writes to the folder
-            FieldInfo ready = typeof(Engine).GetField("_bgReady", BindingFlags.NonPublic | BindingFlags.Instance);
-            Assert.True(SpinWait.SpinUntil(() => (bool)ready.GetValue(engine), 30000));
-        }
-        finally
-        {
-            first.Dispose(); second.Dispose(); engine.Dispose();
-            Store.Dir = old;
-            Directory.Delete(dir, true);
-            records.Dispose();
         }
     }
 }
