@@ -621,7 +621,7 @@ namespace BeastTuner
             RegexOptions.IgnoreCase);
 
         // Clock and voltage values, cut out of the lines that are kept.
-        static readonly Regex AdvanceValues = new Regex(@"\s*(core|memory|mem|memory clock)\s*[+-]?\d+(\.\d+)?\s*(MHz)?|[+-]?\d+(\.\d+)?\s*mV\b|\(memory clock[^)]*\)|(?<=Curve Optimizer)\s*[+-]?\d+|\s*\(read back as [^)]*\)",
+        static readonly Regex AdvanceValues = new Regex(@"\s*\b(core|memory|mem|memory clock)\s*[+-]?\d+(\.\d+)?\s*(MHz)?|[+-]?\d+(\.\d+)?\s*mV\b|\(memory clock[^)]*\)|(?<=Curve Optimizer)\s*[+-]?\d+|\s*\(read back as [^)]*\)",
             RegexOptions.IgnoreCase);
 
         // Clock, voltage, power and current figures, cut out of the preset descriptions the helper is sent.

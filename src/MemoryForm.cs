@@ -48,7 +48,7 @@ namespace BeastTuner
 
             ramLine.Dock = cacheLine.Dock = status.Dock = DockStyle.Fill;
             ramLine.TextAlign = cacheLine.TextAlign = status.TextAlign = ContentAlignment.MiddleLeft;
-            status.ForeColor = IconFactory.Accent;
+            status.ForeColor = IconFactory.Accent; status.UseMnemonic = false;   // "VRAM & cache window" in the Free RAM line is text, not a shortcut
             foreach (BigButton b in new[] { freeBtn, clearBtn, refreshBtn }) b.FontPt = 10.5F;
             root.Controls.Add(ramLine, 0, 2); root.Controls.Add(freeBtn, 1, 2);
             root.Controls.Add(cacheLine, 0, 3); root.Controls.Add(clearBtn, 1, 3);

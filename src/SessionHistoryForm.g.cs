@@ -65,6 +65,7 @@ namespace BeastTuner
             _report.BorderStyle = BorderStyle.FixedSingle;
             _report.Font = new Font("Consolas", 10f);
             Controls.Add(_report);
+            _report.BringToFront();   // docked last, so it fills what the top rows leave instead of lying under them
 
             LoadSessions();
         }
