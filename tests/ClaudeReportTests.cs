@@ -2,7 +2,7 @@ using System.Reflection;
 using BeastTuner;
 using Xunit;
 
-public class Gui2Tests
+public class ClaudeReportTests
 {
     [Fact]
     public void ReportLogCutsClockFiguresButKeepsOtherNumbers()
