@@ -9,7 +9,7 @@ mkdir -p "$HOME/Desktop"
 port=${EVERYRIG_PORT:-8787}
 mono stubs/WebService/bin/Debug/net48/WebService.exe "$port" stubs/WebService/bin/data &
 web=$!
-trap 'kill -9 $web' EXIT INT TERM
+trap 'kill $web' EXIT INT TERM
 export EVERYRIG_API="http://127.0.0.1:$port/"
 app="mono src/bin/Debug/net48/EveryRig.exe --portable"
 if [ -n "$DISPLAY" ]; then $app "$@"; else xvfb-run -a -s "-screen 0 1920x1080x24" $app "$@"; fi
