@@ -7,7 +7,7 @@ using Microsoft.Win32;
 using A;
 
 namespace BeastTuner {
-public class BigButton : System.Windows.Forms.Button {
+public class BigButton : System.Windows.Forms.Button, IButtonControl {
     public bool Primary;
     public bool Selected;
     public Color? FillColor;
@@ -34,6 +34,10 @@ public class BigButton : System.Windows.Forms.Button {
         Margin = new Padding(4);
         Dock = DockStyle.Fill;
     }
+
+    // Enter / Esc on a form whose AcceptButton / CancelButton is this button: Button.PerformClick
+    // does nothing for a control that can't be selected, so the click is raised here.
+    void IButtonControl.PerformClick() { if (Enabled && Visible) OnClick(EventArgs.Empty); }
 
     protected override void OnMouseEnter(EventArgs e) {
         hover = true;
