@@ -10,7 +10,6 @@ namespace BeastTuner
     // its own timer before or after the game, optionally closed with it. Saved to the profile on Save.
     public class AddonsForm : Form
     {
-        const string BeforeText = "before the game", AfterText = "after the game";
         readonly DataGridView grid = new DataGridView();
 
         public AddonsForm(Engine eng, Profile p)
@@ -36,7 +35,7 @@ namespace BeastTuner
             Controls.Add(root);
 
             Label head = new Label { Dock = DockStyle.Fill, ForeColor = IconFactory.MutedText,
-                Text = "Programs, mods and tools that start with " + p.Name + " when you launch it from EveryRig™ - in this order, each after its own wait (seconds), before or after the game. Tick 'Close' to end it when the game closes. A web address works too." };
+                Text = "Programs, mods and tools that start with " + p.Name + " when you launch it from EveryRig™ - in this order, each after its own wait (seconds), after the game or, ticked 'Before', before it. Tick 'Close' to end it when the game closes. A web address works too." };
             root.Controls.Add(head, 0, 0); root.SetColumnSpan(head, 5);
 
             grid.Dock = DockStyle.Fill; grid.AllowUserToAddRows = false; grid.RowHeadersVisible = false; grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
@@ -46,12 +45,10 @@ namespace BeastTuner
             grid.ColumnHeadersDefaultCellStyle.BackColor = IconFactory.Surface; grid.ColumnHeadersDefaultCellStyle.ForeColor = IconFactory.TextColor;
             grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "On", Width = (int)(44 * f) });
             grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Program, file or web address", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
-            DataGridViewComboBoxColumn when = new DataGridViewComboBoxColumn { HeaderText = "Starts", Width = (int)(150 * f), FlatStyle = FlatStyle.Flat };
-            when.Items.AddRange(BeforeText, AfterText);
-            grid.Columns.Add(when);
+            grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "Before", Width = (int)(70 * f) });
             grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Wait (s)", Width = (int)(80 * f) });
             grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "Close", Width = (int)(60 * f) });
-            foreach (Addon a in p.Addons) grid.Rows.Add(a.Enabled, a.Path, a.Before ? BeforeText : AfterText, a.DelaySec.ToString(), a.CloseWithGame);
+            foreach (Addon a in p.Addons) grid.Rows.Add(a.Enabled, a.Path, a.Before, a.DelaySec.ToString(), a.CloseWithGame);
             root.Controls.Add(grid, 0, 1); root.SetColumnSpan(grid, 5);
 
             CheckBox onDetect = new CheckBox { Dock = DockStyle.Fill, Checked = p.AddonsOnDetect, ForeColor = IconFactory.TextColor,
@@ -71,7 +68,7 @@ namespace BeastTuner
                     Filter = "Programs and shortcuts (*.exe;*.lnk;*.url;*.bat;*.cmd)|*.exe;*.lnk;*.url;*.bat;*.cmd|All files (*.*)|*.*", DereferenceLinks = false })
                 {
                     if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                    grid.Rows.Add(true, dlg.FileName, AfterText, "0", false);
+                    grid.Rows.Add(true, dlg.FileName, false, "0", false);
                 }
             };
             remove.Click += delegate
@@ -89,7 +86,7 @@ namespace BeastTuner
                     int delay;
                     // A wait that isn't a whole number of seconds counts as none.
                     if (!int.TryParse(Convert.ToString(row.Cells[3].Value), out delay) || delay < 0) delay = 0;
-                    addons.Add(new Addon { Enabled = Convert.ToBoolean(row.Cells[0].Value), Path = path, Before = BeforeText.Equals(row.Cells[2].Value),
+                    addons.Add(new Addon { Enabled = Convert.ToBoolean(row.Cells[0].Value), Path = path, Before = Convert.ToBoolean(row.Cells[2].Value),
                         DelaySec = delay, CloseWithGame = Convert.ToBoolean(row.Cells[4].Value) });
                 }
                 p.Addons = addons;

@@ -133,28 +133,33 @@ public class DialogsTests
         Assert.False(XrLayer.Read(out fps, out hz));
     }
 
+    // Settings > VR frame-rate add-on on + Save, with the files the build ships: registered switched off, on while
+    // a game runs, off again at the desktop, removed when switched off.
     [Fact]
-    public void VrFpsAddOnInstallsSwitchedOffOnTheDesktopAndUninstalls()
+    public void VrFpsAddOnIsOnOnlyWhileAGameRunsAndUninstalls()
     {
         const string layers = @"SOFTWARE\Khronos\OpenXR\1\ApiLayers\Implicit";
-        InTempStore(dir =>
+        string shipped = Path.Combine(Store.Dir, "vrfps");
+        using (var rig = new Rig())
         {
-            Engine engine = new Engine { Cfg = AppConfig.Defaults(), State = new AppState() };
-            engine.Active = engine.Cfg.Desktop;
+            Engine engine = rig.Engine;
+            string folder = Path.Combine(Store.Dir, "vrfps"), manifest = Path.Combine(folder, "XR_APILAYER_everyrig_vrfps.json");
+            Func<object> entry = () => { using (RegistryKey k = Registry.LocalMachine.OpenSubKey(layers)) return k == null ? null : k.GetValue(manifest); };
             engine.Cfg.Settings.VrFpsLayer = true;
             string note;
             Assert.False(XrLayer.Install(engine, out note));
             Assert.False(XrLayer.Installed);
 
-            string folder = Path.Combine(dir, "vrfps"), manifest = Path.Combine(folder, "XR_APILAYER_everyrig_vrfps.json");
             Directory.CreateDirectory(folder);
-            File.WriteAllText(manifest, "{}");
-            File.WriteAllText(Path.Combine(folder, "XR_APILAYER_everyrig_vrfps.dll"), "");
+            foreach (string f in Directory.GetFiles(shipped)) File.Copy(f, Path.Combine(folder, Path.GetFileName(f)));
             try
             {
                 Assert.True(XrLayer.Install(engine, out note), note);
-                using (RegistryKey k = Registry.LocalMachine.OpenSubKey(layers))
-                    Assert.Equal(1, k.GetValue(manifest));
+                Assert.Equal(1, entry());
+                engine.Apply(new Profile { Name = "i18 VR game", Exes = { "i18vrgame" } }, true);
+                Assert.Equal(0, entry());
+                engine.UserBackToDesktop();
+                Assert.Equal(1, entry());
                 XrLayer.Uninstall(engine);
                 Assert.False(XrLayer.Installed);
             }
@@ -169,6 +174,6 @@ public class DialogsTests
                     Registry.LocalMachine.DeleteSubKey(key, false);
                 }
             }
-        });
+        }
     }
 }
