@@ -7,11 +7,13 @@
  *   ntdll.dll    NtSetSystemInformation (purge the standby list)
  * Each answers as Windows does on a plain PC, from this machine's own figures: memory from
  * /proc/meminfo, cores from /sys, displays from the X server (Xinerama, RandR 1.1; 60 Hz where no
- * rate can be read), the admin privileges when running as root. Errors go back through errno,
- * which Mono reads for SetLastError. WCHAR strings are 16-bit, so uint16_t. */
+ * rate can be read), the admin privileges when running as root, hotkeys from X key grabs. Errors go
+ * back through errno, which Mono reads for SetLastError. WCHAR strings are 16-bit, so uint16_t. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
+#include <fcntl.h>
+#include <poll.h>
 #include <pthread.h>
 #include <signal.h>
 #include <stdint.h>
@@ -20,6 +22,9 @@
 #include <string.h>
 #include <strings.h>
 #include <unistd.h>
+#include <X11/XF86keysym.h>
+#include <X11/Xlib.h>
+#include <X11/keysym.h>
 
 typedef int BOOL;
 #define ERROR_FILE_NOT_FOUND 2
@@ -60,19 +65,168 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 /* ------------------------------------------------------------------ user32 */
 
 /* Hotkeys are owned by this process; a combination can be held by one registration at a time.
- * No key press reaches the program through them: X delivers keys to the focused window only. */
-static struct { void *hwnd; int id; unsigned mods, vk; } hotkeys[256];
+ * On X (DISPLAY) each is also a passive grab of its key on the root window, through a connection of
+ * this library's own that one thread watches; a press is posted to hwnd as Mono's X11 driver posts
+ * a message: a ClientMessage of type _SWF_PostMessageAtom holding hwnd, message, wParam, lParam. */
+#define WM_HOTKEY 0x0312
+#define MOD_NOREPEAT 0x4000
+static struct { void *hwnd; int id; unsigned mods, vk, mask, keycode; int repeat; } hotkeys[256];
 static int nhotkeys;
+static Display *dpy;
+static Atom postAtom;
+static unsigned altMask, winMask, numLockMask;
+static unsigned char keyDown[256];
+static int wakePipe[2];
+static int grabFailed;
+static XErrorHandler previousHandler;
+
+/* Virtual-key codes (System.Windows.Forms.Keys) and their X keysyms; digits, letters, the number
+ * pad and F1-F24 run in order and are reckoned in keysymOf. A key with no keysym, or none on this
+ * keyboard, is registered but never pressed. */
+static const struct { unsigned vk; KeySym sym; } vkSyms[] = {
+    {0x03, XK_Break}, {0x08, XK_BackSpace}, {0x09, XK_Tab}, {0x0C, XK_Clear}, {0x0D, XK_Return}, {0x13, XK_Pause},
+    {0x14, XK_Caps_Lock}, {0x15, XK_Kana_Shift}, {0x19, XK_Kanji}, {0x1B, XK_Escape}, {0x1C, XK_Henkan},
+    {0x1D, XK_Muhenkan}, {0x1F, XK_Mode_switch}, {0x20, XK_space}, {0x21, XK_Prior}, {0x22, XK_Next}, {0x23, XK_End},
+    {0x24, XK_Home}, {0x25, XK_Left}, {0x26, XK_Up}, {0x27, XK_Right}, {0x28, XK_Down}, {0x29, XK_Select},
+    {0x2A, XK_Print}, {0x2B, XK_Execute}, {0x2C, XK_Print}, {0x2D, XK_Insert}, {0x2E, XK_Delete}, {0x2F, XK_Help},
+    {0x5B, XK_Super_L}, {0x5C, XK_Super_R}, {0x5D, XK_Menu}, {0x5F, XF86XK_Sleep}, {0x6A, XK_KP_Multiply},
+    {0x6B, XK_KP_Add}, {0x6C, XK_KP_Separator}, {0x6D, XK_KP_Subtract}, {0x6E, XK_KP_Decimal}, {0x6F, XK_KP_Divide},
+    {0x90, XK_Num_Lock}, {0x91, XK_Scroll_Lock}, {0xA0, XK_Shift_L}, {0xA1, XK_Shift_R}, {0xA2, XK_Control_L},
+    {0xA3, XK_Control_R}, {0xA4, XK_Alt_L}, {0xA5, XK_Alt_R}, {0xA6, XF86XK_Back}, {0xA7, XF86XK_Forward},
+    {0xA8, XF86XK_Refresh}, {0xA9, XF86XK_Stop}, {0xAA, XF86XK_Search}, {0xAB, XF86XK_Favorites},
+    {0xAC, XF86XK_HomePage}, {0xAD, XF86XK_AudioMute}, {0xAE, XF86XK_AudioLowerVolume},
+    {0xAF, XF86XK_AudioRaiseVolume}, {0xB0, XF86XK_AudioNext}, {0xB1, XF86XK_AudioPrev}, {0xB2, XF86XK_AudioStop},
+    {0xB3, XF86XK_AudioPlay}, {0xB4, XF86XK_Mail}, {0xB5, XF86XK_AudioMedia}, {0xB6, XF86XK_MyComputer},
+    {0xB7, XF86XK_Calculator}, {0xBA, XK_semicolon}, {0xBB, XK_equal}, {0xBC, XK_comma}, {0xBD, XK_minus},
+    {0xBE, XK_period}, {0xBF, XK_slash}, {0xC0, XK_grave}, {0xDB, XK_bracketleft}, {0xDC, XK_backslash},
+    {0xDD, XK_bracketright}, {0xDE, XK_apostrophe}, {0xE2, XK_less} };
+
+static KeySym keysymOf(unsigned vk)
+{
+    if (vk >= '0' && vk <= '9') return XK_0 + vk - '0';
+    if (vk >= 'A' && vk <= 'Z') return XK_a + vk - 'A';
+    if (vk >= 0x60 && vk <= 0x69) return XK_KP_0 + vk - 0x60;
+    if (vk >= 0x70 && vk <= 0x87) return XK_F1 + vk - 0x70;
+    for (unsigned i = 0; i < sizeof vkSyms / sizeof *vkSyms; i++) if (vkSyms[i].vk == vk) return vkSyms[i].sym;
+    return NoSymbol;
+}
+
+/* The modifier bit a key sets on this keyboard (Alt, Super, NumLock), else X's usual one. */
+static unsigned maskOf(KeySym sym, unsigned usual)
+{
+    XModifierKeymap *map = XGetModifierMapping(dpy);
+    KeyCode code = XKeysymToKeycode(dpy, sym);
+    for (int i = 0; code && i < 8 * map->max_keypermod; i++)
+        if (map->modifiermap[i] == code) { usual = 1u << (i / map->max_keypermod); break; }
+    XFreeModifiermap(map);
+    return usual;
+}
+
+/* The error handler is the process's (Mono's X11 driver has its own): it is set to this one only
+ * while calls on dpy are made and answered, under lock, and errors of other connections go on to
+ * the one it replaced. A grab another client holds answers BadAccess. */
+static int onXError(Display *d, XErrorEvent *e)
+{
+    if (d != dpy) return previousHandler ? previousHandler(d, e) : 0;
+    if (e->error_code == BadAccess) grabFailed = 1;
+    return 0;
+}
+
+static void xBegin(void) { previousHandler = XSetErrorHandler(onXError); grabFailed = 0; }
+
+/* Posts each hotkey press read and waits for the server's answers (XQueryKeymap is also the round
+ * trip that brings any error in). The grab a press starts is ended at once, so the rest of the
+ * keystroke (the modifiers' releases) reaches the focused window, as on Windows. MOD_NOREPEAT: a
+ * press of a key still down since its last press posts nothing; which keys are down is read when no
+ * press is left unread. */
+static void xEnd(int wakeWatcher)
+{
+    XEvent e;
+    char keys[32];
+    do {
+        while (XPending(dpy)) {
+            XNextEvent(dpy, &e);
+            if (e.type != KeyPress) continue;
+            XUngrabKeyboard(dpy, e.xkey.time);
+            unsigned code = e.xkey.keycode & 255, state = e.xkey.state & 0xFF & ~(LockMask | numLockMask);
+            int repeat = keyDown[code];
+            keyDown[code] = 1;
+            for (int i = 0; i < nhotkeys; i++) {
+                if (hotkeys[i].keycode != code || hotkeys[i].mask != state || (repeat && !hotkeys[i].repeat)) continue;
+                XEvent m = { .xclient = { .type = ClientMessage, .window = (Window)hotkeys[i].hwnd, .message_type = postAtom, .format = 32 } };
+                m.xclient.data.l[0] = (long)hotkeys[i].hwnd;
+                m.xclient.data.l[1] = WM_HOTKEY;
+                m.xclient.data.l[2] = hotkeys[i].id;
+                m.xclient.data.l[3] = hotkeys[i].mods | hotkeys[i].vk << 16;
+                XSendEvent(dpy, (Window)hotkeys[i].hwnd, False, NoEventMask, &m);
+            }
+        }
+        XQueryKeymap(dpy, keys);
+    } while (XPending(dpy));
+    for (int k = 0; k < 256; k++) if (!(keys[k / 8] >> (k % 8) & 1)) keyDown[k] = 0;
+    XSetErrorHandler(previousHandler);
+    if (wakeWatcher) write(wakePipe[1], "", 1);
+}
+
+/* Woken by the connection, by RegisterHotKey and UnregisterHotKey (whose round trips may have read
+ * presses), and while a key that posted is down, every 50 ms to see it released. */
+static void *watchKeys(void *unused)
+{
+    struct pollfd p[2] = { { ConnectionNumber(dpy), POLLIN, 0 }, { wakePipe[0], POLLIN, 0 } };
+    char c[64];
+    for (int held = 0;;) {
+        poll(p, 2, held ? 50 : -1);
+        if (p[1].revents & POLLIN) read(wakePipe[0], c, sizeof c);
+        pthread_mutex_lock(&lock);
+        xBegin();
+        xEnd(0);
+        held = memchr(keyDown, 1, sizeof keyDown) != NULL;
+        pthread_mutex_unlock(&lock);
+    }
+    return unused;
+}
+
+/* Opened on the first registration; none without an X display. */
+static Display *openKeys(void)
+{
+    static int tried;
+    pthread_t watcher;
+    if (tried++ || pipe2(wakePipe, O_CLOEXEC | O_NONBLOCK) || !(dpy = XOpenDisplay(NULL))) return dpy;
+    postAtom = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
+    altMask = maskOf(XK_Alt_L, Mod1Mask); winMask = maskOf(XK_Super_L, Mod4Mask); numLockMask = maskOf(XK_Num_Lock, Mod2Mask);
+    if (pthread_create(&watcher, NULL, watchKeys, NULL) == 0) pthread_detach(watcher);
+    return dpy;
+}
+
+/* The key with its modifiers, also with CapsLock and NumLock on. */
+static void grabKey(int i, int grab)
+{
+    unsigned locks[] = { 0, LockMask, numLockMask, LockMask | numLockMask };
+    for (int k = 0; k < 4; k++)
+        if (grab) XGrabKey(dpy, hotkeys[i].keycode, hotkeys[i].mask | locks[k], DefaultRootWindow(dpy), False, GrabModeAsync, GrabModeAsync);
+        else XUngrabKey(dpy, hotkeys[i].keycode, hotkeys[i].mask | locks[k], DefaultRootWindow(dpy));
+}
 
 BOOL RegisterHotKey(void *hwnd, int id, unsigned mods, unsigned vk)
 {
     int i, err = 0;
-    mods &= 0xF;   /* MOD_NOREPEAT changes nothing about which combination is taken */
     pthread_mutex_lock(&lock);
     for (i = 0; i < nhotkeys; i++)
-        if (hotkeys[i].mods == mods && hotkeys[i].vk == vk) err = ERROR_HOTKEY_ALREADY_REGISTERED;
+        if (hotkeys[i].mods == (mods & 0xF) && hotkeys[i].vk == vk) err = ERROR_HOTKEY_ALREADY_REGISTERED;
     if (!err && nhotkeys == 256) err = ERROR_NOT_ENOUGH_MEMORY;
-    if (!err) { hotkeys[nhotkeys].hwnd = hwnd; hotkeys[nhotkeys].id = id; hotkeys[nhotkeys].mods = mods; hotkeys[nhotkeys++].vk = vk; }
+    if (!err) {
+        hotkeys[i].hwnd = hwnd; hotkeys[i].id = id; hotkeys[i].mods = mods & 0xF; hotkeys[i].vk = vk;
+        hotkeys[i].repeat = !(mods & MOD_NOREPEAT);
+        hotkeys[i].keycode = openKeys() ? XKeysymToKeycode(dpy, keysymOf(vk)) : 0;
+        hotkeys[i].mask = (mods & 1 ? altMask : 0) | (mods & 2 ? ControlMask : 0) | (mods & 4 ? ShiftMask : 0) | (mods & 8 ? winMask : 0);
+        if (hotkeys[i].keycode) {
+            xBegin();
+            grabKey(i, 1);
+            xEnd(1);
+            if (grabFailed) { xBegin(); grabKey(i, 0); xEnd(1); err = ERROR_HOTKEY_ALREADY_REGISTERED; }
+        }
+        if (!err) nhotkeys++;
+    }
     pthread_mutex_unlock(&lock);
     return err ? fail(err) : 1;
 }
@@ -82,7 +236,10 @@ BOOL UnregisterHotKey(void *hwnd, int id)
     int i, found = 0;
     pthread_mutex_lock(&lock);
     for (i = 0; i < nhotkeys; i++)
-        if (hotkeys[i].hwnd == hwnd && hotkeys[i].id == id) { hotkeys[i--] = hotkeys[--nhotkeys]; found = 1; }
+        if (hotkeys[i].hwnd == hwnd && hotkeys[i].id == id) {
+            if (hotkeys[i].keycode) { xBegin(); grabKey(i, 0); xEnd(1); }
+            hotkeys[i--] = hotkeys[--nhotkeys]; found = 1;
+        }
     pthread_mutex_unlock(&lock);
     return found ? 1 : fail(ERROR_HOTKEY_NOT_REGISTERED);
 }
