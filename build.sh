@@ -6,5 +6,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 make -C stubs/native
 dotnet build tests/EveryRig.Tests.csproj
+# The web service stand-in the tests start serves HTTPS with this user's certificate
+stubs/WebService/cert.sh
 pkgs=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 xvfb-run -a -s "-screen 0 1920x1080x24" mono "$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/EveryRig.Tests.dll -noshadow -parallel none "$@"

@@ -104,10 +104,22 @@ namespace BeastTuner
 			return value != null && value.Length == 64 && value.All(Uri.IsHexDigit);
 		}
 
+		/// <summary>
+		/// The update host: EVERYRIG_DOWNLOADS replaces the built-in one, e.g. with a local stand-in.
+		/// </summary>
+		static string downloads
+		{
+			get
+			{
+				string d = Environment.GetEnvironmentVariable("EVERYRIG_DOWNLOADS");
+				return string.IsNullOrEmpty(d) ? "https://downloads.example" : d.TrimEnd('/');
+			}
+		}
+
 		static Uri trustedSetupUrl(string version)
 		{
 			// The address is fixed to the update host and HTTPS.
-			var origin = new Uri("https://downloads.example", UriKind.Absolute);
+			var origin = new Uri(downloads, UriKind.Absolute);
 			// The version is escaped so it stays a single path segment under /download/. The check
 			// below confirms that the scheme, host and port still match the origin.
 			var uri = new Uri(origin, "/download/" + Uri.EscapeDataString(version));
@@ -204,7 +216,7 @@ namespace BeastTuner
 			{
 				// A partial or unverified file is removed so it cannot be run later by mistake.
 				try { if (File.Exists(dest)) File.Delete(dest); } catch { }
-				MessageBox.Show(owner, "The update couldn't be downloaded or verified (" + e.Message + "). You can get it from https://downloads.example/download.",
+				MessageBox.Show(owner, "The update couldn't be downloaded or verified (" + e.Message + "). You can get it from " + downloads + "/download.",
 					"EveryRig™");
 				return;
 			}

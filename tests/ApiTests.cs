@@ -2,21 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using BeastTuner;
 using Xunit;
 
 // Starts the web service stand-in (stubs/WebService) on a free 127.0.0.1 port with a temp data folder and points
-// EVERYRIG_API at it; stops it and removes the folder after the tests.
+// EVERYRIG_API and EVERYRIG_DOWNLOADS (its HTTPS port) at it; stops it and removes the folder after the tests.
 public class ApiService : IDisposable
 {
     public readonly string Data = Path.Combine(Path.GetTempPath(), "everyrig-api-" + Guid.NewGuid().ToString("N"));
-    readonly string before = Environment.GetEnvironmentVariable("EVERYRIG_API");
+    readonly string before = Environment.GetEnvironmentVariable("EVERYRIG_API"), downloads = Environment.GetEnvironmentVariable("EVERYRIG_DOWNLOADS");
     readonly Process server;
 
     public ApiService()
@@ -32,11 +34,13 @@ public class ApiService : IDisposable
         // Its first line comes once it listens.
         server.StandardOutput.ReadLine();
         Environment.SetEnvironmentVariable("EVERYRIG_API", "http://127.0.0.1:" + port + "/");
+        Environment.SetEnvironmentVariable("EVERYRIG_DOWNLOADS", "https://127.0.0.1:" + (port + 1000) + "/");
     }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("EVERYRIG_API", before);
+        Environment.SetEnvironmentVariable("EVERYRIG_DOWNLOADS", downloads);
         server.Kill();
         server.WaitForExit();
         Directory.Delete(Data, true);
@@ -87,14 +91,28 @@ public class ApiTests : IClassFixture<ApiService>
     }
 
     [Fact]
-    public void UpdaterSeesANewerVersion()
+    public void UpdaterSeesANewerVersionAndKeepsItsDownloadOnlyWhenTheHashMatches()
     {
         byte[] setup = Encoding.ASCII.GetBytes("setup " + Guid.NewGuid());
         File.WriteAllBytes(Path.Combine(service.Data, "EveryRig-Setup-99.1.0.exe"), setup);
         File.WriteAllText(Path.Combine(service.Data, "EveryRig-Setup-99.1.0.txt"), "Faster scans.");
-        string sha;
+        string sha, downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        string dest = Path.Combine(Directory.Exists(downloads) ? downloads : Path.GetTempPath(), "EveryRig-Setup-99.1.0.exe");
         using (var h = SHA256.Create()) sha = BitConverter.ToString(h.ComputeHash(setup)).Replace("-", string.Empty).ToLowerInvariant();
-        bool hadTunes = File.Exists(tunes);
+        bool hadTunes = File.Exists(tunes), exited = false;
+        // The update's question is answered Yes, any other window (also one an earlier test's timers open) No; the texts
+        // of the message boxes are taken down (Mono's MessageBoxForm keeps its text in msgbox_text).
+        var shown = new List<string>();
+        var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += delegate
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+            {
+                shown.Add(Convert.ToString(f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f)));
+                f.DialogResult = shown.Last().Contains("Download and install it now?") ? DialogResult.Yes : DialogResult.No;
+            }
+        };
+        answer.Start();
         try
         {
             typeof(Updater).GetMethod("pollOnce", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new Action<string>(s => { }) });
@@ -102,10 +120,21 @@ public class ApiTests : IClassFixture<ApiService>
             Assert.Equal("99.1.0", Updater.NewVersion);
             Assert.Equal(sha, Updater.Sha);
             Assert.Equal("Faster scans.", Updater.Notes);
+            // Under Mono the downloaded file (no program) doesn't start, which the program says with the file kept.
+            Updater.Install(null, () => exited = true);
+            Assert.True(exited || shown.Any(s => s.Contains("was downloaded and checked")), string.Join("\n", shown));
+            Assert.Equal(setup, File.ReadAllBytes(dest));
+            // Another file behind the published hash
+            File.WriteAllText(Path.Combine(service.Data, "EveryRig-Setup-99.1.0.exe"), "another file");
+            Updater.Install(null, () => exited = true);
+            Assert.Contains(shown, s => s.Contains("didn't match the published file"));
+            Assert.False(File.Exists(dest));
         }
         finally
         {
+            answer.Dispose();
             Updater.NewVersion = Updater.Notes = Updater.Url = Updater.Sha = string.Empty;
+            File.Delete(dest);
             if (!hadTunes) File.Delete(tunes);
         }
     }

@@ -1,6 +1,7 @@
 // Stand-in for the program's web service (Brand.Api in src/BeastTuner.cs), which can't be had here.
-// Start: mono WebService.exe <port> <data folder>. It listens on http://127.0.0.1:<port>/ only and answers the calls
-// src/Api.cs makes (JSON in, JSON out) from what it is sent and what it keeps in the data folder:
+// Start: mono WebService.exe <port> <data folder>. It listens on http://127.0.0.1:<port>/ and, with the certificate
+// cert.sh made, https://127.0.0.1:<port + 1000>/ only, and answers the calls src/Api.cs makes (JSON in, JSON out) and
+// the update download from what it is sent and what it keeps in the data folder:
 //   POST trial   the trial start it first saw for a machine code (kept in trials.json)
 //   GET  latest  the newest EveryRig-Setup-<version>.exe put in the data folder: version, its sha256 and the notes
 //                from the .txt of the same name; tv is the version of the tune database
@@ -9,6 +10,7 @@
 //   POST report  keeps the report as reports/<id>.json (logs as <id>.zip) and answers the new id
 //   POST assist  keeps the games and hardware it is sent as assist/<id>.json and answers a link to GET assist/<id>,
 //                a page of those games with their base tunes
+//   GET  download/<version>  the file EveryRig-Setup-<version>.exe
 // As a licence server it always refuses (activate, migrate, release); as a store it answers unpaid (claim).
 // A refusal or failure answers a 4xx status with {"error": "..."}.
 using System;
@@ -38,8 +40,17 @@ static class WebService
         Directory.CreateDirectory(data);
         var listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        // Mono's HttpListener takes the certificate of an HTTPS port from <port>.cer and .pvk in this folder when it
+        // starts; they are removed again once it listens.
+        string certs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+        string[] exts = { ".cer", ".pvk" };
+        foreach (string ext in exts)
+            File.Copy(Path.Combine(certs, "127.0.0.1" + ext), Path.Combine(certs, (port + 1000) + ext), true);
+        listener.Prefixes.Add("https://127.0.0.1:" + (port + 1000) + "/");
         listener.Start();
-        Console.WriteLine("EveryRig web service stand-in on http://127.0.0.1:" + port + "/ - data in " + data);
+        foreach (string ext in exts)
+            File.Delete(Path.Combine(certs, (port + 1000) + ext));
+        Console.WriteLine("EveryRig web service stand-in on " + string.Join(" and ", listener.Prefixes) + " - data in " + data);
         while (true)
         {
             HttpListenerContext ctx = listener.GetContext();
@@ -59,12 +70,12 @@ static class WebService
                 status = 400;
                 answer = Error("bad request: " + ex.Message);
             }
-            // A string answer is a page; everything else goes out as JSON.
-            byte[] bytes = Encoding.UTF8.GetBytes(answer as string ?? Json.Serialize(answer));
+            // A string answer is a page, bytes are a file; everything else goes out as JSON.
+            byte[] bytes = answer as byte[] ?? Encoding.UTF8.GetBytes(answer as string ?? Json.Serialize(answer));
             try
             {
                 ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = (answer is string ? "text/plain" : "application/json") + "; charset=utf-8";
+                ctx.Response.ContentType = answer is byte[] ? "application/octet-stream" : (answer is string ? "text/plain" : "application/json") + "; charset=utf-8";
                 ctx.Response.ContentLength64 = bytes.Length;
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 ctx.Response.Close();
@@ -130,6 +141,8 @@ static class WebService
         }
         if (call.StartsWith("GET assist/") && File.Exists(Store("assist", call.Substring(11) + ".json")))
             return AssistPage(Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Store("assist", call.Substring(11) + ".json"))));
+        if (call.StartsWith("GET download/") && File.Exists(Store("EveryRig-Setup-" + call.Substring(13) + ".exe")))
+            return File.ReadAllBytes(Store("EveryRig-Setup-" + call.Substring(13) + ".exe"));
         status = 404;
         return Error("no such call: " + call);
     }
