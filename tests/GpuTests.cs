@@ -94,4 +94,22 @@ public class GpuTests
             Assert.All(BoardControls(e), l => Assert.Contains("mode Default", l));
         }
     }
+
+    [Fact]
+    public void InAGameTheBoardFansFollowTheCpuCurveAndGoBackToTheBiosWhenItCools()
+    {
+        using (var rig = new Rig())
+        {
+            Engine e = rig.Engine;
+            e.Cfg.Settings.CpuFanCurve = "25:60, 90:100";   // a CPU is never cooler than its room
+            e.Apply(Game(), true);
+            rig.Tick(4);
+            Assert.Contains(e.LogLines, l => l.Contains("motherboard fans sped up to"));
+            Assert.Contains(BoardControls(e), l => l.Contains("mode Software"));
+            e.Cfg.Settings.CpuFanCurve = "90:100";           // nor as hot as 83 C (90 - 7), below which the fans go back
+            rig.Tick(30);
+            Assert.Contains(e.LogLines, l => l.Contains("motherboard fans back to the BIOS curve"));
+            Assert.All(BoardControls(e), l => Assert.Contains("mode Default", l));
+        }
+    }
 }

@@ -1,21 +1,25 @@
 // Stand-in for LibreHardwareMonitorLib.dll, the sensor library src/MoboFans.cs loads by reflection from Store.Dir/LHM;
 // the motherboard chip it drives can't be had here. Only the types and members MoboFans reads: one motherboard whose
 // SuperIO chip has four fan headers, each an RPM sensor plus a duty control. The BIOS runs each header at its own duty
-// until software sets one; SetDefault hands it back. The RPM follows the duty over a few seconds.
+// until software sets one; SetDefault hands it back. The RPM follows the duty over a few seconds. With IsCpuEnabled, one
+// CPU with a "CPU Package" temperature and a "Package" power read from this machine (see Package).
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace LibreHardwareMonitor.Hardware
 {
-    public enum HardwareType { Motherboard, SuperIO }
+    public enum HardwareType { Motherboard, SuperIO, Cpu }
 
-    public enum SensorType { Fan, Control }
+    public enum SensorType { Fan, Control, Temperature, Power }
 
     public enum ControlMode { Undefined, Software, Default }
 
     public class Computer
     {
         public bool IsMotherboardEnabled { get; set; }
+        public bool IsCpuEnabled { get; set; }
         public IList<Hardware> Hardware { get; private set; }
 
         public Computer() { Hardware = new List<Hardware>(); }
@@ -23,6 +27,9 @@ namespace LibreHardwareMonitor.Hardware
         public void Open()
         {
             Close();
+            if (IsCpuEnabled)
+                Hardware.Add(new Hardware("Stand-in CPU", HardwareType.Cpu, new Sensor[] { new Sensor("CPU Package", SensorType.Temperature, null, null),
+                    new Sensor("Package", SensorType.Power, null, null) }, new Hardware[0]));
             if (!IsMotherboardEnabled) return;
             var sensors = new List<Sensor>();
             foreach (Header h in Header.All) sensors.Add(new Sensor(h.Name, SensorType.Fan, h, null));
@@ -57,7 +64,10 @@ namespace LibreHardwareMonitor.Hardware
         // Sensor values are read from the chip here only, so they stay null until the first poll.
         public void Update()
         {
-            foreach (Sensor s in Sensors) s.Value = s.SensorType == SensorType.Fan ? (float)s.Header.Rpm() : s.Header.Duty;
+            if (HardwareType == HardwareType.Cpu) Package.Read();
+            foreach (Sensor s in Sensors)
+                s.Value = s.SensorType == SensorType.Fan ? (float)s.Header.Rpm() : s.SensorType == SensorType.Control ? s.Header.Duty
+                        : s.SensorType == SensorType.Temperature ? Package.TempC : Package.Watts;
         }
     }
 
@@ -122,6 +132,43 @@ namespace LibreHardwareMonitor.Hardware
                 _rpm = _rpm < 0 ? target : target + (_rpm - target) * Math.Exp(-(now - _at).TotalSeconds / 2.0);
                 _at = now;
                 return _rpm;
+            }
+        }
+    }
+
+    // This machine's CPU package. The power lies between an idle and a full figure by the load /proc/stat shows since the
+    // last reading. The temperature is a CPU thermal zone's where /sys/class/thermal has one; otherwise it heads for room
+    // temperature plus what the power heats it by, over a few seconds.
+    static class Package
+    {
+        const double IdleW = 12, FullW = 95, Room = 28, DegPerW = 0.5;
+        static readonly object Gate = new object();
+        static long _busy, _total;
+        static double _load, _temp = -1;
+        static DateTime _at;
+        public static float TempC, Watts;
+
+        public static void Read()
+        {
+            lock (Gate)
+            {
+                // cpu user nice system idle iowait irq softirq steal: idle and iowait are the idle time
+                long[] t = File.ReadLines("/proc/stat").First().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Take(8).Select(long.Parse).ToArray();
+                long total = t.Sum(), busy = total - t[3] - t[4];
+                if (total > _total) _load = (double)(busy - _busy) / (total - _total);
+                _busy = busy; _total = total;
+                Watts = (float)(IdleW + _load * (FullW - IdleW));
+                // a zone of the CPU's own (x86_pkg_temp, cpu-thermal, ...); the zones are links, so they are listed as entries
+                foreach (string z in Directory.Exists("/sys/class/thermal") ? Directory.GetFileSystemEntries("/sys/class/thermal", "thermal_zone*") : new string[0])
+                {
+                    string type = File.ReadAllText(Path.Combine(z, "type")).ToLowerInvariant();
+                    if (type.Contains("pkg") || type.Contains("cpu")) { TempC = long.Parse(File.ReadAllText(Path.Combine(z, "temp")).Trim()) / 1000f; return; }
+                }
+                double target = Room + Watts * DegPerW;
+                DateTime now = DateTime.UtcNow;
+                _temp = _temp < 0 ? target : target + (_temp - target) * Math.Exp(-(now - _at).TotalSeconds / 4.0);
+                _at = now;
+                TempC = (float)_temp;
             }
         }
     }
