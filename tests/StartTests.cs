@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using BeastTuner;
 using Xunit;
 
@@ -16,14 +17,20 @@ public class StartTests
         var probe = new Hotkeys();
         try
         {
-            var tray = new TrayContext(true);
-            try
+            // On a thread of its own: the tray's one-shot timers (the first-run wizard) belong to that thread and never
+            // fire in a later test's message loop.
+            string taken = null;
+            var thread = new Thread(() =>
             {
-                Assert.True(File.Exists(Store.ConfigPath));
-                Assert.Contains("GPU set for 'Desktop'", File.ReadAllText(Path.Combine(Store.LogDir, "events.log")));
-                Assert.Equal("Ctrl+Shift+F9 is already used by another program", probe.Add("Ctrl+Shift+F9", "fans", () => { }));
-            }
-            finally { tray.Shutdown(); }
+                var tray = new TrayContext(true);
+                try { taken = probe.Add("Ctrl+Shift+F9", "fans", () => { }); }
+                finally { tray.Shutdown(); }
+            });
+            thread.Start();
+            thread.Join();
+            Assert.True(File.Exists(Store.ConfigPath));
+            Assert.Contains("GPU set for 'Desktop'", File.ReadAllText(Path.Combine(Store.LogDir, "events.log")));
+            Assert.Equal("Ctrl+Shift+F9 is already used by another program", taken);
             Assert.Null(probe.Add("Ctrl+Shift+F9", "fans", () => { }));
         }
         finally
