@@ -6,5 +6,8 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 make -C stubs/native
 dotnet build tests/EveryRig.Tests.csproj
+# The stand-ins for Windows' powercfg, schtasks and explorer.exe on PATH, with plans and tasks of this run only
+export PATH="$PWD/stubs/windows:$PATH" EVERYRIG_STUB_STATE="$(mktemp -d)"
+trap 'rm -rf "$EVERYRIG_STUB_STATE"' EXIT INT TERM
 pkgs=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 xvfb-run -a -s "-screen 0 1920x1080x24" mono "$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/EveryRig.Tests.dll -noshadow -parallel none "$@"

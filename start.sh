@@ -6,6 +6,8 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 # The report for Claude is saved to the desktop folder
 mkdir -p "$HOME/Desktop"
+# The stand-ins for Windows' powercfg, schtasks and explorer.exe come first on PATH
+export PATH="$PWD/stubs/windows:$PATH"
 port=${EVERYRIG_PORT:-8787}
 mono stubs/WebService/bin/Debug/net48/WebService.exe "$port" stubs/WebService/bin/data &
 web=$!

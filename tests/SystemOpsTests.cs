@@ -65,4 +65,20 @@ public class SystemOpsTests
             Directory.Delete(dir, true);
         }
     }
+
+    // A game's plan while it runs (Windows' hidden Ultimate Performance copied into view first), the one before after.
+    [Fact]
+    public void GamePlanIsSetWhileItRunsAndThePlanBeforeComesBack()
+    {
+        using (var rig = new Rig())
+        {
+            string before, now;
+            SystemOps.PowerPlans(out before);
+            rig.Engine.Apply(new Profile { Name = "Plan game", Exes = { "plangame" }, PowerPlan = "Ultimate Performance" }, true);
+            Assert.Equal(SystemOps.PowerPlans(out now)["Ultimate Performance"], now);
+            rig.Engine.UserBackToDesktop();
+            SystemOps.PowerPlans(out now);
+            Assert.Equal(before, now);
+        }
+    }
 }
