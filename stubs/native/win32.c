@@ -298,21 +298,20 @@ BOOL EnumDisplaySettingsW(const uint16_t *dev, int mode, DEVMODEW *dm)
         if (p == end) return 0;
         monitor = atoi(p) - (strncasecmp(name, "\\\\.\\DISPLAY", 11) == 0);
     }
-    void *x11 = dlopen("libX11.so.6", RTLD_LAZY), *xin = dlopen("libXinerama.so.1", RTLD_LAZY), *xrr = dlopen("libXrandr.so.2", RTLD_LAZY);
-    void *(*openDisplay)(const char *) = sym(x11, "XOpenDisplay");
-    void *dpy = openDisplay ? openDisplay(NULL) : NULL;
+    void *xin = dlopen("libXinerama.so.1", RTLD_LAZY), *xrr = dlopen("libXrandr.so.2", RTLD_LAZY);
+    Display *dpy = XOpenDisplay(NULL);
     if (dpy) {
-        int scr = ((int (*)(void *))sym(x11, "XDefaultScreen"))(dpy);
-        unsigned long root = ((unsigned long (*)(void *, int))sym(x11, "XRootWindow"))(dpy, scr);
-        w = ((int (*)(void *, int))sym(x11, "XDisplayWidth"))(dpy, scr);
-        h = ((int (*)(void *, int))sym(x11, "XDisplayHeight"))(dpy, scr);
-        depth = ((int (*)(void *, int))sym(x11, "XDefaultDepth"))(dpy, scr);
+        int scr = DefaultScreen(dpy);
+        Window root = RootWindow(dpy, scr);
+        w = DisplayWidth(dpy, scr);
+        h = DisplayHeight(dpy, scr);
+        depth = DefaultDepth(dpy, scr);
         int (*active)(void *) = sym(xin, "XineramaIsActive");
         if (active && active(dpy)) {
             XineramaScreenInfo *(*query)(void *, int *) = sym(xin, "XineramaQueryScreens");
             XineramaScreenInfo *mons = query(dpy, &count);
             if (mons && monitor >= 0 && monitor < count) { x = mons[monitor].x; y = mons[monitor].y; w = mons[monitor].width; h = mons[monitor].height; }
-            if (mons) ((int (*)(void *))sym(x11, "XFree"))(mons);
+            if (mons) XFree(mons);
         }
         void *(*info)(void *, unsigned long) = sym(xrr, "XRRGetScreenInfo");
         void *cfg = info ? info(dpy, root) : NULL;
@@ -330,11 +329,10 @@ BOOL EnumDisplaySettingsW(const uint16_t *dev, int mode, DEVMODEW *dm)
         }
         else if (mode == 0) ok = 1;   /* no RandR: the current mode is the only one */
         if (cfg) ((void (*)(void *))sym(xrr, "XRRFreeScreenConfigInfo"))(cfg);
-        ((int (*)(void *))sym(x11, "XCloseDisplay"))(dpy);
+        XCloseDisplay(dpy);
     }
     if (xrr) dlclose(xrr);
     if (xin) dlclose(xin);
-    if (x11) dlclose(x11);
     if (!ok) return 0;
     memset(dm, 0, sizeof *dm);
     for (int i = 0; dev && dev[i] && i < 31; i++) dm->name[i] = dev[i];
