@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -12,29 +13,47 @@ public class HotkeyTests
     [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
     [DllImport("libXtst.so.6")] static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool press, UIntPtr delay);
 
-    // Ctrl+Shift+F9 pressed on the X server the tests run under runs the action it was added with. The window is
-    // made on a thread of its own, whose messages are pumped: no other window's timers (a tray's first-run wizard)
-    // fire there.
+    // Ctrl+Shift+F9 pressed on the X server the tests run under turns all fans to 100% through the keys the tray
+    // takes at its start. The folder was set up before, so no wizard, question or offer comes up while the test
+    // pumps the tray's messages; the tray runs on a thread of its own, so its timers fire in no other test's loop.
     [Fact]
-    public void APressedHotkeyRunsItsAction()
+    public void APressedHotkeyTurnsTheFansTo100()
     {
-        bool ran = false;
-        var thread = new Thread(() =>
+        string oldDir = Store.Dir, dir = Path.Combine(Path.GetTempPath(), "everyrig-hotkey-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Store.Dir = dir;
+        AppConfig cfg = AppConfig.Defaults();
+        cfg.Settings.SetupVersion = 1;
+        cfg.Settings.ShareAsked = true;
+        Store.SaveConfig(cfg);
+        Store.FirstRun = false;
+        File.WriteAllText(Path.Combine(dir, "inspection-offered-" + typeof(Engine).Assembly.GetName().Version.ToString(2) + ".flag"), "");
+        bool on = false;
+        try
         {
-            var keys = new Hotkeys();
-            if (keys.Add("Ctrl+Shift+F9", "fans", () => ran = true) == null)
+            var thread = new Thread(() =>
             {
-                IntPtr x = XOpenDisplay(null);
-                int[] syms = { 0xffe3, 0xffe1, 0xffc6 };   // Control_L, Shift_L, F9
-                foreach (int s in syms) XTestFakeKeyEvent(x, XKeysymToKeycode(x, (IntPtr)s), true, UIntPtr.Zero);
-                foreach (int s in syms) XTestFakeKeyEvent(x, XKeysymToKeycode(x, (IntPtr)s), false, UIntPtr.Zero);
-                XCloseDisplay(x);
-                SpinWait.SpinUntil(() => { Application.DoEvents(); return ran; }, 10000);
-            }
-            keys.Dispose();
-        });
-        thread.Start();
-        thread.Join();
-        Assert.True(ran);
+                var tray = new TrayContext(true);
+                try
+                {
+                    IntPtr x = XOpenDisplay(null);
+                    int[] syms = { 0xffe3, 0xffe1, 0xffc6 };   // Control_L, Shift_L, F9
+                    foreach (int s in syms) XTestFakeKeyEvent(x, XKeysymToKeycode(x, (IntPtr)s), true, UIntPtr.Zero);
+                    foreach (int s in syms) XTestFakeKeyEvent(x, XKeysymToKeycode(x, (IntPtr)s), false, UIntPtr.Zero);
+                    XCloseDisplay(x);
+                    string log = Path.Combine(Store.LogDir, "events.log");
+                    on = SpinWait.SpinUntil(() => { Application.DoEvents(); return File.ReadAllText(log).Contains("All fans 100%: ON"); }, 5000);
+                }
+                finally { tray.Shutdown(); }
+            });
+            thread.Start();
+            thread.Join();
+            Assert.True(on);
+        }
+        finally
+        {
+            Store.Dir = oldDir;
+            Directory.Delete(dir, true);
+        }
     }
 }
