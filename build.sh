@@ -8,7 +8,7 @@ make -C stubs/native
 dotnet build tests/EveryRig.Tests.csproj
 # The web service stand-in the tests start serves HTTPS with this user's certificate
 stubs/WebService/cert.sh
-# The stand-ins for Windows' powercfg, schtasks and explorer.exe on PATH, with plans and tasks of this run only
+# The stand-ins for Windows' programs (stubs/windows) on PATH, with plans and tasks of this run only
 export PATH="$PWD/stubs/windows:$PATH" EVERYRIG_STUB_STATE="$(mktemp -d)"
 trap 'rm -rf "$EVERYRIG_STUB_STATE"' EXIT INT TERM
 pkgs=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')

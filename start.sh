@@ -7,7 +7,7 @@ export MONO_IOMAP=all
 # The report for Claude is saved to the desktop folder, an update is downloaded to the downloads folder
 mkdir -p "$HOME/Desktop" "$HOME/Downloads"
 stubs/WebService/cert.sh
-# The stand-ins for Windows' powercfg, schtasks and explorer.exe come first on PATH
+# The stand-ins for Windows' powercfg, schtasks, explorer.exe and notepad.exe come first on PATH
 export PATH="$PWD/stubs/windows:$PATH"
 port=${EVERYRIG_PORT:-8787}
 mono stubs/WebService/bin/Debug/net48/WebService.exe "$port" stubs/WebService/bin/data &
