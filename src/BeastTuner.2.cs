@@ -95,9 +95,11 @@ namespace BeastTuner
                 {
                     // The running file is moved aside first, because Windows allows renaming a
                     // running executable but not overwriting it; the new file then takes the
-                    // original name.
+                    // original name. If it can't, the running file goes back to its name and this
+                    // copy starts as it is.
                     File.Move(running, revertKeep);
-                    File.Move(newExe, running);
+                    try { File.Move(newExe, running); }
+                    catch { File.Move(revertKeep, running); throw; }
                     // --relaunched marks the new copy so the single-instance check lets it start
                     // while this one is still exiting.
                     var selfUp = new ProcessStartInfo(running, String.Join(" ", rawArgs) + " --relaunched") { UseShellExecute = true };

@@ -373,7 +373,7 @@ namespace BeastTuner
         // between two digits becomes a dot.
         internal static string FixDecimalCommas(string s)
         {
-            if (System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator != ",") return s;
+            if ((pcCulture ?? System.Globalization.CultureInfo.CurrentCulture).NumberFormat.NumberDecimalSeparator != ",") return s;
             // Only a comma between two digits changes: "3,5 ms" becomes "3.5 ms", and "a, b" stays
             // as it is.
             return Regex.Replace(s, @"(?<=\d),(?=\d)", ".");
@@ -428,6 +428,11 @@ namespace BeastTuner
         [ThreadStatic]
         private static bool bugReport;
 
+        // The PC's own culture while BuildReport runs under the invariant one, so FixDecimalCommas
+        // still sees the decimal commas the log was written with.
+        [ThreadStatic]
+        private static System.Globalization.CultureInfo pcCulture;
+
         // The full message only in a bug report; the report for Claude gets the exception type alone.
         private static string Why(Exception ex)
         {
@@ -442,8 +447,8 @@ namespace BeastTuner
             var prev = Thread.CurrentThread.CurrentCulture;
             // The culture is restored in finally, so the thread's formatting goes back to the PC's
             // setting even when building throws.
-            try { Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture; return BuildReportCore(e, hw, detail); }
-            finally { Thread.CurrentThread.CurrentCulture = prev; }
+            try { pcCulture = prev; Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture; return BuildReportCore(e, hw, detail); }
+            finally { Thread.CurrentThread.CurrentCulture = prev; pcCulture = null; }
         }
 
         private static string BuildReportCore(Engine e, HwInfo hw, bool detail)
@@ -719,10 +724,10 @@ namespace BeastTuner
             for (int i = 0; i < json.Length; i++)
             {
                 char c = json[i];
-                // Only a quote not preceded by a backslash toggles string mode, so escaped quotes
-                // inside values don't end the string.
-                if (c == '"' && (i == 0 || json[i - 1] != '\\')) inString = !inString;
-                if (inString) { sb.Append(c); continue; }
+                // Inside a string a backslash is copied with the character it escapes, so an escaped
+                // quote doesn't end the string and a quote after an escaped backslash does.
+                if (c == '"') inString = !inString;
+                if (inString) { sb.Append(c); if (c == '\\' && i + 1 < json.Length) sb.Append(json[++i]); continue; }
                 // For example, {"a":[1,2]} becomes "{", then "a": "[", then 1, and 2 on their own
                 // lines, each closing bracket on a new line. Depth sets 2 spaces per level.
                 if (c == '{' || c == '[') sb.Append(c).Append("\r\n").Append(new string(' ', ++depth * 2));

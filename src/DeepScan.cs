@@ -198,7 +198,8 @@ namespace BeastTuner
                 {
                     string text = Tail(f, 400);
                     HarvestHeadsets(text, headsetNames);
-                    addText(z, "vr/virtual-desktop/" + Path.GetFileName(f), Sanitize(text));
+                    // Numbered, as files of one name can come from different folders.
+                    addText(z, "vr/virtual-desktop/" + (added + 1) + "-" + Path.GetFileName(f), Sanitize(text));
                     added++;
                 }
             sb.AppendLine("  settings / log files included: " + (added > 0 ? added + " (vr/virtual-desktop/)" : "none found - ask for a screenshot of the Virtual Desktop Streamer app and the headset's Settings > Streaming tab"));

@@ -272,8 +272,9 @@ namespace BeastTuner
                     var sw = Stopwatch.StartNew();
                     while (!PresentMonTool.Ready && sw.Elapsed.TotalSeconds < 120) { Thread.Sleep(250); Application.DoEvents();
                         // It stops waiting early when the downloader logs "could not" or "did not
-                        // match", the wording of its failure messages.
-                        if (capLog.Any(l => l.Contains("could not") || l.Contains("did not match"))) break; }
+                        // match", the wording of its failure messages; read under the lock the
+                        // downloader's thread writes under.
+                        lock (capLog) { if (capLog.Any(l => l.Contains("could not") || l.Contains("did not match"))) break; } }
                 }
                 lock (capLog) { foreach (var l in capLog) Info(l); }
                 Check(PresentMonTool.Ready, "PresentMon downloaded and matches Intel's official release (SHA-256) -> " + PresentMonTool.ExePath);

@@ -215,7 +215,7 @@ public static class Installer {
                 var pi = new ProcessStartInfo(tmp, "-install -silent"); pi.UseShellExecute = true;
                 // Waits up to 120000 ms (2 minutes); on timeout it moves on and reports according
                 // to whether the service key exists yet.
-                var p = Process.Start(pi); p.WaitForExit(120000);
+                using (var p = Process.Start(pi)) p.WaitForExit(120000);
                 step(PawnIoInstalled() ? "PawnIO driver installed." : "PawnIO setup finished (a restart may be needed).");
             } catch (Exception ex) { step("PawnIO could not be installed (" + ex.Message + "). Motherboard fans / AMD CPU temperatures stay off - you can install it later from pawnio.eu."); System.Threading.Thread.Sleep(2500); }
         }

@@ -25,7 +25,8 @@ namespace BeastTuner
 
     public static string ConfigPath { get { return Path.Combine(Dir, "profiles.json"); } }
     public static string StatePath { get { return Path.Combine(Dir, "state.json"); } }
-    public static string LogDir { get { var d = Path.Combine(Dir, "logs"); Directory.CreateDirectory(d); return d; } }
+    // In a folder that can't be written the path is still given; writing into it fails where it is tried.
+    public static string LogDir { get { var d = Path.Combine(Dir, "logs"); try { Directory.CreateDirectory(d); } catch { } return d; } }
 
     static JavaScriptSerializer Serializer()
     {
@@ -38,12 +39,12 @@ namespace BeastTuner
     {
       error = null;
       // A missing file is a fresh install: defaults are written at once so later loads take the
-      // normal path.
+      // normal path. In a folder that can't be written, the app runs on the defaults unsaved.
       if (!File.Exists(ConfigPath))
       {
         FirstRun = true;
         var fresh = AppConfig.Defaults();
-        SaveConfig(fresh);
+        Persist(fresh);
         return fresh;
       }
       AppConfig cfg = null;

@@ -54,6 +54,7 @@ namespace BeastTuner
 
         private const int TRUST_E_NOSIGNATURE = unchecked((int)0x800B0100);
         private const int CERT_E_TAMPERED = unchecked((int)0x80096010);
+        private const int CERT_E_UNTRUSTEDROOT = unchecked((int)0x800B0109);
         private const String Signer = "Pat Sampleton";
 
         // "modified" = the sig no longer matches this file, is missing, or is someone else's
@@ -111,7 +112,9 @@ namespace BeastTuner
             finally
             {
                 // Freed in finally, so an exception between the allocations leaks nothing; pData
-                // is freed only once it has been allocated.
+                // is freed only once it has been allocated, and is allocated only after the file
+                // info (with the path string it marshals) was written to pFile.
+                if (pData != IntPtr.Zero) Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
                 Marshal.FreeHGlobal(pFile);
                 if (pData != IntPtr.Zero) Marshal.FreeHGlobal(pData);
             }
@@ -156,9 +159,11 @@ namespace BeastTuner
             }
 
             if (rc == 0) { Status = "signed"; Detail = ""; return true; }
-            // A nonzero code with a matching signer still reads as "signed"; with no readable
-            // signer it is "unknown".
-            Status = signer.Length == 0 ? "unknown" : "signed";  // e.g. trust check refused, sig not cached
+            // A certificate that chains to no trusted root is a self-made one, whatever name it
+            // carries: the signature is not ours.
+            if (rc == CERT_E_UNTRUSTEDROOT) { Status = "modified"; Detail = "signature not trusted"; return false; }
+            // Any other nonzero code is not a good signature, whoever the signer, so it reads as "unknown".
+            Status = "unknown";  // e.g. trust check refused, sig not cached
             Detail = "WinVerifyTrust 0x" + rc.ToString("X8");
             return true;
         }

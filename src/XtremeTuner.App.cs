@@ -78,8 +78,8 @@ namespace BeastTuner
                 // A single title with no name or no exe rejects the whole file rather than being
                 // dropped on its own.
                 if (f == null || f.titles == null || f.titles.Count == 0 || f.titles.Any(IsBadTitle)) { msg = "not a valid database"; return false; }
-                // This compares against the loaded list's version. Load always reads the embedded
-                // list, so a newer download has to beat the version built into the program.
+                // This compares against the loaded list's version: the embedded list's, or an earlier
+                // download's where that is newer, so a download has to beat both.
                 if (f.version <= Version) { msg = "not newer"; return false; }
                 // Write through a temp name and swap.
                 var dest = LocalFile;
@@ -129,8 +129,8 @@ namespace BeastTuner
             using (var rd = new StreamReader(gz)) { return rd.ReadToEnd(); }
         }
 
-        // The database ships INSIDE the EXE. Nothing falls back to a file on disk: an old copy would otherwise
-        // sit around forever and the scan would look at it instead of at the embedded list.
+        // The database ships INSIDE the EXE. Only a download that Install kept and that is newer than it is read from
+        // disk: an old copy would otherwise sit around forever and the scan would look at it instead of at the embedded list.
         private static DbFile Load()
         {
             lock (LoadLock)
@@ -142,10 +142,15 @@ namespace BeastTuner
                 def = new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024 }.Deserialize<DbFile>(ReadEmbedded());
             }
             catch { }
+            DbFile local = null;
+            try { if (File.Exists(LocalFile)) local = new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024 }.Deserialize<DbFile>(File.ReadAllText(LocalFile)); }
+            catch { }
+            bool newer = local != null && local.version > (def != null ? def.version : 0);
+            if (newer) def = local;
             // The old on-disk copies, including whichever name was downloaded before. Remove them so an
-            // old one cannot win later by accident.
+            // old one cannot win later by accident; a newer download is kept.
             foreach (var name in new[] { "gamedb.json", "gamedb.json.new" })
-                try { var p = Path.Combine(Store.Dir, name); if (File.Exists(p)) File.Delete(p); } catch { }
+                try { var p = Path.Combine(Store.Dir, name); if (File.Exists(p) && !(newer && p == LocalFile)) File.Delete(p); } catch { }
             loaded = def;
             // After this, loaded and loaded.titles are never null, which Find depends on.
             if (loaded == null) loaded = new DbFile { titles = new List<DbTitle>() };

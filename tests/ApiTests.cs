@@ -140,6 +140,33 @@ public class ApiTests : IClassFixture<ApiService>
     }
 
     [Fact]
+    public void AnInstalledNewerGameListIsTheOneLoaded()
+    {
+        string old = Store.Dir, dir = Path.Combine(Path.GetTempPath(), "everyrig-gamedb-" + Guid.NewGuid().ToString("N"));
+        FieldInfo loaded = typeof(GameDb).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static);
+        bool changed = GameDb.Changed;
+        Directory.CreateDirectory(dir);
+        Store.Dir = dir;
+        try
+        {
+            string msg;
+            byte[] data = Encoding.UTF8.GetBytes("{\"version\":" + (GameDb.Version + 1) + ",\"date\":\"2026-12-01\",\"titles\":[{\"name\":\"i26 Game\",\"exes\":[\"i26game.exe\"]}]}");
+            Assert.True(GameDb.Install(data, null, out msg), msg);
+            DbTitle t = GameDb.Find(new[] { "i26game.exe" });
+            Assert.NotNull(t);
+            Assert.Equal("i26 Game", t.name);
+            Assert.True(File.Exists(GameDb.LocalFile));
+        }
+        finally
+        {
+            Store.Dir = old;
+            loaded.SetValue(null, null);
+            GameDb.Changed = changed;
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void BaseTuneStoresTheTuneTheServiceReturns()
     {
         var eng = new Engine { Cfg = new AppConfig { Profiles = new List<Profile>() } };

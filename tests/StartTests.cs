@@ -40,4 +40,28 @@ public class StartTests
             Directory.Delete(dir, true);
         }
     }
+
+    // The first start in a folder the program can't write in (/sys takes no new files, whoever asks) runs on the defaults.
+    [Fact]
+    public void AFirstStartInAReadOnlyFolderRunsOnTheDefaults()
+    {
+        string oldDir = Store.Dir;
+        bool firstRun = Store.FirstRun;
+        Store.Dir = "/sys";
+        try
+        {
+            string err;
+            AppConfig cfg = Store.LoadConfig(out err);
+            Assert.Null(err);
+            Assert.Equal("Desktop", cfg.Profiles[0].Name);
+            Assert.False(File.Exists(Store.ConfigPath));
+            // the engine opens its event log there next
+            Assert.Equal(Path.Combine("/sys", "logs"), Store.LogDir);
+        }
+        finally
+        {
+            Store.Dir = oldDir;
+            Store.FirstRun = firstRun;
+        }
+    }
 }
