@@ -89,7 +89,7 @@ namespace BeastTuner {
                 int rc = Nvml.Init();
                 if (rc != 0) { LastError = "nvmlInit: " + Err(rc); return false; }
                 rc = Nvml.DeviceGetHandleByIndex(0, out H);
-                if (rc != 0) { LastError = "GetHandle: " + Err(rc); return false; }
+                if (rc != 0) { LastError = "GetHandle: " + Err(rc); Nvml.Shutdown(); return false; }
 
                 // static info
                 StringBuilder nm = new StringBuilder(96);
@@ -137,12 +137,12 @@ namespace BeastTuner {
                 // succeeding.
                 Ok = true; return true;
             } catch (DllNotFoundException) { LastError = "nvml.dll not found (NVIDIA driver missing?)"; return false; }
-            catch (Exception e) { LastError = e.Message; return false; }
+            catch (Exception e) { LastError = e.Message; try { if (H != IntPtr.Zero) Nvml.Shutdown(); } catch (Exception) {} return false; }
         }
 
         /// <summary>
-        /// Shutdown is skipped when Init never completed, so no NVML shutdown follows a failed
-        /// start.
+        /// Shutdown is skipped when Init never completed: a failed start has already shut NVML
+        /// down again itself once its init had succeeded.
         /// </summary>
         public override void Shutdown() { try { if (Ok) Nvml.Shutdown(); } catch (Exception) {} }
 

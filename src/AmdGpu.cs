@@ -311,8 +311,9 @@ namespace BeastTuner
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT Name, DriverVersion FROM Win32_VideoController"))
+                using (var found = searcher.Get())
                 {
-                    foreach (ManagementObject mo in searcher.Get())
+                    foreach (ManagementObject mo in found)
                     {
                         // Returns the driver version of the first video controller whose name
                         // contains "Radeon". Returns "?" when none matches or WMI throws.
@@ -352,9 +353,11 @@ namespace BeastTuner
         {
             lock (_lock)
             {
+                V(_gpu); V(_tuningSvc); V(_perfProfiling); V(_manualTuning); V(_vramTuning); V(_powerTuning); V(_fanTuning); V(_gameSettingsSvc);
                 try { if (_term != null) _term(); } catch { }
                 _sys = _gpu = _tuningSvc = _perfProfiling = _manualTuning = _vramTuning = _powerTuning = _fanTuning = _gameSettingsSvc = IntPtr.Zero;
                 Ok = false;
+                _sampleFails = 0;
             }
         }
         public override bool TakeReconnected() { bool r = _reconnected; _reconnected = false; return r; }
@@ -365,21 +368,23 @@ namespace BeastTuner
         /// </summary>
         public override GpuSample Sample()
         {
-            if (Ok && _sampleFails >= 5)
+            if (_sampleFails >= 5)
             {
                 TimeSpan since = DateTime.UtcNow - _lastReinit;
                 if (since.TotalSeconds > 60)
                 {
-                    // The timestamp and the failure counter are reset before the restart attempt,
-                    // so a failed Init still waits another 60 seconds before the next try.
-                    _lastReinit = DateTime.UtcNow; _sampleFails = 0;
+                    // The timestamp is reset before the restart attempt, so a failed Init waits
+                    // another 60 seconds before the next try. The failure counter is cleared only
+                    // by a successful Init, so the tries go on while Ok is false.
+                    _lastReinit = DateTime.UtcNow;
                     lock (_lock)
                     {
+                        V(_gpu); V(_tuningSvc); V(_perfProfiling); V(_manualTuning); V(_vramTuning); V(_powerTuning); V(_fanTuning); V(_gameSettingsSvc);
                         try { if (_term != null) _term(); } catch { }
                         _sys = _gpu = _tuningSvc = _perfProfiling = _manualTuning = _vramTuning = _powerTuning = _fanTuning = _gameSettingsSvc = IntPtr.Zero;
                         Ok = false;
                     }
-                    try { if (Init()) _reconnected = true; } catch { }
+                    try { if (Init()) { _reconnected = true; _sampleFails = 0; } } catch { }
                 }
             }
             var s = new GpuSample();

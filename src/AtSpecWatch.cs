@@ -27,15 +27,15 @@ namespace BeastTuner
             {
                 // A drop is flagged only when the old snapshot ran within 90% of its rating and
                 // the new one runs below 90%, e.g. rated 6000: 5800 then 4800 warns, 4800 then
-                // 4800 stays silent.
+                // 4800 stays silent. A Resizable BAR loss is added to it, as both can go at once.
                 bool x3dWasRated = old.RamRated > 0 && old.RamRun >= old.RamRated * 0.9;
                 bool x3dNow      = now.RamRated > 0 && now.RamRun < now.RamRated * 0.9;
                 if (x3dWasRated && x3dNow)
                     warn = "Your RAM is now running at " + now.RamRun + " MHz but was at " + old.RamRun +
                            " MHz. A BIOS update or reset may have switched XMP / EXPO off - turn it back " +
                            "on in the BIOS to get your speed back.";
-                else if (old.ReBar == 1 && now.ReBar == 2)
-                    warn = "Resizable BAR was on but is now off - a BIOS update or reset may have turned " +
+                if (old.ReBar == 1 && now.ReBar == 2)
+                    warn = (warn != null ? warn + " " : "") + "Resizable BAR was on but is now off - a BIOS update or reset may have turned " +
                            "it (or 'Above 4G Decoding') off. Switch it back on in the BIOS.";
             }
 
@@ -55,7 +55,8 @@ namespace BeastTuner
                 // NOTE: the running clock may be reported at half the rated figure (DDR5 in MHz
                 // rather than MT/s), so it is normalised below before comparing.
                 using (var mos = new ManagementObjectSearcher("SELECT Speed, ConfiguredClockSpeed FROM Win32_PhysicalMemory"))
-                    foreach (ManagementObject mo in mos.Get())
+                using (var found = mos.Get())
+                    foreach (ManagementObject mo in found)
                     {
                         int rated = I(mo["Speed"]), run = I(mo["ConfiguredClockSpeed"]);
                         if (rated > s.RamRated) s.RamRated = rated;

@@ -144,7 +144,8 @@ namespace BeastTuner
                     Marshal.WriteInt32(prof, 0, 69652); // NVDRS_PROFILE_VER_V1
                     WriteStr(prof, 4, "TellaVan™ - " + gameName, 2048);
                     Marshal.WriteInt32(prof, 4100, 1);
-                    if (Fn<NvCreateProfile>(0xCC176068)(s, prof, out app) != 0 || app == IntPtr.Zero) return IntPtr.Zero;
+                    // A game's later exes find the profile its first exe made under the same name.
+                    if (Fn<NvCreateProfile>(0xCC176068)(s, prof, out app) != 0 && Fn<NvFindProfile>(0x7E4A9A0B)(s, IntPtr.Add(prof, 4), out app) != 0 || app == IntPtr.Zero) return IntPtr.Zero;
                 }
                 finally { Marshal.FreeHGlobal(prof); }
 
@@ -178,6 +179,7 @@ namespace BeastTuner
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvSetSetting(IntPtr s, IntPtr app, IntPtr st);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvDeleteSetting(IntPtr s, IntPtr app, uint id);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvCreateProfile(IntPtr s, IntPtr profInfo, out IntPtr app);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvFindProfile(IntPtr s, IntPtr profileName, out IntPtr app);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvCreateApp(IntPtr s, IntPtr app, IntPtr exeInfo);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvDeleteProfile(IntPtr s, IntPtr app);
     }

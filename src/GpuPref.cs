@@ -18,7 +18,8 @@ namespace BeastTuner
                 try
                 {
                     using (var s = new ManagementObjectSearcher("SELECT Name, AdapterCompatibility FROM Win32_VideoController"))
-                        foreach (ManagementObject o in s.Get())
+                    using (var found = s.Get())
+                        foreach (ManagementObject o in found)
                         {
                             string nm = (o["Name"] as string ?? "") + " " + (o["AdapterCompatibility"] as string ?? "");
                             if (Regex.IsMatch(nm, "virtual|remote|basic display|parsec|meta|oculus|idd", RegexOptions.IgnoreCase)) continue;
@@ -41,7 +42,8 @@ namespace BeastTuner
                 {
                     string cur = k.GetValue(exePath) as string;
                     if (cur != null && cur.Contains("GpuPreference=2;")) return false;
-                    k.SetValue(exePath, "GpuPreference=2;");
+                    // Only the GpuPreference entry is replaced; the program's other graphics settings in the value stay.
+                    k.SetValue(exePath, Regex.Replace(cur ?? "", @"GpuPreference=\d*;", "") + "GpuPreference=2;");
                     return true;
                 }
             }

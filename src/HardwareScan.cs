@@ -52,7 +52,7 @@ namespace BeastTuner
             var list = new List<ManagementObject>();
             // Any WMI failure, including a missing namespace or class, yields whatever was
             // collected so far, so callers see an empty list rather than an exception.
-            try { using (var s = scope != null ? new ManagementObjectSearcher(scope, cls) : new ManagementObjectSearcher(cls)) foreach (ManagementObject mo in s.Get()) list.Add(mo); } catch { }
+            try { using (var s = scope != null ? new ManagementObjectSearcher(scope, cls) : new ManagementObjectSearcher(cls)) using (var found = s.Get()) foreach (ManagementObject mo in found) list.Add(mo); } catch { }
             return list;
         }
         internal static string Prop(ManagementObject o, string k)
@@ -196,7 +196,7 @@ namespace BeastTuner
                 if (nm.Contains("virtual") || nm.Contains("vpn") || nm.Contains("bluetooth") || nm.Contains("tunnel") || nm.Contains("nordlynx") || nm.Contains("wireguard") || nm.Contains("openvpn") || nm.Contains("tap-windows") || nm.Contains("wintun") || nm.Contains("offload")) continue;
                 // A wired link replaces an earlier Wi-Fi pick even when slower, so the result
                 // prefers Ethernet; between two wired or two Wi-Fi links the faster one wins.
-                if (gbps > h.NetGbps || (!wifi && h.NetLink.StartsWith("Wi-Fi")))
+                if (gbps > h.NetGbps && !(wifi && h.NetLink.StartsWith("Ethernet")) || (!wifi && h.NetLink.StartsWith("Wi-Fi")))
                 {
                     h.NetGbps = gbps;
                     h.NetLink = (wifi ? "Wi-Fi " : "Ethernet ") + (gbps >= 1 ? gbps.ToString("0.#") + " Gbps" : (gbps * 1000).ToString("0") + " Mbps");
@@ -322,15 +322,16 @@ namespace BeastTuner
         public static void ParseCpu(HwInfo h)
         {
             string n = h.CpuName ?? "";
-            // Desktop Core i3/i5/i7/i9: '14700K', '13900KF' -> tier + generation.
+            // Core i3/i5/i7/i9: '14700K', '13900KF', laptop '1165G7' -> tier + generation.
             var m = Regex.Match(n, @"\b(i[3579])-(\d{4,5})([A-Z]*)", RegexOptions.IgnoreCase);
             if (m.Success)
             {
                 h.IntelTier = m.Groups[1].Value.ToLowerInvariant();
                 string num = m.Groups[2].Value;
-                // A five-digit model number takes its first two digits as the generation, e.g.
-                // 14700 gives 14; a four-digit one takes its first digit, e.g. 9900 gives 9.
-                h.IntelGen = num.Length == 5 ? int.Parse(num.Substring(0, 2)) : int.Parse(num.Substring(0, 1));
+                // A five-digit model number, or a four-digit one starting with 1 (10th to 13th gen
+                // laptops), takes its first two digits as the generation, e.g. 14700 gives 14 and
+                // 1165 gives 11; any other four-digit one takes its first digit, e.g. 9900 gives 9.
+                h.IntelGen = num.Length == 5 || num[0] == '1' ? int.Parse(num.Substring(0, 2)) : int.Parse(num.Substring(0, 1));
                 h.CpuUnlocked = m.Groups[3].Value.ToUpperInvariant().Contains("K");
             }
             // Core Ultra 5/7/9: 'Core Ultra 7 255H' -> tier 'u7'; 2xx models count as gen 15, others as gen 14.

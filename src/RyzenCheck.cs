@@ -442,7 +442,7 @@ namespace BeastTuner
             if (zen5 && pm.Length > 63)
             {
                 ppt = pm[2]; tdcLimited = pm[3];
-                tdcNow = pm[8]; edcLimited = pm[9];
+                edcLimited = pm[8]; tdcNow = pm[9];
                 thmLimited = pm[10]; thmNow = pm[11];
                 ppc = pm[63];
                 basis = "Ryzen 9000 table layout";

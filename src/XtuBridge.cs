@@ -207,8 +207,11 @@ namespace BeastTuner
                     // sanity guards - this is the overclocking go/no-go line
                     if (!Sane(c, raw, out why)) { notes.Add(c.Name + ": " + why); continue; }
                     // The checked value is snapped to the nearest supported step, so the stored
-                    // target can differ slightly from what was asked for.
-                    result[c.Id] = Snap(c, raw);
+                    // target can differ slightly from what was asked for; the step is checked
+                    // again, as it can lie past a limit the request stayed inside.
+                    decimal snapped = Snap(c, raw);
+                    if (!Sane(c, snapped, out why)) { notes.Add(c.Name + ": " + why); continue; }
+                    result[c.Id] = snapped;
                 }
             }
             return result;

@@ -1,3 +1,5 @@
+using System;
+using System.Reflection;
 using BeastTuner;
 using Xunit;
 
@@ -53,5 +55,28 @@ public class AmdTests
             Assert.Equal(before, after.GameSettingsText());
         }
         finally { g.ClearFrameCap(string.Empty); g.Shutdown(); after.Shutdown(); }
+    }
+
+    // After five failed reads the card is restarted; while the driver is still away (the stand-in refuses
+    // ADLXInitialize for EVERYRIG_STUB_GPU=nvidia) that restart fails, and the next one, 60 s on, brings it back.
+    [Fact]
+    public void SamplingComesBackAfterARestartThatFoundNoDriver()
+    {
+        var g = new AmdGpu();
+        Assert.True(g.Init(), g.LastError);
+        FieldInfo fails = typeof(AmdGpu).GetField("_sampleFails", BindingFlags.NonPublic | BindingFlags.Instance);
+        FieldInfo last = typeof(AmdGpu).GetField("_lastReinit", BindingFlags.NonPublic | BindingFlags.Instance);
+        string stub = Environment.GetEnvironmentVariable("EVERYRIG_STUB_GPU");
+        try
+        {
+            fails.SetValue(g, 5);
+            Environment.SetEnvironmentVariable("EVERYRIG_STUB_GPU", "nvidia");
+            Assert.False(g.Sample().Ok);
+            Environment.SetEnvironmentVariable("EVERYRIG_STUB_GPU", stub);
+            last.SetValue(g, DateTime.MinValue);
+            Assert.True(g.Sample().Ok, g.LastError);
+            Assert.True(g.TakeReconnected());
+        }
+        finally { Environment.SetEnvironmentVariable("EVERYRIG_STUB_GPU", stub); g.Shutdown(); }
     }
 }

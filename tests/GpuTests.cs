@@ -34,6 +34,16 @@ public class GpuTests
         Assert.Equal(-1, FrameCap.Get(exe + ".exe", out info));
     }
 
+    [Fact]
+    public void FrameCapIsSetForEveryExeOfAGame()
+    {
+        string exe = "capgame" + Guid.NewGuid().ToString("N").Substring(0, 8), info;
+        Assert.Contains("set to 90 fps", FrameCap.Set(new[] { exe, exe + "-dx12" }, 90, "Cap game " + exe));
+        Assert.Equal(90, FrameCap.Get(exe + ".exe", out info));
+        Assert.Equal(90, FrameCap.Get(exe + "-dx12.exe", out info));
+        Assert.Equal("deleted", FrameCap.DeleteProfileOf(exe + ".exe"));
+    }
+
     static Profile Game() { return new Profile { Name = "Stand-in game", Exes = { "standingame" }, Stage = "custom", CoreOffsetMHz = 150, MemOffsetMHz = 800, PowerLimitW = 210 }; }
 
     [Fact]

@@ -54,6 +54,15 @@ public class SetupTests
     }
 
     [Fact]
+    public void ALaptopCoreCpuIsReadAsItsOwnGeneration()
+    {
+        var hw = new HwInfo { CpuName = "11th Gen Intel(R) Core(TM) i7-1165G7 @ 2.80GHz", CpuVendor = "Intel", XtuInstalled = true };
+        HardwareScan.ParseCpu(hw);
+        Assert.Equal(11, hw.IntelGen);
+        Assert.True(hw.CpuTunable, hw.CpuTuningText);
+    }
+
+    [Fact]
     public void BuildTwiceOnTheLiveConfigAddsNoGameTwice()
     {
         AppConfig live = AppConfig.Defaults();

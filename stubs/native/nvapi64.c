@@ -140,6 +140,17 @@ static int DRS_CreateProfile(store_t *s, NVDRS_PROFILE *info, void **profileOut)
     return OK;
 }
 
+static int DRS_FindProfileByName(store_t *s, const uint16_t *profileName, void **profileOut)
+{
+    if (!s) return INVALID_HANDLE;
+    if (!profileName || !profileOut) return INVALID_ARGUMENT;
+    uint16_t name[NAME];
+    put(name, profileName, NAME);
+    for (profile_t *p = s->p; p < s->p + PROFILES; p++)
+        if (p->used && same(p->name, name)) { *profileOut = p; return OK; }
+    return PROFILE_NOT_FOUND;
+}
+
 static int DRS_DeleteProfile(store_t *s, void *h)
 {
     profile_t *p = profile(s, h);
@@ -222,6 +233,7 @@ void *nvapi_QueryInterface(uint32_t id)
     case 0xFCBC7E14: return DRS_SaveSettings;
     case 0xEEE566B2: return DRS_FindApplicationByName;
     case 0xCC176068: return DRS_CreateProfile;
+    case 0x7E4A9A0B: return DRS_FindProfileByName;
     case 0x17093206: return DRS_DeleteProfile;
     case 0x4347A9DE: return DRS_CreateApplication;
     case 0x73BF8338: return DRS_GetSetting;
