@@ -286,10 +286,9 @@ public class VStack : Panel {
     public void AddLead(int height, int gapBefore, Control lead, Control fill) {
         AddRow(height, gapBefore, natural: false, cells: new Control[] { lead, fill });
         rows[rows.Count - 1].lead = true;
-        Label l = lead as Label;
-        // AutoSize is re-enabled after AddRow turned it off, so PreferredSize reflects the label
-        // text in the lead-width calculation.
-        if (l != null) l.AutoSize = true;
+        // AutoSize stays off as AddRow left it, so the width set in layout holds and a long text
+        // ends in an ellipsis; a new text lays the row out again at its PreferredSize.
+        lead.TextChanged += delegate { PerformLayout(); };
     }
     /// <summary>The cell keeps its own preferred width (capped at the row
     /// width) instead of splitting the row.</summary>

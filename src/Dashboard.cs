@@ -501,7 +501,7 @@ namespace BeastTuner
             eng.Sampled += OnSample;
             eng.Logged += AppendLogLine;
             eng.ProfileChanged += OnProfileChanged;
-            License.Changed += delegate
+            Action licenseChanged = delegate
             {
                 try
                 {
@@ -514,6 +514,7 @@ namespace BeastTuner
                 }
                 catch { }
             };
+            License.Changed += licenseChanged;
             // Closing the window only hides it; the app keeps running in the tray.
             FormClosing += delegate(object s, FormClosingEventArgs ev)
             {
@@ -530,6 +531,7 @@ namespace BeastTuner
                 eng.Logged -= AppendLogLine;
                 eng.ProfileChanged -= OnProfileChanged;
                 Updater.Found -= OnUpdateFound;
+                License.Changed -= licenseChanged;
                 if (overlay != null) { overlay.Close(); overlay.Dispose(); overlay = null; }
             };
             lock (eng.LogLines) logBox.Lines = eng.LogLines.ToArray();

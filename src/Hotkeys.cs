@@ -25,7 +25,8 @@ namespace BeastTuner
         public string Add(string combo, string what, Action act)
         {
             // MOD_NOREPEAT stops held-down keys from firing the action again and again. Modifier
-            // bits are Alt 1, Ctrl 2, Shift 4 and Win 8.
+            // bits are Alt 1, Ctrl 2, Shift 4 and Win 8. A lone digit is its key (D0 to D9), which
+            // Enum.Parse would read as a key code.
             uint mods = MOD_NOREPEAT; Keys key = Keys.None;
             foreach (string w in (combo ?? "").Split('+'))
             {
@@ -34,7 +35,7 @@ namespace BeastTuner
                 else if (p == "alt") mods |= 1;
                 else if (p == "shift") mods |= 4;
                 else if (p == "win") mods |= 8;
-                else if (p.Length > 0) { try { key = (Keys)Enum.Parse(typeof(Keys), w.Trim(), true); } catch { return "unknown key '" + w.Trim() + "' in " + combo; } }
+                else if (p.Length > 0) { try { key = (Keys)Enum.Parse(typeof(Keys), p.Length == 1 && char.IsDigit(p[0]) ? "D" + p : w.Trim(), true); } catch { return "unknown key '" + w.Trim() + "' in " + combo; } }
             }
             if (key == Keys.None) return "no key in '" + combo + "'";
             // The id is used up even if registration fails, so each id is only ever tried once.

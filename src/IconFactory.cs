@@ -163,14 +163,17 @@ namespace BeastTuner
                     segoe = FontFamily.GenericSansSerif;
                 }
                 // The text is laid out at a large em size of 100 and scaled down afterwards, so
-                // its measured bounds hold the exact glyph outline, not the font's line box.
-                path.AddString(
-                    text,
-                    segoe,
-                    (int)FontStyle.Bold,
-                    100f,
-                    new PointF(0, 0),
-                    StringFormat.GenericDefault);
+                // its measured bounds hold the exact glyph outline, not the font's line box. The
+                // family and the format (a new one each time) are released once the outline is made.
+                using (segoe)
+                using (StringFormat format = StringFormat.GenericDefault)
+                    path.AddString(
+                        text,
+                        segoe,
+                        (int)FontStyle.Bold,
+                        100f,
+                        new PointF(0, 0),
+                        format);
                 RectangleF bounds = path.GetBounds();
                 // A zero-sized outline would divide by zero in the scale factors, so nothing is
                 // drawn.
@@ -272,9 +275,27 @@ namespace BeastTuner
                     g.DrawString(letter, font, brush, (32f - measured.Width) / 2f + 1f, (32f - measured.Height) / 2f);
                 }
             }
-            // The bitmap and the GetHicon handle are never released here, and the returned icon
-            // does not own the handle.
-            return Icon.FromHandle(bitmap.GetHicon());
+            // As for the reading icons, the icon is cloned into one that owns its copy, and the
+            // GetHicon handle and the bitmap are released here.
+            IntPtr hIcon = bitmap.GetHicon();
+            try
+            {
+                using (Icon icon = Icon.FromHandle(hIcon))
+                {
+                    return (Icon)icon.Clone();
+                }
+            }
+            finally
+            {
+                try
+                {
+                    DestroyIcon(hIcon);
+                }
+                catch
+                {
+                }
+                bitmap.Dispose();
+            }
         }
 
         public static Button CreateButton(string text)

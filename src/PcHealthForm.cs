@@ -64,6 +64,8 @@ namespace BeastTuner
         private void Run()
         {
             heading.Text = "Checking this PC (a few seconds)...";
+            // Clearing alone does not dispose the old rows: each is disposed, a label with its font.
+            foreach (Control old in list.Controls.Cast<Control>().ToArray()) { if (old is Label) old.Font.Dispose(); old.Dispose(); }
             list.Controls.Clear();
             var th = new System.Threading.Thread(() =>
             {
@@ -79,6 +81,7 @@ namespace BeastTuner
         {
             float s = A.Ui.DpiScale(this);
             list.SuspendLayout();
+            foreach (Control old in list.Controls.Cast<Control>().ToArray()) { if (old is Label) old.Font.Dispose(); old.Dispose(); }
             list.Controls.Clear();
             int y = (int)(6 * s);
             int innerW = list.ClientSize.Width - (int)(40 * s);

@@ -36,9 +36,9 @@ namespace BeastTuner
             {
                 Label l = new Label { Text = label, AutoSize = false, ForeColor = IconFactory.MutedText };
                 l.SetBounds(x, y, w, scaled(24)); Controls.Add(l); y += scaled(26);
-                // Boxes taller than 34 pixels become multi-line with a vertical scrollbar; the
-                // 30-pixel email box stays a single line.
-                TextBox t = new TextBox { Multiline = h > 34, ScrollBars = h > 34 ? ScrollBars.Vertical : ScrollBars.None, BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.FixedSingle };
+                // Boxes taller than 34 pixels (scaled) become multi-line with a vertical scrollbar;
+                // the 30-pixel email box stays a single line.
+                TextBox t = new TextBox { Multiline = h > scaled(34), ScrollBars = h > scaled(34) ? ScrollBars.Vertical : ScrollBars.None, BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.FixedSingle };
                 t.SetBounds(x, y, w, h); Controls.Add(t); y += h + scaled(12);
                 return t;
             };

@@ -49,12 +49,14 @@ namespace BeastTuner
             _list.Columns.Add("1% low", 90);
             _list.SelectedIndexChanged += delegate { ShowSelectedReport(); };
             Controls.Add(_list);
+            _list.BringToFront();
 
             _compareButton.Text = "Compare selected sessions";
             _compareButton.Dock = DockStyle.Top;
             _compareButton.Height = 38;
             _compareButton.Click += delegate { CompareSelected(); };
             Controls.Add(_compareButton);
+            _compareButton.BringToFront();
 
             _report.Dock = DockStyle.Fill;
             _report.Multiline = true;
@@ -65,7 +67,9 @@ namespace BeastTuner
             _report.BorderStyle = BorderStyle.FixedSingle;
             _report.Font = new Font("Consolas", 10f);
             Controls.Add(_report);
-            _report.BringToFront();   // docked last, so it fills what the top rows leave instead of lying under them
+            // Docking takes the front control last, so each row is brought to the front as it is added: the top rows
+            // stack in the order added and the report box fills what they leave instead of lying under them.
+            _report.BringToFront();
 
             LoadSessions();
         }
@@ -161,7 +165,7 @@ namespace BeastTuner
             AppendDelta(sb, "Average FPS", before.AvgFps, after.AvgFps, "fps");
             AppendDelta(sb, "1% low", before.Low1Fps, after.Low1Fps, "fps");
             AppendDelta(sb, "0.1% low", before.Low01Fps, after.Low01Fps, "fps");
-            AppendDelta(sb, "Stutter spikes / minute", before.SpikesPerMinute, after.SpikesPerMinute, "");
+            AppendDelta(sb, "Stutter spikes / minute", before.SpikesPerMinute, after.SpikesPerMinute, "", true);
             AppendDelta(sb, "GPU maximum temperature", before.GpuMaxTemp, after.GpuMaxTemp, "°C");
 
             sb.AppendLine();
@@ -205,9 +209,11 @@ namespace BeastTuner
             return before <= 0 ? 0 : ((after - before) * 100d) / before;
         }
 
-        private static void AppendDelta(StringBuilder sb, string name, double before, double after, string unit)
+        // A value below 0 was not in the report; 0 counts only where zeroIsValue (no stutter
+        // spikes), elsewhere it means nothing was measured.
+        private static void AppendDelta(StringBuilder sb, string name, double before, double after, string unit, bool zeroIsValue = false)
         {
-            if (before <= 0 || after <= 0)
+            if (before < 0 || after < 0 || !zeroIsValue && (before == 0 || after == 0))
             {
                 sb.AppendLine(name + ": not available in both reports");
                 return;

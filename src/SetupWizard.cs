@@ -265,6 +265,9 @@ namespace BeastTuner
             // Layout is held off while the rows are rebuilt, so the panel does not lay itself out
             // again for every label added.
             hwPanel.SuspendLayout();                                     // no per-row resize while we rebuild the list
+            // Clearing alone does not dispose the old row labels, so each is disposed here with its
+            // own font.
+            foreach (Control old in hwPanel.Controls.Cast<Control>().ToArray()) { if (old is Label) old.Font.Dispose(); old.Dispose(); }
             hwPanel.Controls.Clear();
             hwStatus.Text = (hw.Manual ? "Scan + your corrections. " : "Here is what EveryRig™ found. ") + "Green = it can tune it, amber = limited or worth a look. Wrong or missing? Enter / correct specs.";
             // The XTU link appears only for Intel CPUs of generation 10 to 14 that do not already

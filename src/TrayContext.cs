@@ -129,8 +129,10 @@ namespace BeastTuner {
                         ShowDashboard();
                         Timer selfTestTimer = new Timer();
                         selfTestTimer.Interval = 4000;
+                        // A locked start shows the trial window instead, and without a key no
+                        // dashboard opens to run the test on.
                         selfTestTimer.Tick += delegate { selfTestTimer.Stop(); selfTestTimer.Dispose();
-                            dashboard.RunSelfTest(false); };
+                            if (dashboard != null && !dashboard.IsDisposed) dashboard.RunSelfTest(false); };
                         selfTestTimer.Start();
                     } else if (!startHidden) {
                         ShowDashboard();

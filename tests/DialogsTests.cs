@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using BeastTuner;
 using Microsoft.Win32;
 using Xunit;
@@ -50,6 +51,25 @@ public class DialogsTests
             Assert.Contains("Average FPS: 100.0fps -> 106.0fps (+6.0fps)", cmp);
             Assert.Contains("1% low: 80.0fps -> 90.0fps (+10.0fps)", cmp);
             Assert.Contains("improved by at least 3%", cmp);
+        });
+    }
+
+    // Tune history from the top: the note, the list of sessions, the compare button, and the report box below them.
+    [Fact]
+    public void SessionHistoryStacksItsRowsInTheOrderAdded()
+    {
+        InTempStore(dir =>
+        {
+            using (SessionHistoryForm form = new SessionHistoryForm())
+            {
+                form.Show();
+                Application.DoEvents();
+                Func<string, Control> field = name => (Control)typeof(SessionHistoryForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                Control[] rows = { field("_scope"), field("_list"), field("_compareButton"), field("_report") };
+                Assert.Equal(0, rows[0].Top);
+                for (int i = 1; i < rows.Length; i++) Assert.Equal(rows[i - 1].Bottom, rows[i].Top);
+                form.Close();
+            }
         });
     }
 

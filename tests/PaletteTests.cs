@@ -19,4 +19,27 @@ public class PaletteTests
             form.Close();
         }
     }
+
+    // A lead row (the dashboard's mode badge beside the profile name): a label wider than half the row keeps to that
+    // half, and the fill cell beside it is not covered.
+    [Fact]
+    public void ALongLeadLabelKeepsToHalfTheRow()
+    {
+        using (var form = new Form { ClientSize = new Size(400, 200) })
+        {
+            var stack = new VStack { Dock = DockStyle.Fill };
+            form.Controls.Add(stack);
+            var lead = new Label { Text = "A mode badge with a text far wider than half of this row" };
+            var fill = new Label { Text = "Desktop" };
+            stack.AddLead(34, 0, lead, fill);
+            form.Show();
+            Application.DoEvents();
+            Assert.True(lead.Width <= stack.ClientSize.Width / 2, lead.Width + " of " + stack.ClientSize.Width);
+            Assert.True(lead.Right < fill.Left);
+            lead.Text = "DESKTOP";
+            Application.DoEvents();
+            Assert.Equal(lead.PreferredSize.Width, lead.Width);
+            form.Close();
+        }
+    }
 }
