@@ -264,7 +264,7 @@ namespace BeastTuner
                     p.CpuPreset = !ho && !string.IsNullOrEmpty(e.cpu) && cfg.FindCpu(e.cpu) != null ? e.cpu : string.Empty;
                 }
                 // A hands-off policy with a valid stage pin always wins for the VR stage too.
-                if (!p.VrAutoDoneFlag
+                if ((!p.VrAutoDoneFlag || ho)
                     && (p.VrStageAuto || string.IsNullOrEmpty(p.VrStage)))
                 {
                     string g = ho

@@ -189,15 +189,17 @@ namespace BeastTuner
             try
             {
                 using (var srch = new ManagementObjectSearcher("SELECT ProcessId, ParentProcessId, ExecutablePath, Name FROM Win32_Process"))
-                    foreach (ManagementObject mo in srch.Get())
-                    {
-                        int pid = Convert.ToInt32(mo["ProcessId"]);
-                        parents[pid] = Convert.ToInt32(mo["ParentProcessId"]);
-                        // ExecutablePath can be null for processes the caller may not inspect; the
-                        // 'as string' casts keep that null instead of throwing.
-                        exePaths[pid] = mo["ExecutablePath"] as string;
-                        names[pid] = mo["Name"] as string;
-                    }
+                using (ManagementObjectCollection all = srch.Get())
+                    foreach (ManagementObject mo in all)
+                        using (mo)
+                        {
+                            int pid = Convert.ToInt32(mo["ProcessId"]);
+                            parents[pid] = Convert.ToInt32(mo["ParentProcessId"]);
+                            // ExecutablePath can be null for processes the caller may not inspect; the
+                            // 'as string' casts keep that null instead of throwing.
+                            exePaths[pid] = mo["ExecutablePath"] as string;
+                            names[pid] = mo["Name"] as string;
+                        }
             }
             catch { }
             foreach (Process p in Process.GetProcesses())

@@ -90,7 +90,7 @@ namespace BeastTuner
                     // pauses and garbage don't skew the averages.
                     if (!float.TryParse(p[iCpu], NumberStyles.Float, inv, out ms) || ms <= 0f || ms > 5000f) continue;
                     float busy = -1f;
-                    if (iGpu >= 0 && iGpu < p.Length) float.TryParse(p[iGpu], NumberStyles.Float, inv, out busy);
+                    if (iGpu >= 0 && iGpu < p.Length && !float.TryParse(p[iGpu], NumberStyles.Float, inv, out busy)) busy = -1f;
                     long t = clock.ElapsedMilliseconds;
                     lock (mu)
                     {
@@ -169,9 +169,10 @@ namespace BeastTuner
             {
                 var stop = new ProcessStartInfo(PresentMonTool.ExePath, "--terminate_existing_session --session_name " + Session)
                 { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
-                var x = Process.Start(stop); if (x != null) x.WaitForExit(3000);
+                using (var x = Process.Start(stop)) if (x != null) x.WaitForExit(3000);
             }
             catch { }
+            if (proc != null) proc.Dispose();
         }
         private void Drain() { try { proc.StandardError.ReadToEnd(); } catch { } }
         private const string Session = "BeastTunerPM";

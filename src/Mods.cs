@@ -163,9 +163,15 @@ namespace BeastTuner
 				{
 					Mods.Add(scan, "OptiScaler (upscaler mod)", "upscaler", true);
 				}
-				if (System.IO.Directory.Exists(dir) && System.IO.Directory.GetFiles(dir, "dlssg_to_fsr3*.dll").Length > 0)
+				try
 				{
-					Mods.Add(scan, "DLSS-to-FSR3 frame generation mod", "upscaler", true);
+					if (System.IO.Directory.Exists(dir) && System.IO.Directory.GetFiles(dir, "dlssg_to_fsr3*.dll").Length > 0)
+					{
+						Mods.Add(scan, "DLSS-to-FSR3 frame generation mod", "upscaler", true);
+					}
+				}
+				catch
+				{
 				}
 				if (Mods.DirExists(dir, "OptiShadeData") || Mods.FileExists(dir, "nvngx_dlssnr.dll"))
 				{

@@ -129,15 +129,18 @@ namespace BeastTuner
             HashSet<string> names = new HashSet<string>(wanted.Select(SystemOps.Norm), StringComparer.OrdinalIgnoreCase);
             if (!notRunning)
               foreach (string nm in names)
-                foreach (Process q in Process.GetProcessesByName(nm))
+              {
+                Process[] all = Process.GetProcessesByName(nm);
+                foreach (Process q in all)
                 {
                     // The first process whose MainModule can be read wins; modules that can't be
                     // read, e.g. across bitness or rights, are skipped, and finally disposes each
-                    // process even on return.
+                    // process, and on return the rest of the list too.
                     try { exe = q.MainModule.FileName; return Path.GetDirectoryName(exe); }
                     catch { }
-                    finally { q.Dispose(); }
+                    finally { q.Dispose(); if (exe != null) foreach (Process r in all) r.Dispose(); }
                 }
+              }
             string folder = null;
             // Only an existing .exe counts here; URL or shell: launches give no folder.
             if (!string.IsNullOrEmpty(p.Launch) && File.Exists(p.Launch) && p.Launch.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))

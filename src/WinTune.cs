@@ -351,7 +351,7 @@ namespace BeastTuner
                 foreach (var x in cur)
                 {
                     string full = "\"" + x.T.HiveName + "\\" + x.T.Path + "\"";
-                    sb.AppendLine("echo " + x.T.Label.Replace("/", "-"));
+                    sb.AppendLine("echo " + x.T.Label.Replace("/", "-").Replace("&", "^&"));
                     if (x.T.Flag != null)
                         // VALUE-LEVEL restore: only the app's flag goes back to how it was - every
                         // other setting in this value survives untouched

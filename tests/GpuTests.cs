@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BeastTuner;
 using Xunit;
 
@@ -51,6 +52,24 @@ public class GpuTests
             Assert.Equal(0, e.Gpu.GetOffset(false));
             Assert.Equal(0, e.Gpu.GetOffset(true));
             Assert.Equal(e.Gpu.DefaultPowerW, e.Gpu.Sample().PowerLimitW);
+        }
+    }
+
+    [Fact]
+    public void AGameDetectedStraightAfterAnotherGetsASessionOfItsOwn()
+    {
+        using (var rig = new Rig())
+        {
+            Engine e = rig.Engine;
+            e.Testing = false;   // sessions are kept outside test mode only
+            e.Cfg.Settings.AutoFreeRam = false;
+            e.Cfg.Settings.MeasureFps = false;
+            e.Apply(Game(), false);
+            Profile next = Game();
+            next.Name = "Next stand-in game";
+            e.Apply(next, false);   // as detection does when the first game closes while this one runs
+            var session = (SessionStats)typeof(Engine).GetField("_session", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(e);
+            Assert.Equal("Next stand-in game", session.Game);
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using BeastTuner;
 using Xunit;
 
@@ -49,6 +50,32 @@ public class ModsTests : IDisposable
         Assert.Equal(new[] { "ReShade", "OptiScaler (upscaler mod)", "BepInEx mod loader" }, scan.Found.Select(m => m.Name).ToArray());
         Assert.Contains(scan.Warnings, w => w.StartsWith("Two graphics hooks at once (ReShade + OptiScaler"));
         Assert.Contains("ReShade", scan.Text());
+    }
+
+    [DllImport("libc")] static extern int chmod(string path, uint mode);
+    [DllImport("libc")] static extern uint geteuid();
+    [DllImport("libc")] static extern int seteuid(uint euid);
+
+    [Fact]
+    public void GameFolderThatCannotBeListedIsStillScanned()
+    {
+        Put("ReShade.ini", "[GENERAL]");
+        // Its files can be opened but the folder can't be listed; root lists any folder, so the scan runs as nobody.
+        Assert.Equal(0, chmod(game, Convert.ToUInt32("111", 8)));
+        bool root = geteuid() == 0;
+        ModScan scan;
+        try
+        {
+            if (root) Assert.Equal(0, seteuid(65534));
+            scan = Mods.Scan(p, true);
+        }
+        finally
+        {
+            if (root) seteuid(0);
+            chmod(game, Convert.ToUInt32("755", 8));
+        }
+        Assert.Equal(game, scan.Folder);
+        Assert.Equal("ReShade", scan.Found.Single().Name);
     }
 
     [Fact]
