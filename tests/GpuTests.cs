@@ -86,6 +86,9 @@ public class GpuTests
             Assert.Equal(150, e.Gpu.GetOffset(false));
             rig.Tick(35);   // 30 s for the fans, then 5 more hot seconds
             Assert.Equal(150 - e.Cfg.Settings.TempBackoffStepMHz, e.Gpu.GetOffset(false));
+            rig.Tick(10);   // the fans stay at 100% between the steps...
+            e.UserBackToDesktop();
+            Assert.NotEqual(100, e.Gpu.Sample().FanPct);   // ...and go back to the card with the game
         }
     }
 
