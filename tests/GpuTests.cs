@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BeastTuner;
 using Xunit;
 
@@ -65,6 +66,24 @@ public class GpuTests
     }
 
     [Fact]
+    public void AGameDetectedStraightAfterAnotherGetsASessionOfItsOwn()
+    {
+        using (var rig = new Rig())
+        {
+            Engine e = rig.Engine;
+            e.Testing = false;   // sessions are kept outside test mode only
+            e.Cfg.Settings.AutoFreeRam = false;
+            e.Cfg.Settings.MeasureFps = false;
+            e.Apply(Game(), false);
+            Profile next = Game();
+            next.Name = "Next stand-in game";
+            e.Apply(next, false);   // as detection does when the first game closes while this one runs
+            var session = (SessionStats)typeof(Engine).GetField("_session", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(e);
+            Assert.Equal("Next stand-in game", session.Game);
+        }
+    }
+
+    [Fact]
     public void HeatGuardRaisesTheFansFirstThenBacksTheCoreOff()
     {
         using (var rig = new Rig())
@@ -77,6 +96,9 @@ public class GpuTests
             Assert.Equal(150, e.Gpu.GetOffset(false));
             rig.Tick(35);   // 30 s for the fans, then 5 more hot seconds
             Assert.Equal(150 - e.Cfg.Settings.TempBackoffStepMHz, e.Gpu.GetOffset(false));
+            rig.Tick(10);   // the fans stay at 100% between the steps...
+            e.UserBackToDesktop();
+            Assert.NotEqual(100, e.Gpu.Sample().FanPct);   // ...and go back to the card with the game
         }
     }
 
