@@ -278,24 +278,8 @@ namespace BeastTuner
             // As for the reading icons, the icon is cloned into one that owns its copy, and the
             // GetHicon handle and the bitmap are released here.
             IntPtr hIcon = bitmap.GetHicon();
-            try
-            {
-                using (Icon icon = Icon.FromHandle(hIcon))
-                {
-                    return (Icon)icon.Clone();
-                }
-            }
-            finally
-            {
-                try
-                {
-                    DestroyIcon(hIcon);
-                }
-                catch
-                {
-                }
-                bitmap.Dispose();
-            }
+            try { using (Icon icon = Icon.FromHandle(hIcon)) return (Icon)icon.Clone(); }
+            finally { try { DestroyIcon(hIcon); } catch { } bitmap.Dispose(); }
         }
 
         public static Button CreateButton(string text)
