@@ -16,11 +16,11 @@ namespace BeastTuner
         {
             Text = "EveryRig™ - add-ons for " + p.Name;
             Icon = IconFactory.LoadAppIcon(0);
-            AutoScaleMode = AutoScaleMode.None; float f = A.Ui.DpiScale(this);
+            AutoScaleMode = AutoScaleMode.None; float f = Ui.DpiScale(this);
             ClientSize = new Size((int)(900 * f), (int)(520 * f));
             StartPosition = FormStartPosition.CenterParent; MinimizeBox = false; ShowInTaskbar = false;
             BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor; Font = new Font("Segoe UI", 10.5f);
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
 
             TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding((int)(14 * f)), ColumnCount = 5, RowCount = 4, BackColor = IconFactory.Background };
             root.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150 * f));
@@ -39,8 +39,8 @@ namespace BeastTuner
             root.Controls.Add(head, 0, 0); root.SetColumnSpan(head, 5);
 
             grid.Dock = DockStyle.Fill; grid.AllowUserToAddRows = false; grid.RowHeadersVisible = false; grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-            grid.BackgroundColor = A.Ui.InputBack; grid.GridColor = IconFactory.Surface; grid.BorderStyle = BorderStyle.None; grid.EnableHeadersVisualStyles = false;
-            grid.DefaultCellStyle.BackColor = A.Ui.InputBack; grid.DefaultCellStyle.ForeColor = IconFactory.TextColor;
+            grid.BackgroundColor = Ui.InputBack; grid.GridColor = IconFactory.Surface; grid.BorderStyle = BorderStyle.None; grid.EnableHeadersVisualStyles = false;
+            grid.DefaultCellStyle.BackColor = Ui.InputBack; grid.DefaultCellStyle.ForeColor = IconFactory.TextColor;
             grid.DefaultCellStyle.SelectionBackColor = IconFactory.Accent; grid.DefaultCellStyle.SelectionForeColor = IconFactory.Background;
             grid.ColumnHeadersDefaultCellStyle.BackColor = IconFactory.Surface; grid.ColumnHeadersDefaultCellStyle.ForeColor = IconFactory.TextColor;
             grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "On", Width = (int)(44 * f) });

@@ -12,7 +12,7 @@ namespace BeastTuner
         {
             Text = "EveryRig™ - lower clocks after a driver reset";
             Icon = IconFactory.LoadAppIcon(0);
-            AutoScaleMode = AutoScaleMode.None; float uh = A.Ui.DpiScale(this);
+            AutoScaleMode = AutoScaleMode.None; float uh = Ui.DpiScale(this);
             Func<int, int> px = delegate(int v) { return (int)(v * uh); };
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             ShowInTaskbar = false; StartPosition = FormStartPosition.CenterParent;

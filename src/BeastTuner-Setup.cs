@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using A;
 
 namespace BeastTuner {
 public class BigButton : System.Windows.Forms.Button, IButtonControl {

@@ -244,11 +244,11 @@ namespace BeastTuner
 
 		public RunningTasksForm(Engine engine, IEnumerable<string> already)
 		{
-			A.Ui.FitToScreen(this);
+			Ui.FitToScreen(this);
 			Text = "EveryRig™ - pick from running tasks";
 			Icon = IconFactory.LoadAppIcon(0);
 			AutoScaleMode = AutoScaleMode.None;
-			float s = A.Ui.DpiScale(this);
+			float s = Ui.DpiScale(this);
 			ClientSize = new Size((int)(900 * s), (int)(660 * s));
 			FormBorderStyle = FormBorderStyle.Sizable;
 			MinimizeBox = false;

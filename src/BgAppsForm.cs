@@ -16,12 +16,12 @@ namespace BeastTuner
 
         public BgAppsForm(Engine e)
         {
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             engine = e;
             Text = "EveryRig™ - background apps";
             Icon = IconFactory.LoadAppIcon(0);
             AutoScaleMode = AutoScaleMode.None; // fixed pixel layout; buttons are sized from the DPI factor
-            float f = A.Ui.DpiScale(this);
+            float f = Ui.DpiScale(this);
             ClientSize = new Size((int)(900*f), (int)(640*f));
             FormBorderStyle = FormBorderStyle.Sizable; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent;

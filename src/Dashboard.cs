@@ -116,7 +116,7 @@ namespace BeastTuner
             // Keep the controls column about a third of the form width, between 300 and 360 px (scaled).
             root.Layout += delegate
             {
-                float s = A.Ui.DpiScale(this);
+                float s = Ui.DpiScale(this);
                 // Column width is 34% of the root width, clamped to 300..360 scaled pixels; at
                 // 100% scale and a 1200 px wide root, 408 is clamped to 360.
                 float col = Math.Max(300 * s, Math.Min(360 * s, root.ClientSize.Width * 0.34F));
@@ -214,8 +214,8 @@ namespace BeastTuner
             };
 
             combo = new DarkCombo { Font = new Font("Segoe UI", 12F) };
-            combo.ItemHeight = (int)(28 * A.Ui.DpiScale(this));
-            combo.DropDownWidth = (int)(340 * A.Ui.DpiScale(this));
+            combo.ItemHeight = (int)(28 * Ui.DpiScale(this));
+            combo.DropDownWidth = (int)(340 * Ui.DpiScale(this));
 
             stageGrid = new ButtonGrid { Columns = 3, RowH = 34 };
 
@@ -292,7 +292,7 @@ namespace BeastTuner
             v.Add(38, 8, safeLine);
             v.Add(38, 4, safeResetBtn);
             v.Add(38, 6, updateBtn);
-            v.AddSplit((int)(combo.Height / A.Ui.DpiScale(this)) + 2, 10, combo, addonsBtn, 100);
+            v.AddSplit((int)(combo.Height / Ui.DpiScale(this)) + 2, 10, combo, addonsBtn, 100);
             v.SetFixed(combo);
             v.AddSplit(42, 6, launchBtn, apply, 100);
 
@@ -1706,7 +1706,7 @@ namespace BeastTuner
             else if (eng.IsGame)
             {
                 mode = eng.Active.IsApp ? "●  RUNNING" : (eng.VrMode(eng.Active) ? "●  PLAYING · VR" : "●  PLAYING");
-                fg = A.Ui.Accent;
+                fg = Ui.Accent;
                 bg = Color.FromArgb(58, 50, 18);
             }
             else

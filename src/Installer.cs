@@ -330,7 +330,7 @@ public class InstallerForm : Form {
     public InstallerForm() {
         Text = "Install EveryRig™"; Icon = IconFactory.LoadAppIcon(0);
         AutoScaleMode = AutoScaleMode.None;
-        float dpi = A.Ui.DpiScale(this);
+        float dpi = Ui.DpiScale(this);
         bool wasBeast = Installer.OldBeastExe != null;
         // Height is the base 440, or 500 with a copy notice, plus 60 for the Beast row and 144 for
         // the warning, all scaled; at dpi 1.0 with neither extra that gives 584 px.

@@ -11,10 +11,10 @@ namespace BeastTuner {
         private readonly TextBox keyBox;
 
         public LicenseForm(Engine e) {
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             Text = "EveryRig\u2122 - License";
             Icon = IconFactory.LoadAppIcon(0);
-            AutoScaleMode = AutoScaleMode.None; float uh = A.Ui.DpiScale(this);
+            AutoScaleMode = AutoScaleMode.None; float uh = Ui.DpiScale(this);
             Func<int, int> px = delegate(int v) { return (int)(v * uh); };
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent;
@@ -27,13 +27,13 @@ namespace BeastTuner {
             var codeLabel = new Label { AutoSize = false, ForeColor = IconFactory.MutedText, Text = "This PC's machine code - a license code is made for it:" };
             codeLabel.SetBounds(x, y, w, px(26)); Controls.Add(codeLabel);
             y += px(28);
-            var code = new TextBox { ReadOnly = true, Text = License.MachineCode, BackColor = A.Ui.InputBack, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.FixedSingle };
+            var code = new TextBox { ReadOnly = true, Text = License.MachineCode, BackColor = Ui.InputBack, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.FixedSingle };
             code.SetBounds(x, y, w, px(30)); Controls.Add(code);
             y += px(48);
             var keyLabel = new Label { AutoSize = false, ForeColor = IconFactory.MutedText, Text = "Your key (EVRG-XXXX-XXXX-XXXX-XXXX, or the key from your purchase email) or license code:" };
             keyLabel.SetBounds(x, y, w, px(48)); Controls.Add(keyLabel);
             y += px(50);
-            keyBox = new TextBox { BackColor = A.Ui.InputBack, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.FixedSingle };
+            keyBox = new TextBox { BackColor = Ui.InputBack, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.FixedSingle };
             keyBox.SetBounds(x, y, w, px(30)); Controls.Add(keyBox);
             y += px(40);
             answer = new Label { AutoSize = false };

@@ -16,7 +16,7 @@ namespace BeastTuner {
     // The trial is over: buy it, enter a key, or exit EveryRig.
     public class TrialEndedForm : Form {
         public TrialEndedForm(Engine e) {
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             // Closes with OK only while the form is alive and the licence is actually unlocked; a
             // purchase event that still leaves it locked keeps the dialog open.
             Action buyn = delegate { if (!IsDisposed && !License.Locked) { DialogResult = DialogResult.OK; Close(); } };
@@ -33,7 +33,7 @@ namespace BeastTuner {
             Icon = IconFactory.LoadAppIcon(0);
             // Layout is placed by hand in scaled pixels, so automatic scaling is turned off to
             // avoid scaling twice.
-            AutoScaleMode = AutoScaleMode.None; float uh = A.Ui.DpiScale(this);
+            AutoScaleMode = AutoScaleMode.None; float uh = Ui.DpiScale(this);
             Func<int, int> px = delegate(int v) { return (int)(v * uh); };
 
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
@@ -77,10 +77,10 @@ namespace BeastTuner {
     // A newer build is available: "Update now" closes this window and hands over to the installer.
     public class UpdateForm : Form {
         public UpdateForm(Engine e, Action installNow) {
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             Text = "EveryRig\u2122 update";
             Icon = IconFactory.LoadAppIcon(0);
-            AutoScaleMode = AutoScaleMode.None; float uh = A.Ui.DpiScale(this);
+            AutoScaleMode = AutoScaleMode.None; float uh = Ui.DpiScale(this);
             Func<int, int> px = delegate(int v) { return (int)(v * uh); };
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             ShowInTaskbar = true; StartPosition = FormStartPosition.CenterScreen; TopMost = true;

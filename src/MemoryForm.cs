@@ -21,11 +21,11 @@ namespace BeastTuner
             eng = e;
             Text = "EveryRig™ - VRAM, RAM and shader cache";
             Icon = IconFactory.LoadAppIcon(0);
-            AutoScaleMode = AutoScaleMode.None; float f = A.Ui.DpiScale(this);
+            AutoScaleMode = AutoScaleMode.None; float f = Ui.DpiScale(this);
             ClientSize = new Size((int)(780 * f), (int)(600 * f));
             StartPosition = FormStartPosition.CenterParent; MinimizeBox = false; ShowInTaskbar = false;
             BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor; Font = new Font("Segoe UI", 10.5f);
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
 
             TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding((int)(14 * f)), ColumnCount = 2, RowCount = 5, BackColor = IconFactory.Background };
             root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -42,7 +42,7 @@ namespace BeastTuner
             root.Controls.Add(head, 0, 0); root.SetColumnSpan(head, 2);
 
             list.Dock = DockStyle.Fill; list.View = View.Details; list.FullRowSelect = true; list.HeaderStyle = ColumnHeaderStyle.Nonclickable;
-            list.BackColor = A.Ui.InputBack; list.ForeColor = IconFactory.TextColor; list.BorderStyle = BorderStyle.None;
+            list.BackColor = Ui.InputBack; list.ForeColor = IconFactory.TextColor; list.BorderStyle = BorderStyle.None;
             list.Columns.Add("Program", (int)(360 * f)); list.Columns.Add("PID", (int)(90 * f)); list.Columns.Add("VRAM", (int)(140 * f));
             root.Controls.Add(list, 0, 1); root.SetColumnSpan(list, 2);
 

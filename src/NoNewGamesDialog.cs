@@ -35,7 +35,7 @@ public class GameRequestRow : FlowLayoutPanel {
     public GameRequestRow() {
         AutoSize = true; WrapContents = false; Margin = new Padding(0, 8, 0, 0);
         var hint = new Label { AutoSize = true, ForeColor = IconFactory.MutedText, Margin = new Padding(0, 7, 0, 0), Text = "A game missing? Its name:" };
-        var name = new TextBox { Width = 220, BackColor = A.Ui.InputBack, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(8, 4, 0, 0) };
+        var name = new TextBox { Width = 220, BackColor = Ui.InputBack, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(8, 4, 0, 0) };
         var send = IconFactory.CreateButton("Send");
         var result = new Label { AutoSize = true, ForeColor = IconFactory.MutedText, Margin = new Padding(8, 7, 0, 0) };
         send.Click += delegate {

@@ -15,12 +15,12 @@ namespace BeastTuner
 
         public PcHealthForm(Engine e)
         {
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             eng = e;
             Text = "TellaVan™ - PC check";
             this.Icon = IconFactory.LoadAppIcon(0);
             AutoScaleMode = AutoScaleMode.None;
-            var s = A.Ui.DpiScale(this);
+            var s = Ui.DpiScale(this);
             var wa = Screen.PrimaryScreen.WorkingArea;
             ClientSize = new Size(Math.Min((int)(900 * s), (int)(wa.Width * 0.92)), Math.Min((int)(760 * s), (int)(wa.Height * 0.90)));
             FormBorderStyle = FormBorderStyle.Sizable;
@@ -79,7 +79,7 @@ namespace BeastTuner
 
         private void ShowItems(List<HealthItem> items)
         {
-            float s = A.Ui.DpiScale(this);
+            float s = Ui.DpiScale(this);
             list.SuspendLayout();
             foreach (Control old in list.Controls.Cast<Control>().ToArray()) { if (old is Label) old.Font.Dispose(); old.Dispose(); }
             list.Controls.Clear();

@@ -260,11 +260,11 @@ namespace BeastTuner
     {
         public ReadmeForm(bool accept)
         {
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             Text = "EveryRig™ - Read me & terms";
             Icon = IconFactory.LoadAppIcon(0);
             AutoScaleMode = AutoScaleMode.None;
-            float scale = A.Ui.DpiScale(this);
+            float scale = Ui.DpiScale(this);
             var screen = Screen.PrimaryScreen.WorkingArea;
             // The window is capped at 92% by 90% of the primary working area so the buttons stay
             // on screen on small displays.

@@ -17,12 +17,12 @@ namespace BeastTuner
 
         public ReportForm(Engine e)
         {
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             engine = e;
             Text = "EveryRig™ - Report a problem";
             Icon = IconFactory.LoadAppIcon(0);
             AutoScaleMode = AutoScaleMode.None;
-            float scale = A.Ui.DpiScale(this);
+            float scale = Ui.DpiScale(this);
             Func<int, int> scaled = v => (int)(v * scale);
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent;

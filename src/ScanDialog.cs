@@ -8,7 +8,7 @@ public class ScanDialog : Form {
     private ListView _list;
     public List<FoundGame> Selected = new List<FoundGame>();
     public ScanDialog(List<FoundGame> found, int covered, AppConfig cfg, Action<string> log) {
-        A.Ui.FitToScreen(this); Text = "Games and programs found";
+        Ui.FitToScreen(this); Text = "Games and programs found";
         AutoScaleDimensions = new SizeF(96f, 96f); AutoScaleMode = AutoScaleMode.Dpi;
         ClientSize = new Size(860, 560);
         StartPosition = FormStartPosition.CenterParent; MinimizeBox = false;
@@ -29,9 +29,9 @@ public class ScanDialog : Form {
         root.Controls.Add(hint);
         _list = new ListView { Dock = DockStyle.Fill, View = View.Details, CheckBoxes = true, FullRowSelect = true, ShowGroups = true,
             BackColor = IconFactory.Surface, ForeColor = IconFactory.TextColor, BorderStyle = BorderStyle.None, HeaderStyle = ColumnHeaderStyle.Nonclickable };
-        // A.Ui.DpiScale supplies the DPI factor, so at 1.5 the Name column is 420 px wide instead of
+        // Ui.DpiScale supplies the DPI factor, so at 1.5 the Name column is 420 px wide instead of
         // 280.
-        float dpi = A.Ui.DpiScale(this);
+        float dpi = Ui.DpiScale(this);
         _list.Columns.Add("Name", (int)(280 * dpi));
         _list.Columns.Add("Starting tune", (int)(120 * dpi));
         _list.Columns.Add("Watches for", (int)(220 * dpi));

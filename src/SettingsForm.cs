@@ -35,7 +35,7 @@ public class SettingsForm : Form
 
     public SettingsForm(Engine e)
     {
-        A.Ui.FitToScreen(this, true);
+        Ui.FitToScreen(this, true);
         engine = e;
         var s = engine.Cfg.Settings;
         // The order here must match ShowHotkeys and SaveSettings, and it is the array handed to
@@ -175,7 +175,7 @@ public class SettingsForm : Form
                 it.Name == "Games use the fast GPU" ||
                 it.Name == "Quiet tune on battery")
                 it.Paid = Brand.Licensing;
-        float sc = A.Ui.DpiScale(this);
+        float sc = Ui.DpiScale(this);
         // S scales a 96-dpi pixel value and truncates it. At 150 %, S(31) gives 46.
         Func<int, int> S = v => (int)(v * sc);
 
@@ -365,7 +365,7 @@ public class SettingsForm : Form
 
     private void AddSeparator(int top)
     {
-        float fs = A.Ui.DpiScale(this);
+        float fs = Ui.DpiScale(this);
         // The separator width is the unscaled two-column width times the dpi scale, for example
         // 886 becomes 1329 at 150 %.
         Controls.Add(new Label { BackColor = Color.FromArgb(52, 56, 66), AutoSize = false, Bounds = new Rectangle((int)(24 * fs), top, (int)(886 * fs), 1) });
@@ -418,7 +418,7 @@ public class SettingsForm : Form
 
     private int AddRow(string text, Control control, int width, int x, int top, int labelWidth, string tip)
     {
-        float fs = A.Ui.DpiScale(this);
+        float fs = Ui.DpiScale(this);
         Label lb = new Label
         {
             Text = text,

@@ -59,13 +59,13 @@ namespace BeastTuner
 
         public SetupWizard(Engine e)
         {
-            global::A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
 
             engine = e;
             Text = "EveryRig™ setup";
             Icon = IconFactory.LoadAppIcon(0);         // the EveryRig™ app icon
             AutoScaleMode = AutoScaleMode.None;
-            scale = global::A.Ui.DpiScale(this);
+            scale = Ui.DpiScale(this);
             Rectangle work = Screen.PrimaryScreen.WorkingArea;
             // The window is 1000×740 (scaled) but never more than 94% of the primary screen's
             // working area. Example: at scale 1.5 on a 1366×728 work area, it is 1284×684.
@@ -181,7 +181,7 @@ namespace BeastTuner
                 "EveryRig™ switches your graphics card and CPU to a tuned setting for each game while it runs, and puts everything back to stock when the game closes or the app exits. It also handles power plans, fan curves, VR helpers, freeing RAM and launching games with their mods.\n\nThis setup scans your PC, asks three quick questions and then sizes every setting for your hardware - on the safe side. Nothing changes until you press Finish.",
                 11.5f);
             pcNameLabel = AddLabel(k, "What do you call this PC?", 11.5f, true);
-            pcNameBox.Font = new Font("Segoe UI", 13f); pcNameBox.BackColor = global::A.Ui.TileBack; pcNameBox.ForeColor = IconFactory.TextColor; pcNameBox.BorderStyle = BorderStyle.FixedSingle; pcNameBox.Text = string.IsNullOrEmpty(engine.Cfg.Settings.PcName) ? Environment.MachineName : engine.Cfg.Settings.PcName;
+            pcNameBox.Font = new Font("Segoe UI", 13f); pcNameBox.BackColor = Ui.TileBack; pcNameBox.ForeColor = IconFactory.TextColor; pcNameBox.BorderStyle = BorderStyle.FixedSingle; pcNameBox.Text = string.IsNullOrEmpty(engine.Cfg.Settings.PcName) ? Environment.MachineName : engine.Cfg.Settings.PcName;
             k.Controls.Add(pcNameBox);
             pcNameHint = AddLabel(k, "Shown in the title bar and in reports - e.g. \"Beast\", \"Sim rig\", \"Dad's PC\".", 10.5f, false, IconFactory.MutedText);
         }
@@ -458,7 +458,7 @@ namespace BeastTuner
             gamesText = AddLabel(j, "Each ticked game gets its own profile. Known sims start on 'sim', GPU-heavy games on 'strong', everything else on your default. The name in brackets is the program EveryRig™ watches for. Untick anything that isn't a game.", 10.5f, false, IconFactory.MutedText);
             gamesStatus = AddLabel(j, string.Empty, 11f, false, IconFactory.Accent);
             gameList.CheckOnClick = true;
-            gameList.BackColor = global::A.Ui.TileBack; gameList.ForeColor = IconFactory.TextColor; gameList.BorderStyle = BorderStyle.None; gameList.IntegralHeight = false;
+            gameList.BackColor = Ui.TileBack; gameList.ForeColor = IconFactory.TextColor; gameList.BorderStyle = BorderStyle.None; gameList.IntegralHeight = false;
             gameList.Font = new Font("Segoe UI", 11f);
             j.Controls.Add(gameList);
             rescanGamesButton = new BigButton("Scan again", "⌕") { Dock = DockStyle.None, FontPt = 10.5f, }; addFolderButton = new BigButton("Add a games folder...", "➕") { Dock = DockStyle.None, FontPt = 10.5f, };
@@ -560,7 +560,7 @@ namespace BeastTuner
             Panel j = pages[4];
             readyTitle = AddLabel(j, "Ready", 18f, true);
             readyText = AddLabel(j, "This is the plan for your PC. Press Finish to save it; change anything later with Edit profiles, or run Setup again from the sidebar.", 10.5f, false, IconFactory.MutedText);
-            planBox.Multiline = true; planBox.ReadOnly = true; planBox.ScrollBars = ScrollBars.Vertical; planBox.WordWrap = true; planBox.BackColor = global::A.Ui.TileBack; planBox.ForeColor = IconFactory.TextColor; planBox.BorderStyle = BorderStyle.None;
+            planBox.Multiline = true; planBox.ReadOnly = true; planBox.ScrollBars = ScrollBars.Vertical; planBox.WordWrap = true; planBox.BackColor = Ui.TileBack; planBox.ForeColor = IconFactory.TextColor; planBox.BorderStyle = BorderStyle.None;
             planBox.Font = new Font("Consolas", 10.5f);
             j.Controls.Add(planBox);
             autostartBox.Text = "Start EveryRig™ with Windows (in the tray)"; autostartBox.Checked = true; autostartBox.AutoSize = true; autostartBox.ForeColor = IconFactory.TextColor;

@@ -23,7 +23,7 @@ namespace BeastTuner
             Controls.Add(grid);
             Func<string, Control, Control> row = delegate (string label, Control input)
             {
-                input.Dock = DockStyle.Fill; input.BackColor = A.Ui.InputBack; input.ForeColor = IconFactory.TextColor;
+                input.Dock = DockStyle.Fill; input.BackColor = Ui.InputBack; input.ForeColor = IconFactory.TextColor;
                 grid.Controls.Add(new Label { Text = label, AutoSize = true, ForeColor = IconFactory.MutedText, Margin = new Padding(0, 7, 0, 0) });
                 grid.Controls.Add(input);
                 return input;

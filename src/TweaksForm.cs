@@ -41,7 +41,7 @@ namespace BeastTuner
 
 		public TweaksForm(Engine e, bool recommendedMode)
 		{
-			A.Ui.FitToScreen(this);
+			Ui.FitToScreen(this);
 			engine = e;
 			Text = "Windows optimizations";
 			Icon = IconFactory.LoadAppIcon(0);
@@ -50,7 +50,7 @@ namespace BeastTuner
 			// For example, at baseScale 1.5 the client asks for 1500 x 1260 but is capped at 92%
 			// of the primary work area.
 			AutoScaleMode = AutoScaleMode.None;
-			float baseScale = A.Ui.DpiScale(this);
+			float baseScale = Ui.DpiScale(this);
 			Rectangle workArea = Screen.PrimaryScreen.WorkingArea;
 			ClientSize = new Size(Math.Min((int)(1000f * baseScale), (int)(workArea.Width * 0.92)),
 				Math.Min((int)(840f * baseScale), (int)(workArea.Height * 0.92)));

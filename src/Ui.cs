@@ -39,14 +39,14 @@ namespace BeastTuner
         {
             // Registered first so its Load and Shown handlers run before anything else hooks those
             // events; the border style set below is read later, at Load, and turned sizable there.
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             Text = "VR hotkeys";
             Icon = IconFactory.LoadAppIcon(0);
             // Without this, WinForms would scale the hand-scaled sizes a second time on high-DPI
             // screens.
             AutoScaleMode = AutoScaleMode.None;   // coordinates are DPI-scaled by hand
             // At 144 DPI f is 1.5, so the 620 by 430 client area becomes 930 by 645 pixels.
-            float f = A.Ui.DpiScale(this);
+            float f = Ui.DpiScale(this);
             ClientSize = new Size((int)(620 * f), (int)(430 * f));
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false;
@@ -238,7 +238,7 @@ namespace BeastTuner
     }
 }
 
-namespace A
+namespace BeastTuner
 {
     internal static class Ui
     {
@@ -382,11 +382,11 @@ namespace BeastTuner
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            A.Ui.HighQuality(e.Graphics);
-            float f = A.Ui.DpiScale(this);
+            Ui.HighQuality(e.Graphics);
+            float f = Ui.DpiScale(this);
             // Width - 1 and Height - 1 keep the anti-aliased right and bottom edges inside the
             // control.
-            using (var path = A.Ui.RoundedRect(new RectangleF(0, 0, Width - 1, Height - 1), Radius * f))
+            using (var path = Ui.RoundedRect(new RectangleF(0, 0, Width - 1, Height - 1), Radius * f))
             using (var b = new SolidBrush(Fill))
                 e.Graphics.FillPath(b, path);
         }
@@ -418,8 +418,8 @@ namespace BeastTuner
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            A.Ui.HighQuality(g);
-            float f = A.Ui.DpiScale(this), pad = 22 * f;
+            Ui.HighQuality(g);
+            float f = Ui.DpiScale(this), pad = 22 * f;
             // The diameter is capped by width, by height minus the caption band, and by
             // MaxDiameter scaled for DPI.
             float d = Math.Min(Math.Min(Width - 8 * f, Height - pad), MaxDiameter * f);
@@ -431,7 +431,7 @@ namespace BeastTuner
             // The rectangle is moved in by half the pen width so the thick stroke stays inside the
             // d-sized square.
             RectangleF rect = new RectangleF((Width - d) / 2 + t / 2, top + t / 2, d - t, d - t);
-            using (Pen track = new Pen(A.Ui.TrackBack, t) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+            using (Pen track = new Pen(Ui.TrackBack, t) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                 g.DrawArc(track, rect, 135, 270);
             // The fraction is clamped to 0 to 1; a Max of zero or less draws an empty gauge
             // instead of dividing by it.
@@ -446,9 +446,9 @@ namespace BeastTuner
             float fontPt = Math.Max(10, d * 0.17f / f);
             if (ValueText.Length > 5) fontPt *= 0.85f;
             using (Font vf = new Font("Segoe UI Semibold", fontPt))
-                A.Ui.DrawCentered(g, ValueText, vf, IconFactory.TextColor, new RectangleF(0, rect.Y, Width, rect.Height));
+                Ui.DrawCentered(g, ValueText, vf, IconFactory.TextColor, new RectangleF(0, rect.Y, Width, rect.Height));
             using (Font cf = new Font("Segoe UI", 10f))
-                A.Ui.DrawCentered(g, Caption, cf, IconFactory.MutedText, new RectangleF(0, rect.Y + rect.Height * 0.84f, Width, pad));
+                Ui.DrawCentered(g, Caption, cf, IconFactory.MutedText, new RectangleF(0, rect.Y + rect.Height * 0.84f, Width, pad));
         }
     }
 
@@ -473,10 +473,10 @@ namespace BeastTuner
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            A.Ui.HighQuality(g);
-            float f = A.Ui.DpiScale(this);
-            using (var path = A.Ui.RoundedRect(new RectangleF(0, 0, Width - 1, Height - 1), 10 * f))
-            using (var b = new SolidBrush(A.Ui.TileBack)) g.FillPath(b, path);
+            Ui.HighQuality(g);
+            float f = Ui.DpiScale(this);
+            using (var path = Ui.RoundedRect(new RectangleF(0, 0, Width - 1, Height - 1), 10 * f))
+            using (var b = new SolidBrush(Ui.TileBack)) g.FillPath(b, path);
             using (Font cf = new Font("Segoe UI", 9.5f))
             using (var b = new SolidBrush(IconFactory.MutedText))
                 g.DrawString(Caption, cf, b, 10 * f, 6 * f);
