@@ -242,12 +242,12 @@ namespace BeastTuner
 {
     internal static class Ui
     {
-        public static global::System.Drawing.Drawing2D.GraphicsPath RoundedRect(global::System.Drawing.RectangleF f, float g)
+        public static GraphicsPath RoundedRect(RectangleF f, float g)
         {
-            global::System.Drawing.Drawing2D.GraphicsPath p = new global::System.Drawing.Drawing2D.GraphicsPath();
+            GraphicsPath p = new GraphicsPath();
             // The corner diameter is capped at the shorter side; a radius of 14 on a 20-pixel-tall
             // rectangle gives d = 20, so the short ends become full half circles.
-            float d = global::System.Math.Min(g * 2f, global::System.Math.Min(f.Width, f.Height));
+            float d = Math.Min(g * 2f, Math.Min(f.Width, f.Height));
             // Below one pixel an arc is not worth drawing, so a plain rectangle is returned.
             if (d < 1f) { p.AddRectangle(f); return p; }
             p.AddArc(f.X, f.Y, d, d, 180f, 90f);
@@ -258,13 +258,13 @@ namespace BeastTuner
             return p;
         }
 
-        public static void FitToScreen(global::System.Windows.Forms.Form f)
+        public static void FitToScreen(Form f)
         {
             FitToScreen(f, false);
         }
 
         /// <summary>Keeps a form on the work area of the monitor it appears on (its owner's monitor, or the one under the cursor). maximize=true additionally maximises it.</summary>
-        public static void FitToScreen(global::System.Windows.Forms.Form f, bool maximize)
+        public static void FitToScreen(Form f, bool maximize)
         {
             double opacityWas = 1;
             // Runs at Load, so border style and size changes made in the constructor are already
@@ -284,86 +284,86 @@ namespace BeastTuner
             f.Shown += delegate { try { Place(f, maximize); } catch { } try { f.Opacity = opacityWas; } catch { } };
         }
 
-        public static global::System.Drawing.Rectangle TargetWorkArea(global::System.Windows.Forms.Form f)
+        public static Rectangle TargetWorkArea(Form f)
         {
-            global::System.Windows.Forms.Form o = f.Owner;
+            Form o = f.Owner;
             // An owner that is hidden or minimized is ignored, and the monitor under the cursor is
             // used instead.
-            if (o != null && (!o.Visible || o.WindowState == global::System.Windows.Forms.FormWindowState.Minimized)) o = null;
-            return (o == null ? global::System.Windows.Forms.Screen.FromPoint(global::System.Windows.Forms.Cursor.Position)
-                              : global::System.Windows.Forms.Screen.FromControl(o)).WorkingArea;
+            if (o != null && (!o.Visible || o.WindowState == FormWindowState.Minimized)) o = null;
+            return (o == null ? Screen.FromPoint(Cursor.Position)
+                              : Screen.FromControl(o)).WorkingArea;
         }
 
-        public static void Place(global::System.Windows.Forms.Form f, bool maximize)
+        public static void Place(Form f, bool maximize)
         {
-            global::System.Drawing.Rectangle wa = TargetWorkArea(f);
+            Rectangle wa = TargetWorkArea(f);
             // The minimum size is capped at 480 by 320, at the work area, and at the current size;
             // a 400 by 300 form keeps 400 by 300 as its minimum.
-            f.MinimumSize = new global::System.Drawing.Size(global::System.Math.Min(f.Width, global::System.Math.Min(480, wa.Width)), global::System.Math.Min(f.Height, global::System.Math.Min(320, wa.Height)));
+            f.MinimumSize = new Size(Math.Min(f.Width, Math.Min(480, wa.Width)), Math.Min(f.Height, Math.Min(320, wa.Height)));
 
             // A form larger than the work area is shrunk to fit and centred, and is maximized even
             // when maximize is false.
             if (maximize || f.Width > wa.Width || f.Height > wa.Height)
             {
-                int w = global::System.Math.Min(f.Width, wa.Width), h = global::System.Math.Min(f.Height, wa.Height);
-                f.StartPosition = global::System.Windows.Forms.FormStartPosition.Manual;
+                int w = Math.Min(f.Width, wa.Width), h = Math.Min(f.Height, wa.Height);
+                f.StartPosition = FormStartPosition.Manual;
                 // These bounds are the size the window returns to when it is restored from
                 // maximized.
-                f.Bounds = maximize ? wa : new global::System.Drawing.Rectangle(wa.X + (wa.Width - w) / 2, wa.Y + (wa.Height - h) / 2, w, h);
-                f.WindowState = global::System.Windows.Forms.FormWindowState.Maximized;
+                f.Bounds = maximize ? wa : new Rectangle(wa.X + (wa.Width - w) / 2, wa.Y + (wa.Height - h) / 2, w, h);
+                f.WindowState = FormWindowState.Maximized;
                 if (maximize) CenterControls(f);
             }
             else
             {
-                f.StartPosition = global::System.Windows.Forms.FormStartPosition.Manual;
-                f.Location = new global::System.Drawing.Point(wa.X + (wa.Width - f.Width) / 2, wa.Y + (wa.Height - f.Height) / 2);
+                f.StartPosition = FormStartPosition.Manual;
+                f.Location = new Point(wa.X + (wa.Width - f.Width) / 2, wa.Y + (wa.Height - f.Height) / 2);
             }
         }
 
         // Centres controls placed with explicit coordinates; does nothing when any control is docked.
-        static void CenterControls(global::System.Windows.Forms.Form f)
+        static void CenterControls(Form f)
         {
             int l = int.MaxValue, t = int.MaxValue, r = 0, b = 0;
             // Any docked control stops it, since moving one would fight the docking layout.
-            foreach (global::System.Windows.Forms.Control c in f.Controls) { if (c.Dock != global::System.Windows.Forms.DockStyle.None) return; l = global::System.Math.Min(l, c.Left); t = global::System.Math.Min(t, c.Top); r = global::System.Math.Max(r, c.Right); b = global::System.Math.Max(b, c.Bottom); }
+            foreach (Control c in f.Controls) { if (c.Dock != DockStyle.None) return; l = Math.Min(l, c.Left); t = Math.Min(t, c.Top); r = Math.Max(r, c.Right); b = Math.Max(b, c.Bottom); }
             // Still int.MaxValue means the form has no controls.
             if (l == int.MaxValue) return;
             // The shift only moves right or down: if content spans 20 to 620 in a 1000-wide
             // client, dx = (1000 - 600) / 2 - 20 = 180.
-            int dx = global::System.Math.Max(0, (f.ClientSize.Width - (r - l)) / 2 - l), dy = global::System.Math.Max(0, (f.ClientSize.Height - (b - t)) / 2 - t);
+            int dx = Math.Max(0, (f.ClientSize.Width - (r - l)) / 2 - l), dy = Math.Max(0, (f.ClientSize.Height - (b - t)) / 2 - t);
             if (dx == 0 && dy == 0) return;
             f.SuspendLayout();
-            foreach (global::System.Windows.Forms.Control c in f.Controls) c.Location = new global::System.Drawing.Point(c.Left + dx, c.Top + dy);
+            foreach (Control c in f.Controls) c.Location = new Point(c.Left + dx, c.Top + dy);
             f.ResumeLayout();
         }
 
-        public static float DpiScale(global::System.Windows.Forms.Control f)
+        public static float DpiScale(Control f)
         {
             // 96 DPI is 100 percent scaling; any failure, such as no window handle, is treated as
             // 1.
-            try { using (global::System.Drawing.Graphics g = f.CreateGraphics()) { return g.DpiX / 96f; } }
+            try { using (Graphics g = f.CreateGraphics()) { return g.DpiX / 96f; } }
             catch { return 1f; }
         }
 
-        public static void HighQuality(global::System.Drawing.Graphics f)
+        public static void HighQuality(Graphics f)
         {
-            f.SmoothingMode = global::System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            f.TextRenderingHint = global::System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-            f.PixelOffsetMode = global::System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+            f.SmoothingMode = SmoothingMode.AntiAlias;
+            f.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+            f.PixelOffsetMode = PixelOffsetMode.HighQuality;
         }
 
         // centered in a rect, never wrapping
-        public static void DrawCentered(global::System.Drawing.Graphics f, string g, global::System.Drawing.Font h, global::System.Drawing.Color i, global::System.Drawing.RectangleF j)
+        public static void DrawCentered(Graphics f, string g, Font h, Color i, RectangleF j)
         {
-            using (global::System.Drawing.SolidBrush b = new global::System.Drawing.SolidBrush(i))
-            using (global::System.Drawing.StringFormat s = new global::System.Drawing.StringFormat { Alignment = global::System.Drawing.StringAlignment.Center, LineAlignment = global::System.Drawing.StringAlignment.Center, Trimming = global::System.Drawing.StringTrimming.EllipsisCharacter, FormatFlags = global::System.Drawing.StringFormatFlags.NoWrap })
+            using (SolidBrush b = new SolidBrush(i))
+            using (StringFormat s = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
                 f.DrawString(g, h, b, j, s);
         }
 
-        public static global::System.Drawing.Color TileBack = global::System.Drawing.Color.FromArgb(42, 46, 55);
-        public static global::System.Drawing.Color InputBack = global::System.Drawing.Color.FromArgb(58, 63, 75);
-        public static global::System.Drawing.Color TrackBack = global::System.Drawing.Color.FromArgb(21, 23, 27);
-        public static global::System.Drawing.Color Accent = global::System.Drawing.Color.FromArgb(255, 205, 60);
+        public static Color TileBack = Color.FromArgb(42, 46, 55);
+        public static Color InputBack = Color.FromArgb(58, 63, 75);
+        public static Color TrackBack = Color.FromArgb(21, 23, 27);
+        public static Color Accent = Color.FromArgb(255, 205, 60);
     }
 }
 
