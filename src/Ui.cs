@@ -242,18 +242,18 @@ namespace BeastTuner
 {
     internal static class Ui
     {
-        public static GraphicsPath RoundedRect(RectangleF f, float g)
+        public static GraphicsPath RoundedRect(RectangleF rect, float radius)
         {
             GraphicsPath p = new GraphicsPath();
             // The corner diameter is capped at the shorter side; a radius of 14 on a 20-pixel-tall
             // rectangle gives d = 20, so the short ends become full half circles.
-            float d = Math.Min(g * 2f, Math.Min(f.Width, f.Height));
+            float d = Math.Min(radius * 2f, Math.Min(rect.Width, rect.Height));
             // Below one pixel an arc is not worth drawing, so a plain rectangle is returned.
-            if (d < 1f) { p.AddRectangle(f); return p; }
-            p.AddArc(f.X, f.Y, d, d, 180f, 90f);
-            p.AddArc(f.Right - d, f.Y, d, d, 270f, 90f);
-            p.AddArc(f.Right - d, f.Bottom - d, d, d, 0f, 90f);
-            p.AddArc(f.X, f.Bottom - d, d, d, 90f, 90f);
+            if (d < 1f) { p.AddRectangle(rect); return p; }
+            p.AddArc(rect.X, rect.Y, d, d, 180f, 90f);
+            p.AddArc(rect.Right - d, rect.Y, d, d, 270f, 90f);
+            p.AddArc(rect.Right - d, rect.Bottom - d, d, d, 0f, 90f);
+            p.AddArc(rect.X, rect.Bottom - d, d, d, 90f, 90f);
             p.CloseFigure();
             return p;
         }
@@ -337,27 +337,27 @@ namespace BeastTuner
             f.ResumeLayout();
         }
 
-        public static float DpiScale(Control f)
+        public static float DpiScale(Control c)
         {
             // 96 DPI is 100 percent scaling; any failure, such as no window handle, is treated as
             // 1.
-            try { using (Graphics g = f.CreateGraphics()) { return g.DpiX / 96f; } }
+            try { using (Graphics g = c.CreateGraphics()) { return g.DpiX / 96f; } }
             catch { return 1f; }
         }
 
-        public static void HighQuality(Graphics f)
+        public static void HighQuality(Graphics g)
         {
-            f.SmoothingMode = SmoothingMode.AntiAlias;
-            f.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-            f.PixelOffsetMode = PixelOffsetMode.HighQuality;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+            g.PixelOffsetMode = PixelOffsetMode.HighQuality;
         }
 
         // centered in a rect, never wrapping
-        public static void DrawCentered(Graphics f, string g, Font h, Color i, RectangleF j)
+        public static void DrawCentered(Graphics g, string text, Font font, Color color, RectangleF rect)
         {
-            using (SolidBrush b = new SolidBrush(i))
+            using (SolidBrush b = new SolidBrush(color))
             using (StringFormat s = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
-                f.DrawString(g, h, b, j, s);
+                g.DrawString(text, font, b, rect, s);
         }
 
         public static Color TileBack = Color.FromArgb(42, 46, 55);
