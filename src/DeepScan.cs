@@ -44,12 +44,12 @@ namespace BeastTuner
         }
 
         // inspection only; never writes anything
-        internal static object R(RegistryHive hive, string keyPath, string name)
+        internal static object RegValue(RegistryHive hive, string keyPath, string name)
         {
             try
             {
                 // Registry64 is forced so a 32-bit process reads the 64-bit keys, not the
-                // WOW6432Node copies. Any failure comes back as null, which S shows as "(not
+                // WOW6432Node copies. Any failure comes back as null, which OrNotSet shows as "(not
                 // set)".
                 using (var b = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
                 using (var k = b.OpenSubKey(keyPath))
@@ -57,26 +57,26 @@ namespace BeastTuner
             }
             catch { return null; }
         }
-        private static string S(object v) { return v == null ? "(not set)" : v.ToString(); }
+        private static string OrNotSet(object v) { return v == null ? "(not set)" : v.ToString(); }
 
         private static string BuildWindows(Engine e)
         {
             var sb = new StringBuilder();
             const string cv = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
-            sb.AppendLine("Windows: " + S(R(RegistryHive.LocalMachine, cv, "ProductName")) + " "
-                + S(R(RegistryHive.LocalMachine, cv, "DisplayVersion")) + " build "
-                + S(R(RegistryHive.LocalMachine, cv, "CurrentBuild")) + "." + S(R(RegistryHive.LocalMachine, cv, "UBR"))
+            sb.AppendLine("Windows: " + OrNotSet(RegValue(RegistryHive.LocalMachine, cv, "ProductName")) + " "
+                + OrNotSet(RegValue(RegistryHive.LocalMachine, cv, "DisplayVersion")) + " build "
+                + OrNotSet(RegValue(RegistryHive.LocalMachine, cv, "CurrentBuild")) + "." + OrNotSet(RegValue(RegistryHive.LocalMachine, cv, "UBR"))
                 + "  (a build of 22000 or higher is Windows 11, even when the product name says Windows 10)");
             sb.AppendLine("Game Mode (AutoGameModeEnabled, 0 = off): "
-                + S(R(RegistryHive.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled")));
+                + OrNotSet(RegValue(RegistryHive.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled")));
             sb.AppendLine("Hardware-accelerated GPU scheduling (HwSchMode, 2 = on, 1 = off): "
-                + S(R(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode")));
+                + OrNotSet(RegValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode")));
             sb.AppendLine("Game DVR background recording (GameDVR_Enabled, 0 = off): "
-                + S(R(RegistryHive.CurrentUser, @"System\GameConfigStore", "GameDVR_Enabled")));
+                + OrNotSet(RegValue(RegistryHive.CurrentUser, @"System\GameConfigStore", "GameDVR_Enabled")));
             sb.AppendLine("Memory Integrity / HVCI (1 = on): "
-                + S(R(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity", "Enabled")));
+                + OrNotSet(RegValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity", "Enabled")));
             sb.AppendLine("DirectX global graphics settings (windowed optimizations, VRR): "
-                + S(R(RegistryHive.CurrentUser, @"Software\Microsoft\DirectX\UserGpuPreferences", "DirectXUserGlobalSettings")));
+                + OrNotSet(RegValue(RegistryHive.CurrentUser, @"Software\Microsoft\DirectX\UserGpuPreferences", "DirectXUserGlobalSettings")));
             // what the computer power plan is right now
             try
             {
@@ -133,7 +133,7 @@ namespace BeastTuner
                         // comparing. A name that Path rejects is skipped rather than aborting the
                         // whole key.
                         if (!games.Contains(SystemOps.Norm(fileName))) continue;
-                        sb.AppendLine("  " + name + " = " + S(k.GetValue(name)));
+                        sb.AppendLine("  " + name + " = " + OrNotSet(k.GetValue(name)));
                         // Output is capped near 8000 characters. The check runs after each append,
                         // so the last line can go past the limit.
                         if (sb.Length > 8000) break;
@@ -173,7 +173,7 @@ namespace BeastTuner
         private static string BuildVr(ZipArchive z, Action<ZipArchive, string, string> addText)
         {
             var sb = new StringBuilder();
-            sb.AppendLine("Active OpenXR runtime: " + S(R(RegistryHive.LocalMachine, @"SOFTWARE\Khronos\OpenXR\1", "ActiveRuntime")));
+            sb.AppendLine("Active OpenXR runtime: " + OrNotSet(RegValue(RegistryHive.LocalMachine, @"SOFTWARE\Khronos\OpenXR\1", "ActiveRuntime")));
             // Detect() is called twice, so the length test and the printed text come from separate
             // calls.
             sb.AppendLine("Headset session right now: " + (VrSession.Detect().Length > 0 ? VrSession.Detect() : "none"));
@@ -205,7 +205,7 @@ namespace BeastTuner
             sb.AppendLine("  settings / log files included: " + (added > 0 ? added + " (vr/virtual-desktop/)" : "none found - ask for a screenshot of the Virtual Desktop Streamer app and the headset's Settings > Streaming tab"));
 
             // SteamVR itself
-            string steam = R(RegistryHive.CurrentUser, @"Software\Valve\Steam", "SteamPath") as string;
+            string steam = RegValue(RegistryHive.CurrentUser, @"Software\Valve\Steam", "SteamPath") as string;
             if (!string.IsNullOrEmpty(steam))
             {
                 // Steam stores the path with forward slashes. This turns them into backslashes

@@ -203,8 +203,8 @@ namespace BeastTuner
                 }
             }
             // Windows gaming settings
-            h.Hags = Convert.ToInt32(DeepScan.R(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode") ?? (object)0) == 2;
-            object gameMode = DeepScan.R(RegistryHive.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled");
+            h.Hags = Convert.ToInt32(DeepScan.RegValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode") ?? (object)0) == 2;
+            object gameMode = DeepScan.RegValue(RegistryHive.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled");
             // A missing AutoGameModeEnabled value counts as Game Mode on; only an explicit 0 turns
             // it off.
             h.GameMode = gameMode == null || Convert.ToInt32(gameMode) != 0;

@@ -92,7 +92,7 @@ namespace BeastTuner
             // A conditional tweak is shown only when the PC can actually be helped:
             //  - memory integrity (hvcioff): only PCs that have a VBS Enabled value
             if (t.Key == "hvcioff")
-                return DeepScan.R(t.Hive, t.Path, t.Name) != null;
+                return DeepScan.RegValue(t.Hive, t.Path, t.Name) != null;
             // Service tweaks are HIDDEN on PCs that do not have the service (a stripped edition or
             // an OEM build can be missing any of them).
             if (t.Svc != null)
@@ -160,13 +160,13 @@ namespace BeastTuner
         // back what the user had.
         private static string Snap(WinTweak t)
         {
-            object o = DeepScan.R(t.Hive, t.Path, t.Name);
+            object o = DeepScan.RegValue(t.Hive, t.Path, t.Name);
             return o == null ? null : o.ToString();
         }
         public static bool IsOn(WinTweak t)
         {
             if (t.Flag != null) return Has(Snap(t), t.Flag);
-            object o = DeepScan.R(t.Hive, t.Path, t.Name);
+            object o = DeepScan.RegValue(t.Hive, t.Path, t.Name);
             // A value that is not numeric, such as a string, counts as off instead of throwing.
             try { return o != null && Convert.ToInt32(o) == t.Value; } catch { return false; }
         }
