@@ -237,7 +237,7 @@ namespace BeastTuner {
                     { lvl = Math.Max(lvl, 1); probs.Add("it looks for the sim's rolling cache at \"" + r.RollingPath + "\" but that folder doesn't exist. Set the same path as the sim's own Rolling cache setting."); }
                 // Store flavour mismatch: Map Enhancement won't find the sim's files at all. (Unknown/none
                 // found here is not flagged - we can't tell from the file name alone.)
-                if (r.InstalledStore != null && r.Store.Length > 0 && S(r.Store) != S(r.InstalledStore))
+                if (r.InstalledStore != null && r.Store.Length > 0 && StoreKey(r.Store) != StoreKey(r.InstalledStore))
                     { lvl = Math.Max(lvl, 1); probs.Add("it's set for the " + r.Store + " version but this PC has the " + r.InstalledStore + " version of " + r.Sim + ". Pick the right store in Map Enhancement's settings."); }
                 // The row carries the worst level of all problems; the first message leads with a
                 // capital and the rest follow after "Also:".
@@ -283,7 +283,7 @@ namespace BeastTuner {
         /// Folds store names to one key so "Steam" and "steam" match, and "MS Store", "Xbox" or any
         /// text holding "ms" all become "ms". Anything else is compared as lower-cased text.
         /// </summary>
-        static string S(string s) { s = (s ?? string.Empty).ToLowerInvariant(); return s.Contains("steam") ? "steam" : (s.Contains("store") || s.Contains("xbox") || s.Contains("ms") ? "ms" : s); }
+        static string StoreKey(string s) { s = (s ?? string.Empty).ToLowerInvariant(); return s.Contains("steam") ? "steam" : (s.Contains("store") || s.Contains("xbox") || s.Contains("ms") ? "ms" : s); }
         // GB with a sensible precision: above 10 GB we show a whole number (a 50 GB limit isn't "50.0").
         static string Gb(double v) { return v < 0 ? "?" : v >= 10 ? Math.Round(v).ToString("0") + " GB" : v.ToString("0.0") + " GB"; }
         /// <summary>
