@@ -184,7 +184,7 @@ namespace BeastTuner {
                 }
                 try { r.RollingExists = r.RollingPath.Length > 0 && File.Exists(r.RollingPath);
                     if (r.RollingExists) r.RollingGB = new FileInfo(r.RollingPath).Length / 1073741824.0; } catch { }
-                bool was; r.InstalledStore = InstalledStoreFor(r.Sim == "MSFS 2024", out was); r.SimInstalled = was;
+                r.InstalledStore = InstalledStoreFor(r.Sim == "MSFS 2024", out r.SimInstalled);
                 infos.Add(r);
             }
             return infos;
@@ -205,7 +205,7 @@ namespace BeastTuner {
                 found = store || steam;
                 // A single store's marker is named; both or neither gives null, which Check treats
                 // as "can't tell" and never flags.
-                return store && !steam ? "MS Store" : steam && !store ? "Steam" : (string)null;
+                return store && !steam ? "MS Store" : steam && !store ? "Steam" : null;
             } catch { return null; }
         }
 
