@@ -544,16 +544,16 @@ namespace BeastTuner
     // Pending copy of the unreadable profiles.json , see Unreadable/SaveConfig.
     static string _badCopyPending;
 
-    static void WriteAtomic(string e, string f)
+    static void WriteAtomic(string path, string text)
     {
       // stage in the destination folder, never the temp folder:
       // File.Move/Replace cannot cross volumes
-      string tmp = e + ".tmp";
-      File.WriteAllText(tmp, f, new UTF8Encoding(false));
+      string tmp = path + ".tmp";
+      File.WriteAllText(tmp, text, new UTF8Encoding(false));
       // Replace swaps the file in one step, so a reader sees either the old or the new file, never
       // a half-written one.
-      if (File.Exists(e)) File.Replace(tmp, e, null);
-      else File.Move(tmp, e);
+      if (File.Exists(path)) File.Replace(tmp, path, null);
+      else File.Move(tmp, path);
     }
 
     // Minimal pretty-printer so profiles.json stays readable and diff-friendly
