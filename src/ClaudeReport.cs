@@ -695,7 +695,7 @@ namespace BeastTuner
                     "Slim copy of EveryRig's settings for the helper. Edit Profiles[].Stage / VrStage / FrameCapFps / FanMode + FanCurve / PowerLimitW" + (hidden ? "" : " / CpuPreset") + " and Settings.CpuFanCurve, then give it back as a file to " +
                     "download (profiles-<anything>.json). Every other field is ignored on import." },
                 { "Settings", new Dictionary<string, object> {
-                    { "CpuFanCurve", cfg.Settings.CpuFanCurve ?? "52:70, 57:80, 62:90, 67:100" },
+                    { "CpuFanCurve", cfg.Settings.CpuFanCurve ?? AppSettings.DefaultCpuFanCurve },
                     { "FrameCapsOn", cfg.Settings.FrameCapsOn }
                 } },
                 { "Stages", pcStages } };

@@ -202,14 +202,14 @@ namespace BeastTuner
         if (p.Addons == null) p.Addons = new List<Addon>();
       }
       if (config.Settings.AlsoBoost == null) config.Settings.AlsoBoost = new List<string>();
-      if (string.IsNullOrEmpty(config.Settings.CpuFanCurve)) config.Settings.CpuFanCurve = "52:70, 57:80, 62:90, 67:100";
+      if (string.IsNullOrEmpty(config.Settings.CpuFanCurve)) config.Settings.CpuFanCurve = AppSettings.DefaultCpuFanCurve;
       // Keep the CPU taming on for existing installs: the setting rides along with
       // the config file and no app update replaces the file, so shipping a new default
       // alone would never reach anyone already using the app.
       if (!config.Settings.CpuFanCurveOn) { config.Settings.CpuFanCurveOn = true; Persist(config); }
       // A stored curve that fails the safety check is replaced by the stock default;
       // CurveFixed keeps the old one so Beast Mode can explain the change.
-      if (!AppSettings.SafeCpuCurve(config.Settings.CpuFanCurve)) { CurveFixed = config.Settings.CpuFanCurve; config.Settings.CpuFanCurve = "52:70, 57:80, 62:90, 67:100"; Persist(config); }
+      if (!AppSettings.SafeCpuCurve(config.Settings.CpuFanCurve)) { CurveFixed = config.Settings.CpuFanCurve; config.Settings.CpuFanCurve = AppSettings.DefaultCpuFanCurve; Persist(config); }
       // Missing or out of range: fall back to 90.
       if (config.Settings.CpuTempLimitC < 70 || config.Settings.CpuTempLimitC > 95) config.Settings.CpuTempLimitC = 90;
       // Lists from newer versions; an older file leaves them null.
