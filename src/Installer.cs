@@ -54,7 +54,7 @@ public static class Installer {
     public static bool AppRunning() {
         // OpenExisting throws when no such mutex exists, so any exception is taken as "not
         // running".
-        try { using (var m = Mutex.OpenExisting("Global\\BeastTuner_SingleInstance")) return true; }
+        try { using (var m = Mutex.OpenExisting(Brand.Mutex)) return true; }
         catch { return false; }
     }
 

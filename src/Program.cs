@@ -178,7 +178,7 @@ namespace BeastTuner
             if (Array.IndexOf(rawArgs, "--autostart") >= 0) { try { SystemOps.SetAutostart(true); } catch { } }
 
             // Global so a per-user install and an elevated copy on the same machine still see each other
-            using (var mtx = new Mutex(true, "Global\\BeastTuner_SingleInstance", out bool first))
+            using (var mtx = new Mutex(true, Brand.Mutex, out bool first))
             {
                 // A second copy that got this far wakes the first one's dashboard and exits.
                 if (!first) { ShowExistingDashboardMessage(); return; }
