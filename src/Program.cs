@@ -121,13 +121,13 @@ namespace BeastTuner
             }
             // Never run two copies, and don't even start an elevation prompt for a second copy
             bool selfUpgrading = Array.IndexOf(rawArgs, "--uninstall") >= 0 || Array.IndexOf(rawArgs, "--featuretest") >= 0 || !(Array.IndexOf(rawArgs, "--relaunched") < 0);
-            bool installedRuning = false;
-            // An install-folder copy with --portable absent skips the process-name check; the
-            // Global mutex below still stops it from running twice.
-            try { installedRuning = Array.IndexOf(rawArgs, "--portable") < 0 && !Installer.RunningFromInstall(Process.GetCurrentProcess().MainModule.FileName); } catch { }
+            bool fromDownload = false;
+            // A copy run from a download (--portable absent, not in the install folder) skips the
+            // process-name check; the installer's Global mutex check still stops it installing over a running copy.
+            try { fromDownload = Array.IndexOf(rawArgs, "--portable") < 0 && !Installer.RunningFromInstall(Process.GetCurrentProcess().MainModule.FileName); } catch { }
             // The name check runs before elevation so a second copy never shows an elevation
             // prompt.
-            if (!selfUpgrading && !installedRuning && AnotherInstanceRunning()) { ShowExistingDashboardMessage(); return; }
+            if (!selfUpgrading && !fromDownload && AnotherInstanceRunning()) { ShowExistingDashboardMessage(); return; }
 
             if (!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
             {
