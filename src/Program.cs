@@ -316,12 +316,12 @@ namespace BeastTuner
             Controls.Add(head);
             Controls.Add(bottom);
 
-            var accept1 = new BigButton(!accept ? "Close" : "I accept", !accept ? "" : "✓");
-            accept1.Dock = DockStyle.None;
-            accept1.Primary = true;
-            accept1.FontPt = 12f;
+            var acceptBtn = new BigButton(!accept ? "Close" : "I accept", !accept ? "" : "✓");
+            acceptBtn.Dock = DockStyle.None;
+            acceptBtn.Primary = true;
+            acceptBtn.FontPt = 12f;
             BigButton cancelBtn = null;
-            bottom.Controls.Add(accept1);
+            bottom.Controls.Add(acceptBtn);
             if (accept)
             {
                 cancelBtn = new BigButton("Cancel", "");
@@ -347,17 +347,17 @@ namespace BeastTuner
             {
                 int btnW = (int)(170 * scale), btnH = (int)(48 * scale), gap = (int)(18 * scale);
                 int y = (bottom.Height - btnH) / 2;
-                accept1.SetBounds(bottom.Width - gap - btnW, y, btnW, btnH);
+                acceptBtn.SetBounds(bottom.Width - gap - btnW, y, btnW, btnH);
                 // Cancel sits one button width plus a small gap to the left of the primary button.
                 if (cancelBtn != null) cancelBtn.SetBounds(bottom.Width - gap - 2 * btnW - (int)(12 * scale), y, btnW, btnH);
-                int leftReserve = (cancelBtn != null ? cancelBtn.Left : accept1.Left) - gap;
+                int leftReserve = (cancelBtn != null ? cancelBtn.Left : acceptBtn.Left) - gap;
                 // The footnote takes the space left of the buttons, with a 10-pixel minimum width
                 // so it never gets a negative size.
                 foot.SetBounds(gap, 0, Math.Max(10, leftReserve - gap), bottom.Height);
             };
-            accept1.Click += delegate { DialogResult = DialogResult.OK; Close(); };
+            acceptBtn.Click += delegate { DialogResult = DialogResult.OK; Close(); };
             // Caret to the top so the text opens at its start, and focus on the primary button.
-            Shown += delegate { body.SelectionStart = 0; body.SelectionLength = 0; accept1.Focus(); };
+            Shown += delegate { body.SelectionStart = 0; body.SelectionLength = 0; acceptBtn.Focus(); };
         }
     }
 }
