@@ -15,15 +15,15 @@ namespace BeastTuner
                 foreach (net.NetworkInterface adapter in net.NetworkInterface.GetAllNetworkInterfaces())
                 {
                     if (adapter.OperationalStatus != net.OperationalStatus.Up) continue;
-                    string q = (adapter.Description + " " + adapter.Name).ToLowerInvariant();
+                    string label = (adapter.Description + " " + adapter.Name).ToLowerInvariant();
                     // Adapters are matched by name and description text; a match skips the speed
                     // check for that adapter.
-                    bool p = q.Contains("nordlynx") || q.Contains("wireguard") || q.Contains("tap-windows") || q.Contains("openvpn") || q.Contains("nordvpn") || q.Contains("wintun") || q.Contains("proton");
-                    if (p) { problems.Add("VPN adapter active (" + adapter.Name + ") - adds latency to Virtual Desktop; disconnect it or allow LAN"); continue; }
+                    bool vpn = label.Contains("nordlynx") || label.Contains("wireguard") || label.Contains("tap-windows") || label.Contains("openvpn") || label.Contains("nordvpn") || label.Contains("wintun") || label.Contains("proton");
+                    if (vpn) { problems.Add("VPN adapter active (" + adapter.Name + ") - adds latency to Virtual Desktop; disconnect it or allow LAN"); continue; }
                     // Virtual, Hyper-V, loopback and Bluetooth adapters are left out. A speed of 0
                     // is treated as unknown and skipped. For example, 100000000 bps is reported as
                     // 100 Mbps.
-                    if (adapter.NetworkInterfaceType == net.NetworkInterfaceType.Ethernet && !q.Contains("virtual") && !q.Contains("hyper-v") && !q.Contains("loopback") && !q.Contains("bluetooth") && adapter.Speed > 0 && adapter.Speed < 1000000000L)
+                    if (adapter.NetworkInterfaceType == net.NetworkInterfaceType.Ethernet && !label.Contains("virtual") && !label.Contains("hyper-v") && !label.Contains("loopback") && !label.Contains("bluetooth") && adapter.Speed > 0 && adapter.Speed < 1000000000L)
                         problems.Add("Ethernet '" + adapter.Name + "' is linked at only " + (adapter.Speed / 1000000L) + " Mbps - Virtual Desktop is capped (Cat5 cable? use Cat6)");
                 }
             }
