@@ -38,10 +38,10 @@ namespace BeastTuner {
         /// list. Items are added in section order, and Text sorts them.
         /// </summary>
         public static List<HealthItem> Run(Engine e) {
-            List<HealthItem> o = new List<HealthItem>();
+            List<HealthItem> items = new List<HealthItem>();
             Func<int, string, string, HealthItem> add = delegate(int lvl, string title, string detail) {
                 HealthItem it = new HealthItem { Level = lvl, Title = title, Detail = detail };
-                o.Add(it); return it;
+                items.Add(it); return it;
             };
 
             // ---- monitor refresh rate --------------------------------------------------------
@@ -274,11 +274,11 @@ namespace BeastTuner {
                 // A missing GameDVR_Enabled value counts as on, so only an explicit 0 counts as
                 // off.
                 if (dvr == null || Convert.ToInt32(dvr) != 0) bad.Add("background recording (Game DVR) is on");
-                HealthItem gi2 = add(bad.Count > 0 ? 1 : 0, "Windows gaming settings", bad.Count > 0 ? string.Join(", ", bad.ToArray()) + "." : "Game Mode, GPU scheduling and Game DVR are set for gaming.");
-                if (bad.Count > 0) gi2.Detail += " Press 'Fix Windows settings' below - the recommended fixes are switched on for you to review.";
+                HealthItem gaming = add(bad.Count > 0 ? 1 : 0, "Windows gaming settings", bad.Count > 0 ? string.Join(", ", bad.ToArray()) + "." : "Game Mode, GPU scheduling and Game DVR are set for gaming.");
+                if (bad.Count > 0) gaming.Detail += " Press 'Fix Windows settings' below - the recommended fixes are switched on for you to review.";
             } catch (Exception) {}
 
-            return o;
+            return items;
         }
 
         /// <summary>
