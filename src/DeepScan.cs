@@ -108,7 +108,7 @@ namespace BeastTuner
             {
                 // The desktop profile is compared by reference, so only that exact object is left
                 // out, not a profile that just shares its name.
-                if ((object)p == (object)e.Cfg.Desktop || p.Exes == null) continue;
+                if (p == e.Cfg.Desktop || p.Exes == null) continue;
                 foreach (string ex in p.Exes)
                     if (!string.IsNullOrEmpty(ex)) set.Add(SystemOps.Norm(ex));
             }
@@ -304,7 +304,7 @@ namespace BeastTuner
             {
                 // Besides the desktop profile, this skips profiles with no exes and app profiles.
                 // Only the first exe of each profile is queried.
-                if ((object)p == (object)e.Cfg.Desktop || p.Exes == null || p.Exes.Count == 0 || p.IsApp) continue;
+                if (p == e.Cfg.Desktop || p.Exes == null || p.Exes.Count == 0 || p.IsApp) continue;
                 // count goes above 40 on the 41st game, so exactly 40 are listed before the
                 // notice.
                 if (++count > 40) { sb.AppendLine("(more games not listed)"); break; }

@@ -83,7 +83,7 @@ namespace BeastTuner {
                 // Build 22000 is the first Windows 11 build, so a lower build number means Windows
                 // 10. A build of 0 means unknown and is skipped.
                 if (hw.OsBuild > 0 && hw.OsBuild < 22000 && e.Gpu != null
-                    && String.Equals(Convert.ToString(e.Gpu.Vendor),"NVIDIA",StringComparison.OrdinalIgnoreCase))
+                    && String.Equals(e.Gpu.Vendor,"NVIDIA",StringComparison.OrdinalIgnoreCase))
                     add(1, "Windows 10 + NVIDIA", "Windows 10 no longer gets NVIDIA game-ready updates or new DLSS – Windows 11 recommended. (617.42 was the last Game Ready driver for Windows 10.)");
             } catch (Exception) {}
 
