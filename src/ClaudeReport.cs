@@ -379,7 +379,7 @@ namespace BeastTuner
             return Regex.Replace(s, @"(?<=\d),(?=\d)", ".");
         }
 
-        private static void AddLog(ZipArchive zip, string path, string name, int lastLines, bool repairRunFlags = false)
+        private static void AddLog(ZipArchive zip, string path, string name, int lastLines, bool heldBack = false)
         {
             try
             {
@@ -403,7 +403,7 @@ namespace BeastTuner
                 }
                 // The text is normalised to "\n" before filtering, so a stray "\r" does not stop a
                 // line from matching.
-                if (repairRunFlags) text = HeldBackSummary(text.Replace("\r\n", "\n").Split('\n'), lastLines);
+                if (heldBack) text = HeldBackSummary(text.Replace("\r\n", "\n").Split('\n'), lastLines);
                 // Only .log entries get decimal dots. CSV logs keep their commas, which may be
                 // field separators there.
                 Add(zip, name, name.EndsWith(".log") ? FixDecimalCommas(text) : text);
@@ -597,7 +597,7 @@ namespace BeastTuner
             foreach (string line in s.Replace("\r\n", "\n").Split('\n'))
             {
                 // Whole lines naming low-level tools are dropped, not just the words.
-                if (RunFlagLines.IsMatch(line)) continue;
+                if (LowLevelToolLines.IsMatch(line)) continue;
                 sb.Append(line.Replace("Intel XTU", "Intel's tuning service")).Append("\r\n");
             }
             // Trailing blank lines collapse to a single final CRLF.
@@ -612,7 +612,7 @@ namespace BeastTuner
         }
 
         // Lines about the low-level tools and services the app works through.
-        static readonly Regex RunFlagLines = new Regex("PawnIO|LibreHardwareMonitor|\\bLHM\\b|xtu-controls|TempBackoff|DriverReset\\w*Backoff|svc-|\\b0x[0-9A-F]{2}: ",
+        static readonly Regex LowLevelToolLines = new Regex("PawnIO|LibreHardwareMonitor|\\bLHM\\b|xtu-controls|TempBackoff|DriverReset\\w*Backoff|svc-|\\b0x[0-9A-F]{2}: ",
             RegexOptions.IgnoreCase);
         // The user name in a path under a drive's Users folder.
         static readonly Regex UserFolder = new Regex(@"(?i)([a-z]:[\\/]+Users[\\/]+)[^\\/""'\s]+");
@@ -626,7 +626,7 @@ namespace BeastTuner
             RegexOptions.IgnoreCase);
 
         // Clock and voltage values, cut out of the lines that are kept.
-        static readonly Regex AdvanceValues = new Regex(@"\s*\b(core|memory|mem|memory clock)\s*[+-]?\d+(\.\d+)?\s*(MHz)?|[+-]?\d+(\.\d+)?\s*mV\b|\(memory clock[^)]*\)|(?<=Curve Optimizer)\s*[+-]?\d+|\s*\(read back as [^)]*\)",
+        static readonly Regex ClockValues = new Regex(@"\s*\b(core|memory|mem|memory clock)\s*[+-]?\d+(\.\d+)?\s*(MHz)?|[+-]?\d+(\.\d+)?\s*mV\b|\(memory clock[^)]*\)|(?<=Curve Optimizer)\s*[+-]?\d+|\s*\(read back as [^)]*\)",
             RegexOptions.IgnoreCase);
 
         // Clock, voltage, power and current figures, cut out of the preset descriptions the helper is sent.
@@ -639,8 +639,8 @@ namespace BeastTuner
             foreach (string l in lines)
             {
                 if (string.IsNullOrWhiteSpace(l)) continue;
-                if (HeldBackLines.IsMatch(l) || RunFlagLines.IsMatch(l)) continue;
-                string tidy = AdvanceValues.Replace(l, "");
+                if (HeldBackLines.IsMatch(l) || LowLevelToolLines.IsMatch(l)) continue;
+                string tidy = ClockValues.Replace(l, "");
                 // Everything after this phrase is replaced, so the clock figures that follow it do
                 // not survive.
                 if (tidy.IndexOf("Overclock lowered and saved", StringComparison.OrdinalIgnoreCase) >= 0)
