@@ -40,10 +40,9 @@ namespace BeastTuner
                 how = "saved"; return p.Launch;
             }
 
-            List<string> wanted = p.Exes;
             // Exe names are normalised before matching, so the PACKAGED keys and "dcs" must be in
             // that form too.
-            HashSet<string> names = new HashSet<string>(wanted.Select(SystemOps.Norm), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> names = new HashSet<string>(p.Exes.Select(SystemOps.Norm), StringComparer.OrdinalIgnoreCase);
 
             // Where a profile said where it was -- but ONLY where it was a path: a bare
             // "Steam" / "Epic Games Launcher" label is in Notes too.
@@ -125,8 +124,7 @@ namespace BeastTuner
         {
             exe = null;
             if (p == null) return null;
-            List<string> wanted = p.Exes;
-            HashSet<string> names = new HashSet<string>(wanted.Select(SystemOps.Norm), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> names = new HashSet<string>(p.Exes.Select(SystemOps.Norm), StringComparer.OrdinalIgnoreCase);
             if (!notRunning)
               foreach (string nm in names)
               {
