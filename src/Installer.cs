@@ -54,7 +54,7 @@ public static class Installer {
     public static bool AppRunning() {
         // OpenExisting throws when no such mutex exists, so any exception is taken as "not
         // running".
-        try { using (var m = Mutex.OpenExisting("Global\\BeastTuner_SingleInstance")) return true; }
+        try { using (var m = Mutex.OpenExisting(Brand.Mutex)) return true; }
         catch { return false; }
     }
 
@@ -330,7 +330,7 @@ public class InstallerForm : Form {
     public InstallerForm() {
         Text = "Install EveryRig™"; Icon = IconFactory.LoadAppIcon(0);
         AutoScaleMode = AutoScaleMode.None;
-        float dpi = A.Ui.DpiScale(this);
+        float dpi = Ui.DpiScale(this);
         bool wasBeast = Installer.OldBeastExe != null;
         // Height is the base 440, or 500 with a copy notice, plus 60 for the Beast row and 144 for
         // the warning, all scaled; at dpi 1.0 with neither extra that gives 584 px.

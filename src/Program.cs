@@ -121,13 +121,13 @@ namespace BeastTuner
             }
             // Never run two copies, and don't even start an elevation prompt for a second copy
             bool selfUpgrading = Array.IndexOf(rawArgs, "--uninstall") >= 0 || Array.IndexOf(rawArgs, "--featuretest") >= 0 || !(Array.IndexOf(rawArgs, "--relaunched") < 0);
-            bool installedRuning = false;
-            // An install-folder copy with --portable absent skips the process-name check; the
-            // Global mutex below still stops it from running twice.
-            try { installedRuning = Array.IndexOf(rawArgs, "--portable") < 0 && !Installer.RunningFromInstall(Process.GetCurrentProcess().MainModule.FileName); } catch { }
+            bool fromDownload = false;
+            // A copy run from a download (--portable absent, not in the install folder) skips the
+            // process-name check; the installer's Global mutex check still stops it installing over a running copy.
+            try { fromDownload = Array.IndexOf(rawArgs, "--portable") < 0 && !Installer.RunningFromInstall(Process.GetCurrentProcess().MainModule.FileName); } catch { }
             // The name check runs before elevation so a second copy never shows an elevation
             // prompt.
-            if (!selfUpgrading && !installedRuning && AnotherInstanceRunning()) { ShowExistingDashboardMessage(); return; }
+            if (!selfUpgrading && !fromDownload && AnotherInstanceRunning()) { ShowExistingDashboardMessage(); return; }
 
             if (!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
             {
@@ -178,7 +178,7 @@ namespace BeastTuner
             if (Array.IndexOf(rawArgs, "--autostart") >= 0) { try { SystemOps.SetAutostart(true); } catch { } }
 
             // Global so a per-user install and an elevated copy on the same machine still see each other
-            using (var mtx = new Mutex(true, "Global\\BeastTuner_SingleInstance", out bool first))
+            using (var mtx = new Mutex(true, Brand.Mutex, out bool first))
             {
                 // A second copy that got this far wakes the first one's dashboard and exits.
                 if (!first) { ShowExistingDashboardMessage(); return; }
@@ -260,11 +260,11 @@ namespace BeastTuner
     {
         public ReadmeForm(bool accept)
         {
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             Text = "EveryRig™ - Read me & terms";
             Icon = IconFactory.LoadAppIcon(0);
             AutoScaleMode = AutoScaleMode.None;
-            float scale = A.Ui.DpiScale(this);
+            float scale = Ui.DpiScale(this);
             var screen = Screen.PrimaryScreen.WorkingArea;
             // The window is capped at 92% by 90% of the primary working area so the buttons stay
             // on screen on small displays.
@@ -316,12 +316,12 @@ namespace BeastTuner
             Controls.Add(head);
             Controls.Add(bottom);
 
-            var accept1 = new BigButton(!accept ? "Close" : "I accept", !accept ? "" : "✓");
-            accept1.Dock = DockStyle.None;
-            accept1.Primary = true;
-            accept1.FontPt = 12f;
+            var acceptBtn = new BigButton(!accept ? "Close" : "I accept", !accept ? "" : "✓");
+            acceptBtn.Dock = DockStyle.None;
+            acceptBtn.Primary = true;
+            acceptBtn.FontPt = 12f;
             BigButton cancelBtn = null;
-            bottom.Controls.Add(accept1);
+            bottom.Controls.Add(acceptBtn);
             if (accept)
             {
                 cancelBtn = new BigButton("Cancel", "");
@@ -347,17 +347,17 @@ namespace BeastTuner
             {
                 int btnW = (int)(170 * scale), btnH = (int)(48 * scale), gap = (int)(18 * scale);
                 int y = (bottom.Height - btnH) / 2;
-                accept1.SetBounds(bottom.Width - gap - btnW, y, btnW, btnH);
+                acceptBtn.SetBounds(bottom.Width - gap - btnW, y, btnW, btnH);
                 // Cancel sits one button width plus a small gap to the left of the primary button.
                 if (cancelBtn != null) cancelBtn.SetBounds(bottom.Width - gap - 2 * btnW - (int)(12 * scale), y, btnW, btnH);
-                int leftReserve = (cancelBtn != null ? cancelBtn.Left : accept1.Left) - gap;
+                int leftReserve = (cancelBtn != null ? cancelBtn.Left : acceptBtn.Left) - gap;
                 // The footnote takes the space left of the buttons, with a 10-pixel minimum width
                 // so it never gets a negative size.
                 foot.SetBounds(gap, 0, Math.Max(10, leftReserve - gap), bottom.Height);
             };
-            accept1.Click += delegate { DialogResult = DialogResult.OK; Close(); };
+            acceptBtn.Click += delegate { DialogResult = DialogResult.OK; Close(); };
             // Caret to the top so the text opens at its start, and focus on the primary button.
-            Shown += delegate { body.SelectionStart = 0; body.SelectionLength = 0; accept1.Focus(); };
+            Shown += delegate { body.SelectionStart = 0; body.SelectionLength = 0; acceptBtn.Focus(); };
         }
     }
 }

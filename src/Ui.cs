@@ -39,14 +39,14 @@ namespace BeastTuner
         {
             // Registered first so its Load and Shown handlers run before anything else hooks those
             // events; the border style set below is read later, at Load, and turned sizable there.
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             Text = "VR hotkeys";
             Icon = IconFactory.LoadAppIcon(0);
             // Without this, WinForms would scale the hand-scaled sizes a second time on high-DPI
             // screens.
             AutoScaleMode = AutoScaleMode.None;   // coordinates are DPI-scaled by hand
             // At 144 DPI f is 1.5, so the 620 by 430 client area becomes 930 by 645 pixels.
-            float f = A.Ui.DpiScale(this);
+            float f = Ui.DpiScale(this);
             ClientSize = new Size((int)(620 * f), (int)(430 * f));
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false;
@@ -238,33 +238,33 @@ namespace BeastTuner
     }
 }
 
-namespace A
+namespace BeastTuner
 {
     internal static class Ui
     {
-        public static global::System.Drawing.Drawing2D.GraphicsPath RoundedRect(global::System.Drawing.RectangleF f, float g)
+        public static GraphicsPath RoundedRect(RectangleF rect, float radius)
         {
-            global::System.Drawing.Drawing2D.GraphicsPath p = new global::System.Drawing.Drawing2D.GraphicsPath();
+            GraphicsPath p = new GraphicsPath();
             // The corner diameter is capped at the shorter side; a radius of 14 on a 20-pixel-tall
             // rectangle gives d = 20, so the short ends become full half circles.
-            float d = global::System.Math.Min(g * 2f, global::System.Math.Min(f.Width, f.Height));
+            float d = Math.Min(radius * 2f, Math.Min(rect.Width, rect.Height));
             // Below one pixel an arc is not worth drawing, so a plain rectangle is returned.
-            if (d < 1f) { p.AddRectangle(f); return p; }
-            p.AddArc(f.X, f.Y, d, d, 180f, 90f);
-            p.AddArc(f.Right - d, f.Y, d, d, 270f, 90f);
-            p.AddArc(f.Right - d, f.Bottom - d, d, d, 0f, 90f);
-            p.AddArc(f.X, f.Bottom - d, d, d, 90f, 90f);
+            if (d < 1f) { p.AddRectangle(rect); return p; }
+            p.AddArc(rect.X, rect.Y, d, d, 180f, 90f);
+            p.AddArc(rect.Right - d, rect.Y, d, d, 270f, 90f);
+            p.AddArc(rect.Right - d, rect.Bottom - d, d, d, 0f, 90f);
+            p.AddArc(rect.X, rect.Bottom - d, d, d, 90f, 90f);
             p.CloseFigure();
             return p;
         }
 
-        public static void FitToScreen(global::System.Windows.Forms.Form f)
+        public static void FitToScreen(Form f)
         {
             FitToScreen(f, false);
         }
 
         /// <summary>Keeps a form on the work area of the monitor it appears on (its owner's monitor, or the one under the cursor). maximize=true additionally maximises it.</summary>
-        public static void FitToScreen(global::System.Windows.Forms.Form f, bool maximize)
+        public static void FitToScreen(Form f, bool maximize)
         {
             double opacityWas = 1;
             // Runs at Load, so border style and size changes made in the constructor are already
@@ -284,86 +284,86 @@ namespace A
             f.Shown += delegate { try { Place(f, maximize); } catch { } try { f.Opacity = opacityWas; } catch { } };
         }
 
-        public static global::System.Drawing.Rectangle TargetWorkArea(global::System.Windows.Forms.Form f)
+        public static Rectangle TargetWorkArea(Form f)
         {
-            global::System.Windows.Forms.Form o = f.Owner;
+            Form o = f.Owner;
             // An owner that is hidden or minimized is ignored, and the monitor under the cursor is
             // used instead.
-            if (o != null && (!o.Visible || o.WindowState == global::System.Windows.Forms.FormWindowState.Minimized)) o = null;
-            return (o == null ? global::System.Windows.Forms.Screen.FromPoint(global::System.Windows.Forms.Cursor.Position)
-                              : global::System.Windows.Forms.Screen.FromControl(o)).WorkingArea;
+            if (o != null && (!o.Visible || o.WindowState == FormWindowState.Minimized)) o = null;
+            return (o == null ? Screen.FromPoint(Cursor.Position)
+                              : Screen.FromControl(o)).WorkingArea;
         }
 
-        public static void Place(global::System.Windows.Forms.Form f, bool maximize)
+        public static void Place(Form f, bool maximize)
         {
-            global::System.Drawing.Rectangle wa = TargetWorkArea(f);
+            Rectangle wa = TargetWorkArea(f);
             // The minimum size is capped at 480 by 320, at the work area, and at the current size;
             // a 400 by 300 form keeps 400 by 300 as its minimum.
-            f.MinimumSize = new global::System.Drawing.Size(global::System.Math.Min(f.Width, global::System.Math.Min(480, wa.Width)), global::System.Math.Min(f.Height, global::System.Math.Min(320, wa.Height)));
+            f.MinimumSize = new Size(Math.Min(f.Width, Math.Min(480, wa.Width)), Math.Min(f.Height, Math.Min(320, wa.Height)));
 
             // A form larger than the work area is shrunk to fit and centred, and is maximized even
             // when maximize is false.
             if (maximize || f.Width > wa.Width || f.Height > wa.Height)
             {
-                int w = global::System.Math.Min(f.Width, wa.Width), h = global::System.Math.Min(f.Height, wa.Height);
-                f.StartPosition = global::System.Windows.Forms.FormStartPosition.Manual;
+                int w = Math.Min(f.Width, wa.Width), h = Math.Min(f.Height, wa.Height);
+                f.StartPosition = FormStartPosition.Manual;
                 // These bounds are the size the window returns to when it is restored from
                 // maximized.
-                f.Bounds = maximize ? wa : new global::System.Drawing.Rectangle(wa.X + (wa.Width - w) / 2, wa.Y + (wa.Height - h) / 2, w, h);
-                f.WindowState = global::System.Windows.Forms.FormWindowState.Maximized;
+                f.Bounds = maximize ? wa : new Rectangle(wa.X + (wa.Width - w) / 2, wa.Y + (wa.Height - h) / 2, w, h);
+                f.WindowState = FormWindowState.Maximized;
                 if (maximize) CenterControls(f);
             }
             else
             {
-                f.StartPosition = global::System.Windows.Forms.FormStartPosition.Manual;
-                f.Location = new global::System.Drawing.Point(wa.X + (wa.Width - f.Width) / 2, wa.Y + (wa.Height - f.Height) / 2);
+                f.StartPosition = FormStartPosition.Manual;
+                f.Location = new Point(wa.X + (wa.Width - f.Width) / 2, wa.Y + (wa.Height - f.Height) / 2);
             }
         }
 
         // Centres controls placed with explicit coordinates; does nothing when any control is docked.
-        static void CenterControls(global::System.Windows.Forms.Form f)
+        static void CenterControls(Form f)
         {
             int l = int.MaxValue, t = int.MaxValue, r = 0, b = 0;
             // Any docked control stops it, since moving one would fight the docking layout.
-            foreach (global::System.Windows.Forms.Control c in f.Controls) { if (c.Dock != global::System.Windows.Forms.DockStyle.None) return; l = global::System.Math.Min(l, c.Left); t = global::System.Math.Min(t, c.Top); r = global::System.Math.Max(r, c.Right); b = global::System.Math.Max(b, c.Bottom); }
+            foreach (Control c in f.Controls) { if (c.Dock != DockStyle.None) return; l = Math.Min(l, c.Left); t = Math.Min(t, c.Top); r = Math.Max(r, c.Right); b = Math.Max(b, c.Bottom); }
             // Still int.MaxValue means the form has no controls.
             if (l == int.MaxValue) return;
             // The shift only moves right or down: if content spans 20 to 620 in a 1000-wide
             // client, dx = (1000 - 600) / 2 - 20 = 180.
-            int dx = global::System.Math.Max(0, (f.ClientSize.Width - (r - l)) / 2 - l), dy = global::System.Math.Max(0, (f.ClientSize.Height - (b - t)) / 2 - t);
+            int dx = Math.Max(0, (f.ClientSize.Width - (r - l)) / 2 - l), dy = Math.Max(0, (f.ClientSize.Height - (b - t)) / 2 - t);
             if (dx == 0 && dy == 0) return;
             f.SuspendLayout();
-            foreach (global::System.Windows.Forms.Control c in f.Controls) c.Location = new global::System.Drawing.Point(c.Left + dx, c.Top + dy);
+            foreach (Control c in f.Controls) c.Location = new Point(c.Left + dx, c.Top + dy);
             f.ResumeLayout();
         }
 
-        public static float DpiScale(global::System.Windows.Forms.Control f)
+        public static float DpiScale(Control c)
         {
             // 96 DPI is 100 percent scaling; any failure, such as no window handle, is treated as
             // 1.
-            try { using (global::System.Drawing.Graphics g = f.CreateGraphics()) { return g.DpiX / 96f; } }
+            try { using (Graphics g = c.CreateGraphics()) { return g.DpiX / 96f; } }
             catch { return 1f; }
         }
 
-        public static void HighQuality(global::System.Drawing.Graphics f)
+        public static void HighQuality(Graphics g)
         {
-            f.SmoothingMode = global::System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            f.TextRenderingHint = global::System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-            f.PixelOffsetMode = global::System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+            g.PixelOffsetMode = PixelOffsetMode.HighQuality;
         }
 
         // centered in a rect, never wrapping
-        public static void DrawCentered(global::System.Drawing.Graphics f, string g, global::System.Drawing.Font h, global::System.Drawing.Color i, global::System.Drawing.RectangleF j)
+        public static void DrawCentered(Graphics g, string text, Font font, Color color, RectangleF rect)
         {
-            using (global::System.Drawing.SolidBrush b = new global::System.Drawing.SolidBrush(i))
-            using (global::System.Drawing.StringFormat s = new global::System.Drawing.StringFormat { Alignment = global::System.Drawing.StringAlignment.Center, LineAlignment = global::System.Drawing.StringAlignment.Center, Trimming = global::System.Drawing.StringTrimming.EllipsisCharacter, FormatFlags = global::System.Drawing.StringFormatFlags.NoWrap })
-                f.DrawString(g, h, b, j, s);
+            using (SolidBrush b = new SolidBrush(color))
+            using (StringFormat s = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
+                g.DrawString(text, font, b, rect, s);
         }
 
-        public static global::System.Drawing.Color TileBack = global::System.Drawing.Color.FromArgb(42, 46, 55);
-        public static global::System.Drawing.Color InputBack = global::System.Drawing.Color.FromArgb(58, 63, 75);
-        public static global::System.Drawing.Color TrackBack = global::System.Drawing.Color.FromArgb(21, 23, 27);
-        public static global::System.Drawing.Color Accent = global::System.Drawing.Color.FromArgb(255, 205, 60);
+        public static Color TileBack = Color.FromArgb(42, 46, 55);
+        public static Color InputBack = Color.FromArgb(58, 63, 75);
+        public static Color TrackBack = Color.FromArgb(21, 23, 27);
+        public static Color Accent = Color.FromArgb(255, 205, 60);
     }
 }
 
@@ -382,11 +382,11 @@ namespace BeastTuner
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            A.Ui.HighQuality(e.Graphics);
-            float f = A.Ui.DpiScale(this);
+            Ui.HighQuality(e.Graphics);
+            float f = Ui.DpiScale(this);
             // Width - 1 and Height - 1 keep the anti-aliased right and bottom edges inside the
             // control.
-            using (var path = A.Ui.RoundedRect(new RectangleF(0, 0, Width - 1, Height - 1), Radius * f))
+            using (var path = Ui.RoundedRect(new RectangleF(0, 0, Width - 1, Height - 1), Radius * f))
             using (var b = new SolidBrush(Fill))
                 e.Graphics.FillPath(b, path);
         }
@@ -418,8 +418,8 @@ namespace BeastTuner
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            A.Ui.HighQuality(g);
-            float f = A.Ui.DpiScale(this), pad = 22 * f;
+            Ui.HighQuality(g);
+            float f = Ui.DpiScale(this), pad = 22 * f;
             // The diameter is capped by width, by height minus the caption band, and by
             // MaxDiameter scaled for DPI.
             float d = Math.Min(Math.Min(Width - 8 * f, Height - pad), MaxDiameter * f);
@@ -431,7 +431,7 @@ namespace BeastTuner
             // The rectangle is moved in by half the pen width so the thick stroke stays inside the
             // d-sized square.
             RectangleF rect = new RectangleF((Width - d) / 2 + t / 2, top + t / 2, d - t, d - t);
-            using (Pen track = new Pen(A.Ui.TrackBack, t) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+            using (Pen track = new Pen(Ui.TrackBack, t) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                 g.DrawArc(track, rect, 135, 270);
             // The fraction is clamped to 0 to 1; a Max of zero or less draws an empty gauge
             // instead of dividing by it.
@@ -446,9 +446,9 @@ namespace BeastTuner
             float fontPt = Math.Max(10, d * 0.17f / f);
             if (ValueText.Length > 5) fontPt *= 0.85f;
             using (Font vf = new Font("Segoe UI Semibold", fontPt))
-                A.Ui.DrawCentered(g, ValueText, vf, IconFactory.TextColor, new RectangleF(0, rect.Y, Width, rect.Height));
+                Ui.DrawCentered(g, ValueText, vf, IconFactory.TextColor, new RectangleF(0, rect.Y, Width, rect.Height));
             using (Font cf = new Font("Segoe UI", 10f))
-                A.Ui.DrawCentered(g, Caption, cf, IconFactory.MutedText, new RectangleF(0, rect.Y + rect.Height * 0.84f, Width, pad));
+                Ui.DrawCentered(g, Caption, cf, IconFactory.MutedText, new RectangleF(0, rect.Y + rect.Height * 0.84f, Width, pad));
         }
     }
 
@@ -473,10 +473,10 @@ namespace BeastTuner
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            A.Ui.HighQuality(g);
-            float f = A.Ui.DpiScale(this);
-            using (var path = A.Ui.RoundedRect(new RectangleF(0, 0, Width - 1, Height - 1), 10 * f))
-            using (var b = new SolidBrush(A.Ui.TileBack)) g.FillPath(b, path);
+            Ui.HighQuality(g);
+            float f = Ui.DpiScale(this);
+            using (var path = Ui.RoundedRect(new RectangleF(0, 0, Width - 1, Height - 1), 10 * f))
+            using (var b = new SolidBrush(Ui.TileBack)) g.FillPath(b, path);
             using (Font cf = new Font("Segoe UI", 9.5f))
             using (var b = new SolidBrush(IconFactory.MutedText))
                 g.DrawString(Caption, cf, b, 10 * f, 6 * f);

@@ -16,7 +16,7 @@ namespace BeastTuner {
     // The trial is over: buy it, enter a key, or exit EveryRig.
     public class TrialEndedForm : Form {
         public TrialEndedForm(Engine e) {
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             // Closes with OK only while the form is alive and the licence is actually unlocked; a
             // purchase event that still leaves it locked keeps the dialog open.
             Action buyn = delegate { if (!IsDisposed && !License.Locked) { DialogResult = DialogResult.OK; Close(); } };
@@ -33,7 +33,7 @@ namespace BeastTuner {
             Icon = IconFactory.LoadAppIcon(0);
             // Layout is placed by hand in scaled pixels, so automatic scaling is turned off to
             // avoid scaling twice.
-            AutoScaleMode = AutoScaleMode.None; float uh = A.Ui.DpiScale(this);
+            AutoScaleMode = AutoScaleMode.None; float uh = Ui.DpiScale(this);
             Func<int, int> px = delegate(int v) { return (int)(v * uh); };
 
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
@@ -77,10 +77,10 @@ namespace BeastTuner {
     // A newer build is available: "Update now" closes this window and hands over to the installer.
     public class UpdateForm : Form {
         public UpdateForm(Engine e, Action installNow) {
-            A.Ui.FitToScreen(this);
+            Ui.FitToScreen(this);
             Text = "EveryRig\u2122 update";
             Icon = IconFactory.LoadAppIcon(0);
-            AutoScaleMode = AutoScaleMode.None; float uh = A.Ui.DpiScale(this);
+            AutoScaleMode = AutoScaleMode.None; float uh = Ui.DpiScale(this);
             Func<int, int> px = delegate(int v) { return (int)(v * uh); };
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             ShowInTaskbar = true; StartPosition = FormStartPosition.CenterScreen; TopMost = true;
@@ -184,7 +184,7 @@ namespace BeastTuner {
                 }
                 try { r.RollingExists = r.RollingPath.Length > 0 && File.Exists(r.RollingPath);
                     if (r.RollingExists) r.RollingGB = new FileInfo(r.RollingPath).Length / 1073741824.0; } catch { }
-                bool was; r.InstalledStore = InstalledStoreFor(r.Sim == "MSFS 2024", out was); r.SimInstalled = was;
+                r.InstalledStore = InstalledStoreFor(r.Sim == "MSFS 2024", out r.SimInstalled);
                 infos.Add(r);
             }
             return infos;
@@ -205,7 +205,7 @@ namespace BeastTuner {
                 found = store || steam;
                 // A single store's marker is named; both or neither gives null, which Check treats
                 // as "can't tell" and never flags.
-                return store && !steam ? "MS Store" : steam && !store ? "Steam" : (string)null;
+                return store && !steam ? "MS Store" : steam && !store ? "Steam" : null;
             } catch { return null; }
         }
 
@@ -237,7 +237,7 @@ namespace BeastTuner {
                     { lvl = Math.Max(lvl, 1); probs.Add("it looks for the sim's rolling cache at \"" + r.RollingPath + "\" but that folder doesn't exist. Set the same path as the sim's own Rolling cache setting."); }
                 // Store flavour mismatch: Map Enhancement won't find the sim's files at all. (Unknown/none
                 // found here is not flagged - we can't tell from the file name alone.)
-                if (r.InstalledStore != null && r.Store.Length > 0 && S(r.Store) != S(r.InstalledStore))
+                if (r.InstalledStore != null && r.Store.Length > 0 && StoreKey(r.Store) != StoreKey(r.InstalledStore))
                     { lvl = Math.Max(lvl, 1); probs.Add("it's set for the " + r.Store + " version but this PC has the " + r.InstalledStore + " version of " + r.Sim + ". Pick the right store in Map Enhancement's settings."); }
                 // The row carries the worst level of all problems; the first message leads with a
                 // capital and the rest follow after "Also:".
@@ -283,7 +283,7 @@ namespace BeastTuner {
         /// Folds store names to one key so "Steam" and "steam" match, and "MS Store", "Xbox" or any
         /// text holding "ms" all become "ms". Anything else is compared as lower-cased text.
         /// </summary>
-        static string S(string s) { s = (s ?? string.Empty).ToLowerInvariant(); return s.Contains("steam") ? "steam" : (s.Contains("store") || s.Contains("xbox") || s.Contains("ms") ? "ms" : s); }
+        static string StoreKey(string s) { s = (s ?? string.Empty).ToLowerInvariant(); return s.Contains("steam") ? "steam" : (s.Contains("store") || s.Contains("xbox") || s.Contains("ms") ? "ms" : s); }
         // GB with a sensible precision: above 10 GB we show a whole number (a 50 GB limit isn't "50.0").
         static string Gb(double v) { return v < 0 ? "?" : v >= 10 ? Math.Round(v).ToString("0") + " GB" : v.ToString("0.0") + " GB"; }
         /// <summary>

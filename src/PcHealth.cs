@@ -38,10 +38,10 @@ namespace BeastTuner {
         /// list. Items are added in section order, and Text sorts them.
         /// </summary>
         public static List<HealthItem> Run(Engine e) {
-            List<HealthItem> o = new List<HealthItem>();
+            List<HealthItem> items = new List<HealthItem>();
             Func<int, string, string, HealthItem> add = delegate(int lvl, string title, string detail) {
                 HealthItem it = new HealthItem { Level = lvl, Title = title, Detail = detail };
-                o.Add(it); return it;
+                items.Add(it); return it;
             };
 
             // ---- monitor refresh rate --------------------------------------------------------
@@ -83,7 +83,7 @@ namespace BeastTuner {
                 // Build 22000 is the first Windows 11 build, so a lower build number means Windows
                 // 10. A build of 0 means unknown and is skipped.
                 if (hw.OsBuild > 0 && hw.OsBuild < 22000 && e.Gpu != null
-                    && String.Equals(Convert.ToString(e.Gpu.Vendor),"NVIDIA",StringComparison.OrdinalIgnoreCase))
+                    && String.Equals(e.Gpu.Vendor,"NVIDIA",StringComparison.OrdinalIgnoreCase))
                     add(1, "Windows 10 + NVIDIA", "Windows 10 no longer gets NVIDIA game-ready updates or new DLSS – Windows 11 recommended. (617.42 was the last Game Ready driver for Windows 10.)");
             } catch (Exception) {}
 
@@ -274,11 +274,11 @@ namespace BeastTuner {
                 // A missing GameDVR_Enabled value counts as on, so only an explicit 0 counts as
                 // off.
                 if (dvr == null || Convert.ToInt32(dvr) != 0) bad.Add("background recording (Game DVR) is on");
-                HealthItem gi2 = add(bad.Count > 0 ? 1 : 0, "Windows gaming settings", bad.Count > 0 ? string.Join(", ", bad.ToArray()) + "." : "Game Mode, GPU scheduling and Game DVR are set for gaming.");
-                if (bad.Count > 0) gi2.Detail += " Press 'Fix Windows settings' below - the recommended fixes are switched on for you to review.";
+                HealthItem gaming = add(bad.Count > 0 ? 1 : 0, "Windows gaming settings", bad.Count > 0 ? string.Join(", ", bad.ToArray()) + "." : "Game Mode, GPU scheduling and Game DVR are set for gaming.");
+                if (bad.Count > 0) gaming.Detail += " Press 'Fix Windows settings' below - the recommended fixes are switched on for you to review.";
             } catch (Exception) {}
 
-            return o;
+            return items;
         }
 
         /// <summary>
