@@ -23,11 +23,11 @@ namespace BeastTuner
         CardLabel gpuCard, gpuLimit, cpuCard, cpuPreset, headCard;
         CardLabel stageLine, safeLine;
         Label hdrMode;
-        Gauge gHot, gLoad, gPwr, cHot, cLoad, cHot2;
+        Gauge gHot, gLoad, gPwr, cHot, cLoad, cThread;
         Tile tClk, tMem, tFan, tVram, tFps, tCClk, tCPwr, tRam, tLimit, tCpuFan;
         DarkCombo combo;
         readonly List<BigButton> stageButtons = new List<BigButton>();
-        BigButton editBtn, vrBtn;
+        BigButton monitorBtn, vrBtn;
         CardLabel stageHdr;
         bool vrModeUi;
         ButtonGrid stageGrid;
@@ -36,7 +36,7 @@ namespace BeastTuner
         TelemetryOverlay overlay;
         VStack actVStack;
 
-        ToggleSwitch tDetect, tAuto, tVramSw, tVr, tRgb;
+        ToggleSwitch tDetect, tAuto, tFreeRam, tVr, tRgb;
         BigButton testBtn, safeResetBtn, helpBtn;
         TextBox logBox;
         string cpuModel = "CPU";
@@ -151,13 +151,13 @@ namespace BeastTuner
 
             cHot = new Gauge { Caption = "Temperature", Color = IconFactory.BottomRowColor };
             cLoad = new Gauge { Caption = "Busy", Color = IconFactory.BottomRowColor };
-            cHot2 = new Gauge { Caption = "Busiest thread", Color = IconFactory.BottomRowColor };
+            cThread = new Gauge { Caption = "Busiest thread", Color = IconFactory.BottomRowColor };
             tCClk = new Tile { Caption = "Clock (effective)" }; tCPwr = new Tile { Caption = "CPU power" }; tRam = new Tile { Caption = "RAM used" };
             tLimit = new Tile { Caption = "Bottleneck" }; tCpuFan = new Tile { Caption = "Fan / pump rpm" };
             cpuCard = new CardLabel("●  CPU" + (cpuModel != "CPU" ? "  ·  " + cpuModel : ""),
                                     13F, true, IconFactory.BottomRowColor);
             cpuPreset = new CardLabel("", 10F, false, IconFactory.MutedText);
-            GaugeCard cpuCardPanel = new GaugeCard(cpuCard, cpuPreset, new[] { cHot, cLoad, cHot2 },
+            GaugeCard cpuCardPanel = new GaugeCard(cpuCard, cpuPreset, new[] { cHot, cLoad, cThread },
                                                    new[] { tCClk, tCPwr, tRam, tCpuFan, tLimit });
             cpuCardPanel.Dock = DockStyle.Fill; cpuCardPanel.Margin = new Padding(0, 5, 5, 5);
             left.Controls.Add(cpuCardPanel, 0, 1);
@@ -279,7 +279,7 @@ namespace BeastTuner
             BigButton deleteBtn = Btn("Delete profile", "✕");
             tDetect = new ToggleSwitch("Auto-detect games");
             tAuto = new ToggleSwitch("Start with Windows");
-            tVramSw = new ToggleSwitch("Auto free RAM in games");
+            tFreeRam = new ToggleSwitch("Auto free RAM in games");
             tVr = new ToggleSwitch("VR hotkeys + voice");
             tRgb = new ToggleSwitch("Pause RGB in games");
             BigButton bFree = Btn("Free RAM", "♻");
@@ -297,13 +297,13 @@ namespace BeastTuner
             v.AddSplit(42, 6, launchBtn, apply, 100);
 
             stageHdr = new CardLabel("Overclock stage  (GPU + CPU)", 10F, false, IconFactory.MutedText);
-            editBtn = new BigButton("Monitor", "");
-            editBtn.FontPt = 9F;
+            monitorBtn = new BigButton("Monitor", "");
+            monitorBtn.FontPt = 9F;
             vrBtn = new BigButton("VR", "");
             vrBtn.FontPt = 9F;
-            editBtn.Click += delegate { SetVrMode(false); };
+            monitorBtn.Click += delegate { SetVrMode(false); };
             vrBtn.Click += delegate { SetVrMode(true); };
-            SetTip(editBtn,
+            SetTip(monitorBtn,
                 "Show and edit the monitor tune. On the game that's running now, this also " +
                 "switches it to the monitor tune - until you put a headset on or take it off; " +
                 "then the app switches by itself again.");
@@ -312,7 +312,7 @@ namespace BeastTuner
                 "also switches it to the VR tune - until the headset state changes; then the " +
                 "app switches by itself again. The app normally does this by itself about 10 s " +
                 "after the headset connects.");
-            v.AddSplit(26, 10, stageHdr, editBtn, vrBtn, 74);
+            v.AddSplit(26, 10, stageHdr, monitorBtn, vrBtn, 74);
             v.Add(114, 4, stageGrid);
             v.Add(38, 10, desktopBtn, fansBtn);
             v.Add(30, 10, scanBtn, addBtn);
@@ -325,7 +325,7 @@ namespace BeastTuner
             v.Add(30, 4, helpBtn);
             v.Add(24, 8, tDetect);
             v.Add(24, 2, tAuto);
-            v.Add(24, 2, tVramSw);
+            v.Add(24, 2, tFreeRam);
             v.Add(24, 2, tVr);
 
             combo.SelectedIndexChanged += delegate
@@ -401,7 +401,7 @@ namespace BeastTuner
                 using (MemoryForm f = new MemoryForm(eng)) f.ShowDialog(this);
             };
             SetTip(memBtn, "See which programs use GPU memory, free RAM, clear the shader cache.");
-            tVramSw.CheckedChanged += delegate { tVramSw.Invalidate(); if (!loading) eng.SetAutoFreeRam(tVramSw.Checked); };
+            tFreeRam.CheckedChanged += delegate { tFreeRam.Invalidate(); if (!loading) eng.SetAutoFreeRam(tFreeRam.Checked); };
             tRgb.CheckedChanged += delegate
             {
                 tRgb.Invalidate();
@@ -476,7 +476,7 @@ namespace BeastTuner
             SetTip(tVram, "Graphics memory in use. Close to the card's total = stutter or crashes: lower textures or remove heavy mods / injectors.");
             SetTip(cHot, "CPU temperature.");
             SetTip(cLoad, "Average load over all CPU threads - usually low in games even when the CPU is the limit.");
-            SetTip(cHot2, "Load of the busiest single thread. Near 100% while the GPU is not full = CPU-bound (typical in sims): use 'sim' and lower CPU-heavy game settings (LOD, traffic, shadows).");
+            SetTip(cThread, "Load of the busiest single thread. Near 100% while the GPU is not full = CPU-bound (typical in sims): use 'sim' and lower CPU-heavy game settings (LOD, traffic, shadows).");
             SetTip(tCClk, "Real average CPU clock right now.");
             SetTip(tCPwr, "CPU power draw.");
             SetTip(tRam, "System memory in use.");
@@ -650,7 +650,7 @@ namespace BeastTuner
             // Autostart is read on a background thread; until that read succeeds the switch is
             // left as it is rather than shown as off.
             if (autostartKnown) tAuto.Checked = autostartOn;
-            tVramSw.Checked = eng.Cfg.Settings.AutoFreeRam; tVr.Checked = eng.Cfg.Settings.VrHotkeys;
+            tFreeRam.Checked = eng.Cfg.Settings.AutoFreeRam; tVr.Checked = eng.Cfg.Settings.VrHotkeys;
             tRgb.Checked = eng.Cfg.Settings.PauseRgbInGames;
             safeLine.Text = !eng.State.SafeMode ? "" : "Overclocks are off. " + eng.State.SafeModeReason;
             actVStack.SetShown(safeLine, eng.State.SafeMode);
@@ -732,10 +732,10 @@ namespace BeastTuner
             bool canEdit = p != null && p != eng.Cfg.Desktop && !p.IsApp;
             if (!canEdit) vrModeUi = false;
             else if (eng.IsGame && eng.Active == p) vrModeUi = eng.VrMode(p);
-            editBtn.Enabled = vrBtn.Enabled = canEdit;
+            monitorBtn.Enabled = vrBtn.Enabled = canEdit;
             // Properties are assigned and the button repainted only on change, because this runs
             // on every profile change and selection.
-            if (editBtn.Selected != (canEdit && !vrModeUi)) { editBtn.Selected = canEdit && !vrModeUi; editBtn.Invalidate(); }
+            if (monitorBtn.Selected != (canEdit && !vrModeUi)) { monitorBtn.Selected = canEdit && !vrModeUi; monitorBtn.Invalidate(); }
             if (vrBtn.Selected != (canEdit && vrModeUi)) { vrBtn.Selected = canEdit && vrModeUi; vrBtn.Invalidate(); }
             stageHdr.Text = canEdit ? StageHeaderText(p) : "Overclock stage  (GPU + CPU)";
             string monitorStage = p == null ? "" : p.Stage;
@@ -847,7 +847,7 @@ namespace BeastTuner
         void UpdateSettingTips()
         {
             AppSettings s = eng.Cfg.Settings;
-            SetTip(tVramSw, "Empties Windows' standby memory when a game starts and whenever free RAM drops below " + s.FreeRamBelowGB + " GB in a game - helps against stutter. Programs keep their memory.");
+            SetTip(tFreeRam, "Empties Windows' standby memory when a game starts and whenever free RAM drops below " + s.FreeRamBelowGB + " GB in a game - helps against stutter. Programs keep their memory.");
             SetTip(gHot, "GPU temperature. Above the limit (" + IconFactory.FormatTemperature(s.GpuTempLimitC, s.Fahrenheit) + ") the app lowers that game's GPU overclock step by step.");
         }
 
@@ -1173,14 +1173,14 @@ namespace BeastTuner
 
             // During a stock (untuned) run the second button becomes 'Apply tune' and stays
             // enabled even with Desktop selected.
-            bool tuned = eng.StockRunActive;
-            string applyN = !tuned ? "No tune" : "Apply tune";
-            apply.Enabled = canLaunch || tuned;
-            if (apply.Text != applyN || apply.Primary != tuned)
+            bool stockRun = eng.StockRunActive;
+            string applyN = !stockRun ? "No tune" : "Apply tune";
+            apply.Enabled = canLaunch || stockRun;
+            if (apply.Text != applyN || apply.Primary != stockRun)
             {
                 apply.Text = applyN;
-                apply.Primary = tuned;
-                apply.Glyph = !tuned ? "▷" : "↑";
+                apply.Primary = stockRun;
+                apply.Glyph = !stockRun ? "▷" : "↑";
             }
             apply.Invalidate();
         }
@@ -1814,7 +1814,7 @@ namespace BeastTuner
             else
                 cHot.Set(0, 100, "-", IconFactory.BottomRowColor);
             cLoad.Set(s.CpuBusyPct, 100, string.Format("{0:0}%", s.CpuBusyPct), IconFactory.BottomRowColor);
-            cHot2.Set(s.BusiestCorePct, 100, string.Format("{0:0}%", s.BusiestCorePct), s.BusiestCorePct >= 90 ? IconFactory.Warning : IconFactory.BottomRowColor);
+            cThread.Set(s.BusiestCorePct, 100, string.Format("{0:0}%", s.BusiestCorePct), s.BusiestCorePct >= 90 ? IconFactory.Warning : IconFactory.BottomRowColor);
             // Below 1000 MHz the clock shows in MHz, otherwise as GHz with two decimals: 4650
             // shows "4.65 GHz".
             tCClk.Set(s.CpuMHz < 1000 ? s.CpuMHz + " MHz" : string.Format("{0:0.00} GHz", s.CpuMHz / 1000d), IconFactory.TextColor);
