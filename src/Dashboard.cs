@@ -165,36 +165,33 @@ namespace BeastTuner
             RoundPanel logPanel = new RoundPanel();
             logPanel.Dock = DockStyle.Fill; logPanel.Padding = new Padding(12, 10, 6, 10); logPanel.Margin = new Padding(0, 5, 5, 0);
             logPanel.Fill = Color.FromArgb(0x10, 0x11, 0x15);
-            RoundPanel liveLog = logPanel;
             logBox = new TextBox
             {
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill,
                 BackColor = Color.FromArgb(0x10, 0x11, 0x15), ForeColor = Color.FromArgb(0xAF, 0xB4, 0xC0),
                 Font = new Font("Consolas", 9F), BorderStyle = BorderStyle.None
             };
-            liveLog.Controls.Add(logBox);
+            logPanel.Controls.Add(logBox);
             left.Controls.Add(logPanel, 0, 2);
 
             RoundPanel rightPanel = new RoundPanel();
             rightPanel.Dock = DockStyle.Fill;
             rightPanel.Padding = new Padding(16, 16, 12, 12);
             rightPanel.Margin = new Padding(5, 0, 0, 0);
-            RoundPanel right = rightPanel;
-            root.Controls.Add(right, 1, 0);
+            root.Controls.Add(rightPanel, 1, 0);
 
             actVStack = new VStack { Dock = DockStyle.Fill };
             VStack v = actVStack;
-            right.Controls.Add(v);
+            rightPanel.Controls.Add(v);
 
             hdrMode = new Label { Font = new Font("Segoe UI Semibold", 9.5F), Padding = new Padding(8, 0, 8, 0) };
             headCard = new CardLabel("Desktop", 16F, true, IconFactory.TextColor);
             stageLine = new CardLabel("", 9.5F, false, IconFactory.MutedText);
             safeLine = new CardLabel("", 9.5F, false, IconFactory.Warning);
 
-            BigButton updateInstallBtn = new BigButton("Update available", "⬇");
-            updateInstallBtn.FontPt = 10.5F; updateInstallBtn.Primary = true;
-            updateInstallBtn.FillColor = Color.FromArgb(0x26, 0x84, 0x4A);
-            updateBtn = updateInstallBtn;
+            updateBtn = new BigButton("Update available", "⬇");
+            updateBtn.FontPt = 10.5F; updateBtn.Primary = true;
+            updateBtn.FillColor = Color.FromArgb(0x26, 0x84, 0x4A);
             updateBtn.Click += delegate
             {
                 if (TrayContext.Current != null) Updater.Install(this, TrayContext.Current.Shutdown);
