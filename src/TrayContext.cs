@@ -168,10 +168,10 @@ namespace BeastTuner {
 
                     // soon after launch: check whether a BIOS setting changed since the last run
                     if (!License.Locked) {
-                        var beat = new Timer();
-                        beat.Interval = 9000;
-                        beat.Tick += delegate {
-                            beat.Stop(); beat.Dispose();
+                        var biosTimer = new Timer();
+                        biosTimer.Interval = 9000;
+                        biosTimer.Tick += delegate {
+                            biosTimer.Stop(); biosTimer.Dispose();
                             try {
                                 // A null result means no BIOS change since the last run; any
                                 // failure is dropped so start-up goes on.
@@ -182,7 +182,7 @@ namespace BeastTuner {
                                 }
                             } catch { }
                         };
-                        beat.Start();
+                        biosTimer.Start();
                     }
                 }
             }
@@ -257,12 +257,12 @@ namespace BeastTuner {
             // tooltip shows as "--".
             int cpu = !(s.CpuTempC < 0) ? IconFactory.ToDisplayTemperature(s.CpuTempC, fahrenheit) : -1;
             string mode = engine.State.SafeMode ? "safe" : (engine.IsGame ? "game" : "idle");
-            string stageNow = engine.Active != null ? engine.Active.Name : string.Empty;
+            string profileNow = engine.Active != null ? engine.Active.Name : string.Empty;
             // Nothing is repainted or re-tooltipped unless the shown GPU degrees, CPU degrees or
             // mode plus profile name differ from the last paint; UpdateArt clears artMode to force
             // one repaint.
-            if (artTempNow == artTemp && cpu == artCpu && mode + stageNow == artMode) return;
-            artTemp = artTempNow; artCpu = cpu; artMode = mode + stageNow;
+            if (artTempNow == artTemp && cpu == artCpu && mode + profileNow == artMode) return;
+            artTemp = artTempNow; artCpu = cpu; artMode = mode + profileNow;
             try {
                 int sz = SystemInformation.SmallIconSize.Width;
                 Color corner = mode == "safe" ? IconFactory.Warning : mode == "game" ? Color.FromArgb(255, 205, 60) : Color.Empty;
@@ -282,12 +282,12 @@ namespace BeastTuner {
                 if (!trayCpu.Visible) trayCpu.Visible = true;
             } catch { }
             string unit = fahrenheit ? "°F" : "°C";
-            string stageTip = "  |  " + (mode == "safe" ? "SAFE MODE" : stageNow);
-            string gpuTip = "GPU " + artTempNow + unit + stageTip;
+            string profileTip = "  |  " + (mode == "safe" ? "SAFE MODE" : profileNow);
+            string gpuTip = "GPU " + artTempNow + unit + profileTip;
             // NotifyIcon.Text throws when longer than 63 characters, so every tooltip is cut to
             // 63.
             tray.Text = gpuTip.Length <= 63 ? gpuTip : gpuTip.Substring(0, 63);
-            string cpuTip = "CPU " + (cpu >= 0 ? cpu.ToString() : "--") + unit + stageTip;
+            string cpuTip = "CPU " + (cpu >= 0 ? cpu.ToString() : "--") + unit + profileTip;
             trayCpu.Text = cpuTip.Length <= 63 ? cpuTip : cpuTip.Substring(0, 63);
         }
 
@@ -564,9 +564,9 @@ namespace BeastTuner {
                 failed.Add(missed);
             if ((missed = hotkeys.Add(st.HotkeyFreeRam, "Free RAM", HotkeyFreeRam)) != null)
                 failed.Add(missed);
-            if ((missed = hotkeys.Add(st.HotkeyStageDown, "stage down", HotkeyPlanDown)) != null)
+            if ((missed = hotkeys.Add(st.HotkeyStageDown, "stage down", HotkeyStageDown)) != null)
                 failed.Add(missed);
-            if ((missed = hotkeys.Add(st.HotkeyStageUp, "stage up", HotkeyPlanUp)) != null)
+            if ((missed = hotkeys.Add(st.HotkeyStageUp, "stage up", HotkeyStageUp)) != null)
                 failed.Add(missed);
             engine.Log("VR hotkeys: " + String.Join(", ", hotkeys.Registered.ToArray()) + (failed.Count > 0 ? "  (not set: " + String.Join("; ", failed.ToArray()) + ")" : string.Empty));
             return failed;
@@ -722,7 +722,7 @@ namespace BeastTuner {
 
         private void HotkeyFreeRam() { engine.HotkeyFreeRam(); }
 
-        private void HotkeyPlanDown() { engine.StepStage(-1); }
-        private void HotkeyPlanUp() { engine.StepStage(1); }
+        private void HotkeyStageDown() { engine.StepStage(-1); }
+        private void HotkeyStageUp() { engine.StepStage(1); }
     }
 }
