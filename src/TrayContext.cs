@@ -252,7 +252,7 @@ namespace BeastTuner {
         private void OnSampleArt(Snapshot s) {
             if (s == null || s.Gpu == null || !s.Gpu.Ok) return;
             bool fahrenheit = engine.Cfg.Settings.Fahrenheit;
-            int artTempNow = IconFactory.ToDisplayTemperature((double)s.Gpu.TempC, fahrenheit);
+            int artTempNow = IconFactory.ToDisplayTemperature(s.Gpu.TempC, fahrenheit);
             // A negative CPU reading means no CPU temperature; it becomes -1, which the CPU
             // tooltip shows as "--".
             int cpu = !(s.CpuTempC < 0) ? IconFactory.ToDisplayTemperature(s.CpuTempC, fahrenheit) : -1;
