@@ -41,12 +41,12 @@ namespace BeastTuner
                     }
 
                     // Two rows inside the border, separated by a small gap at the middle.
-                    float border2 = Math.Max(1f, size / 24f);
+                    float borderWidth = Math.Max(1f, size / 24f);
                     float half = size / 2f;
                     float gap = Math.Max(0.5f, size / 32f);
                     // The text inset is the border width plus a margin, so the digits never cover
                     // the accent border.
-                    float inset = border2 + Math.Max(0.75f, size / 28f);
+                    float inset = borderWidth + Math.Max(0.75f, size / 28f);
                     // Each row gets the half of the tile on its side of the centre line, minus the
                     // inset at the outer edge and the gap at the middle; for size 32 the gap is 1
                     // and each row is about 12.6 pixels tall.
