@@ -357,7 +357,7 @@ public class VStack : Panel {
         int gap = (int)(ColGap * s);
 
         // Total natural height and total flexible height.
-        float total = 0, flex = 0; bool fl = true;
+        float total = 0, flex = 0; bool first = true;
         foreach (Row j in rows) {
             // A row counts as hidden only when every one of its cells is hidden. A row with one
             // visible cell still takes its full height.
@@ -365,8 +365,8 @@ public class VStack : Panel {
             float h = j.height * s;
             // The first shown row never adds its gapBefore, so a hidden leading row does not leave
             // a gap at the top.
-            float lead = fl ? 0 : j.gapBefore * s;
-            fl = false;
+            float lead = first ? 0 : j.gapBefore * s;
+            first = false;
             total += h + lead;
             // Fixed rows count toward the total but not toward flex, so only the other rows and
             // the gaps pay for the overflow.
@@ -384,13 +384,13 @@ public class VStack : Panel {
         if (total > target && flex > 0) shrink = Math.Max(0.78f, 1f - (total - target) / flex);
 
         int w = size.Width;
-        int y = 0; fl = true;
+        int y = 0; first = true;
         foreach (Row j in rows) {
             if (!IsShown(j)) continue;
             // Gaps shrink with the same factor as the rows. Fixed rows keep their height, but the
             // gap before them still shrinks.
-            if (!fl) y += (int)Math.Round(j.gapBefore * s * shrink);
-            fl = false;
+            if (!first) y += (int)Math.Round(j.gapBefore * s * shrink);
+            first = false;
             int h = (int)Math.Round(j.height * s * (j.fixedHeight ? 1f : shrink));
             int n = j.cells.Length;
             int cw = (w - (n - 1) * gap) / n;
