@@ -77,25 +77,25 @@ namespace BeastTuner
             MaximizeBox = true;
 
             // header tabs + step panels
-            for (int ext = 0; ext < 5; ext++)
+            for (int i = 0; i < 5; i++)
             {
-                tabs[ext] = new Label { Text = (ext + 1) + "  " + stepNames[ext], AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI Semibold", 10.5f) };
-                Controls.Add(tabs[ext]);
-                pages[ext] = new Panel { BackColor = IconFactory.Background, Visible = false, AutoScroll = true };
-                Controls.Add(pages[ext]);
+                tabs[i] = new Label { Text = (i + 1) + "  " + stepNames[i], AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI Semibold", 10.5f) };
+                Controls.Add(tabs[i]);
+                pages[i] = new Panel { BackColor = IconFactory.Background, Visible = false, AutoScroll = true };
+                Controls.Add(pages[i]);
             }
             backButton = new BigButton("Back", "←") { Dock = DockStyle.None, FontPt = 12f, }; nextButton = new BigButton("Next", "→") { Dock = DockStyle.None, Primary = true, FontPt = 12.5f, };
             Controls.Add(backButton); Controls.Add(nextButton);
             backButton.Click += delegate { GoTo(step - 1); };
             nextButton.Click += delegate { if (step == 4) Finish(); else GoTo(step + 1); };
 
-            AppSettings ai = engine.Cfg.Settings;
-            headset = !string.IsNullOrEmpty(ai.Headset) ? ai.Headset : "none";
-            tuneLevel = !string.IsNullOrEmpty(ai.TuneLevel) ? ai.TuneLevel : "balanced";
+            AppSettings settings = engine.Cfg.Settings;
+            headset = !string.IsNullOrEmpty(settings.Headset) ? settings.Headset : "none";
+            tuneLevel = !string.IsNullOrEmpty(settings.TuneLevel) ? settings.TuneLevel : "balanced";
             // On a first run (SetupVersion 0), sims focus is on whatever the saved flag says. On
             // later runs, the saved choice is used.
-            simsFocus = ai.SetupVersion == 0 || ai.SimsFocus;
-            extraFolders.AddRange(ai.ExtraLibraryFolders ?? new List<string>());
+            simsFocus = settings.SetupVersion == 0 || settings.SimsFocus;
+            extraFolders.AddRange(settings.ExtraLibraryFolders ?? new List<string>());
 
             BuildWelcome();
             BuildHardware();
@@ -107,19 +107,19 @@ namespace BeastTuner
             Shown += delegate { GoTo(0); StartHardwareScan(); };
         }
 
-        private Label AddLabel(Panel j, string k, float l = 11f, bool m = false, Color? n = null) { Label label = new Label { Text = k, AutoSize = false, Font = new Font(m ? "Segoe UI Semibold" : "Segoe UI", l), ForeColor = n ?? IconFactory.TextColor, BackColor = Color.Transparent }; j.Controls.Add(label); return label; }
+        private Label AddLabel(Panel page, string text, float size = 11f, bool bold = false, Color? color = null) { Label label = new Label { Text = text, AutoSize = false, Font = new Font(bold ? "Segoe UI Semibold" : "Segoe UI", size), ForeColor = color ?? IconFactory.TextColor, BackColor = Color.Transparent }; page.Controls.Add(label); return label; }
         /// <summary>
         /// The height is measured with word wrap at the given width, plus a 4 px margin (scaled) so
         /// the last line is not cut off.
         /// </summary>
-        private int TextHeight(Label j, int k) { return System.Windows.Forms.TextRenderer.MeasureText(j.Text, j.Font, new Size(k, 10000), TextFormatFlags.WordBreak).Height + (int)(4f * scale); }
+        private int TextHeight(Label label, int width) { return System.Windows.Forms.TextRenderer.MeasureText(label.Text, label.Font, new Size(width, 10000), TextFormatFlags.WordBreak).Height + (int)(4f * scale); }
 
-        private void GoTo(int j)
+        private void GoTo(int target)
         {
-            if (j < 0 || j > 4) return;
+            if (target < 0 || target > 4) return;
             // Step 3 and everything after it read the hardware result, so the wizard cannot go
             // past step 2 until the background scan has set hw.
-            if (j == 2 && hw == null)
+            if (target == 2 && hw == null)
             {
                 MessageBox.Show(this, "Still scanning your PC - one moment.", Text);
                 return;
@@ -127,18 +127,18 @@ namespace BeastTuner
             // The games step scans on its own only the first time it is opened: nothing found yet,
             // the list empty, and no scan running (the rescan button is disabled while one runs).
             // After that, only "Scan again" or adding a folder scans again.
-            if (j == 3 && foundGames.Count == 0 && gameList.Items.Count == 0 && rescanGamesButton.Enabled) ScanGames();     // entering games step -> scan it
+            if (target == 3 && foundGames.Count == 0 && gameList.Items.Count == 0 && rescanGamesButton.Enabled) ScanGames();     // entering games step -> scan it
             // The plan is rebuilt every time the recap is opened, so it picks up any change made
             // on an earlier step.
-            if (j == 4) ShowPlan();             // entering recap -> show the plan
-            step = j;
-            for (int k = 0; k < 5; k++) pages[k].Visible = k == j;
-            backButton.Visible = j > 0;
+            if (target == 4) ShowPlan();             // entering recap -> show the plan
+            step = target;
+            for (int k = 0; k < 5; k++) pages[k].Visible = k == target;
+            backButton.Visible = target > 0;
             // While a game scan runs, Next stays enabled only on the first three steps, so the
             // wizard cannot move on to the recap with a half-filled game list.
-            nextButton.Enabled = !(scanningGames && !(j < 3));
-            nextButton.Text = (j == 4) ? "Finish" : "Next";
-            nextButton.Glyph = (j == 4) ? "✓" : "→";
+            nextButton.Enabled = !(scanningGames && !(target < 3));
+            nextButton.Text = (target == 4) ? "Finish" : "Next";
+            nextButton.Glyph = (target == 4) ? "✓" : "→";
             nextButton.Invalidate();
             LayoutAll();
         }
@@ -155,13 +155,13 @@ namespace BeastTuner
                 tabs[i].SetBounds(pad + i * tabWidth, (int)(12f * scale), tabWidth, (int)(34f * scale));
                 tabs[i].ForeColor = (i == step) ? IconFactory.Accent : (i < step ? IconFactory.TextColor : IconFactory.MutedText);
             }
-            int m = (int)(56f * scale), n = (int)(76f * scale);
-            for (int i = 0; i < 5; i++) pages[i].SetBounds(pad, m, w - 2 * pad, h - m - n);
+            int pagesTop = (int)(56f * scale), bottomH = (int)(76f * scale);
+            for (int i = 0; i < 5; i++) pages[i].SetBounds(pad, pagesTop, w - 2 * pad, h - pagesTop - bottomH);
             int btnH = (int)(50f * scale), btnW = (int)(170f * scale);
             // The buttons are centred in a bottom strip 76 px high (scaled). The page panels stop
             // above that strip.
-            nextButton.SetBounds(w - pad - btnW, h - n + (n - btnH) / 2, btnW, btnH);
-            backButton.SetBounds(w - pad - 2 * btnW - (int)(12f * scale), h - n + (n - btnH) / 2, btnW, btnH);
+            nextButton.SetBounds(w - pad - btnW, h - bottomH + (bottomH - btnH) / 2, btnW, btnH);
+            backButton.SetBounds(w - pad - 2 * btnW - (int)(12f * scale), h - bottomH + (bottomH - btnH) / 2, btnW, btnH);
             switch (step)
             {
                 case 0: LayoutWelcome(); break;
@@ -175,43 +175,43 @@ namespace BeastTuner
         // STEP 1
         private void BuildWelcome()
         {
-            Panel k = pages[0];
-            welcomeTitle = AddLabel(k, "Welcome to EveryRig™", 22f, true);
-            welcomeText = AddLabel(k,
+            Panel page = pages[0];
+            welcomeTitle = AddLabel(page, "Welcome to EveryRig™", 22f, true);
+            welcomeText = AddLabel(page,
                 "EveryRig™ switches your graphics card and CPU to a tuned setting for each game while it runs, and puts everything back to stock when the game closes or the app exits. It also handles power plans, fan curves, VR helpers, freeing RAM and launching games with their mods.\n\nThis setup scans your PC, asks three quick questions and then sizes every setting for your hardware - on the safe side. Nothing changes until you press Finish.",
                 11.5f);
-            pcNameLabel = AddLabel(k, "What do you call this PC?", 11.5f, true);
+            pcNameLabel = AddLabel(page, "What do you call this PC?", 11.5f, true);
             pcNameBox.Font = new Font("Segoe UI", 13f); pcNameBox.BackColor = global::A.Ui.TileBack; pcNameBox.ForeColor = IconFactory.TextColor; pcNameBox.BorderStyle = BorderStyle.FixedSingle; pcNameBox.Text = string.IsNullOrEmpty(engine.Cfg.Settings.PcName) ? Environment.MachineName : engine.Cfg.Settings.PcName;
-            k.Controls.Add(pcNameBox);
-            pcNameHint = AddLabel(k, "Shown in the title bar and in reports - e.g. \"Beast\", \"Sim rig\", \"Dad's PC\".", 10.5f, false, IconFactory.MutedText);
+            page.Controls.Add(pcNameBox);
+            pcNameHint = AddLabel(page, "Shown in the title bar and in reports - e.g. \"Beast\", \"Sim rig\", \"Dad's PC\".", 10.5f, false, IconFactory.MutedText);
         }
         private void LayoutWelcome()
         {
-            Panel j = pages[0];
-            int k = j.ClientSize.Width - (int)(20f * scale);
-            int l = (int)(20f * scale);
-            welcomeTitle.SetBounds(0, l, k, (int)(48f * scale)); l += (int)(64f * scale);
-            welcomeText.SetBounds(0, l, Math.Min(k, (int)(860f * scale)), TextHeight(welcomeText, Math.Min(k, (int)(860f * scale)))); l += welcomeText.Height + (int)(30f * scale);
-            pcNameLabel.SetBounds(0, l, k, (int)(30f * scale)); l += (int)(34f * scale);
-            pcNameBox.SetBounds(0, l, (int)(360f * scale), pcNameBox.PreferredHeight); l += pcNameBox.Height + (int)(8f * scale);
-            pcNameHint.SetBounds(0, l, k, (int)(28f * scale));
+            Panel page = pages[0];
+            int width = page.ClientSize.Width - (int)(20f * scale);
+            int y = (int)(20f * scale);
+            welcomeTitle.SetBounds(0, y, width, (int)(48f * scale)); y += (int)(64f * scale);
+            welcomeText.SetBounds(0, y, Math.Min(width, (int)(860f * scale)), TextHeight(welcomeText, Math.Min(width, (int)(860f * scale)))); y += welcomeText.Height + (int)(30f * scale);
+            pcNameLabel.SetBounds(0, y, width, (int)(30f * scale)); y += (int)(34f * scale);
+            pcNameBox.SetBounds(0, y, (int)(360f * scale), pcNameBox.PreferredHeight); y += pcNameBox.Height + (int)(8f * scale);
+            pcNameHint.SetBounds(0, y, width, (int)(28f * scale));
         }
 
         // STEP 2 
         private void BuildHardware()
         {
-            Panel j = pages[1];
-            hwTitle = AddLabel(j, "Your PC", 18f, true);
-            hwStatus = AddLabel(j, "Scanning...", 11f, false, IconFactory.MutedText);
+            Panel page = pages[1];
+            hwTitle = AddLabel(page, "Your PC", 18f, true);
+            hwStatus = AddLabel(page, "Scanning...", 11f, false, IconFactory.MutedText);
             rescanHwButton = new BigButton("Scan again", "↻") { Dock = DockStyle.None, FontPt = 10.5f, }; xtuButton = new BigButton("Get Intel XTU", "↗") { Dock = DockStyle.None, FontPt = 10.5f, Visible = false, }; specsButton = new BigButton("Enter / correct specs", "✎") { Dock = DockStyle.None, FontPt = 10.5f, };
-            j.Controls.Add(rescanHwButton); j.Controls.Add(xtuButton); j.Controls.Add(specsButton);
+            page.Controls.Add(rescanHwButton); page.Controls.Add(xtuButton); page.Controls.Add(specsButton);
             // The specs dialog edits hw itself. The rows are redrawn only when the user confirms
             // with OK.
-            specsButton.Click += delegate { if (hw == null) return; using (SpecsForm tmp = new SpecsForm(hw)) { if (tmp.ShowDialog(this) == DialogResult.OK) ShowHardware(); } };
+            specsButton.Click += delegate { if (hw == null) return; using (SpecsForm specs = new SpecsForm(hw)) { if (specs.ShowDialog(this) == DialogResult.OK) ShowHardware(); } };
             rescanHwButton.Click += delegate { StartHardwareScan(); };
             xtuButton.Click += delegate { Launcher.OpenUrl("https://www.intel.com/content/www/us/en/download/17881/intel-extreme-tuning-utility-intel-xtu.html"); };
             hwPanel.BackColor = IconFactory.Background; hwPanel.AutoScroll = true;
-            j.Controls.Add(hwPanel);
+            page.Controls.Add(hwPanel);
         }
         private void StartHardwareScan()
         {
@@ -356,19 +356,19 @@ namespace BeastTuner
         }
         private void LayoutHardware()
         {
-            Panel j = pages[1];
-            int k = j.ClientSize.Width;
-            int l = (int)(10f * scale);
-            hwTitle.SetBounds(0, l, (int)(300f * scale), (int)(40f * scale));
-            int m = (int)(170f * scale), n = (int)(38f * scale);
-            rescanHwButton.SetBounds(k - m, l, m, n);
-            specsButton.SetBounds(k - 2 * m - (int)(10f * scale) - (int)(40f * scale), l, m + (int)(40f * scale), n);
-            xtuButton.SetBounds(specsButton.Left - m - (int)(10f * scale), l, m, n);
-            l += (int)(46f * scale);
-            hwStatus.SetBounds(0, l, k, (int)(28f * scale));
-            l += (int)(36f * scale);
+            Panel page = pages[1];
+            int width = page.ClientSize.Width;
+            int y = (int)(10f * scale);
+            hwTitle.SetBounds(0, y, (int)(300f * scale), (int)(40f * scale));
+            int btnW = (int)(170f * scale), btnH = (int)(38f * scale);
+            rescanHwButton.SetBounds(width - btnW, y, btnW, btnH);
+            specsButton.SetBounds(width - 2 * btnW - (int)(10f * scale) - (int)(40f * scale), y, btnW + (int)(40f * scale), btnH);
+            xtuButton.SetBounds(specsButton.Left - btnW - (int)(10f * scale), y, btnW, btnH);
+            y += (int)(46f * scale);
+            hwStatus.SetBounds(0, y, width, (int)(28f * scale));
+            y += (int)(36f * scale);
             int oldWidth = hwPanel.Width;
-            hwPanel.SetBounds(0, l, k, j.ClientSize.Height - l);
+            hwPanel.SetBounds(0, y, width, page.ClientSize.Height - y);
             // ShowHardware places the rows at fixed widths, so the list is rebuilt only when the
             // panel width changes by more than 20 px. Smaller changes keep the old rows, which
             // saves rebuilding on every resize.
@@ -378,22 +378,22 @@ namespace BeastTuner
         // STEP 3
         private void BuildPlayStyle()
         {
-            Panel j = pages[2];
-            playTitle = AddLabel(j, "How you play", 18f, true);
-            headsetLabel = AddLabel(j, "VR headset", 12f, true);
+            Panel page = pages[2];
+            playTitle = AddLabel(page, "How you play", 18f, true);
+            headsetLabel = AddLabel(page, "VR headset", 12f, true);
             headsetButtons = new BigButton[headsetKeys.Length];
-            for (int i = 0; i < headsetKeys.Length; i++) { string k = headsetKeys[i]; headsetButtons[i] = new BigButton(headsetNames[i], string.Empty) { Dock = DockStyle.None, FontPt = 10f, }; headsetButtons[i].Click += delegate { headset = k; UpdateChoiceButtons(); }; j.Controls.Add(headsetButtons[i]); }
-            levelLabel = AddLabel(j, "How bold should the tuning be?", 12f, true);
+            for (int i = 0; i < headsetKeys.Length; i++) { string key = headsetKeys[i]; headsetButtons[i] = new BigButton(headsetNames[i], string.Empty) { Dock = DockStyle.None, FontPt = 10f, }; headsetButtons[i].Click += delegate { headset = key; UpdateChoiceButtons(); }; page.Controls.Add(headsetButtons[i]); }
+            levelLabel = AddLabel(page, "How bold should the tuning be?", 12f, true);
             levelButtons = new BigButton[3];
-            for (int i = 0; i < 3; i++) { string k = levelKeys[i]; levelButtons[i] = new BigButton(levelNames[i], string.Empty) { Dock = DockStyle.None, FontPt = 11f, }; levelButtons[i].Click += delegate { tuneLevel = k; UpdateChoiceButtons(); }; j.Controls.Add(levelButtons[i]); }
-            levelHint = AddLabel(j, string.Empty, 10.5f, false, IconFactory.MutedText);
-            focusLabel = AddLabel(j, "What do you mostly play?", 12f, true);
+            for (int i = 0; i < 3; i++) { string key = levelKeys[i]; levelButtons[i] = new BigButton(levelNames[i], string.Empty) { Dock = DockStyle.None, FontPt = 11f, }; levelButtons[i].Click += delegate { tuneLevel = key; UpdateChoiceButtons(); }; page.Controls.Add(levelButtons[i]); }
+            levelHint = AddLabel(page, string.Empty, 10.5f, false, IconFactory.MutedText);
+            focusLabel = AddLabel(page, "What do you mostly play?", 12f, true);
             focusButtons = new BigButton[2];
             focusButtons[0] = new BigButton("Flight / racing sims (CPU-heavy)", string.Empty) { Dock = DockStyle.None, FontPt = 11f, };
             focusButtons[1] = new BigButton("Other games (GPU-heavy)", string.Empty) { Dock = DockStyle.None, FontPt = 11f, };
             focusButtons[0].Click += delegate { simsFocus = true; UpdateChoiceButtons(); };
             focusButtons[1].Click += delegate { simsFocus = false; UpdateChoiceButtons(); };
-            j.Controls.Add(focusButtons[0]); j.Controls.Add(focusButtons[1]);
+            page.Controls.Add(focusButtons[0]); page.Controls.Add(focusButtons[1]);
             UpdateChoiceButtons();
         }
         /// <summary>
@@ -422,47 +422,47 @@ namespace BeastTuner
             focusButtons[0].Invalidate(); focusButtons[1].Invalidate();
             // A saved tune level that is not one of the three keys leaves no level selected and an
             // empty hint.
-            int j = Array.IndexOf(levelKeys, tuneLevel);
-            levelHint.Text = j < 0 ? string.Empty : levelHints[j];
+            int level = Array.IndexOf(levelKeys, tuneLevel);
+            levelHint.Text = level < 0 ? string.Empty : levelHints[level];
         }
         private void LayoutPlayStyle()
         {
-            Panel j = pages[2];
-            int k = j.ClientSize.Width - (int)(10f * scale);
-            int l = (int)(10f * scale);
-            int m = (int)(10f * scale);
-            int n = (int)(50f * scale);
-            playTitle.SetBounds(0, l, k, (int)(40f * scale)); l += (int)(52f * scale);
-            headsetLabel.SetBounds(0, l, k, (int)(30f * scale)); l += (int)(34f * scale);
-            int half = (k - m) / 2, third = (k - 2 * m) / 3, rowH = (int)(38f * scale), rowGap = (int)(8f * scale);
+            Panel page = pages[2];
+            int width = page.ClientSize.Width - (int)(10f * scale);
+            int y = (int)(10f * scale);
+            int gap = (int)(10f * scale);
+            int btnH = (int)(50f * scale);
+            playTitle.SetBounds(0, y, width, (int)(40f * scale)); y += (int)(52f * scale);
+            headsetLabel.SetBounds(0, y, width, (int)(30f * scale)); y += (int)(34f * scale);
+            int half = (width - gap) / 2, third = (width - 2 * gap) / 3, rowH = (int)(38f * scale), rowGap = (int)(8f * scale);
             // Headset buttons fill a grid three wide: i % 3 gives the column and i / 3 gives the
             // row.
-            for (int i = 0; i < headsetButtons.Length; i++) headsetButtons[i].SetBounds((i % 3) * (third + m), l + (i / 3) * (rowH + rowGap), third, rowH);
+            for (int i = 0; i < headsetButtons.Length; i++) headsetButtons[i].SetBounds((i % 3) * (third + gap), y + (i / 3) * (rowH + rowGap), third, rowH);
             // Rows are rounded up: 9 headset buttons in rows of 3 take 3 rows, and 10 would take
             // 4.
-            l += ((headsetButtons.Length + 2) / 3) * (rowH + rowGap) + (int)(12f * scale);
-            levelLabel.SetBounds(0, l, k, (int)(30f * scale)); l += (int)(34f * scale);
-            int levelW = (k - 2 * m) / 3;
-            for (int i = 0; i < 3; i++) levelButtons[i].SetBounds(i * (levelW + m), l, levelW, n);
-            l += n + (int)(6f * scale);
-            levelHint.SetBounds(0, l, k, (int)(48f * scale)); l += (int)(58f * scale);
-            focusLabel.SetBounds(0, l, k, (int)(30f * scale)); l += (int)(34f * scale);
-            for (int i = 0; i < 2; i++) focusButtons[i].SetBounds(i * (half + m), l, half, n);
+            y += ((headsetButtons.Length + 2) / 3) * (rowH + rowGap) + (int)(12f * scale);
+            levelLabel.SetBounds(0, y, width, (int)(30f * scale)); y += (int)(34f * scale);
+            int levelW = (width - 2 * gap) / 3;
+            for (int i = 0; i < 3; i++) levelButtons[i].SetBounds(i * (levelW + gap), y, levelW, btnH);
+            y += btnH + (int)(6f * scale);
+            levelHint.SetBounds(0, y, width, (int)(48f * scale)); y += (int)(58f * scale);
+            focusLabel.SetBounds(0, y, width, (int)(30f * scale)); y += (int)(34f * scale);
+            for (int i = 0; i < 2; i++) focusButtons[i].SetBounds(i * (half + gap), y, half, btnH);
         }
 
         // STEP 4
         private void BuildGames()
         {
-            Panel j = pages[3];
-            gamesTitle = AddLabel(j, "Your games", 18f, true);
-            gamesText = AddLabel(j, "Each ticked game gets its own profile. Known sims start on 'sim', GPU-heavy games on 'strong', everything else on your default. The name in brackets is the program EveryRig™ watches for. Untick anything that isn't a game.", 10.5f, false, IconFactory.MutedText);
-            gamesStatus = AddLabel(j, string.Empty, 11f, false, IconFactory.Accent);
+            Panel page = pages[3];
+            gamesTitle = AddLabel(page, "Your games", 18f, true);
+            gamesText = AddLabel(page, "Each ticked game gets its own profile. Known sims start on 'sim', GPU-heavy games on 'strong', everything else on your default. The name in brackets is the program EveryRig™ watches for. Untick anything that isn't a game.", 10.5f, false, IconFactory.MutedText);
+            gamesStatus = AddLabel(page, string.Empty, 11f, false, IconFactory.Accent);
             gameList.CheckOnClick = true;
             gameList.BackColor = global::A.Ui.TileBack; gameList.ForeColor = IconFactory.TextColor; gameList.BorderStyle = BorderStyle.None; gameList.IntegralHeight = false;
             gameList.Font = new Font("Segoe UI", 11f);
-            j.Controls.Add(gameList);
+            page.Controls.Add(gameList);
             rescanGamesButton = new BigButton("Scan again", "⌕") { Dock = DockStyle.None, FontPt = 10.5f, }; addFolderButton = new BigButton("Add a games folder...", "➕") { Dock = DockStyle.None, FontPt = 10.5f, };
-            j.Controls.Add(rescanGamesButton); j.Controls.Add(addFolderButton);
+            page.Controls.Add(rescanGamesButton); page.Controls.Add(addFolderButton);
             rescanGamesButton.Click += delegate { ScanGames(); };
             addFolderButton.Click += delegate
             {
@@ -541,31 +541,31 @@ namespace BeastTuner
         }
         private void LayoutGames()
         {
-            Panel j = pages[3];
-            int k = j.ClientSize.Width - (int)(10f * scale);
-            int l = (int)(10f * scale);
-            gamesTitle.SetBounds(0, l, k, (int)(40f * scale)); l += (int)(48f * scale);
-            gamesText.SetBounds(0, l, k, TextHeight(gamesText, k)); l += gamesText.Height + (int)(6f * scale);
-            int m = (int)(220f * scale), n = (int)(40f * scale);
-            gamesStatus.SetBounds(0, l, k - 2 * m - (int)(20f * scale), n);
-            rescanGamesButton.SetBounds(k - 2 * m - (int)(10f * scale), l, m, n);
-            addFolderButton.SetBounds(k - m, l, m, n);
-            l += n + (int)(10f * scale);
-            gameList.SetBounds(0, l, k, j.ClientSize.Height - l - (int)(4f * scale));
+            Panel page = pages[3];
+            int width = page.ClientSize.Width - (int)(10f * scale);
+            int y = (int)(10f * scale);
+            gamesTitle.SetBounds(0, y, width, (int)(40f * scale)); y += (int)(48f * scale);
+            gamesText.SetBounds(0, y, width, TextHeight(gamesText, width)); y += gamesText.Height + (int)(6f * scale);
+            int btnW = (int)(220f * scale), btnH = (int)(40f * scale);
+            gamesStatus.SetBounds(0, y, width - 2 * btnW - (int)(20f * scale), btnH);
+            rescanGamesButton.SetBounds(width - 2 * btnW - (int)(10f * scale), y, btnW, btnH);
+            addFolderButton.SetBounds(width - btnW, y, btnW, btnH);
+            y += btnH + (int)(10f * scale);
+            gameList.SetBounds(0, y, width, page.ClientSize.Height - y - (int)(4f * scale));
         }
 
         // STEP 5
         private void BuildReady()
         {
-            Panel j = pages[4];
-            readyTitle = AddLabel(j, "Ready", 18f, true);
-            readyText = AddLabel(j, "This is the plan for your PC. Press Finish to save it; change anything later with Edit profiles, or run Setup again from the sidebar.", 10.5f, false, IconFactory.MutedText);
+            Panel page = pages[4];
+            readyTitle = AddLabel(page, "Ready", 18f, true);
+            readyText = AddLabel(page, "This is the plan for your PC. Press Finish to save it; change anything later with Edit profiles, or run Setup again from the sidebar.", 10.5f, false, IconFactory.MutedText);
             planBox.Multiline = true; planBox.ReadOnly = true; planBox.ScrollBars = ScrollBars.Vertical; planBox.WordWrap = true; planBox.BackColor = global::A.Ui.TileBack; planBox.ForeColor = IconFactory.TextColor; planBox.BorderStyle = BorderStyle.None;
             planBox.Font = new Font("Consolas", 10.5f);
-            j.Controls.Add(planBox);
+            page.Controls.Add(planBox);
             autostartBox.Text = "Start EveryRig™ with Windows (in the tray)"; autostartBox.Checked = true; autostartBox.AutoSize = true; autostartBox.ForeColor = IconFactory.TextColor;
             selfTestBox.Text = "Test every profile now (applies each one for a few seconds and checks it took - about 5 s per profile)"; selfTestBox.Checked = true; selfTestBox.AutoSize = false; selfTestBox.ForeColor = IconFactory.TextColor;
-            j.Controls.Add(autostartBox); j.Controls.Add(selfTestBox);
+            page.Controls.Add(autostartBox); page.Controls.Add(selfTestBox);
         }
         private void ShowPlan()
         {
@@ -602,15 +602,15 @@ namespace BeastTuner
 
         private void LayoutReady()
         {
-            Panel j = pages[4];
-            int k = j.ClientSize.Width - (int)(10f * scale);
-            int l = (int)(10f * scale);
-            readyTitle.SetBounds(0, l, k, (int)(40f * scale)); l += (int)(48f * scale);
-            readyText.SetBounds(0, l, k, TextHeight(readyText, k)); l += readyText.Height + (int)(8f * scale);
-            int m = (int)(84f * scale);
-            planBox.SetBounds(0, l, k, j.ClientSize.Height - l - m);
-            autostartBox.Location = new Point(0, j.ClientSize.Height - m + (int)(10f * scale));
-            selfTestBox.SetBounds(0, j.ClientSize.Height - m + (int)(42f * scale), k, (int)(34f * scale));
+            Panel page = pages[4];
+            int width = page.ClientSize.Width - (int)(10f * scale);
+            int y = (int)(10f * scale);
+            readyTitle.SetBounds(0, y, width, (int)(40f * scale)); y += (int)(48f * scale);
+            readyText.SetBounds(0, y, width, TextHeight(readyText, width)); y += readyText.Height + (int)(8f * scale);
+            int bottomH = (int)(84f * scale);
+            planBox.SetBounds(0, y, width, page.ClientSize.Height - y - bottomH);
+            autostartBox.Location = new Point(0, page.ClientSize.Height - bottomH + (int)(10f * scale));
+            selfTestBox.SetBounds(0, page.ClientSize.Height - bottomH + (int)(42f * scale), width, (int)(34f * scale));
         }
 
         private void Finish()
