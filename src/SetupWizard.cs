@@ -295,24 +295,21 @@ namespace BeastTuner
             int nameWidth = (int)(130f * scale), y = 0;
             foreach (Tuple<string, string, string, Color> t in rows)
             {
-                Label label = new Label();
-                label.Text = t.Item1;
-                label.ForeColor = IconFactory.MutedText;
-                label.Font = new Font("Segoe UI", 10.5f);
-                label.AutoSize = false;
-                Label name = label;
-                label = new Label();
-                label.Text = t.Item2;
-                label.ForeColor = IconFactory.TextColor;
-                label.Font = new Font("Segoe UI Semibold", 11f);
-                label.AutoSize = false;
-                Label val = label;
-                label = new Label();
-                label.Text = t.Item3;
-                label.ForeColor = t.Item4;
-                label.Font = new Font("Segoe UI", 10.5f);
-                label.AutoSize = false;
-                Label note = label;
+                Label name = new Label();
+                name.Text = t.Item1;
+                name.ForeColor = IconFactory.MutedText;
+                name.Font = new Font("Segoe UI", 10.5f);
+                name.AutoSize = false;
+                Label val = new Label();
+                val.Text = t.Item2;
+                val.ForeColor = IconFactory.TextColor;
+                val.Font = new Font("Segoe UI Semibold", 11f);
+                val.AutoSize = false;
+                Label note = new Label();
+                note.Text = t.Item3;
+                note.ForeColor = t.Item4;
+                note.Font = new Font("Segoe UI", 10.5f);
+                note.AutoSize = false;
                 int valHeight = TextHeight(val, width - nameWidth);
                 // An empty note takes up no height, so rows without a note sit close together.
                 int noteHeight = t.Item3.Length > 0 ? TextHeight(note, width - nameWidth) : 0;
