@@ -280,10 +280,10 @@ public class SettingsForm : Form
         // Edits go only into the caps dictionary. Profiles are updated in SaveSettings, so Cancel
         // discards them.
         capFps.ValueChanged += (_, __) => { if (capGame.SelectedItem != null) caps[(string)capGame.SelectedItem] = (int)capFps.Value; };
-        // UX is hooked here rather than in the toggle loop because capGame, capFps and capHint
+        // UpdateCapControls is hooked here rather than in the toggle loop because capGame, capFps and capHint
         // must exist before it runs.
-        if (capsToggle != null) capsToggle.Switch.CheckedChanged += delegate { UX(); };
-        UX();
+        if (capsToggle != null) capsToggle.Switch.CheckedChanged += delegate { UpdateCapControls(); };
+        UpdateCapControls();
         // Continue below whichever column ended lower, the left settings rows or the right
         // frame-cap rows with their hint.
         y = Math.Max(y, yr + S(36)) + S(8);
@@ -313,7 +313,7 @@ public class SettingsForm : Form
         if (Updater.Available)
             mk("Update to " + Updater.NewVersion, "↑", "Downloads the new version, checks it, closes TellaVan™ and starts the installer. Profiles are kept.", () => { if (TrayContext.Current != null) Updater.Install(this, TrayContext.Current.Shutdown); });
         mk("Background apps", "✕", "Choose which background apps (cloud sync, chat, browsers...) may be closed while you play. Known-safe ones are marked.", () => { using (var bf = new BgAppsForm(engine)) bf.ShowDialog(this); });
-        mk("How to use (website)", "?", "Opens the TellaVan™ user guide on tellavan.example - every button and setting explained, step by step.", () => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://tellavan.example/guide") { UseShellExecute = true }); } catch (Exception qx) { MessageBox.Show(this, "Couldn't open the browser: " + qx.Message + "\r\n\r\nThe guide is at tellavan.example/guide", "TellaVan™"); } });
+        mk("How to use (website)", "?", "Opens the TellaVan™ user guide on tellavan.example - every button and setting explained, step by step.", () => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://tellavan.example/guide") { UseShellExecute = true }); } catch (Exception ex) { MessageBox.Show(this, "Couldn't open the browser: " + ex.Message + "\r\n\r\nThe guide is at tellavan.example/guide", "TellaVan™"); } });
         if (Readme.Exists)
             mk("Read me & terms", "ℹ", "What the app does, how to use it with Claude, and the terms of use.", () => Readme.Show(this, false));
         for (int i = 0; i < btns.Count; i++)
@@ -371,7 +371,7 @@ public class SettingsForm : Form
         Controls.Add(new Label { BackColor = Color.FromArgb(52, 56, 66), AutoSize = false, Bounds = new Rectangle((int)(24 * fs), top, (int)(886 * fs), 1) });
     }
 
-    private void UX()
+    private void UpdateCapControls()
     {
         bool on = capsToggle != null && capsToggle.Switch.Checked;
         capGame.Enabled = on; capFps.Enabled = on;
@@ -388,7 +388,7 @@ public class SettingsForm : Form
         {
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             try { File.WriteAllText(dlg.FileName, Store.ExportJson(engine.Cfg)); engine.Log("Profiles exported to " + dlg.FileName); MessageBox.Show(this, "Saved:\n" + dlg.FileName, "TellaVan™"); }
-            catch (Exception qx) { MessageBox.Show(this, "Could not save: " + qx.Message, "TellaVan™"); }
+            catch (Exception ex) { MessageBox.Show(this, "Could not save: " + ex.Message, "TellaVan™"); }
         }
     }
 
@@ -399,20 +399,20 @@ public class SettingsForm : Form
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             try
             {
-                string text = File.ReadAllText(dlg.FileName); var qx = Store.ParseImport(text);
+                string text = File.ReadAllText(dlg.FileName); var imported = Store.ParseImport(text);
                 // If the confirmation is declined, nothing is written and the dialog stays open.
-                if (!HardwareReview.ConfirmImport(this, engine, qx)) return;
+                if (!HardwareReview.ConfirmImport(this, engine, imported)) return;
                 // an imported file never switches the telemetry overlay on
-                if (qx.Settings != null) qx.Settings.TelemetryOverlay = false;
+                if (imported.Settings != null) imported.Settings.TelemetryOverlay = false;
                 string back = Path.Combine(Store.Dir, "backups"); Directory.CreateDirectory(back);
                 // The current config is copied to a timestamped file before it is overwritten. Two
                 // imports in the same second overwrite the same backup.
                 if (File.Exists(Store.ConfigPath)) File.Copy(Store.ConfigPath, Path.Combine(back, "profiles-before-import-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".json"), true);
                 // The imported config goes to disk only. Imported and DialogResult tell the caller
                 // the file changed.
-                File.WriteAllText(Store.ConfigPath, Store.ExportJson(qx)); engine.Log("Profiles imported from " + dlg.FileName); Imported = true; DialogResult = DialogResult.OK; Close();
+                File.WriteAllText(Store.ConfigPath, Store.ExportJson(imported)); engine.Log("Profiles imported from " + dlg.FileName); Imported = true; DialogResult = DialogResult.OK; Close();
             }
-            catch (Exception qgy) { MessageBox.Show(this, "That file could not be imported: " + qgy.Message, "TellaVan™"); }
+            catch (Exception ex) { MessageBox.Show(this, "That file could not be imported: " + ex.Message, "TellaVan™"); }
         }
     }
 
@@ -448,10 +448,10 @@ public class SettingsForm : Form
         // caps" toggle changes it. The branches below compare the old value with the new one.
         var s = engine.Cfg.Settings; bool hadCaps = s.FrameCapsOn;
         // snapshot each profile's cap before the per-game caps are copied over
-        var capChanged = new Dictionary<Profile, int>();
+        var capsBefore = new Dictionary<Profile, int>();
         // This snapshot keeps each profile's cap from before the edits, so changed caps can be
         // found afterwards. For example, a cap going from 60 to 0 still counts as changed.
-        foreach (var p in engine.Cfg.Profiles) capChanged[p] = p.FrameCapFps;
+        foreach (var p in engine.Cfg.Profiles) capsBefore[p] = p.FrameCapFps;
         // commit the switch board (locked paid feature = leave it alone)
         foreach (var it in toggles)
             if (!it.Paid || License.Pro)
@@ -461,9 +461,9 @@ public class SettingsForm : Form
             if (caps.TryGetValue(p.Name, out int v)) p.FrameCapFps = v;
         // Only profiles whose cap differs from the snapshot are kept. This list is used when the
         // caps switch itself did not change.
-        var affected = engine.Cfg.Profiles.Where(p => capChanged.ContainsKey(p) && capChanged[p] != p.FrameCapFps).ToList();
+        var affected = engine.Cfg.Profiles.Where(p => capsBefore.ContainsKey(p) && capsBefore[p] != p.FrameCapFps).ToList();
         if (s.FrameCapsOn && !hadCaps) engine.ApplyFrameCapsAsync(engine.Cfg.Profiles.Where(p => p.FrameCapFps > 0), true);          // caps switched on: apply every set cap
-        else if (!s.FrameCapsOn && hadCaps) engine.ApplyFrameCapsAsync(engine.Cfg.Profiles.Where(p => p.FrameCapFps > 0 || capChanged[p] > 0), false);      // caps off: strip the ones this app set (off-thread)
+        else if (!s.FrameCapsOn && hadCaps) engine.ApplyFrameCapsAsync(engine.Cfg.Profiles.Where(p => p.FrameCapFps > 0 || capsBefore[p] > 0), false);      // caps off: strip the ones this app set (off-thread)
         else if (s.FrameCapsOn && affected.Count > 0) engine.ApplyFrameCapsAsync(affected, true);                                    // only the ones that actually changed
         // misc settings
         s.Fahrenheit = tempUnit.SelectedIndex == 0;
