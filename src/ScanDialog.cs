@@ -101,15 +101,15 @@ public class ScanDialog : Form {
     // The tune a newly added game starts on: search it (per-game > published CPU baseline by
     // gap > auto-search), then rank the best stage per load bucket from that game's own
     // recorded data. Only reads: the profile is saved by the dialog's own click.
-    private static string AutoTune(AppConfig b, FoundGame f) {
+    private static string AutoTune(AppConfig cfg, FoundGame f) {
         // The recommendation runs on a throwaway config that holds just the desktop profile and
         // the new one. The real profile list is never touched. Stages, presets, defaults and
-        // settings are the same instances as in b.
-        var stub = new AppConfig { Profiles = new List<Profile>(), Stages = b.Stages, CpuPresets = b.CpuPresets,
-                                   GameDefaults = b.GameDefaults, Settings = b.Settings };
+        // settings are the same instances as in cfg.
+        var stub = new AppConfig { Profiles = new List<Profile>(), Stages = cfg.Stages, CpuPresets = cfg.CpuPresets,
+                                   GameDefaults = cfg.GameDefaults, Settings = cfg.Settings };
         var np = new Profile { Name = f.Name, Exes = new List<string>(f.Exes), Stage = "mild" };
         // The desktop profile goes in first, ahead of the new profile.
-        stub.Profiles.Add(b.Desktop); stub.Profiles.Add(np);
+        stub.Profiles.Add(cfg.Desktop); stub.Profiles.Add(np);
         // If the recommendation throws, the profile keeps "mild", so the row still shows a tune.
         try { AppConfig.AssignRecommended(stub, new[] { np }); } catch { }
         return np.Stage;
