@@ -72,15 +72,15 @@ public class ScanDialog : Form {
             ListViewGroup g = groups[cat];
             g.Header += "  (" + _list.Items.Cast<ListViewItem>().Count(i => i.Group == g) + ")"; _list.Groups.Add(g);
         }
-        // 4.5.8: ListView shows group headers only once the view has been built; re-assigning a
+        // ListView shows group headers only once the view has been built; re-assigning a
         // group to every item at this point rebuilds the view so the headers are drawn.
         foreach (ListViewItem it in _list.Items) { var gg = it.Group; it.Group = null; it.Group = gg; }
         root.Controls.Add(_list);
         var btns = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
         Button ok = IconFactory.CreateButton("Add ticked"), all = IconFactory.CreateButton("Tick all"), none = IconFactory.CreateButton("Untick all"), cancel = IconFactory.CreateButton("Cancel");
         btns.Controls.AddRange(new Control[] { ok, all, none, cancel });
-        // 4.5.8: the game sprawl - your folders and the drives that were never scanned.
-        // 4.5.10: + a game that was missed, for anyone to send.
+        // The game sprawl - your folders and the drives that were never scanned.
+        // Then a game that was missed, for anyone to send.
         var folders = new ScanFolderRow(cfg, log) { Dock = DockStyle.Fill };
         // A newly added folder changes what a scan would find. Retry asks the caller to scan again
         // instead of keeping this now-stale list.

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 namespace BeastTuner {
 
-// The generalize working (user, 4.5.8): a scan finds what it knows and LEAVES OUT what your
+// A scan finds what it knows and LEAVES OUT what your
 // folders hold - which was never presented, so it looks like a missing feature and it is not.
 // Own control, so any window can show it.
 public class ScanFolderRow : FlowLayoutPanel {
