@@ -12,16 +12,16 @@ namespace BeastTuner
         {
             Text = "EveryRig™ - lower clocks after a driver reset";
             Icon = IconFactory.LoadAppIcon(0);
-            AutoScaleMode = AutoScaleMode.None; float uh = A.Ui.DpiScale(this);
-            Func<int, int> px = delegate(int v) { return (int)(v * uh); };
+            AutoScaleMode = AutoScaleMode.None; float scale = A.Ui.DpiScale(this);
+            Func<int, int> px = delegate(int v) { return (int)(v * scale); };
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             ShowInTaskbar = false; StartPosition = FormStartPosition.CenterParent;
             BackColor = IconFactory.Background; ForeColor = IconFactory.TextColor; Font = new Font("Segoe UI", 11.5f);
 
             int x = px(28), w = px(560), y = px(24);
-            var h = new Label { AutoSize = false, Font = new Font("Segoe UI Semibold", 15f), ForeColor = IconFactory.Warning,
+            var heading = new Label { AutoSize = false, Font = new Font("Segoe UI Semibold", 15f), ForeColor = IconFactory.Warning,
                 Text = "Keep the lower clocks for " + profileName + "?" };
-            h.SetBounds(x, y, w, px(34)); Controls.Add(h);
+            heading.SetBounds(x, y, w, px(34)); Controls.Add(heading);
             y += px(44);
             var body = new Label { AutoSize = false, ForeColor = IconFactory.MutedText,
                 Text = "The graphics driver reset while " + profileName + " ran on " + backoffDate + ", so EveryRig™ lowered its graphics card clocks.\n\n" +
