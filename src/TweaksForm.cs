@@ -115,7 +115,7 @@ namespace BeastTuner
 			{
 				// The real Windows state is read before Checked is set, so the preview compares
 				// against what is applied rather than what is ticked.
-				t.WasOn = this_on(t);
+				t.WasOn = IsOnNow(t);
 				// In recommended mode a recommended tweak that is not applied starts ticked, so it
 				// shows "will turn ON" and is applied only when the user saves.
 				t.Switch = new ToggleSwitch(t.Label)
@@ -131,9 +131,9 @@ namespace BeastTuner
 				t.Switch.CheckedChanged += delegate 
 				{ 
 					t.Switch.Invalidate(); // Ensure thumb redraw
-					this.applyPreview(t); 
+					this.ShowPreview(t); 
 				};
-				applyPreview(t);
+				ShowPreview(t);
 				// Optional non-service tweaks use the warning colour because each one carries a
 				// trade-off.
 				Label why = new Label
@@ -218,12 +218,12 @@ namespace BeastTuner
 			close.Click += delegate { Close(); };
 		}
 
-		private bool this_on(Row t)
+		private bool IsOnNow(Row t)
 		{
 			return WinTune.IsOn(t.Tweak);
 		}
 
-		private void applyPreview(Row t)
+		private void ShowPreview(Row t)
 		{
 			// The state label shows the current state and, when the switch differs, the pending
 			// change in the accent colour.
@@ -251,7 +251,7 @@ namespace BeastTuner
 					applied++;
 					reboot = reboot || t.Reboot;
 					t.WasOn = t.Switch.Checked;
-					applyPreview(t);
+					ShowPreview(t);
 				}
 				else
 				{
@@ -291,12 +291,12 @@ namespace BeastTuner
 			Store.SaveState(engine.State);
 			WinTune.WriteRestoreBat(engine.State);
 			// Every row is re-read from Windows. Setting Checked fires CheckedChanged, and
-			// applyPreview then runs again explicitly.
+			// ShowPreview then runs again explicitly.
 			foreach (Row t in rows)
 			{
-				t.WasOn = this_on(t);
+				t.WasOn = IsOnNow(t);
 				t.Switch.Checked = t.WasOn;
-				applyPreview(t);
+				ShowPreview(t);
 			}
 			MessageBox.Show(this, failed.Count == 0
 					? "Done - Windows settings are back to how they were." + (reboot ? " Restart Windows for GPU scheduling to change." : "")
