@@ -49,7 +49,7 @@ namespace BeastTuner
         readonly ToolTip tip = new ToolTip { AutoPopDelay = 30000, InitialDelay = 450, ReshowDelay = 150 };
         Action showCpuList;             // the Settings window's "CPU list" button
         bool autostartOn, autostartKnown;
-        bool loadInProgress;
+        bool launchInProgress;
         Button scanButton;
         public const string ClaudeHelpTopics =
             "  • Stutter or low fps in a game - which stage and in-game settings to change\n" +
@@ -220,10 +220,10 @@ namespace BeastTuner
             launchBtn.Primary = true; launchBtn.FontPt = 12.5F;
             launchBtn.Click += delegate
             {
-                if (loadInProgress && eng.LaunchPending)
+                if (launchInProgress && eng.LaunchPending)
                 {
                     eng.CancelLaunch();
-                    loadInProgress = false;
+                    launchInProgress = false;
                     UpdateTuneButtons();
                     return;
                 }
@@ -240,7 +240,7 @@ namespace BeastTuner
                     UpdateTuneButtons();
                     return;
                 }
-                if (!loadInProgress)
+                if (!launchInProgress)
                     LaunchSelected(false, true);
             };
             addonsBtn = new BigButton("Add-ons", "➕");
@@ -1155,7 +1155,7 @@ namespace BeastTuner
         {
             // While a launch is resolving or counting down, the launch button shows progress text,
             // so it is not overwritten here.
-            if (launchBtn == null || loadInProgress) return;
+            if (launchBtn == null || launchInProgress) return;
             Profile p = Selected();
             bool canLaunch = p != null && p != eng.Cfg.Desktop;
             launchBtn.Enabled = canLaunch;
@@ -1200,7 +1200,7 @@ namespace BeastTuner
         void LaunchSelected(bool pickFile, bool noTune)
         {
             Profile p = Selected();
-            if (p == null || p == eng.Cfg.Desktop || loadInProgress) return;
+            if (p == null || p == eng.Cfg.Desktop || launchInProgress) return;
             // Right-click skips resolving the path and the busy state and launches the picked file
             // with its tune.
             if (pickFile)                  // right-click: pick the game file, then launch
@@ -1208,7 +1208,7 @@ namespace BeastTuner
                 if (PickExe(p)) DoLaunch(p, p.Launch, "your file");
                 return;
             }
-            loadInProgress = true;
+            launchInProgress = true;
             launchBtn.Text = "Finding " + p.Name + "..." + (!noTune ? "" : "  (no tune)");
             launchBtn.Invalidate();
             // Resolving the launch path can be slow, so it runs off the UI thread; its result is
@@ -1221,7 +1221,7 @@ namespace BeastTuner
                 {
                     BeginInvoke((Action)delegate
                     {
-                        loadInProgress = false;
+                        launchInProgress = false;
                         UpdateTuneButtons();
                         if (path == null)
                         {
@@ -1242,7 +1242,7 @@ namespace BeastTuner
                         }
                     });
                 }
-                catch { loadInProgress = false; }
+                catch { launchInProgress = false; }
             });
             worker.IsBackground = true;
             worker.Start();
@@ -1270,8 +1270,8 @@ namespace BeastTuner
             {
                 // A null label from the engine means the launch finished or was cancelled; any
                 // other label is the countdown text shown on the button.
-                if (label == null) { loadInProgress = false; UpdateTuneButtons(); }
-                else { loadInProgress = true; launchBtn.Text = label + (!noTune ? "" : "  (no tune)"); launchBtn.Invalidate(); }
+                if (label == null) { launchInProgress = false; UpdateTuneButtons(); }
+                else { launchInProgress = true; launchBtn.Text = label + (!noTune ? "" : "  (no tune)"); launchBtn.Invalidate(); }
             }, noTune);
         }
 
