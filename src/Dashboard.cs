@@ -23,11 +23,11 @@ namespace BeastTuner
         CardLabel gpuCard, gpuLimit, cpuCard, cpuPreset, headCard;
         CardLabel stageLine, safeLine;
         Label hdrMode;
-        Gauge gHot, gLoad, gPwr, cHot, cLoad, cHot2;
+        Gauge gHot, gLoad, gPwr, cHot, cLoad, cThread;
         Tile tClk, tMem, tFan, tVram, tFps, tCClk, tCPwr, tRam, tLimit, tCpuFan;
         DarkCombo combo;
         readonly List<BigButton> stageButtons = new List<BigButton>();
-        BigButton editBtn, vrBtn;
+        BigButton monitorBtn, vrBtn;
         CardLabel stageHdr;
         bool vrModeUi;
         ButtonGrid stageGrid;
@@ -36,7 +36,7 @@ namespace BeastTuner
         TelemetryOverlay overlay;
         VStack actVStack;
 
-        ToggleSwitch tDetect, tAuto, tVramSw, tVr, tRgb;
+        ToggleSwitch tDetect, tAuto, tFreeRam, tVr, tRgb;
         BigButton testBtn, safeResetBtn, helpBtn;
         TextBox logBox;
         string cpuModel = "CPU";
@@ -49,7 +49,7 @@ namespace BeastTuner
         readonly ToolTip tip = new ToolTip { AutoPopDelay = 30000, InitialDelay = 450, ReshowDelay = 150 };
         Action showCpuList;             // the Settings window's "CPU list" button
         bool autostartOn, autostartKnown;
-        bool loadInProgress;
+        bool launchInProgress;
         Button scanButton;
         public const string ClaudeHelpTopics =
             "  • Stutter or low fps in a game - which stage and in-game settings to change\n" +
@@ -151,13 +151,13 @@ namespace BeastTuner
 
             cHot = new Gauge { Caption = "Temperature", Color = IconFactory.BottomRowColor };
             cLoad = new Gauge { Caption = "Busy", Color = IconFactory.BottomRowColor };
-            cHot2 = new Gauge { Caption = "Busiest thread", Color = IconFactory.BottomRowColor };
+            cThread = new Gauge { Caption = "Busiest thread", Color = IconFactory.BottomRowColor };
             tCClk = new Tile { Caption = "Clock (effective)" }; tCPwr = new Tile { Caption = "CPU power" }; tRam = new Tile { Caption = "RAM used" };
             tLimit = new Tile { Caption = "Bottleneck" }; tCpuFan = new Tile { Caption = "Fan / pump rpm" };
             cpuCard = new CardLabel("●  CPU" + (cpuModel != "CPU" ? "  ·  " + cpuModel : ""),
                                     13F, true, IconFactory.BottomRowColor);
             cpuPreset = new CardLabel("", 10F, false, IconFactory.MutedText);
-            GaugeCard cpuCardPanel = new GaugeCard(cpuCard, cpuPreset, new[] { cHot, cLoad, cHot2 },
+            GaugeCard cpuCardPanel = new GaugeCard(cpuCard, cpuPreset, new[] { cHot, cLoad, cThread },
                                                    new[] { tCClk, tCPwr, tRam, tCpuFan, tLimit });
             cpuCardPanel.Dock = DockStyle.Fill; cpuCardPanel.Margin = new Padding(0, 5, 5, 5);
             left.Controls.Add(cpuCardPanel, 0, 1);
@@ -165,36 +165,33 @@ namespace BeastTuner
             RoundPanel logPanel = new RoundPanel();
             logPanel.Dock = DockStyle.Fill; logPanel.Padding = new Padding(12, 10, 6, 10); logPanel.Margin = new Padding(0, 5, 5, 0);
             logPanel.Fill = Color.FromArgb(0x10, 0x11, 0x15);
-            RoundPanel liveLog = logPanel;
             logBox = new TextBox
             {
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill,
                 BackColor = Color.FromArgb(0x10, 0x11, 0x15), ForeColor = Color.FromArgb(0xAF, 0xB4, 0xC0),
                 Font = new Font("Consolas", 9F), BorderStyle = BorderStyle.None
             };
-            liveLog.Controls.Add(logBox);
+            logPanel.Controls.Add(logBox);
             left.Controls.Add(logPanel, 0, 2);
 
             RoundPanel rightPanel = new RoundPanel();
             rightPanel.Dock = DockStyle.Fill;
             rightPanel.Padding = new Padding(16, 16, 12, 12);
             rightPanel.Margin = new Padding(5, 0, 0, 0);
-            RoundPanel right = rightPanel;
-            root.Controls.Add(right, 1, 0);
+            root.Controls.Add(rightPanel, 1, 0);
 
             actVStack = new VStack { Dock = DockStyle.Fill };
             VStack v = actVStack;
-            right.Controls.Add(v);
+            rightPanel.Controls.Add(v);
 
             hdrMode = new Label { Font = new Font("Segoe UI Semibold", 9.5F), Padding = new Padding(8, 0, 8, 0) };
             headCard = new CardLabel("Desktop", 16F, true, IconFactory.TextColor);
             stageLine = new CardLabel("", 9.5F, false, IconFactory.MutedText);
             safeLine = new CardLabel("", 9.5F, false, IconFactory.Warning);
 
-            BigButton updateInstallBtn = new BigButton("Update available", "⬇");
-            updateInstallBtn.FontPt = 10.5F; updateInstallBtn.Primary = true;
-            updateInstallBtn.FillColor = Color.FromArgb(0x26, 0x84, 0x4A);
-            updateBtn = updateInstallBtn;
+            updateBtn = new BigButton("Update available", "⬇");
+            updateBtn.FontPt = 10.5F; updateBtn.Primary = true;
+            updateBtn.FillColor = Color.FromArgb(0x26, 0x84, 0x4A);
             updateBtn.Click += delegate
             {
                 if (TrayContext.Current != null) Updater.Install(this, TrayContext.Current.Shutdown);
@@ -223,10 +220,10 @@ namespace BeastTuner
             launchBtn.Primary = true; launchBtn.FontPt = 12.5F;
             launchBtn.Click += delegate
             {
-                if (loadInProgress && eng.LaunchPending)
+                if (launchInProgress && eng.LaunchPending)
                 {
                     eng.CancelLaunch();
-                    loadInProgress = false;
+                    launchInProgress = false;
                     UpdateTuneButtons();
                     return;
                 }
@@ -243,7 +240,7 @@ namespace BeastTuner
                     UpdateTuneButtons();
                     return;
                 }
-                if (!loadInProgress)
+                if (!launchInProgress)
                     LaunchSelected(false, true);
             };
             addonsBtn = new BigButton("Add-ons", "➕");
@@ -279,7 +276,7 @@ namespace BeastTuner
             BigButton deleteBtn = Btn("Delete profile", "✕");
             tDetect = new ToggleSwitch("Auto-detect games");
             tAuto = new ToggleSwitch("Start with Windows");
-            tVramSw = new ToggleSwitch("Auto free RAM in games");
+            tFreeRam = new ToggleSwitch("Auto free RAM in games");
             tVr = new ToggleSwitch("VR hotkeys + voice");
             tRgb = new ToggleSwitch("Pause RGB in games");
             BigButton bFree = Btn("Free RAM", "♻");
@@ -297,13 +294,13 @@ namespace BeastTuner
             v.AddSplit(42, 6, launchBtn, apply, 100);
 
             stageHdr = new CardLabel("Overclock stage  (GPU + CPU)", 10F, false, IconFactory.MutedText);
-            editBtn = new BigButton("Monitor", "");
-            editBtn.FontPt = 9F;
+            monitorBtn = new BigButton("Monitor", "");
+            monitorBtn.FontPt = 9F;
             vrBtn = new BigButton("VR", "");
             vrBtn.FontPt = 9F;
-            editBtn.Click += delegate { SetVrMode(false); };
+            monitorBtn.Click += delegate { SetVrMode(false); };
             vrBtn.Click += delegate { SetVrMode(true); };
-            SetTip(editBtn,
+            SetTip(monitorBtn,
                 "Show and edit the monitor tune. On the game that's running now, this also " +
                 "switches it to the monitor tune - until you put a headset on or take it off; " +
                 "then the app switches by itself again.");
@@ -312,7 +309,7 @@ namespace BeastTuner
                 "also switches it to the VR tune - until the headset state changes; then the " +
                 "app switches by itself again. The app normally does this by itself about 10 s " +
                 "after the headset connects.");
-            v.AddSplit(26, 10, stageHdr, editBtn, vrBtn, 74);
+            v.AddSplit(26, 10, stageHdr, monitorBtn, vrBtn, 74);
             v.Add(114, 4, stageGrid);
             v.Add(38, 10, desktopBtn, fansBtn);
             v.Add(30, 10, scanBtn, addBtn);
@@ -325,7 +322,7 @@ namespace BeastTuner
             v.Add(30, 4, helpBtn);
             v.Add(24, 8, tDetect);
             v.Add(24, 2, tAuto);
-            v.Add(24, 2, tVramSw);
+            v.Add(24, 2, tFreeRam);
             v.Add(24, 2, tVr);
 
             combo.SelectedIndexChanged += delegate
@@ -401,7 +398,7 @@ namespace BeastTuner
                 using (MemoryForm f = new MemoryForm(eng)) f.ShowDialog(this);
             };
             SetTip(memBtn, "See which programs use GPU memory, free RAM, clear the shader cache.");
-            tVramSw.CheckedChanged += delegate { tVramSw.Invalidate(); if (!loading) eng.SetAutoFreeRam(tVramSw.Checked); };
+            tFreeRam.CheckedChanged += delegate { tFreeRam.Invalidate(); if (!loading) eng.SetAutoFreeRam(tFreeRam.Checked); };
             tRgb.CheckedChanged += delegate
             {
                 tRgb.Invalidate();
@@ -476,7 +473,7 @@ namespace BeastTuner
             SetTip(tVram, "Graphics memory in use. Close to the card's total = stutter or crashes: lower textures or remove heavy mods / injectors.");
             SetTip(cHot, "CPU temperature.");
             SetTip(cLoad, "Average load over all CPU threads - usually low in games even when the CPU is the limit.");
-            SetTip(cHot2, "Load of the busiest single thread. Near 100% while the GPU is not full = CPU-bound (typical in sims): use 'sim' and lower CPU-heavy game settings (LOD, traffic, shadows).");
+            SetTip(cThread, "Load of the busiest single thread. Near 100% while the GPU is not full = CPU-bound (typical in sims): use 'sim' and lower CPU-heavy game settings (LOD, traffic, shadows).");
             SetTip(tCClk, "Real average CPU clock right now.");
             SetTip(tCPwr, "CPU power draw.");
             SetTip(tRam, "System memory in use.");
@@ -650,7 +647,7 @@ namespace BeastTuner
             // Autostart is read on a background thread; until that read succeeds the switch is
             // left as it is rather than shown as off.
             if (autostartKnown) tAuto.Checked = autostartOn;
-            tVramSw.Checked = eng.Cfg.Settings.AutoFreeRam; tVr.Checked = eng.Cfg.Settings.VrHotkeys;
+            tFreeRam.Checked = eng.Cfg.Settings.AutoFreeRam; tVr.Checked = eng.Cfg.Settings.VrHotkeys;
             tRgb.Checked = eng.Cfg.Settings.PauseRgbInGames;
             safeLine.Text = !eng.State.SafeMode ? "" : "Overclocks are off. " + eng.State.SafeModeReason;
             actVStack.SetShown(safeLine, eng.State.SafeMode);
@@ -732,10 +729,10 @@ namespace BeastTuner
             bool canEdit = p != null && p != eng.Cfg.Desktop && !p.IsApp;
             if (!canEdit) vrModeUi = false;
             else if (eng.IsGame && eng.Active == p) vrModeUi = eng.VrMode(p);
-            editBtn.Enabled = vrBtn.Enabled = canEdit;
+            monitorBtn.Enabled = vrBtn.Enabled = canEdit;
             // Properties are assigned and the button repainted only on change, because this runs
             // on every profile change and selection.
-            if (editBtn.Selected != (canEdit && !vrModeUi)) { editBtn.Selected = canEdit && !vrModeUi; editBtn.Invalidate(); }
+            if (monitorBtn.Selected != (canEdit && !vrModeUi)) { monitorBtn.Selected = canEdit && !vrModeUi; monitorBtn.Invalidate(); }
             if (vrBtn.Selected != (canEdit && vrModeUi)) { vrBtn.Selected = canEdit && vrModeUi; vrBtn.Invalidate(); }
             stageHdr.Text = canEdit ? StageHeaderText(p) : "Overclock stage  (GPU + CPU)";
             string monitorStage = p == null ? "" : p.Stage;
@@ -847,7 +844,7 @@ namespace BeastTuner
         void UpdateSettingTips()
         {
             AppSettings s = eng.Cfg.Settings;
-            SetTip(tVramSw, "Empties Windows' standby memory when a game starts and whenever free RAM drops below " + s.FreeRamBelowGB + " GB in a game - helps against stutter. Programs keep their memory.");
+            SetTip(tFreeRam, "Empties Windows' standby memory when a game starts and whenever free RAM drops below " + s.FreeRamBelowGB + " GB in a game - helps against stutter. Programs keep their memory.");
             SetTip(gHot, "GPU temperature. Above the limit (" + IconFactory.FormatTemperature(s.GpuTempLimitC, s.Fahrenheit) + ") the app lowers that game's GPU overclock step by step.");
         }
 
@@ -1158,7 +1155,7 @@ namespace BeastTuner
         {
             // While a launch is resolving or counting down, the launch button shows progress text,
             // so it is not overwritten here.
-            if (launchBtn == null || loadInProgress) return;
+            if (launchBtn == null || launchInProgress) return;
             Profile p = Selected();
             bool canLaunch = p != null && p != eng.Cfg.Desktop;
             launchBtn.Enabled = canLaunch;
@@ -1173,14 +1170,14 @@ namespace BeastTuner
 
             // During a stock (untuned) run the second button becomes 'Apply tune' and stays
             // enabled even with Desktop selected.
-            bool tuned = eng.StockRunActive;
-            string applyN = !tuned ? "No tune" : "Apply tune";
-            apply.Enabled = canLaunch || tuned;
-            if (apply.Text != applyN || apply.Primary != tuned)
+            bool stockRun = eng.StockRunActive;
+            string applyN = !stockRun ? "No tune" : "Apply tune";
+            apply.Enabled = canLaunch || stockRun;
+            if (apply.Text != applyN || apply.Primary != stockRun)
             {
                 apply.Text = applyN;
-                apply.Primary = tuned;
-                apply.Glyph = !tuned ? "▷" : "↑";
+                apply.Primary = stockRun;
+                apply.Glyph = !stockRun ? "▷" : "↑";
             }
             apply.Invalidate();
         }
@@ -1203,7 +1200,7 @@ namespace BeastTuner
         void LaunchSelected(bool pickFile, bool noTune)
         {
             Profile p = Selected();
-            if (p == null || p == eng.Cfg.Desktop || loadInProgress) return;
+            if (p == null || p == eng.Cfg.Desktop || launchInProgress) return;
             // Right-click skips resolving the path and the busy state and launches the picked file
             // with its tune.
             if (pickFile)                  // right-click: pick the game file, then launch
@@ -1211,7 +1208,7 @@ namespace BeastTuner
                 if (PickExe(p)) DoLaunch(p, p.Launch, "your file");
                 return;
             }
-            loadInProgress = true;
+            launchInProgress = true;
             launchBtn.Text = "Finding " + p.Name + "..." + (!noTune ? "" : "  (no tune)");
             launchBtn.Invalidate();
             // Resolving the launch path can be slow, so it runs off the UI thread; its result is
@@ -1224,7 +1221,7 @@ namespace BeastTuner
                 {
                     BeginInvoke((Action)delegate
                     {
-                        loadInProgress = false;
+                        launchInProgress = false;
                         UpdateTuneButtons();
                         if (path == null)
                         {
@@ -1245,7 +1242,7 @@ namespace BeastTuner
                         }
                     });
                 }
-                catch { loadInProgress = false; }
+                catch { launchInProgress = false; }
             });
             worker.IsBackground = true;
             worker.Start();
@@ -1273,8 +1270,8 @@ namespace BeastTuner
             {
                 // A null label from the engine means the launch finished or was cancelled; any
                 // other label is the countdown text shown on the button.
-                if (label == null) { loadInProgress = false; UpdateTuneButtons(); }
-                else { loadInProgress = true; launchBtn.Text = label + (!noTune ? "" : "  (no tune)"); launchBtn.Invalidate(); }
+                if (label == null) { launchInProgress = false; UpdateTuneButtons(); }
+                else { launchInProgress = true; launchBtn.Text = label + (!noTune ? "" : "  (no tune)"); launchBtn.Invalidate(); }
             }, noTune);
         }
 
@@ -1814,7 +1811,7 @@ namespace BeastTuner
             else
                 cHot.Set(0, 100, "-", IconFactory.BottomRowColor);
             cLoad.Set(s.CpuBusyPct, 100, string.Format("{0:0}%", s.CpuBusyPct), IconFactory.BottomRowColor);
-            cHot2.Set(s.BusiestCorePct, 100, string.Format("{0:0}%", s.BusiestCorePct), s.BusiestCorePct >= 90 ? IconFactory.Warning : IconFactory.BottomRowColor);
+            cThread.Set(s.BusiestCorePct, 100, string.Format("{0:0}%", s.BusiestCorePct), s.BusiestCorePct >= 90 ? IconFactory.Warning : IconFactory.BottomRowColor);
             // Below 1000 MHz the clock shows in MHz, otherwise as GHz with two decimals: 4650
             // shows "4.65 GHz".
             tCClk.Set(s.CpuMHz < 1000 ? s.CpuMHz + " MHz" : string.Format("{0:0.00} GHz", s.CpuMHz / 1000d), IconFactory.TextColor);

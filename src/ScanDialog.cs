@@ -72,15 +72,15 @@ public class ScanDialog : Form {
             ListViewGroup g = groups[cat];
             g.Header += "  (" + _list.Items.Cast<ListViewItem>().Count(i => i.Group == g) + ")"; _list.Groups.Add(g);
         }
-        // 4.5.8: ListView shows group headers only once the view has been built; re-assigning a
+        // ListView shows group headers only once the view has been built; re-assigning a
         // group to every item at this point rebuilds the view so the headers are drawn.
         foreach (ListViewItem it in _list.Items) { var gg = it.Group; it.Group = null; it.Group = gg; }
         root.Controls.Add(_list);
         var btns = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
         Button ok = IconFactory.CreateButton("Add ticked"), all = IconFactory.CreateButton("Tick all"), none = IconFactory.CreateButton("Untick all"), cancel = IconFactory.CreateButton("Cancel");
         btns.Controls.AddRange(new Control[] { ok, all, none, cancel });
-        // 4.5.8: the game sprawl - your folders and the drives that were never scanned.
-        // 4.5.10: + a game that was missed, for anyone to send.
+        // The game sprawl - your folders and the drives that were never scanned.
+        // Then a game that was missed, for anyone to send.
         var folders = new ScanFolderRow(cfg, log) { Dock = DockStyle.Fill };
         // A newly added folder changes what a scan would find. Retry asks the caller to scan again
         // instead of keeping this now-stale list.
@@ -101,15 +101,15 @@ public class ScanDialog : Form {
     // The tune a newly added game starts on: search it (per-game > published CPU baseline by
     // gap > auto-search), then rank the best stage per load bucket from that game's own
     // recorded data. Only reads: the profile is saved by the dialog's own click.
-    private static string AutoTune(AppConfig b, FoundGame f) {
+    private static string AutoTune(AppConfig cfg, FoundGame f) {
         // The recommendation runs on a throwaway config that holds just the desktop profile and
         // the new one. The real profile list is never touched. Stages, presets, defaults and
-        // settings are the same instances as in b.
-        var stub = new AppConfig { Profiles = new List<Profile>(), Stages = b.Stages, CpuPresets = b.CpuPresets,
-                                   GameDefaults = b.GameDefaults, Settings = b.Settings };
+        // settings are the same instances as in cfg.
+        var stub = new AppConfig { Profiles = new List<Profile>(), Stages = cfg.Stages, CpuPresets = cfg.CpuPresets,
+                                   GameDefaults = cfg.GameDefaults, Settings = cfg.Settings };
         var np = new Profile { Name = f.Name, Exes = new List<string>(f.Exes), Stage = "mild" };
         // The desktop profile goes in first, ahead of the new profile.
-        stub.Profiles.Add(b.Desktop); stub.Profiles.Add(np);
+        stub.Profiles.Add(cfg.Desktop); stub.Profiles.Add(np);
         // If the recommendation throws, the profile keeps "mild", so the row still shows a tune.
         try { AppConfig.AssignRecommended(stub, new[] { np }); } catch { }
         return np.Stage;
