@@ -53,8 +53,8 @@ namespace BeastTuner {
                         List<string> missed = new List<string>();
                         string gpu = "n/a (no GPU control)";
                         if (engine.Gpu.Ok) {
-                            int core, mem, lk;
-                            engine.Targets(p, out core, out mem, out lk);
+                            int core, mem, clockCap;
+                            engine.Targets(p, out core, out mem, out clockCap);
                             int gotCore = engine.Gpu.GetOffset(false), gotMem = engine.Gpu.GetOffset(true);
                             gpu = string.Format("{0:+0;-0;0} / {1:+0;-0;0} MHz", gotCore, gotMem);
                             if (gotCore != core || gotMem != mem) { missed.Add(string.Format("GPU wanted {0:+0;-0;0} / {1:+0;-0;0}", core, mem)); gpu += " !"; }
