@@ -81,7 +81,7 @@ namespace BeastTuner
             int games = 0;
             foreach (Profile p in e.Cfg.Profiles)
             {
-                if ((object)p == (object)e.Cfg.Desktop || p.IsApp || p.Exes == null || p.Exes.Count == 0) continue;
+                if (p == e.Cfg.Desktop || p.IsApp || p.Exes == null || p.Exes.Count == 0) continue;
                 // The same cap as the driver settings list in DeepScan.
                 if (++games > 40) { index.AppendLine("(more games not listed)"); break; }
                 index.AppendLine();
