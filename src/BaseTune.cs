@@ -112,20 +112,20 @@ namespace BeastTuner
                 if (File.Exists(FilePath))
                 {
                     byte[] data = File.ReadAllBytes(FilePath);
-                    byte[] sealed2;
+                    byte[] plain;
                     try
                     {
                         // Files sealed per machine are still readable; the next Save reseals them
                         // per user.
-                        sealed2 = ProtectedData.Unprotect(data, CacheEntropy,
+                        plain = ProtectedData.Unprotect(data, CacheEntropy,
                             DataProtectionScope.CurrentUser);
                     }
                     catch (CryptographicException)
                     {
-                        sealed2 = ProtectedData.Unprotect(data, CacheEntropy,
+                        plain = ProtectedData.Unprotect(data, CacheEntropy,
                             DataProtectionScope.LocalMachine);
                     }
-                    string json = Encoding.UTF8.GetString(sealed2);
+                    string json = Encoding.UTF8.GetString(plain);
                     _cache = new JavaScriptSerializer().Deserialize<TuneCache>(json);
                     if (_cache == null)
                         throw new InvalidDataException("The tune cache is empty.");
@@ -163,12 +163,12 @@ namespace BeastTuner
                 _cache.ProtectionVersion = 1;
                 byte[] plain = Encoding.UTF8.GetBytes(
                     new JavaScriptSerializer().Serialize(_cache));
-                byte[] sealed2 = ProtectedData.Protect(plain, CacheEntropy,
+                byte[] sealedData = ProtectedData.Protect(plain, CacheEntropy,
                     DataProtectionScope.CurrentUser);
                 // Writing to a side file and then replacing means a failed write leaves the
                 // previous cache whole.
                 string next = FilePath + ".new";
-                File.WriteAllBytes(next, sealed2);
+                File.WriteAllBytes(next, sealedData);
                 if (File.Exists(FilePath)) File.Replace(next, FilePath, null);
                 else File.Move(next, FilePath);
                 _cacheError = string.Empty;
@@ -251,29 +251,29 @@ namespace BeastTuner
             {
                 p.Policy = !string.IsNullOrEmpty(e.policy) ? e.policy : "full";
                 // Hands-off only takes effect when the config defines a hands-off stage.
-                bool ho = p.Policy == "hands-off" && cfg.FindStage("hands-off") != null;
+                bool handsOff = p.Policy == "hands-off" && cfg.FindStage("hands-off") != null;
                 // The website tune sets a stage only for AUTO profiles - manual is always respected.
                 if (!string.Equals(p.Stage, "custom", StringComparison.OrdinalIgnoreCase) && p.StageAuto &&
-                    (hold || !p.AutoStageDone || ho))
+                    (hold || !p.AutoStageDone || handsOff))
                 {
-                    string st = ho ? "hands-off" : e.stage;
+                    string stage = handsOff ? "hands-off" : e.stage;
                     // An unknown or empty stage from the website falls back to mild, or stock if
                     // mild is missing.
-                    if (string.IsNullOrEmpty(st) || cfg.FindStage(st) == null) st = cfg.FindStage("mild") != null ? "mild" : "stock";
-                    p.Stage = st;
-                    p.CpuPreset = !ho && !string.IsNullOrEmpty(e.cpu) && cfg.FindCpu(e.cpu) != null ? e.cpu : string.Empty;
+                    if (string.IsNullOrEmpty(stage) || cfg.FindStage(stage) == null) stage = cfg.FindStage("mild") != null ? "mild" : "stock";
+                    p.Stage = stage;
+                    p.CpuPreset = !handsOff && !string.IsNullOrEmpty(e.cpu) && cfg.FindCpu(e.cpu) != null ? e.cpu : string.Empty;
                 }
                 // A hands-off policy with a valid stage pin always wins for the VR stage too.
-                if ((!p.VrAutoDoneFlag || ho)
+                if ((!p.VrAutoDoneFlag || handsOff)
                     && (p.VrStageAuto || string.IsNullOrEmpty(p.VrStage)))
                 {
-                    string g = ho
+                    string vrStage = handsOff
                         ? (!string.IsNullOrEmpty(e.vrstage) ? "hands-off" : string.Empty)
                         : (e.vrstage ?? string.Empty);
                     // A VR stage name the config does not define clears the VR stage instead of
                     // storing an unusable name.
-                    if (g.Length > 0 && cfg.FindStage(g) == null) g = string.Empty;
-                    p.VrStage = g;
+                    if (vrStage.Length > 0 && cfg.FindStage(vrStage) == null) vrStage = string.Empty;
+                    p.VrStage = vrStage;
                     p.VrStageAuto = true;
                 }
             }
@@ -313,29 +313,29 @@ namespace BeastTuner
             var th = new Thread(delegate()
             {
                 int code; string note;
-                var req = Api.Tune(appName, exes, dbv, out code, out note);
-                TuneEntry ok = null;
-                if (req != null)
+                var reply = Api.Tune(appName, exes, dbv, out code, out note);
+                TuneEntry received = null;
+                if (reply != null)
                 {
                     // Missing or null fields read as empty strings, and an unparsable dbv becomes
                     // 0.
-                    Func<string, string> g = k => req.ContainsKey(k) && req[k] != null ? Convert.ToString(req[k]) : string.Empty;
-                    int dbv2; int.TryParse(g("dbv"), out dbv2);
+                    Func<string, string> g = k => reply.ContainsKey(k) && reply[k] != null ? Convert.ToString(reply[k]) : string.Empty;
+                    int replyDbv; int.TryParse(g("dbv"), out replyDbv);
                     var ent = new TuneEntry();
                     ent.found = g("found") == "True" || g("found") == "true";
                     ent.title = g("title");
                     ent.stage = g("stage");
                     ent.cpu = g("cpu"); ent.vrstage = g("vrstage");
                     ent.policy = g("policy");
-                    ent.dbv = dbv2; ent.t = DateTime.UtcNow.Ticks;
-                    ok = ent;
+                    ent.dbv = replyDbv; ent.t = DateTime.UtcNow.Ticks;
+                    received = ent;
                 }
                 // Results go through queues under the lock and are applied by Pump on the UI
                 // thread, never from this thread.
                 lock (_lock)
                 {
                     _fetches.Remove(key);
-                    if (ok != null) _fetched.Enqueue(new KeyValuePair<string, TuneEntry>(key, ok));
+                    if (received != null) _fetched.Enqueue(new KeyValuePair<string, TuneEntry>(key, received));
                     else _notes.Enqueue("Couldn't get the tune for '" + appName + "' from " + "https://tellavan.org".Replace("https://", string.Empty) + " (" + note + ").");
                 }
             });
@@ -358,16 +358,16 @@ namespace BeastTuner
             }
             foreach (string n in texts) eng.Log(n);
             if (batch.Count == 0) return;
-            bool changed = false, needIv = false;
+            bool changed = false, reapply = false;
             lock (_lock)
             {
                 // All received tunes are stored and saved before any profile is touched, so cache
                 // and profiles stay consistent.
-                var cache4 = Load();
+                var cache = Load();
                 foreach (var kv in batch)
                 {
-                    cache4.Games[kv.Key] = kv.Value;
-                    if (kv.Value.dbv > cache4.ServerDbv) cache4.ServerDbv = kv.Value.dbv;
+                    cache.Games[kv.Key] = kv.Value;
+                    if (kv.Value.dbv > cache.ServerDbv) cache.ServerDbv = kv.Value.dbv;
                 }
                 Save();
             }
@@ -385,14 +385,14 @@ namespace BeastTuner
                         changed = true;
                         eng.Log("Tune for '" + p.Name + "' received" + (!kv.Value.found ? " (not in the database yet - everyday stage)" : string.Empty) +
                             ": stage " + p.Stage + (!string.IsNullOrEmpty(p.VrStage) ? ", VR " + p.VrStage : string.Empty) + ".");
-                        if (p == eng.Active && eng.IsGame) needIv = true;
+                        if (p == eng.Active && eng.IsGame) reapply = true;
                     }
                     else if (expectPending) changed = true;
                 }
             }
             if (changed) { Store.SaveConfig(eng.Cfg); eng.RaiseProfileChanged(); }
             // Only the active game is re-applied so the new tune takes effect without a restart.
-            if (needIv) eng.Apply(eng.Active, eng.Manual); // the active one is the game - re-apply it
+            if (reapply) eng.Apply(eng.Active, eng.Manual); // the active one is the game - re-apply it
         }
 
         // Returns true while the game should be held at stock waiting for its tune.
