@@ -208,7 +208,7 @@ namespace BeastTuner
         }
         // VALUE-LEVEL undo for a FLAG tweak: restore ONLY the app's own flag to how it was, keeping
         // every other setting in the value.
-        private static string Merge2(string cur, string oldv, string flag)
+        private static string MergeBack(string cur, string oldv, string flag)
         {
             // "-" marks a value that did not exist, so there is no flag to restore. want stays
             // null when the original value lacked the flag.
@@ -266,7 +266,7 @@ namespace BeastTuner
             bool have = st.TweakBackup.TryGetValue(t.Key, out rem);
             bool ok;
             if (t.Flag != null)
-                ok = WriteStr(t, have && !Has(rem == "-" ? "" : rem, t.Flag) ? Merge2(Snap(t), rem, t.Flag) : Merge(Snap(t), t.Flag, 0));
+                ok = WriteStr(t, have && !Has(rem == "-" ? "" : rem, t.Flag) ? MergeBack(Snap(t), rem, t.Flag) : Merge(Snap(t), t.Flag, 0));
             else
             {
                 int? off = t.OffValue;
@@ -303,7 +303,7 @@ namespace BeastTuner
                 if (t == null) { st.TweakBackup.Remove(key); continue; }
                 string old = st.TweakBackup[key];
                 bool ok = t.Flag != null
-                    ? WriteStr(t, Merge2(Snap(t), old, t.Flag))
+                    ? WriteStr(t, MergeBack(Snap(t), old, t.Flag))
                     : SystemOps.RegSetDword(t.Hive, t.Path, t.Name, old == "-" ? (int?)null : Num(old));
                 // A service is started again only when its remembered Start value was 2
                 // (Automatic). A Manual service stays stopped.
