@@ -247,8 +247,7 @@ namespace BeastTuner
             if (!st.TweakBackup.ContainsKey(t.Key)) st.TweakBackup[t.Key] = Cur(t); // remember how it was
             if (t.Flag != null)
             {
-                bool ok0 = WriteStr(t, Merge(Snap(t), t.Flag, 1));
-                return ok0;
+                return WriteStr(t, Merge(Snap(t), t.Flag, 1));
             }
             bool ok = SystemOps.RegSetDword(t.Hive, t.Path, t.Name, t.Value);
             // The service is stopped only after its Start value was set to 4, so it does not come
