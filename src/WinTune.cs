@@ -367,7 +367,7 @@ namespace BeastTuner
                 Directory.CreateDirectory(BackupDir);
                 // Line endings are normalised to CRLF for cmd. UTF-8 is written without a BOM,
                 // because a BOM would be read as part of "@echo off".
-                File.WriteAllText(BatPath, sb.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n"), new System.Text.UTF8Encoding(false));
+                File.WriteAllText(BatPath, sb.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n"), new UTF8Encoding(false));
             }
             catch { }
         }
