@@ -327,7 +327,7 @@ namespace BeastTuner
             try
             {
                 var cur = st.TweakBackup
-                    .Select(kv => new { T = Find(kv.Key), Old = kv.Value }).Where(x => x.T != null).ToList();
+                    .Select(kv => new { Tweak = Find(kv.Key), Old = kv.Value }).Where(x => x.Tweak != null).ToList();
                 if (cur.Count == 0)
                 {
                     // With no backups left, an old batch file would only undo things that are
@@ -340,7 +340,7 @@ namespace BeastTuner
                 sb.AppendLine("rem EveryRig - puts back the Windows settings it changed in 'Windows optimizations' (made "
                     + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ").");
                 sb.AppendLine("rem Safe to run at any time, also after EveryRig has been uninstalled.");
-                if (cur.Any(x => x.T.Admin))
+                if (cur.Any(x => x.Tweak.Admin))
                 {
                     // net session fails without administrator rights, so errorlevel 1 stops the
                     // script before any HKLM write.
@@ -349,19 +349,19 @@ namespace BeastTuner
                 }
                 foreach (var x in cur)
                 {
-                    string full = "\"" + x.T.HiveName + "\\" + x.T.Path + "\"";
-                    sb.AppendLine("echo " + x.T.Label.Replace("/", "-").Replace("&", "^&"));
-                    if (x.T.Flag != null)
+                    string full = "\"" + x.Tweak.HiveName + "\\" + x.Tweak.Path + "\"";
+                    sb.AppendLine("echo " + x.Tweak.Label.Replace("/", "-").Replace("&", "^&"));
+                    if (x.Tweak.Flag != null)
                         // VALUE-LEVEL restore: only the app's flag goes back to how it was - every
                         // other setting in this value survives untouched
-                        WriteFlagRestore(sb, full, x.T, x.Old);
-                    else if (x.Old == "-") sb.AppendLine("reg delete " + full + " /v " + x.T.Name + " /f >nul 2>&1");
-                    else sb.AppendLine("reg add " + full + " /v " + x.T.Name + " /t REG_DWORD /d " + x.Old + " /f >nul");
+                        WriteFlagRestore(sb, full, x.Tweak, x.Old);
+                    else if (x.Old == "-") sb.AppendLine("reg delete " + full + " /v " + x.Tweak.Name + " /f >nul 2>&1");
+                    else sb.AppendLine("reg add " + full + " /v " + x.Tweak.Name + " /t REG_DWORD /d " + x.Old + " /f >nul");
                     // This mirrors UndoAll: only a service remembered as Automatic is started by
                     // the script.
-                    if (x.T.Svc != null && x.Old == "2") sb.AppendLine("sc start " + x.T.Svc + " >nul 2>&1");
+                    if (x.Tweak.Svc != null && x.Old == "2") sb.AppendLine("sc start " + x.Tweak.Svc + " >nul 2>&1");
                 }
-                if (cur.Any(x => x.T.Reboot)) sb.AppendLine("echo Restart Windows for the GPU scheduling / memory integrity settings to take effect.");
+                if (cur.Any(x => x.Tweak.Reboot)) sb.AppendLine("echo Restart Windows for the GPU scheduling / memory integrity settings to take effect.");
                 sb.AppendLine("echo Done - Windows settings are back to how they were before EveryRig.");
                 sb.AppendLine("pause");
                 Directory.CreateDirectory(BackupDir);
