@@ -77,7 +77,7 @@ namespace BeastTuner
         };
 
         /// <summary>Name prefixes of VR runtimes and streaming software that are never closed.</summary>
-        private static readonly string[] NeverContaining = { "Pimax", "pi_server", "PiService", "PiPlatform",
+        private static readonly string[] NeverPrefixes = { "Pimax", "pi_server", "PiService", "PiPlatform",
             "Varjo", "Vive", "HtcConnection", "PICO Connect", "PicoConnect", "PicoStreaming",
             "Streaming Assistant", "StreamingAssistant", "ALVR",
             "OVR", "Oculus", "VirtualDesktop.",
@@ -109,9 +109,9 @@ namespace BeastTuner
             // broad substring such as "sonar" or "eset" hides every process whose name merely
             // contains it.
             if (NeverNames.Any(s => string.Equals(s, n, StringComparison.OrdinalIgnoreCase))) return true;
-            // Despite the array's name this is a prefix test: "OVR" matches "OVRServer_x64" but
-            // not a name with "OVR" in the middle.
-            if (NeverContaining.Any(s => n.StartsWith(s, StringComparison.OrdinalIgnoreCase))) return true;
+            // A prefix test: "OVR" matches "OVRServer_x64" but not a name with "OVR" in the
+            // middle.
+            if (NeverPrefixes.Any(s => n.StartsWith(s, StringComparison.OrdinalIgnoreCase))) return true;
             // ToLowerInvariant makes the substring test culture-independent, and the list entries
             // are already lower case, so Contains needs no comparer.
             string folded = n.ToLowerInvariant();
