@@ -226,10 +226,7 @@ namespace BeastTuner
                     {
                         // Window-less processes: skip background helpers, subprocesses living in
                         // their parent program's folder and shared Common Files components.
-                        string name = lname;
-                        // The lower-cased name is copied into a local so the lambda captures a
-                        // fixed value.
-                        if (SafeHints.Any(h => name.Contains(h))) continue;
+                        if (SafeHints.Any(h => lname.Contains(h))) continue;
                         if (IsStackSubprocess(p.Id, pn, exePath, parents, exePaths, names)) continue;
                         // Shared components under Common Files serve several programs, so a
                         // window-less one there is left out.
