@@ -27,7 +27,7 @@ namespace BeastTuner
     // Runs PresentMon in console mode for the duration of a session and parses its frame times.
     public class FrameCapture : IDisposable
     {
-        private readonly object mu = new object();
+        private readonly object gate = new object();
         private readonly List<float> frames = new List<float>();
         private readonly List<float> gpuBusy = new List<float>();
         private readonly Queue<KeyValuePair<long, float>> recent = new Queue<KeyValuePair<long, float>>();
@@ -92,7 +92,7 @@ namespace BeastTuner
                     float busy = -1f;
                     if (iGpu >= 0 && iGpu < p.Length && !float.TryParse(p[iGpu], NumberStyles.Float, inv, out busy)) busy = -1f;
                     long t = clock.ElapsedMilliseconds;
-                    lock (mu)
+                    lock (gate)
                     {
                         // The cap bounds memory on very long sessions; after it, only the live
                         // window keeps updating. GPU busy is stored as a 0-1 share of the frame
@@ -110,7 +110,7 @@ namespace BeastTuner
         {
             get
             {
-                lock (mu)
+                lock (gate)
                 {
                     long now = clock.ElapsedMilliseconds;
                     while (recent.Count > 0 && now - recent.Peek().Key > 1000) recent.Dequeue();
@@ -125,7 +125,7 @@ namespace BeastTuner
         public FrameSummary Summary()
         {
             float[] f, g;
-            lock (mu) { f = frames.ToArray(); g = gpuBusy.ToArray(); }
+            lock (gate) { f = frames.ToArray(); g = gpuBusy.ToArray(); }
             var s = new FrameSummary { Frames = f.Length };
             if (f.Length < 100) return s;
             double tot = 0; for (int i = 0; i < f.Length; i++) tot += f[i];
