@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 namespace BeastTuner {
-// 4.5.8. The folders a game scan reads beyond drive roots - added by hand, kept in the app folder.
+// The folders a game scan reads beyond drive roots - added by hand, kept in the app folder.
 public static class ScanFolders {
-    // Every folder a scan reads: the legacy ones (4.5.0) and the ones picked on this PC.
+    // Every folder a scan reads: the legacy ones and the ones picked on this PC.
     public static List<string> All(AppConfig c) {
         // Game folders come first, then library folders not already listed, compared
         // case-insensitively. A null list counts as empty.
@@ -59,10 +59,10 @@ public static class ScanFolders {
     }
 
     // Hard to exclude by loader: this is the folder the user chose, so games here are real games.
-    // The test (4.5.1): a folder holding a game's own programs directly, or under the usual
+    // The test: a folder holding a game's own programs directly, or under the usual
     // Binaries/Content layout. The OLD test was "3+ .exe's holding no subfolders" - but a
     // library root IS mostly subfolders (one per game), so ANY scan of D:\My Games came back
-    // empty (user report, 4.5.1: 'still showing the old games list and I added D:\My Games
+    // empty (user report: 'still showing the old games list and I added D:\My Games
     // and it didn't update').
     static bool LooksLikeGameFolder(string p) {
         try {
