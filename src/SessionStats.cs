@@ -138,7 +138,7 @@ namespace BeastTuner
             return data;
         }
 
-        static string Temp(double t, bool f) { return IconFactory.FormatTemperature(t, f); }
+        static string Temp(double t, bool fahrenheit) { return IconFactory.FormatTemperature(t, fahrenheit); }
         double Pct(int p) { return samples == 0 ? 0 : 100.0 * p / samples; }
 
         public double CpuBoundPct { get { return Pct(cpuBound); } }
@@ -206,11 +206,11 @@ namespace BeastTuner
 
         public string Report(bool fahrenheit, int gpuLimitC)
         {
-            CultureInfo co = System.Threading.Thread.CurrentThread.CurrentCulture;
+            CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
             // The invariant culture keeps dots as decimal points in the report. The thread's own
             // culture is put back even if building the report throws.
             try { System.Threading.Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture; return ReportCore(fahrenheit, gpuLimitC); }
-            finally { System.Threading.Thread.CurrentThread.CurrentCulture = co; }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         string ReportCore(bool fahrenheit, int gpuLimitC)
