@@ -206,11 +206,11 @@ namespace BeastTuner
 
         public string Report(bool fahrenheit, int gpuLimitC)
         {
-            CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             // The invariant culture keeps dots as decimal points in the report. The thread's own
             // culture is put back even if building the report throws.
-            try { System.Threading.Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture; return ReportCore(fahrenheit, gpuLimitC); }
-            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+            try { Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture; return ReportCore(fahrenheit, gpuLimitC); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         string ReportCore(bool fahrenheit, int gpuLimitC)
