@@ -48,7 +48,6 @@ namespace BeastTuner
         public double MinFreeRamGB = -1;         // lowest free RAM seen (heavy mods can run short)
         public FrameSummary Frames;              // PresentMon frame-time overlay result, when it ran
         public ModScan Mods;                     // graphics mods the game loads
-        static Func<ModInfo, bool> injectsTest;  // mods that inject code into the game
 
         public SessionStats(string game, string stage) { Game = game; StageStart = stage; StageEnd = stage; }
 
@@ -188,8 +187,7 @@ namespace BeastTuner
             {
                 // Graphics mods that inject code are pointed out as a possible cause of the reset.
                 string text = "GPU driver reset during the session - EveryRig™ already lowered this game's GPU overclock. Keep it there.";
-                // The injects delegate is built once and cached in the static field.
-                return text + (Mods != null && Mods.Found.Any(injectsTest ?? (injectsTest = Injects)) ? " Graphics mods were found in this game too - if it happens again at stock, test without them." : "");
+                return text + (Mods != null && Mods.Found.Any(Injects) ? " Graphics mods were found in this game too - if it happens again at stock, test without them." : "");
             }
             if (WheaErrors > 0) return "CPU hardware error during the session - this game's CPU tuning was set to stock. Keep it there.";
             if (heatLimited > samples / 20 || heatSteps > 0 || gpuTempMax >= gpuLimitC) return "Ran hot (GPU held back by heat). Try the 'undervolt' stage or Fans 100% for this game.";
