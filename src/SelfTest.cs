@@ -14,7 +14,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Web.Script.Serialization;
 using Timer = System.Timers.Timer;
-using SysOverlay = BeastTuner.TelemetryOverlay;
 
 namespace BeastTuner {
     public static class SelfTest {
