@@ -124,14 +124,14 @@ namespace BeastTuner
         }
         public FrameSummary Summary()
         {
-            float[] f, g;
-            lock (gate) { f = frames.ToArray(); g = gpuBusy.ToArray(); }
-            var s = new FrameSummary { Frames = f.Length };
-            if (f.Length < 100) return s;
-            double tot = 0; for (int i = 0; i < f.Length; i++) tot += f[i];
-            s.AvgFps = 1000.0 * f.Length / tot;
+            float[] times, busy;
+            lock (gate) { times = frames.ToArray(); busy = gpuBusy.ToArray(); }
+            var s = new FrameSummary { Frames = times.Length };
+            if (times.Length < 100) return s;
+            double tot = 0; for (int i = 0; i < times.Length; i++) tot += times[i];
+            s.AvgFps = 1000.0 * times.Length / tot;
             s.Minutes = tot / 60000.0;
-            var sorted = (float[])f.Clone(); Array.Sort(sorted);
+            var sorted = (float[])times.Clone(); Array.Sort(sorted);
             s.MedianMs = sorted[sorted.Length / 2];
             // Lows come from the slowest frame times: with 1000 frames, index 990 is the 1% low,
             // so a 25 ms frame there reads as 40 fps. The Min keeps small counts inside the array.
@@ -139,7 +139,7 @@ namespace BeastTuner
             s.Low01Fps = 1000.0 / sorted[Math.Min(sorted.Length - 1, (int)(sorted.Length * 0.999))];
             // Stutter = frame times well above the local norm (how hitchy it felt, not just how slow on average)
             var win = new Queue<float>();
-            for (int i = 0; i < f.Length; i++)
+            for (int i = 0; i < times.Length; i++)
             {
                 // The first 30 frames only fill the window and are never themselves judged.
                 if (win.Count >= 30)
@@ -148,14 +148,14 @@ namespace BeastTuner
                     // A spike must be both 2.5 times the median of the previous 30 frames and more
                     // than 20 ms above it. Against a 16.7 ms median a 42 ms frame is a hitch; at 4
                     // ms a 10 ms frame is not, because the gap is under 20 ms.
-                    if (f[i] > med * 2.5f && f[i] - med > 20f) s.Hitches++;
+                    if (times[i] > med * 2.5f && times[i] - med > 20f) s.Hitches++;
                     win.Dequeue();
                 }
-                win.Enqueue(f[i]);
+                win.Enqueue(times[i]);
             }
             // GPU busy is reported only once more than 50 samples exist; otherwise it stays -1 and
             // is left out of the text.
-            if (g.Length > 50) s.GpuBusyPct = 100.0 * g.Average();
+            if (busy.Length > 50) s.GpuBusyPct = 100.0 * busy.Average();
             return s;
         }
         public double ToolCpuSeconds { get { try { return proc == null ? -1 : proc.TotalProcessorTime.TotalSeconds; } catch { return -1; } } }
