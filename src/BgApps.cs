@@ -77,7 +77,7 @@ namespace BeastTuner
         };
 
         /// <summary>Name prefixes of VR runtimes and streaming software that are never closed.</summary>
-        private static readonly string[] NeverContaining = { "Pimax", "pi_server", "PiService", "PiPlatform",
+        private static readonly string[] NeverPrefixes = { "Pimax", "pi_server", "PiService", "PiPlatform",
             "Varjo", "Vive", "HtcConnection", "PICO Connect", "PicoConnect", "PicoStreaming",
             "Streaming Assistant", "StreamingAssistant", "ALVR",
             "OVR", "Oculus", "VirtualDesktop.",
@@ -109,9 +109,9 @@ namespace BeastTuner
             // broad substring such as "sonar" or "eset" hides every process whose name merely
             // contains it.
             if (NeverNames.Any(s => string.Equals(s, n, StringComparison.OrdinalIgnoreCase))) return true;
-            // Despite the array's name this is a prefix test: "OVR" matches "OVRServer_x64" but
-            // not a name with "OVR" in the middle.
-            if (NeverContaining.Any(s => n.StartsWith(s, StringComparison.OrdinalIgnoreCase))) return true;
+            // A prefix test: "OVR" matches "OVRServer_x64" but not a name with "OVR" in the
+            // middle.
+            if (NeverPrefixes.Any(s => n.StartsWith(s, StringComparison.OrdinalIgnoreCase))) return true;
             // ToLowerInvariant makes the substring test culture-independent, and the list entries
             // are already lower case, so Contains needs no comparer.
             string folded = n.ToLowerInvariant();
@@ -226,10 +226,7 @@ namespace BeastTuner
                     {
                         // Window-less processes: skip background helpers, subprocesses living in
                         // their parent program's folder and shared Common Files components.
-                        string name = lname;
-                        // The lower-cased name is copied into a local so the lambda captures a
-                        // fixed value.
-                        if (SafeHints.Any(h => name.Contains(h))) continue;
+                        if (SafeHints.Any(h => lname.Contains(h))) continue;
                         if (IsStackSubprocess(p.Id, pn, exePath, parents, exePaths, names)) continue;
                         // Shared components under Common Files serve several programs, so a
                         // window-less one there is left out.

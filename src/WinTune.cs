@@ -208,7 +208,7 @@ namespace BeastTuner
         }
         // VALUE-LEVEL undo for a FLAG tweak: restore ONLY the app's own flag to how it was, keeping
         // every other setting in the value.
-        private static string Merge2(string cur, string oldv, string flag)
+        private static string MergeBack(string cur, string oldv, string flag)
         {
             // "-" marks a value that did not exist, so there is no flag to restore. want stays
             // null when the original value lacked the flag.
@@ -247,8 +247,7 @@ namespace BeastTuner
             if (!st.TweakBackup.ContainsKey(t.Key)) st.TweakBackup[t.Key] = Cur(t); // remember how it was
             if (t.Flag != null)
             {
-                bool ok0 = WriteStr(t, Merge(Snap(t), t.Flag, 1));
-                return ok0;
+                return WriteStr(t, Merge(Snap(t), t.Flag, 1));
             }
             bool ok = SystemOps.RegSetDword(t.Hive, t.Path, t.Name, t.Value);
             // The service is stopped only after its Start value was set to 4, so it does not come
@@ -266,7 +265,7 @@ namespace BeastTuner
             bool have = st.TweakBackup.TryGetValue(t.Key, out rem);
             bool ok;
             if (t.Flag != null)
-                ok = WriteStr(t, have && !Has(rem == "-" ? "" : rem, t.Flag) ? Merge2(Snap(t), rem, t.Flag) : Merge(Snap(t), t.Flag, 0));
+                ok = WriteStr(t, have && !Has(rem == "-" ? "" : rem, t.Flag) ? MergeBack(Snap(t), rem, t.Flag) : Merge(Snap(t), t.Flag, 0));
             else
             {
                 int? off = t.OffValue;
@@ -303,7 +302,7 @@ namespace BeastTuner
                 if (t == null) { st.TweakBackup.Remove(key); continue; }
                 string old = st.TweakBackup[key];
                 bool ok = t.Flag != null
-                    ? WriteStr(t, Merge2(Snap(t), old, t.Flag))
+                    ? WriteStr(t, MergeBack(Snap(t), old, t.Flag))
                     : SystemOps.RegSetDword(t.Hive, t.Path, t.Name, old == "-" ? (int?)null : Num(old));
                 // A service is started again only when its remembered Start value was 2
                 // (Automatic). A Manual service stays stopped.
@@ -328,7 +327,7 @@ namespace BeastTuner
             try
             {
                 var cur = st.TweakBackup
-                    .Select(kv => new { T = Find(kv.Key), Old = kv.Value }).Where(x => x.T != null).ToList();
+                    .Select(kv => new { Tweak = Find(kv.Key), Old = kv.Value }).Where(x => x.Tweak != null).ToList();
                 if (cur.Count == 0)
                 {
                     // With no backups left, an old batch file would only undo things that are
@@ -341,7 +340,7 @@ namespace BeastTuner
                 sb.AppendLine("rem EveryRig - puts back the Windows settings it changed in 'Windows optimizations' (made "
                     + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ").");
                 sb.AppendLine("rem Safe to run at any time, also after EveryRig has been uninstalled.");
-                if (cur.Any(x => x.T.Admin))
+                if (cur.Any(x => x.Tweak.Admin))
                 {
                     // net session fails without administrator rights, so errorlevel 1 stops the
                     // script before any HKLM write.
@@ -350,25 +349,25 @@ namespace BeastTuner
                 }
                 foreach (var x in cur)
                 {
-                    string full = "\"" + x.T.HiveName + "\\" + x.T.Path + "\"";
-                    sb.AppendLine("echo " + x.T.Label.Replace("/", "-").Replace("&", "^&"));
-                    if (x.T.Flag != null)
+                    string full = "\"" + x.Tweak.HiveName + "\\" + x.Tweak.Path + "\"";
+                    sb.AppendLine("echo " + x.Tweak.Label.Replace("/", "-").Replace("&", "^&"));
+                    if (x.Tweak.Flag != null)
                         // VALUE-LEVEL restore: only the app's flag goes back to how it was - every
                         // other setting in this value survives untouched
-                        WriteFlagRestore(sb, full, x.T, x.Old);
-                    else if (x.Old == "-") sb.AppendLine("reg delete " + full + " /v " + x.T.Name + " /f >nul 2>&1");
-                    else sb.AppendLine("reg add " + full + " /v " + x.T.Name + " /t REG_DWORD /d " + x.Old + " /f >nul");
+                        WriteFlagRestore(sb, full, x.Tweak, x.Old);
+                    else if (x.Old == "-") sb.AppendLine("reg delete " + full + " /v " + x.Tweak.Name + " /f >nul 2>&1");
+                    else sb.AppendLine("reg add " + full + " /v " + x.Tweak.Name + " /t REG_DWORD /d " + x.Old + " /f >nul");
                     // This mirrors UndoAll: only a service remembered as Automatic is started by
                     // the script.
-                    if (x.T.Svc != null && x.Old == "2") sb.AppendLine("sc start " + x.T.Svc + " >nul 2>&1");
+                    if (x.Tweak.Svc != null && x.Old == "2") sb.AppendLine("sc start " + x.Tweak.Svc + " >nul 2>&1");
                 }
-                if (cur.Any(x => x.T.Reboot)) sb.AppendLine("echo Restart Windows for the GPU scheduling / memory integrity settings to take effect.");
+                if (cur.Any(x => x.Tweak.Reboot)) sb.AppendLine("echo Restart Windows for the GPU scheduling / memory integrity settings to take effect.");
                 sb.AppendLine("echo Done - Windows settings are back to how they were before EveryRig.");
                 sb.AppendLine("pause");
                 Directory.CreateDirectory(BackupDir);
                 // Line endings are normalised to CRLF for cmd. UTF-8 is written without a BOM,
                 // because a BOM would be read as part of "@echo off".
-                File.WriteAllText(BatPath, sb.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n"), new System.Text.UTF8Encoding(false));
+                File.WriteAllText(BatPath, sb.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n"), new UTF8Encoding(false));
             }
             catch { }
         }

@@ -6,69 +6,6 @@ using System.Collections.Generic;
 
 namespace BeastTuner
 {
-    // Spoken cues through the Windows speech engine, with a two-tone beep when no speech engine is available.
-    public static class Voice
-    {
-        static object synth;
-        static bool synthTried;
-
-        // The speech engine is loaded by name, so the app still runs where System.Speech is missing.
-        // Its output is sent to the default audio device.
-        static object Synth()
-        {
-            // The load is tried once only. After a failure synth stays null and every later call
-            // goes straight to the beep.
-            if (synthTried) return synth;
-            synthTried = true;
-            try
-            {
-                Type type = Type.GetType("System.Speech.Synthesis.SpeechSynthesizer, System.Speech, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
-                if (type != null)
-                {
-                    synth = Activator.CreateInstance(type);
-                    // Rate and output device are set separately, so a failure in either still
-                    // leaves a working synthesizer.
-                    try { type.GetProperty("Rate").SetValue(synth, 1, null); } catch { }
-                    try { type.GetMethod("SetOutputToDefaultAudioDevice").Invoke(synth, null); } catch { }
-                }
-            }
-            catch { synth = null; }
-            return synth;
-        }
-
-        // Speaks on a background thread, so the caller never waits for the sentence. One line is spoken at a time.
-        static readonly object SpeakLock = new object();
-        public static void Say(string text, bool up)
-        {
-            new Thread(() =>
-            {
-                // The lock makes cues play one after another even though each runs on its own
-                // thread.
-                lock (SpeakLock)
-                {
-                    try
-                    {
-                        object voice = Synth();
-                        if (voice != null)
-                        {
-                            // Anything still queued on the synthesizer is cancelled before the new
-                            // line is spoken.
-                            try { voice.GetType().GetMethod("SpeakAsyncCancelAll").Invoke(voice, null); } catch { }
-                            voice.GetType().GetMethod("Speak", new Type[] { typeof(string) }).Invoke(voice, new object[] { text });
-                            // Returning skips the beep; it only plays when no engine exists or
-                            // speaking threw.
-                            return;
-                        }
-                    }
-                    catch { }
-                    // Rising tones (880 then 1320 Hz) for up, falling for down. Console.Beep can
-                    // throw where no beep device exists, so errors are ignored.
-                    try { if (up) { Console.Beep(880, 120); Console.Beep(1320, 160); } else { Console.Beep(1320, 120); Console.Beep(880, 160); } } catch { }
-                }
-            }) { IsBackground = true }.Start();
-        }
-    }
-
     // Keeps track of what went on during a game session: how long it ran, what the GPU and CPU reached,
     // what held them back, and the advice that follows from it.
     public class SessionStats
@@ -111,7 +48,6 @@ namespace BeastTuner
         public double MinFreeRamGB = -1;         // lowest free RAM seen (heavy mods can run short)
         public FrameSummary Frames;              // PresentMon frame-time overlay result, when it ran
         public ModScan Mods;                     // graphics mods the game loads
-        static Func<ModInfo, bool> injectsTest;  // mods that inject code into the game
 
         public SessionStats(string game, string stage) { Game = game; StageStart = stage; StageEnd = stage; }
 
@@ -201,7 +137,7 @@ namespace BeastTuner
             return data;
         }
 
-        static string Temp(double t, bool f) { return IconFactory.FormatTemperature(t, f); }
+        static string Temp(double t, bool fahrenheit) { return IconFactory.FormatTemperature(t, fahrenheit); }
         double Pct(int p) { return samples == 0 ? 0 : 100.0 * p / samples; }
 
         public double CpuBoundPct { get { return Pct(cpuBound); } }
@@ -251,8 +187,7 @@ namespace BeastTuner
             {
                 // Graphics mods that inject code are pointed out as a possible cause of the reset.
                 string text = "GPU driver reset during the session - EveryRig™ already lowered this game's GPU overclock. Keep it there.";
-                // The injects delegate is built once and cached in the static field.
-                return text + (Mods != null && Mods.Found.Any(injectsTest ?? (injectsTest = Injects)) ? " Graphics mods were found in this game too - if it happens again at stock, test without them." : "");
+                return text + (Mods != null && Mods.Found.Any(Injects) ? " Graphics mods were found in this game too - if it happens again at stock, test without them." : "");
             }
             if (WheaErrors > 0) return "CPU hardware error during the session - this game's CPU tuning was set to stock. Keep it there.";
             if (heatLimited > samples / 20 || heatSteps > 0 || gpuTempMax >= gpuLimitC) return "Ran hot (GPU held back by heat). Try the 'undervolt' stage or Fans 100% for this game.";
@@ -269,11 +204,11 @@ namespace BeastTuner
 
         public string Report(bool fahrenheit, int gpuLimitC)
         {
-            CultureInfo co = System.Threading.Thread.CurrentThread.CurrentCulture;
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             // The invariant culture keeps dots as decimal points in the report. The thread's own
             // culture is put back even if building the report throws.
-            try { System.Threading.Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture; return ReportCore(fahrenheit, gpuLimitC); }
-            finally { System.Threading.Thread.CurrentThread.CurrentCulture = co; }
+            try { Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture; return ReportCore(fahrenheit, gpuLimitC); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         string ReportCore(bool fahrenheit, int gpuLimitC)
