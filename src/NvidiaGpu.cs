@@ -56,7 +56,7 @@ namespace BeastTuner {
         /// <summary>
         /// The handle of device index 0 only; every call below works on the first GPU.
         /// </summary>
-        IntPtr H = IntPtr.Zero;
+        IntPtr device = IntPtr.Zero;
         /// <summary>
         /// Cleared at most once, the first time the v2 entry point is missing. After that every
         /// sample reads the v1 call.
@@ -66,7 +66,7 @@ namespace BeastTuner {
         /// Set only after a VF-offset write reads back the exact value, so GetOffset and SetOffset
         /// go to the same path from then on.
         /// </summary>
-        readonly bool[] off2Ok = new bool[2]; // per clock: 0 = core, 1 = memory - the older VF-offset call applied and read back -> keep using it
+        readonly bool[] vfOffsetOk = new bool[2]; // per clock: 0 = core, 1 = memory - the older VF-offset call applied and read back -> keep using it
         readonly bool[] ignored = new bool[2];  // sticky per clock: this driver takes no clock offsets, so stop retrying every cycle
 
         public NvidiaGpu() { Vendor = "NVIDIA"; MemOffsetDoubled = true; CanLockClocks = true; }
@@ -88,48 +88,48 @@ namespace BeastTuner {
             try {
                 int rc = Nvml.Init();
                 if (rc != 0) { LastError = "nvmlInit: " + Err(rc); return false; }
-                rc = Nvml.DeviceGetHandleByIndex(0, out H);
+                rc = Nvml.DeviceGetHandleByIndex(0, out device);
                 if (rc != 0) { LastError = "GetHandle: " + Err(rc); Nvml.Shutdown(); return false; }
 
                 // static info
                 StringBuilder nm = new StringBuilder(96);
-                if (Nvml.DeviceGetName(H, nm, 96) == 0) Name = nm.ToString();
+                if (Nvml.DeviceGetName(device, nm, 96) == 0) Name = nm.ToString();
                 nm = new StringBuilder(96);
                 if (Nvml.SystemGetDriverVersion(nm, 96) == 0) Driver = nm.ToString();
                 uint pw;
                 // NVML reports power in milliwatts: 250000 becomes 250.0 W.
-                if (Nvml.DeviceGetPowerManagementDefaultLimit(H, out pw) == 0) DefaultPowerW = pw / 1000.0;
+                if (Nvml.DeviceGetPowerManagementDefaultLimit(device, out pw) == 0) DefaultPowerW = pw / 1000.0;
                 uint w1, w2;
-                if (Nvml.DeviceGetPowerManagementLimitConstraints(H, out w1, out w2) == 0) { MinPowerW = w1 / 1000.0; MaxPowerW = w2 / 1000.0; }
-                if (Nvml.DeviceGetNumFans(H, out pw) == 0) FanCount = pw;
-                if (Nvml.DeviceGetMinMaxFanSpeed(H, out w1, out w2) == 0) { FanMin = w1; FanMax = w2; }
+                if (Nvml.DeviceGetPowerManagementLimitConstraints(device, out w1, out w2) == 0) { MinPowerW = w1 / 1000.0; MaxPowerW = w2 / 1000.0; }
+                if (Nvml.DeviceGetNumFans(device, out pw) == 0) FanCount = pw;
+                if (Nvml.DeviceGetMinMaxFanSpeed(device, out w1, out w2) == 0) { FanMin = w1; FanMax = w2; }
                 var o1 = GetOffsetStruct(NVML_CLOCK_GRAPHICS);
                 // The offset ranges stay 0..0 when this call fails, so SetOffset clamps any
                 // request to 0.
-                if (Nvml.DeviceGetClockOffsets(H, ref o1) == 0) { CoreOffMin = o1.minClockOffsetMHz; CoreOffMax = o1.maxClockOffsetMHz; }
+                if (Nvml.DeviceGetClockOffsets(device, ref o1) == 0) { CoreOffMin = o1.minClockOffsetMHz; CoreOffMax = o1.maxClockOffsetMHz; }
                 o1 = GetOffsetStruct(NVML_CLOCK_MEM);
-                if (Nvml.DeviceGetClockOffsets(H, ref o1) == 0) { MemOffMin = o1.minClockOffsetMHz; MemOffMax = o1.maxClockOffsetMHz; }
+                if (Nvml.DeviceGetClockOffsets(device, ref o1) == 0) { MemOffMin = o1.minClockOffsetMHz; MemOffMax = o1.maxClockOffsetMHz; }
                 uint mb;
-                if (Nvml.DeviceGetMaxClockInfo(H, NVML_CLOCK_GRAPHICS, out mb) == 0) MaxBoostMHz = (int)mb;
+                if (Nvml.DeviceGetMaxClockInfo(device, NVML_CLOCK_GRAPHICS, out mb) == 0) MaxBoostMHz = (int)mb;
                 // can this driver lock clocks at all? (probed with a reset: 3 = NOT_SUPPORTED -> no)
-                try { int rcL = Nvml.DeviceResetGpuLockedClocks(H); CanLockClocks = rcL != 3; }
+                try { int rcL = Nvml.DeviceResetGpuLockedClocks(device); CanLockClocks = rcL != 3; }
                 catch (Exception) { CanLockClocks = false; }
                 NvmlMemory mem;
                 // 1073741824 is 2^30, so the VRAM size is in GiB: 8589934592 bytes becomes 8.0.
-                if (Nvml.DeviceGetMemoryInfo(H, out mem) == 0) VramGB = mem.total / 1073741824.0;
+                if (Nvml.DeviceGetMemoryInfo(device, out mem) == 0) VramGB = mem.total / 1073741824.0;
                 // PCIe link, current and max, for the bottleneck check
                 try {
                     uint pv;
-                    if (Nvml.DeviceGetCurrPcieLinkWidth(H, out pv) == 0) PcieWidth = (int)pv;
-                    if (Nvml.DeviceGetMaxPcieLinkWidth(H, out pv) == 0) PcieMaxWidth = (int)pv;
-                    if (Nvml.DeviceGetCurrPcieLinkGeneration(H, out pv) == 0) PcieGen = (int)pv;
-                    if (Nvml.DeviceGetMaxPcieLinkGeneration(H, out pv) == 0) PcieMaxGen = (int)pv;
+                    if (Nvml.DeviceGetCurrPcieLinkWidth(device, out pv) == 0) PcieWidth = (int)pv;
+                    if (Nvml.DeviceGetMaxPcieLinkWidth(device, out pv) == 0) PcieMaxWidth = (int)pv;
+                    if (Nvml.DeviceGetCurrPcieLinkGeneration(device, out pv) == 0) PcieGen = (int)pv;
+                    if (Nvml.DeviceGetMaxPcieLinkGeneration(device, out pv) == 0) PcieMaxGen = (int)pv;
                     // Resizable BAR from the BAR1 size: over half the VRAM = on, under ~600 MB = off, else unknown
                     NvmlBAR1Memory b1;
                     // Needs VramGB first, which is why the memory info is read above. With 8 GiB
                     // of VRAM, a BAR1 over 4 GiB gives 1 (on), under 600000000 bytes gives 2
                     // (off), and anything between gives 0.
-                    if (Nvml.DeviceGetBAR1MemoryInfo(H, out b1) == 0 && VramGB > 0)
+                    if (Nvml.DeviceGetBAR1MemoryInfo(device, out b1) == 0 && VramGB > 0)
                         ReBar = b1.bar1Total > (ulong)(VramGB * 1073741824.0 * 0.5) ? (byte)1
                               : b1.bar1Total < 600000000 ? (byte)2 : (byte)0;
                 } catch (Exception) {}
@@ -137,7 +137,7 @@ namespace BeastTuner {
                 // succeeding.
                 Ok = true; return true;
             } catch (DllNotFoundException) { LastError = "nvml.dll not found (NVIDIA driver missing?)"; return false; }
-            catch (Exception e) { LastError = e.Message; try { if (H != IntPtr.Zero) Nvml.Shutdown(); } catch (Exception) {} return false; }
+            catch (Exception e) { LastError = e.Message; try { if (device != IntPtr.Zero) Nvml.Shutdown(); } catch (Exception) {} return false; }
         }
 
         /// <summary>
@@ -162,32 +162,32 @@ namespace BeastTuner {
             if (!Ok) return s;
             try {
                 uint v;
-                if (Nvml.DeviceGetTemperature(H, 0, out v) == 0) s.TempC = (int)v;
-                if (Nvml.DeviceGetPowerUsage(H, out v) == 0) s.PowerW = v / 1000.0;
-                if (Nvml.DeviceGetEnforcedPowerLimit(H, out v) == 0) s.PowerLimitW = v / 1000.0;
+                if (Nvml.DeviceGetTemperature(device, 0, out v) == 0) s.TempC = (int)v;
+                if (Nvml.DeviceGetPowerUsage(device, out v) == 0) s.PowerW = v / 1000.0;
+                if (Nvml.DeviceGetEnforcedPowerLimit(device, out v) == 0) s.PowerLimitW = v / 1000.0;
                 // Clock type 0 is graphics and 2 is memory, the same values as NVML_CLOCK_GRAPHICS
                 // and NVML_CLOCK_MEM.
-                if (Nvml.DeviceGetClockInfo(H, 0, out v) == 0) s.CoreMHz = (int)v;
-                if (Nvml.DeviceGetClockInfo(H, 2, out v) == 0) s.MemMHz = (int)v;
+                if (Nvml.DeviceGetClockInfo(device, 0, out v) == 0) s.CoreMHz = (int)v;
+                if (Nvml.DeviceGetClockInfo(device, 2, out v) == 0) s.MemMHz = (int)v;
                 uint mb;
-                if (Nvml.DeviceGetMaxClockInfo(H, 0, out mb) == 0) s.MaxCoreMHz = (int)mb;
-                if (Nvml.DeviceGetMaxClockInfo(H, 2, out mb) == 0) s.MaxMemMHz = (int)mb;
+                if (Nvml.DeviceGetMaxClockInfo(device, 0, out mb) == 0) s.MaxCoreMHz = (int)mb;
+                if (Nvml.DeviceGetMaxClockInfo(device, 2, out mb) == 0) s.MaxMemMHz = (int)mb;
                 NvmlUtilization u;
-                if (Nvml.DeviceGetUtilizationRates(H, out u) == 0) s.UtilPct = (int)u.gpu;
+                if (Nvml.DeviceGetUtilizationRates(device, out u) == 0) s.UtilPct = (int)u.gpu;
                 // Only the first fan is read. The check FanCount > 0 avoids a call that would fail
                 // on a card with no fans.
-                if (FanCount > 0 && Nvml.DeviceGetFanSpeed(H, 0u, out v) == 0) s.FanPct = (int)v;
+                if (FanCount > 0 && Nvml.DeviceGetFanSpeed(device, 0u, out v) == 0) s.FanPct = (int)v;
                 NvmlMemory m;
-                if (Nvml.DeviceGetMemoryInfo(H, out m) == 0) s.VramUsedGB = m.used / 1073741824.0;
+                if (Nvml.DeviceGetMemoryInfo(device, out m) == 0) s.VramUsedGB = m.used / 1073741824.0;
 
                 // throttle reasons: v2 first, fall back to v1
                 ulong r = 0;
                 if (useV2) {
                     // Only a missing entry point switches to v1. Any other error leaves r at 0 and
                     // keeps trying v2 on the next sample.
-                    try { Nvml.DeviceGetCurrentClocksEventReasons(H, out r); } catch (EntryPointNotFoundException) { useV2 = false; }
+                    try { Nvml.DeviceGetCurrentClocksEventReasons(device, out r); } catch (EntryPointNotFoundException) { useV2 = false; }
                 }
-                if (!useV2) { try { Nvml.DeviceGetCurrentClocksThrottleReasons(H, out r); } catch (Exception) {} }
+                if (!useV2) { try { Nvml.DeviceGetCurrentClocksThrottleReasons(device, out r); } catch (Exception) {} }
                 // If both calls fail, Reasons is 0 and LimitText shows "none".
                 s.Reasons = r;
                 s.Ok = true;
@@ -200,13 +200,13 @@ namespace BeastTuner {
             var st = GetOffsetStruct(memory ? NVML_CLOCK_MEM : NVML_CLOCK_GRAPHICS);
             // Reading must use the same path that writing used. Otherwise the other call's value
             // would be reported, which is usually 0.
-            if (off2Ok[memory ? 1 : 0]) {       // older VF-offset path in use: read it back from there
-                try { int off2; if ((memory ? Nvml.DeviceGetMemClkVfOffset(H, out off2) : Nvml.DeviceGetGpcClkVfOffset(H, out off2)) == 0) return off2; }
+            if (vfOffsetOk[memory ? 1 : 0]) {       // older VF-offset path in use: read it back from there
+                try { int vfOffset; if ((memory ? Nvml.DeviceGetMemClkVfOffset(device, out vfOffset) : Nvml.DeviceGetGpcClkVfOffset(device, out vfOffset)) == 0) return vfOffset; }
                 catch (Exception) {}
                 return 0;
             }
             // Returns 0 both on failure and for a real offset of 0.
-            return Nvml.DeviceGetClockOffsets(H, ref st) == 0 ? st.clockOffsetMHz : 0;
+            return Nvml.DeviceGetClockOffsets(device, ref st) == 0 ? st.clockOffsetMHz : 0;
         }
 
         public override bool SetOffset(bool memory, int mhz) {
@@ -222,24 +222,24 @@ namespace BeastTuner {
             string what = memory ? "Memory" : "Core";
             // Try nvmlDeviceSetClockOffsets first. A success only counts once a read-back shows the value landed.
             // Any other error is reported; unverified or NOT_SUPPORTED falls back to the older VF-offset call.
-            if (!off2Ok[key]) {
+            if (!vfOffsetOk[key]) {
                 var st = GetOffsetStruct(memory ? NVML_CLOCK_MEM : NVML_CLOCK_GRAPHICS);
                 st.clockOffsetMHz = mhz;
-                int rc = Nvml.DeviceSetClockOffsets(H, ref st);
+                int rc = Nvml.DeviceSetClockOffsets(device, ref st);
                 // The read-back goes through GetOffset, which uses this same struct path because
-                // off2Ok is still false here.
+                // vfOffsetOk is still false here.
                 if (rc == 0 && GetOffset(memory) == mhz) return true;   // verified - keep this path
                 // Any error other than 3 stops here and does not try the older call.
                 if (rc != 0 && rc != 3) { LastError = what + " offset: " + Err(rc); return false; }
                 // (0 = not verified on this card; 3 = not supported) -> the older call below.
             }
             try {
-                int rc = memory ? Nvml.DeviceSetMemClkVfOffset(H, mhz) : Nvml.DeviceSetGpcClkVfOffset(H, mhz);
+                int rc = memory ? Nvml.DeviceSetMemClkVfOffset(device, mhz) : Nvml.DeviceSetGpcClkVfOffset(device, mhz);
                 int back;
                 // Success counts only when the write returns 0, the read-back returns 0 and the
                 // value read equals mhz.
-                if (rc == 0 && (memory ? Nvml.DeviceGetMemClkVfOffset(H, out back) : Nvml.DeviceGetGpcClkVfOffset(H, out back)) == 0 && back == mhz) {
-                    off2Ok[key] = true; return true;  // this path applied and read back correctly - remember it
+                if (rc == 0 && (memory ? Nvml.DeviceGetMemClkVfOffset(device, out back) : Nvml.DeviceGetGpcClkVfOffset(device, out back)) == 0 && back == mhz) {
+                    vfOffsetOk[key] = true; return true;  // this path applied and read back correctly - remember it
                 }
             } catch (EntryPointNotFoundException) {}
             // Neither path applied -> this driver takes no clock offsets through NVML. At 0 there is nothing to undo.
@@ -260,7 +260,7 @@ namespace BeastTuner {
             // request becomes 0 W.
             if (w < MinPowerW) w = MinPowerW; if (w > MaxPowerW) w = MaxPowerW;
             // NVML takes milliwatts: 220.5 W is sent as 220500.
-            int rc = Nvml.DeviceSetPowerManagementLimit(H, (uint)(w * 1000.0));
+            int rc = Nvml.DeviceSetPowerManagementLimit(device, (uint)(w * 1000.0));
             if (rc != 0) { LastError = "Power limit: " + Err(rc); return false; }
             return true;
         }
@@ -271,13 +271,13 @@ namespace BeastTuner {
             if (!Ok) return false; if (!CanLockClocks) return true;
             // maxMHz is cast to uint without a check, so callers must pass a positive value of 210
             // or more.
-            int rc = Nvml.DeviceSetGpuLockedClocks(H, 210, (uint)maxMHz);   // min 210 MHz, max as given
+            int rc = Nvml.DeviceSetGpuLockedClocks(device, 210, (uint)maxMHz);   // min 210 MHz, max as given
             if (rc != 0) { LastError = "Clock lock: " + Err(rc); return false; }
             return true;
         }
         public override bool UnlockClocks() {
             if (!Ok) return false; if (!CanLockClocks) return true;
-            int rc = Nvml.DeviceResetGpuLockedClocks(H);
+            int rc = Nvml.DeviceResetGpuLockedClocks(device);
             if (rc != 0) { LastError = "Clock unlock: " + Err(rc); return false; }
             return true;
         }
@@ -291,7 +291,7 @@ namespace BeastTuner {
             bool allOk = true;
             // Every fan is tried even after one fails. LastError keeps the last failure seen.
             for (uint f = 0; f < FanCount; f++) {
-                int rc = Nvml.DeviceSetFanSpeed(H, f, (uint)pct);
+                int rc = Nvml.DeviceSetFanSpeed(device, f, (uint)pct);
                 if (rc != 0) { LastError = "Fan: " + Err(rc); allOk = false; }
             }
             return allOk;
@@ -300,7 +300,7 @@ namespace BeastTuner {
             if (!Ok || FanCount == 0) return false;
             bool allOk = true;
             for (uint f = 0; f < FanCount; f++)
-                if (Nvml.DeviceSetDefaultFanSpeed(H, f) != 0) allOk = false;
+                if (Nvml.DeviceSetDefaultFanSpeed(device, f) != 0) allOk = false;
             return allOk;
         }
     }
