@@ -165,13 +165,11 @@ namespace BeastTuner {
                 if (Nvml.DeviceGetTemperature(device, 0, out v) == 0) s.TempC = (int)v;
                 if (Nvml.DeviceGetPowerUsage(device, out v) == 0) s.PowerW = v / 1000.0;
                 if (Nvml.DeviceGetEnforcedPowerLimit(device, out v) == 0) s.PowerLimitW = v / 1000.0;
-                // Clock type 0 is graphics and 2 is memory, the same values as NVML_CLOCK_GRAPHICS
-                // and NVML_CLOCK_MEM.
-                if (Nvml.DeviceGetClockInfo(device, 0, out v) == 0) s.CoreMHz = (int)v;
-                if (Nvml.DeviceGetClockInfo(device, 2, out v) == 0) s.MemMHz = (int)v;
+                if (Nvml.DeviceGetClockInfo(device, NVML_CLOCK_GRAPHICS, out v) == 0) s.CoreMHz = (int)v;
+                if (Nvml.DeviceGetClockInfo(device, NVML_CLOCK_MEM, out v) == 0) s.MemMHz = (int)v;
                 uint mb;
-                if (Nvml.DeviceGetMaxClockInfo(device, 0, out mb) == 0) s.MaxCoreMHz = (int)mb;
-                if (Nvml.DeviceGetMaxClockInfo(device, 2, out mb) == 0) s.MaxMemMHz = (int)mb;
+                if (Nvml.DeviceGetMaxClockInfo(device, NVML_CLOCK_GRAPHICS, out mb) == 0) s.MaxCoreMHz = (int)mb;
+                if (Nvml.DeviceGetMaxClockInfo(device, NVML_CLOCK_MEM, out mb) == 0) s.MaxMemMHz = (int)mb;
                 NvmlUtilization u;
                 if (Nvml.DeviceGetUtilizationRates(device, out u) == 0) s.UtilPct = (int)u.gpu;
                 // Only the first fan is read. The check FanCount > 0 avoids a call that would fail
