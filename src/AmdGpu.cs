@@ -645,7 +645,7 @@ namespace BeastTuner
             if (!Ok || _gameSettingsSvc == IntPtr.Zero || fps <= 0) { how = "AMD game settings aren't available"; return false; }
             lock (_lock)
             {
-                nint gs = Gs(Chill), antiLag = Gs(AntiLag), gs14 = IntPtr.Zero;
+                nint gs = Gs(Chill), antiLag = Gs(AntiLag), frtc = IntPtr.Zero;
                 try
                 {
                     if (Flag(gs, 3))
@@ -665,17 +665,17 @@ namespace BeastTuner
                         how = "Radeon Chill " + v + " fps (Anti-Lag off while capped)";
                         return true;
                     }
-                    gs14 = Gs(Frtc);
-                    if (Flag(gs14, 3))
+                    frtc = Gs(Frtc);
+                    if (Flag(frtc, 3))
                     {
-                        Range rng; D<GetRange>(gs14, 5)(gs14, out rng);
+                        Range rng; D<GetRange>(frtc, 5)(frtc, out rng);
                         int v = Math.Max(rng.Min <= 0 ? 30 : rng.Min, Math.Min(rng.Max <= 0 ? 200 : rng.Max, fps));
                         int stockFrameCap;
-                        D<GetInt>(gs14, 6)(gs14, out stockFrameCap);
+                        D<GetInt>(frtc, 6)(frtc, out stockFrameCap);
                         // Saved format: frtc|enabled|fps, which is at least 3 fields.
-                        if (targetSaved.Length == 0) targetSaved = "frtc|" + (Flag(gs14, 4) ? 1 : 0) + "|" + stockFrameCap;
-                        D<SetInt>(gs14, 8)(gs14, v);
-                        int r = D<SetByte>(gs14, 7)(gs14, 1);
+                        if (targetSaved.Length == 0) targetSaved = "frtc|" + (Flag(frtc, 4) ? 1 : 0) + "|" + stockFrameCap;
+                        D<SetInt>(frtc, 8)(frtc, v);
+                        int r = D<SetByte>(frtc, 7)(frtc, 1);
                         if (!Succeeded(r)) { how = "Frame Rate Target Control: " + Err(r); return false; }
                         how = "Frame Rate Target Control " + v + " fps (full-screen games only)";
                         return true;
@@ -684,7 +684,7 @@ namespace BeastTuner
                     return false;
                 }
                 catch (Exception e) { how = e.Message; return false; }
-                finally { V(gs); V(antiLag); V(gs14); }
+                finally { V(gs); V(antiLag); V(frtc); }
             }
         }
         /// <summary>
