@@ -8,7 +8,7 @@ namespace BeastTuner
 {
     /// <summary>
     /// Talks to the driver's control library through raw COM-style vtables. Every driver call takes
-    /// _lock, and every interface pointer taken from the library is released through V once it is
+    /// _lock, and every interface pointer taken from the library is released through ReleaseRef once it is
     /// no longer needed.
     /// </summary>
     public class AmdGpu : Gpu
@@ -79,7 +79,7 @@ namespace BeastTuner
         /// Calls Release, which is vtable slot 1. A zero pointer is ignored, so every cleanup path
         /// can call this without checking first, and any exception from the call is swallowed.
         /// </summary>
-        static void V(nint obj)
+        static void ReleaseRef(nint obj)
         {
             if (obj != IntPtr.Zero)
             {
@@ -153,13 +153,13 @@ namespace BeastTuner
                     bool discrete = type == 2;
                     if (best == IntPtr.Zero || discrete && !bestDiscrete)
                     {
-                        if (best != IntPtr.Zero) V(best);
+                        if (best != IntPtr.Zero) ReleaseRef(best);
                         best = g;
                         bestDiscrete = discrete;
                     }
-                    else V(g);
+                    else ReleaseRef(g);
                 }
-                V(list);
+                ReleaseRef(list);
                 if (best == IntPtr.Zero) { LastError = "no AMD GPU found"; return false; }
                 _gpu = best;
                 nint name;
@@ -181,7 +181,7 @@ namespace BeastTuner
                         // and the reported top is above 300. Otherwise _fanMax stays 0, and Sample
                         // reports FanPct as -1.
                         if (Succeeded(D<GetByte>(support, 10)(support, out fanOk)) && fanOk != 0 && Succeeded(D<GetMinMax>(support, SlotFanSpeedRange)(support, out fanLo, out fanHi)) && fanHi > 300) _fanMax = fanHi;
-                        V(support);
+                        ReleaseRef(support);
                     }
                 }
                 catch { _fanMax = 0; }
@@ -217,7 +217,7 @@ namespace BeastTuner
             if (Succeeded(D<Svc_IsSupported>(_tuningSvc, 8)(_tuningSvc, _gpu, out b)) && b != 0)
             {
                 nint p; D<Svc_Get>(_tuningSvc, 14)(_tuningSvc, _gpu, out p);
-                _manualTuning = Cast(p, "IADLXManualGraphicsTuning2"); V(p);
+                _manualTuning = Cast(p, "IADLXManualGraphicsTuning2"); ReleaseRef(p);
                 if (_manualTuning != IntPtr.Zero)
                 {
                     D<GetRange>(_manualTuning, 6)(_manualTuning, out _coreRange);
@@ -232,7 +232,7 @@ namespace BeastTuner
                         int v;
                         if (Succeeded(D<GetInt>(t21, 13)(t21, out v))) _defCoreClock = v;
                         if (hasVolt && Succeeded(D<GetInt>(t21, 14)(t21, out v))) _defCoreVolt = v;
-                        V(t21);
+                        ReleaseRef(t21);
                     }
                     // On RX 9000 the range is already an offset. On older cards it is absolute
                     // MHz, so it is shifted by the default clock. For example, a range of
@@ -264,7 +264,7 @@ namespace BeastTuner
             if (Succeeded(D<Svc_IsSupported>(_tuningSvc, 9)(_tuningSvc, _gpu, out b)) && b != 0)
             {
                 nint p; D<Svc_Get>(_tuningSvc, 15)(_tuningSvc, _gpu, out p);
-                _vramTuning = Cast(p, "IADLXManualVRAMTuning2"); V(p);
+                _vramTuning = Cast(p, "IADLXManualVRAMTuning2"); ReleaseRef(p);
                 if (_vramTuning != IntPtr.Zero)
                 {
                     D<GetRange>(_vramTuning, 7)(_vramTuning, out _memRange);
@@ -281,7 +281,7 @@ namespace BeastTuner
             if (Succeeded(D<Svc_IsSupported>(_tuningSvc, 11)(_tuningSvc, _gpu, out b)) && b != 0)
             {
                 nint p; D<Svc_Get>(_tuningSvc, 17)(_tuningSvc, _gpu, out p);
-                _powerTuning = Cast(p, "IADLXManualPowerTuning"); V(p);
+                _powerTuning = Cast(p, "IADLXManualPowerTuning"); ReleaseRef(p);
                 if (_powerTuning != IntPtr.Zero) D<GetRange>(_powerTuning, 3)(_powerTuning, out _powRange);
             }
             if (Succeeded(D<Svc_IsSupported>(_tuningSvc, 10)(_tuningSvc, _gpu, out b)) && b != 0)
@@ -290,7 +290,7 @@ namespace BeastTuner
                 // The fan interface from Cast keeps its own reference, so the service object can
                 // be released right away.
                 _fanTuning = Cast(p, "IADLXManualFanTuning");
-                V(p);
+                ReleaseRef(p);
                 if (_fanTuning != IntPtr.Zero)
                 {
                     D<GetRanges>(_fanTuning, 3)(_fanTuning, out _fanRange, out _fanTempRange);
@@ -353,7 +353,7 @@ namespace BeastTuner
         {
             lock (_lock)
             {
-                V(_gpu); V(_tuningSvc); V(_perfProfiling); V(_manualTuning); V(_vramTuning); V(_powerTuning); V(_fanTuning); V(_gameSettingsSvc);
+                ReleaseRef(_gpu); ReleaseRef(_tuningSvc); ReleaseRef(_perfProfiling); ReleaseRef(_manualTuning); ReleaseRef(_vramTuning); ReleaseRef(_powerTuning); ReleaseRef(_fanTuning); ReleaseRef(_gameSettingsSvc);
                 try { if (_term != null) _term(); } catch { }
                 _sys = _gpu = _tuningSvc = _perfProfiling = _manualTuning = _vramTuning = _powerTuning = _fanTuning = _gameSettingsSvc = IntPtr.Zero;
                 Ok = false;
@@ -379,7 +379,7 @@ namespace BeastTuner
                     _lastReinit = DateTime.UtcNow;
                     lock (_lock)
                     {
-                        V(_gpu); V(_tuningSvc); V(_perfProfiling); V(_manualTuning); V(_vramTuning); V(_powerTuning); V(_fanTuning); V(_gameSettingsSvc);
+                        ReleaseRef(_gpu); ReleaseRef(_tuningSvc); ReleaseRef(_perfProfiling); ReleaseRef(_manualTuning); ReleaseRef(_vramTuning); ReleaseRef(_powerTuning); ReleaseRef(_fanTuning); ReleaseRef(_gameSettingsSvc);
                         try { if (_term != null) _term(); } catch { }
                         _sys = _gpu = _tuningSvc = _perfProfiling = _manualTuning = _vramTuning = _powerTuning = _fanTuning = _gameSettingsSvc = IntPtr.Zero;
                         Ok = false;
@@ -435,7 +435,7 @@ namespace BeastTuner
                     s.Ok = true;
                 }
                 catch (Exception e) { LastError = e.Message; }
-                finally { V(cur); }
+                finally { ReleaseRef(cur); }
             }
             return s;
         }
@@ -558,10 +558,10 @@ namespace BeastTuner
                     if (!Succeeded(D<List_At>(curve, 11)(curve, i, out pt)) || pt == IntPtr.Zero) continue;
                     D<GetInt>(pt, 3)(pt, out speeds[i]);
                     D<GetInt>(pt, 5)(pt, out temps[i]);
-                    V(pt);
+                    ReleaseRef(pt);
                 }
             }
-            finally { V(curve); }
+            finally { ReleaseRef(curve); }
         }
         /// <summary>
         /// Rewrites only the speed of each point in the driver's current curve and keeps each
@@ -581,7 +581,7 @@ namespace BeastTuner
                     if (!Succeeded(D<List_At>(curve, 11)(curve, i, out pt)) || pt == IntPtr.Zero) continue;
                     int speed = Math.Max(_fanRange.Min, Math.Min(_fanRange.Max, speedAt((int)i)));
                     D<SetInt>(pt, 4)(pt, speed);
-                    V(pt);
+                    ReleaseRef(pt);
                 }
                 int failed;
                 if (!Succeeded(D<Fan_ValidateCurve>(_fanTuning, 6)(_fanTuning, curve, out failed))) { LastError = "Fan curve rejected at point " + failed; return false; }
@@ -598,7 +598,7 @@ namespace BeastTuner
                 if (!Succeeded(r)) { LastError = "Fan curve: " + Err(r); return false; }
                 return true;
             }
-            finally { V(curve); }
+            finally { ReleaseRef(curve); }
         }
         public override bool SetFanPct(int pct)
         {
@@ -684,7 +684,7 @@ namespace BeastTuner
                     return false;
                 }
                 catch (Exception e) { how = e.Message; return false; }
-                finally { V(gs); V(antiLag); V(frtc); }
+                finally { ReleaseRef(gs); ReleaseRef(antiLag); ReleaseRef(frtc); }
             }
         }
         /// <summary>
@@ -735,7 +735,7 @@ namespace BeastTuner
                     return true;
                 }
                 catch { return false; }
-                finally { V(gs); V(antiLag); }
+                finally { ReleaseRef(gs); ReleaseRef(antiLag); }
             }
         }
         /// <summary>
@@ -753,7 +753,7 @@ namespace BeastTuner
                     nint gs = Gs(slot);
                     try { if (Flag(gs, 3)) bits.Add(label + " " + (Flag(gs, 4) ? "on" + (extra != null ? extra(gs) : string.Empty) : "off")); }
                     catch { }
-                    finally { V(gs); }
+                    finally { ReleaseRef(gs); }
                 };
                 add("Anti-Lag", AntiLag, null);
                 add("Radeon Chill", Chill, gs => { int lo, hi; D<GetInt>(gs, 6)(gs, out lo); D<GetInt>(gs, 7)(gs, out hi); return " (" + lo + "-" + hi + " fps)"; });
@@ -774,7 +774,7 @@ namespace BeastTuner
                     }
                 }
                 catch { }
-                finally { V(wv); }
+                finally { ReleaseRef(wv); }
             }
             return bits.Count != 0 ? "AMD game settings (whole card): " + string.Join(", ", bits.ToArray()) : string.Empty;
         }
