@@ -47,7 +47,7 @@ namespace BeastTuner
             }
             catch (DllNotFoundException) { return "Frame cap: needs an NVIDIA graphics driver (AMD: use Radeon Chill / Frame Rate Target Control in AMD Software per game)."; }
             catch (Exception ex) { return "Frame cap: " + ex.Message; }
-            finally { try { if (s != IntPtr.Zero) ((NvDestroy)Fn<NvDestroy>(0xDAD9CFF8))(s); } catch { } }
+            finally { try { if (s != IntPtr.Zero) Fn<NvDestroy>(0xDAD9CFF8)(s); } catch { } }
         }
 
         public static int Get(string exe, out string info)
@@ -72,7 +72,7 @@ namespace BeastTuner
                 finally { Marshal.FreeHGlobal(st); }
             }
             catch (Exception ex) { info = ex.GetType().Name + ": " + ex.Message; return -1; }
-            finally { try { if (s != IntPtr.Zero) ((NvDestroy)Fn<NvDestroy>(0xDAD9CFF8))(s); } catch { } }
+            finally { try { if (s != IntPtr.Zero) Fn<NvDestroy>(0xDAD9CFF8)(s); } catch { } }
         }
 
         const uint SETTING_MAX_FRAME_RATE = 0x10835002U;
@@ -90,7 +90,7 @@ namespace BeastTuner
                 return Fn<NvSave>(0xFCBC7E14)(s) != 0 ? "delete not saved" : "deleted";
             }
             catch (Exception ex) { return ex.GetType().Name + ": " + ex.Message; }
-            finally { try { if (s != IntPtr.Zero) ((NvDestroy)Fn<NvDestroy>(0xDAD9CFF8))(s); } catch { } }
+            finally { try { if (s != IntPtr.Zero) Fn<NvDestroy>(0xDAD9CFF8)(s); } catch { } }
         }
 
         public static string ReadSettings(string exe, uint[] ids, string[] names)
@@ -123,7 +123,7 @@ namespace BeastTuner
             }
             catch (DllNotFoundException) { return "no NVIDIA driver"; }
             catch (Exception ex) { return ex.GetType().Name + ": " + ex.Message; }
-            finally { try { if (s != IntPtr.Zero) ((NvDestroy)Fn<NvDestroy>(0xDAD9CFF8))(s); } catch { } }
+            finally { try { if (s != IntPtr.Zero) Fn<NvDestroy>(0xDAD9CFF8)(s); } catch { } }
         }
 
         private static IntPtr FindOrCreateApp(IntPtr s, string exe, string gameName, bool create)
