@@ -22,7 +22,7 @@ namespace BeastTuner
             IntPtr s = IntPtr.Zero;
             try
             {
-                var init = Fn<NvInit>(0x0150E828); if (init() != 0) return "Frame cap: NVIDIA driver not available.";
+                if (Fn<NvInit>(0x0150E828)() != 0) return "Frame cap: NVIDIA driver not available.";
                 if (Fn<NvCreate>(0x0694D52E)(out s) != 0) return "Frame cap: could not open the NVIDIA driver settings.";
                 if (Fn<NvLoad>(0x375DBD6B)(s) != 0) return "Frame cap: could not read the NVIDIA driver settings.";
 
@@ -56,7 +56,7 @@ namespace BeastTuner
             IntPtr s = IntPtr.Zero;
             try
             {
-                var init = Fn<NvInit>(0x0150E828); if (init() != 0) { info = "NVAPI init failed"; return -1; }
+                if (Fn<NvInit>(0x0150E828)() != 0) { info = "NVAPI init failed"; return -1; }
                 if (Fn<NvCreate>(0x0694D52E)(out s) != 0 || Fn<NvLoad>(0x375DBD6B)(s) != 0) { info = "session failed"; return -1; }
                 IntPtr app = FindOrCreateApp(s, exe, "", false);
                 if (app == IntPtr.Zero) { info = "no profile"; return -1; }
