@@ -30,16 +30,16 @@ namespace BeastTuner
                 foreach (string e in exes)
                 {
                     string e2 = e.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? e : e + ".exe";
-                    IntPtr app = FindOrCreateApp(s, e2, gameName, fps > 0);
-                    if (app == IntPtr.Zero) continue;
+                    IntPtr profile = FindOrCreateProfile(s, e2, gameName, fps > 0);
+                    if (profile == IntPtr.Zero) continue;
                     if (fps > 0)
                     {
                         IntPtr st = Marshal.AllocHGlobal(12320);
                         try { Zero(st, 12320); Marshal.WriteInt32(st, 0, 77856); Marshal.WriteInt32(st, 4100, unchecked((int)SETTING_MAX_FRAME_RATE)); Marshal.WriteInt32(st, 4104, 0); Marshal.WriteInt32(st, 8220, fps);
-                            if (Fn<NvSetSetting>(0x577DD202)(s, app, st) == 0) done.Add(e2); }
+                            if (Fn<NvSetSetting>(0x577DD202)(s, profile, st) == 0) done.Add(e2); }
                         finally { Marshal.FreeHGlobal(st); }
                     }
-                    else if (Fn<NvDeleteSetting>(0xE4A26362)(s, app, SETTING_MAX_FRAME_RATE) == 0) done.Add(e2);
+                    else if (Fn<NvDeleteSetting>(0xE4A26362)(s, profile, SETTING_MAX_FRAME_RATE) == 0) done.Add(e2);
                 }
                 if (done.Count == 0) return "Frame cap for " + gameName + ": nothing changed (no NVIDIA profile for its exe).";
                 if (Fn<NvSave>(0xFCBC7E14)(s) != 0) return "Frame cap: the NVIDIA driver did not save the change.";
@@ -58,13 +58,13 @@ namespace BeastTuner
             {
                 if (Fn<NvInit>(0x0150E828)() != 0) { info = "NVAPI init failed"; return -1; }
                 if (Fn<NvCreate>(0x0694D52E)(out s) != 0 || Fn<NvLoad>(0x375DBD6B)(s) != 0) { info = "session failed"; return -1; }
-                IntPtr app = FindOrCreateApp(s, exe, "", false);
-                if (app == IntPtr.Zero) { info = "no profile"; return -1; }
+                IntPtr profile = FindOrCreateProfile(s, exe, "", false);
+                if (profile == IntPtr.Zero) { info = "no profile"; return -1; }
                 IntPtr st = Marshal.AllocHGlobal(12320);
                 try
                 {
                     Zero(st, 12320); Marshal.WriteInt32(st, 0, 77856);
-                    int r = Fn<NvGetSetting>(0x73BF8338)(s, app, SETTING_MAX_FRAME_RATE, st);
+                    int r = Fn<NvGetSetting>(0x73BF8338)(s, profile, SETTING_MAX_FRAME_RATE, st);
                     if (r != 0) { info = "GetSetting returned " + r + " (not set)"; return 0; }
                     info = "location " + Marshal.ReadInt32(st, 4108);
                     return Marshal.ReadInt32(st, 8220);
@@ -83,9 +83,9 @@ namespace BeastTuner
             try
             {
                 if (Fn<NvInit>(0x0150E828)() != 0 || Fn<NvCreate>(0x0694D52E)(out s) != 0 || Fn<NvLoad>(0x375DBD6B)(s) != 0) return "NVAPI not available";
-                IntPtr app = FindOrCreateApp(s, exe, "", false);
-                if (app == IntPtr.Zero) return "no profile to delete";
-                int r = Fn<NvDeleteProfile>(0x17093206)(s, app);
+                IntPtr profile = FindOrCreateProfile(s, exe, "", false);
+                if (profile == IntPtr.Zero) return "no profile to delete";
+                int r = Fn<NvDeleteProfile>(0x17093206)(s, profile);
                 if (r != 0) return "DeleteProfile returned " + r;
                 return Fn<NvSave>(0xFCBC7E14)(s) != 0 ? "delete not saved" : "deleted";
             }
@@ -101,8 +101,8 @@ namespace BeastTuner
                 if (Fn<NvInit>(0x0150E828)() != 0) return "NVIDIA driver not available";
                 if (Fn<NvCreate>(0x0694D52E)(out s) != 0 || Fn<NvLoad>(0x375DBD6B)(s) != 0) return "could not read the NVIDIA driver settings";
                 string e = exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? exe : exe + ".exe";
-                IntPtr app = FindOrCreateApp(s, e, "", false);
-                if (app == IntPtr.Zero) return "no NVIDIA driver profile for " + e + " (driver defaults apply)";
+                IntPtr profile = FindOrCreateProfile(s, e, "", false);
+                if (profile == IntPtr.Zero) return "no NVIDIA driver profile for " + e + " (driver defaults apply)";
                 var sb = new StringBuilder();
                 IntPtr st = Marshal.AllocHGlobal(12320);
                 try
@@ -110,7 +110,7 @@ namespace BeastTuner
                     for (int i = 0; i < ids.Length; i++)
                     {
                         Zero(st, 12320); Marshal.WriteInt32(st, 0, 77856);
-                        int r = Fn<NvGetSetting>(0x73BF8338)(s, app, ids[i], st);
+                        int r = Fn<NvGetSetting>(0x73BF8338)(s, profile, ids[i], st);
                         if (sb.Length > 0) sb.Append("; ");
                         if (r != 0) { sb.Append(names[i] + ": not set (default)"); continue; }
                         int type = Marshal.ReadInt32(st, 4104), loc = Marshal.ReadInt32(st, 4108);
@@ -126,15 +126,15 @@ namespace BeastTuner
             finally { try { if (s != IntPtr.Zero) Fn<NvDestroy>(0xDAD9CFF8)(s); } catch { } }
         }
 
-        private static IntPtr FindOrCreateApp(IntPtr s, string exe, string gameName, bool create)
+        private static IntPtr FindOrCreateProfile(IntPtr s, string exe, string gameName, bool create)
         {
             IntPtr get = Marshal.AllocHGlobal(12296), name = Marshal.AllocHGlobal(4096);
             try
             {
                 Zero(get, 12296); Marshal.WriteInt32(get, 0, 77832);
                 Zero(name, 4096); WriteStr(name, 0, exe, 2048);
-                IntPtr app; int r = Fn<NvFindApp>(0xEEE566B2U)(s, name, out app, get);
-                if (r == 0 && app != IntPtr.Zero) return app;
+                IntPtr profile; int r = Fn<NvFindApp>(0xEEE566B2U)(s, name, out profile, get);
+                if (r == 0 && profile != IntPtr.Zero) return profile;
                 if (!create) return IntPtr.Zero;
 
                 IntPtr prof = Marshal.AllocHGlobal(4116);
@@ -145,15 +145,15 @@ namespace BeastTuner
                     WriteStr(prof, 4, "TellaVan™ - " + gameName, 2048);
                     Marshal.WriteInt32(prof, 4100, 1);
                     // A game's later exes find the profile its first exe made under the same name.
-                    if (Fn<NvCreateProfile>(0xCC176068)(s, prof, out app) != 0 && Fn<NvFindProfile>(0x7E4A9A0B)(s, IntPtr.Add(prof, 4), out app) != 0 || app == IntPtr.Zero) return IntPtr.Zero;
+                    if (Fn<NvCreateProfile>(0xCC176068)(s, prof, out profile) != 0 && Fn<NvFindProfile>(0x7E4A9A0B)(s, IntPtr.Add(prof, 4), out profile) != 0 || profile == IntPtr.Zero) return IntPtr.Zero;
                 }
                 finally { Marshal.FreeHGlobal(prof); }
 
                 Zero(get, 12296); Marshal.WriteInt32(get, 0, 77832);
                 WriteStr(get, 8, exe, 2048);
                 WriteStr(get, 4104, gameName, 2048);
-                if (Fn<NvCreateApp>(0x4347A9DE)(s, app, get) != 0) return IntPtr.Zero;
-                return app;
+                if (Fn<NvCreateApp>(0x4347A9DE)(s, profile, get) != 0) return IntPtr.Zero;
+                return profile;
             }
             finally { Marshal.FreeHGlobal(get); Marshal.FreeHGlobal(name); }
         }
@@ -174,13 +174,13 @@ namespace BeastTuner
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvLoad(IntPtr session);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvSave(IntPtr session);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvDestroy(IntPtr session);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvFindApp(IntPtr s, IntPtr exeOrName, out IntPtr app, IntPtr getParams);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvGetSetting(IntPtr s, IntPtr app, uint id, IntPtr st);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvSetSetting(IntPtr s, IntPtr app, IntPtr st);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvDeleteSetting(IntPtr s, IntPtr app, uint id);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvCreateProfile(IntPtr s, IntPtr profInfo, out IntPtr app);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvFindProfile(IntPtr s, IntPtr profileName, out IntPtr app);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvCreateApp(IntPtr s, IntPtr app, IntPtr exeInfo);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvDeleteProfile(IntPtr s, IntPtr app);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvFindApp(IntPtr s, IntPtr exeOrName, out IntPtr profile, IntPtr getParams);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvGetSetting(IntPtr s, IntPtr profile, uint id, IntPtr st);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvSetSetting(IntPtr s, IntPtr profile, IntPtr st);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvDeleteSetting(IntPtr s, IntPtr profile, uint id);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvCreateProfile(IntPtr s, IntPtr profInfo, out IntPtr profile);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvFindProfile(IntPtr s, IntPtr profileName, out IntPtr profile);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvCreateApp(IntPtr s, IntPtr profile, IntPtr exeInfo);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvDeleteProfile(IntPtr s, IntPtr profile);
     }
 }
