@@ -128,12 +128,12 @@ namespace BeastTuner
 
         private static IntPtr FindOrCreateProfile(IntPtr s, string exe, string gameName, bool create)
         {
-            IntPtr get = Marshal.AllocHGlobal(12296), name = Marshal.AllocHGlobal(4096);
+            IntPtr appInfo = Marshal.AllocHGlobal(12296), name = Marshal.AllocHGlobal(4096);
             try
             {
-                Zero(get, 12296); Marshal.WriteInt32(get, 0, 77832);
+                Zero(appInfo, 12296); Marshal.WriteInt32(appInfo, 0, 77832);
                 Zero(name, 4096); WriteStr(name, 0, exe, 2048);
-                IntPtr profile; int r = Fn<NvFindApp>(0xEEE566B2U)(s, name, out profile, get);
+                IntPtr profile; int r = Fn<NvFindApp>(0xEEE566B2U)(s, name, out profile, appInfo);
                 if (r == 0 && profile != IntPtr.Zero) return profile;
                 if (!create) return IntPtr.Zero;
 
@@ -149,13 +149,13 @@ namespace BeastTuner
                 }
                 finally { Marshal.FreeHGlobal(prof); }
 
-                Zero(get, 12296); Marshal.WriteInt32(get, 0, 77832);
-                WriteStr(get, 8, exe, 2048);
-                WriteStr(get, 4104, gameName, 2048);
-                if (Fn<NvCreateApp>(0x4347A9DE)(s, profile, get) != 0) return IntPtr.Zero;
+                Zero(appInfo, 12296); Marshal.WriteInt32(appInfo, 0, 77832);
+                WriteStr(appInfo, 8, exe, 2048);
+                WriteStr(appInfo, 4104, gameName, 2048);
+                if (Fn<NvCreateApp>(0x4347A9DE)(s, profile, appInfo) != 0) return IntPtr.Zero;
                 return profile;
             }
-            finally { Marshal.FreeHGlobal(get); Marshal.FreeHGlobal(name); }
+            finally { Marshal.FreeHGlobal(appInfo); Marshal.FreeHGlobal(name); }
         }
 
         private static void Zero(IntPtr p, int n)
@@ -174,7 +174,7 @@ namespace BeastTuner
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvLoad(IntPtr session);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvSave(IntPtr session);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvDestroy(IntPtr session);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvFindApp(IntPtr s, IntPtr exeOrName, out IntPtr profile, IntPtr getParams);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvFindApp(IntPtr s, IntPtr exeOrName, out IntPtr profile, IntPtr appInfo);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvGetSetting(IntPtr s, IntPtr profile, uint id, IntPtr st);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvSetSetting(IntPtr s, IntPtr profile, IntPtr st);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int NvDeleteSetting(IntPtr s, IntPtr profile, uint id);
