@@ -29,12 +29,12 @@ namespace BeastTuner
             return IsAmdCpu() && !RyzenTune.On;
         }
         // CPU vendor check: PROCESSOR_IDENTIFIER first, RyzenCheck as the fallback; cached.
-        static int isAmdCachedCount = -1; // -1 unknown, 0 non-AMD, 1 AMD
+        static int isAmdCached = -1; // -1 unknown, 0 non-AMD, 1 AMD
         public static bool IsAmdCpu()
         {
             // The vendor is computed once per process; later calls return the cached result, so a
             // changed environment is not noticed.
-            if (isAmdCachedCount < 0)
+            if (isAmdCached < 0)
             {
                 bool amd = false;
                 try { amd = (Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? "").IndexOf("AuthenticAMD", StringComparison.OrdinalIgnoreCase) >= 0; }
@@ -42,9 +42,9 @@ namespace BeastTuner
                 // RyzenCheck is consulted only when the environment variable does not name
                 // AuthenticAMD, including when it is unset.
                 if (!amd) amd = RyzenCheck.IsAmd;
-                isAmdCachedCount = amd ? 1 : 0;
+                isAmdCached = amd ? 1 : 0;
             }
-            return isAmdCachedCount == 1;
+            return isAmdCached == 1;
         }
         // WMI query helper: query + optional \\root\... scope, returns results; never throws.
         internal static IEnumerable<ManagementObject> Wmi(string cls, string scope = null)
