@@ -10,12 +10,12 @@ namespace BeastTuner
     {
         // Human-readable review of profiles and the detected hardware. It deliberately does not claim the
         // imported profile was made for this hardware; the user must make that decision.
-        public static string Summary(BeastTuner.Engine scan, BeastTuner.AppConfig config)
+        public static string Summary(BeastTuner.Engine engine, BeastTuner.AppConfig config)
         {
             BeastTuner.HwInfo info = null;
             string scanError = string.Empty;
             // A failed scan does not stop the review; the exception type is reported in its place.
-            try { info = BeastTuner.HardwareScan.Scan(scan != null ? scan.Gpu : null); }
+            try { info = BeastTuner.HardwareScan.Scan(engine != null ? engine.Gpu : null); }
             catch (Exception ex) { scanError = "Hardware scan could not complete: " + ex.GetType().Name + ".\n"; }
             StringBuilder text = new StringBuilder();
             text.AppendLine("PROFILE / HARDWARE REVIEW");
@@ -47,9 +47,9 @@ namespace BeastTuner
             return text.ToString();
         }
 
-        public static bool ConfirmImport(IWin32Window owner, BeastTuner.Engine scan, BeastTuner.AppConfig config)
+        public static bool ConfirmImport(IWin32Window owner, BeastTuner.Engine engine, BeastTuner.AppConfig config)
         {
-            string prompt = "Profiles can contain GPU offsets, power limits, fan settings and CPU presets created for different hardware.\nThe source PC cannot be verified from an imported file. Review non-stock stages before running games.\n\n" + Summary(scan, config) + "\nImport and replace the current profiles?";
+            string prompt = "Profiles can contain GPU offsets, power limits, fan settings and CPU presets created for different hardware.\nThe source PC cannot be verified from an imported file. Review non-stock stages before running games.\n\n" + Summary(engine, config) + "\nImport and replace the current profiles?";
             // No is the default button, so pressing Enter does not replace the profiles.
             return MessageBox.Show(owner, prompt, "EveryRig™ - Review imported profiles", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
         }
