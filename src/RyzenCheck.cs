@@ -47,9 +47,9 @@ namespace BeastTuner
         /// Support levels: 0 none, 1 laptop/APU (later), 2 power limits only, 3 Curve Optimizer +
         /// power limits. Run keys the verdict and the power-table decoding off this value.
         /// </summary>
-        private static Gen Make(string m, string s, string tag, int pm)
+        private static Gen Make(string model, string series, string tag, int support)
         {
-            return new Gen { Model = m, Series = s, Arch = tag, Support = pm };
+            return new Gen { Model = model, Series = series, Arch = tag, Support = support };
         }
 
         private class Gen
@@ -61,49 +61,49 @@ namespace BeastTuner
         }
 
         // generations, keyed by CPUID family / model as reported in the processor description.
-        private static Gen Identify(int b, int c, string d)
+        private static Gen Identify(int family, int model, string name)
         {
             // Run passes the processor name here, so the X3D suffix comes from the marketing name,
             // not from CPUID.
-            bool e = d.IndexOf("X3D", StringComparison.OrdinalIgnoreCase) >= 0;
+            bool x3d = name.IndexOf("X3D", StringComparison.OrdinalIgnoreCase) >= 0;
             var f = new Func<string, string, string, int, Gen>(Make);
 
             // Family and model arrive in decimal from the Win32 description and are compared in
             // hex here. For example, "Family 25 Model 97" is 0x19 / 0x61, which is Raphael.
-            if (b == 0x17) // Zen (Summit Ridge), Zen+ (Pinnacle Ridge), Zen 2, and their APUs
+            if (family == 0x17) // Zen (Summit Ridge), Zen+ (Pinnacle Ridge), Zen 2, and their APUs
             {
-                if (c == 0x01) return f("Summit Ridge", "Ryzen 1000", "Zen", 0);
-                if (c == 0x08) return f("Pinnacle Ridge", "Ryzen 2000", "Zen+", 0);
-                if (c == 0x11 || c == 0x18) return f("Raven Ridge / Picasso", "Ryzen 2000G / 3000G APU", "Zen / Zen+", 0);
-                if (c == 0x31) return f("Castle Peak", "Threadripper 3000", "Zen 2", 0);
-                if (c == 0x60 || c == 0x68) return f("Renoir / Lucienne", "Ryzen 4000 / 5000 APU or laptop", "Zen 2", 1);
-                if (c == 0x71) return f("Matisse", "Ryzen 3000", "Zen 2", 2);
-                if (c == 0x90) return f("Van Gogh", "Steam Deck APU", "Zen 2", 0);
+                if (model == 0x01) return f("Summit Ridge", "Ryzen 1000", "Zen", 0);
+                if (model == 0x08) return f("Pinnacle Ridge", "Ryzen 2000", "Zen+", 0);
+                if (model == 0x11 || model == 0x18) return f("Raven Ridge / Picasso", "Ryzen 2000G / 3000G APU", "Zen / Zen+", 0);
+                if (model == 0x31) return f("Castle Peak", "Threadripper 3000", "Zen 2", 0);
+                if (model == 0x60 || model == 0x68) return f("Renoir / Lucienne", "Ryzen 4000 / 5000 APU or laptop", "Zen 2", 1);
+                if (model == 0x71) return f("Matisse", "Ryzen 3000", "Zen 2", 2);
+                if (model == 0x90) return f("Van Gogh", "Steam Deck APU", "Zen 2", 0);
                 // An unmatched model keeps its hex number in the label and gets Support 0, which
                 // means no tuning.
-                return f("unknown Zen / Zen 2 (model 0x" + c.ToString("X") + ")", "?", "Zen / Zen 2", 0);
+                return f("unknown Zen / Zen 2 (model 0x" + model.ToString("X") + ")", "?", "Zen / Zen 2", 0);
             }
-            if (b == 0x19) // Zen 3, Zen 4
+            if (family == 0x19) // Zen 3, Zen 4
             {
-                if (c == 0x21) return f("Vermeer", "Ryzen 5000" + (e ? " X3D" : ""), "Zen 3", 3);
-                if (c == 0x50) return f("Cezanne", "Ryzen 5000G APU / laptop", "Zen 3", 3);
-                if (c == 0x40 || c == 0x44) return f("Rembrandt", "Ryzen 6000 laptop", "Zen 3+", 1);
-                if (c == 0x61) return f("Raphael", "Ryzen 7000" + (e ? " X3D" : ""), "Zen 4", 3);
-                if (c == 0x74 || c == 0x75 || c == 0x78 || c == 0x7C)
+                if (model == 0x21) return f("Vermeer", "Ryzen 5000" + (x3d ? " X3D" : ""), "Zen 3", 3);
+                if (model == 0x50) return f("Cezanne", "Ryzen 5000G APU / laptop", "Zen 3", 3);
+                if (model == 0x40 || model == 0x44) return f("Rembrandt", "Ryzen 6000 laptop", "Zen 3+", 1);
+                if (model == 0x61) return f("Raphael", "Ryzen 7000" + (x3d ? " X3D" : ""), "Zen 4", 3);
+                if (model == 0x74 || model == 0x75 || model == 0x78 || model == 0x7C)
                     return f("Phoenix / Hawk Point", "Ryzen 8000G APU / 7040-8040 laptop", "Zen 4", 1);
-                if (c == 0x08 || c == 0x18) return f("Chagall / Storm Peak", "Threadripper 5000 / 7000", "Zen 3 / Zen 4", 0);
-                return f("unknown Zen 3 / Zen 4 (model 0x" + c.ToString("X") + ")", "?", "Zen 3 / Zen 4", 0);
+                if (model == 0x08 || model == 0x18) return f("Chagall / Storm Peak", "Threadripper 5000 / 7000", "Zen 3 / Zen 4", 0);
+                return f("unknown Zen 3 / Zen 4 (model 0x" + model.ToString("X") + ")", "?", "Zen 3 / Zen 4", 0);
             }
-            if (b == 0x1A) // Zen 5
+            if (family == 0x1A) // Zen 5
             {
-                if (c == 0x44) return f("Granite Ridge", "Ryzen 9000" + (e ? " X3D" : ""), "Zen 5", 3);
-                if (c == 0x20 || c == 0x24) return f("Strix Point", "Ryzen AI 300 laptop", "Zen 5", 1);
-                if (c == 0x70) return f("Strix Halo", "Ryzen AI Max laptop / mini PC", "Zen 5", 1);
-                return f("unknown Zen 5 (model 0x" + c.ToString("X") + ")", "?", "Zen 5", 0);
+                if (model == 0x44) return f("Granite Ridge", "Ryzen 9000" + (x3d ? " X3D" : ""), "Zen 5", 3);
+                if (model == 0x20 || model == 0x24) return f("Strix Point", "Ryzen AI 300 laptop", "Zen 5", 1);
+                if (model == 0x70) return f("Strix Halo", "Ryzen AI Max laptop / mini PC", "Zen 5", 1);
+                return f("unknown Zen 5 (model 0x" + model.ToString("X") + ")", "?", "Zen 5", 0);
             }
             // Run also lands here when the description didn't parse, because family and model are
             // then 0.
-            return f("not a Ryzen (family 0x" + b.ToString("X") + ")", "?", "?", 0);
+            return f("not a Ryzen (family 0x" + family.ToString("X") + ")", "?", "?", 0);
         }
 
         public static void Run(Action<string> log)
