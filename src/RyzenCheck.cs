@@ -426,39 +426,39 @@ namespace BeastTuner
             bool zen5 = string.Equals(codeName, "GraniteRidge", StringComparison.OrdinalIgnoreCase)
                         || (pmVer >> 16) == 0x62;
 
-            float tdcLimited;
-            float edcLimited;
+            float pptNow;
+            float tdc;
             float thmLimited;
             float ppt;
             float tdcNow;
             float thmNow;
             // Stays -1 in the generic layout, which drops the EDC part from the line because only
             // values above 0 are printed.
-            float ppc = -1;
+            float edc = -1;
             string basis;
 
             // Index 63 needs more than 63 entries. A full 48-cell read gives 96. A shorter table
             // falls through to the generic layout.
             if (zen5 && pm.Length > 63)
             {
-                ppt = pm[2]; tdcLimited = pm[3];
-                edcLimited = pm[8]; tdcNow = pm[9];
+                ppt = pm[2]; pptNow = pm[3];
+                tdc = pm[8]; tdcNow = pm[9];
                 thmLimited = pm[10]; thmNow = pm[11];
-                ppc = pm[63];
+                edc = pm[63];
                 basis = "Ryzen 9000 table layout";
             }
             else if (string.Equals(codeName, "Matisse", StringComparison.OrdinalIgnoreCase) && pm.Length > 8)
             {
-                ppt = pm[0]; tdcLimited = pm[1];
-                edcLimited = pm[2]; tdcNow = pm[3];
+                ppt = pm[0]; pptNow = pm[1];
+                tdc = pm[2]; tdcNow = pm[3];
                 thmLimited = pm[4]; thmNow = pm[5];
-                ppc = pm[8];
+                edc = pm[8];
                 basis = "Ryzen 3000 table layout";
             }
             else
             {
-                ppt = pm[0]; tdcLimited = pm[1];
-                edcLimited = pm[2]; tdcNow = pm[3];
+                ppt = pm[0]; pptNow = pm[1];
+                tdc = pm[2]; tdcNow = pm[3];
                 thmLimited = pm[4]; thmNow = pm[5];
                 basis = "likely - this generation's layout isn't confirmed yet";
             }
@@ -469,8 +469,8 @@ namespace BeastTuner
             // 141.3 does not.
             bool stock = new[] {88f, 142f, 162f, 230f}.Any(v => Math.Abs(v - ppt) < 0.6f);
 
-            line = "Power limits (" + basis + "): PPT " + ppt.ToString("0") + " W (now " + tdcLimited.ToString("0") + "), TDC " + edcLimited.ToString("0") + " A (now " + tdcNow.ToString("0") + ")" +
-                   (ppc > 0 ? ", EDC " + ppc.ToString("0") + " A" : "") + ", thermal " + thmLimited.ToString("0") + " C (now " + thmNow.ToString("0") + ")" +
+            line = "Power limits (" + basis + "): PPT " + ppt.ToString("0") + " W (now " + pptNow.ToString("0") + "), TDC " + tdc.ToString("0") + " A (now " + tdcNow.ToString("0") + ")" +
+                   (edc > 0 ? ", EDC " + edc.ToString("0") + " A" : "") + ", thermal " + thmLimited.ToString("0") + " C (now " + thmNow.ToString("0") + ")" +
                    (pbo ? " - PBO limits raised in the BIOS." : (stock ? " - AMD's stock limits (PBO not enabled)." : ""));
         }
     }
