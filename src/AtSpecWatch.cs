@@ -28,9 +28,9 @@ namespace BeastTuner
                 // A drop is flagged only when the old snapshot ran within 90% of its rating and
                 // the new one runs below 90%, e.g. rated 6000: 5800 then 4800 warns, 4800 then
                 // 4800 stays silent. A Resizable BAR loss is added to it, as both can go at once.
-                bool x3dWasRated = old.RamRated > 0 && old.RamRun >= old.RamRated * 0.9;
-                bool x3dNow      = now.RamRated > 0 && now.RamRun < now.RamRated * 0.9;
-                if (x3dWasRated && x3dNow)
+                bool wasAtRated    = old.RamRated > 0 && old.RamRun >= old.RamRated * 0.9;
+                bool nowBelowRated = now.RamRated > 0 && now.RamRun < now.RamRated * 0.9;
+                if (wasAtRated && nowBelowRated)
                     warn = "Your RAM is now running at " + now.RamRun + " MHz but was at " + old.RamRun +
                            " MHz. A BIOS update or reset may have switched XMP / EXPO off - turn it back " +
                            "on in the BIOS to get your speed back.";
