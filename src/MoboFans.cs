@@ -36,7 +36,7 @@ namespace BeastTuner
 
         // The CPU hardware object and its temperature / power sensors. Null until Init() has found a CPU.
         object _cpu_hw;
-        object _cpu;
+        object _cpu_temp;
         object _power;
 
         // The names of the CPU sensors that were picked, for display.
@@ -85,7 +85,7 @@ namespace BeastTuner
         bool _boosted;
 
         // True once a CPU temperature sensor has been found.
-        public bool HasCpu { get { return _cpu != null; } }
+        public bool HasCpu { get { return _cpu_temp != null; } }
 
         static string[] _cpu_temp_names = new string[]
         {
@@ -203,7 +203,7 @@ namespace BeastTuner
                         try { if (_manual) RestoreAll(null); } catch { }
                         try { Invoke(_hw, "Close"); } catch { }
                         _hw = null;
-                        _cpu_hw = null; _cpu = null; _power = null;
+                        _cpu_hw = null; _cpu_temp = null; _power = null;
                         CpuSensorNames = string.Empty;
                     }
                     // _controls, _names, _control_sensors and _duty are parallel lists that share
@@ -293,7 +293,7 @@ namespace BeastTuner
                 if (type == "Temperature")
                 {
                     int ix = Array.FindIndex(_cpu_temp_names, delegate(string n) { return string.Equals(n, name, StringComparison.OrdinalIgnoreCase); });
-                    if (ix >= 0 && ix < bestT) { bestT = ix; _cpu = s; }
+                    if (ix >= 0 && ix < bestT) { bestT = ix; _cpu_temp = s; }
                 }
                 if (type == "Power")
                 {
@@ -303,7 +303,7 @@ namespace BeastTuner
             }
             // The CPU hardware is remembered only when a temperature sensor matched. A power
             // sensor alone leaves ReadCpu returning -1 for both values.
-            if (_cpu != null) { _cpu_hw = cpu_hw; CpuSensorNames = Convert.ToString(Get(_cpu, "Name")) + (_power == null ? "" : " / " + Convert.ToString(Get(_power, "Name"))); }
+            if (_cpu_temp != null) { _cpu_hw = cpu_hw; CpuSensorNames = Convert.ToString(Get(_cpu_temp, "Name")) + (_power == null ? "" : " / " + Convert.ToString(Get(_power, "Name"))); }
         }
 
         // Refresh and read the CPU package temperature (deg C) and package power (W) together.
@@ -317,7 +317,7 @@ namespace BeastTuner
                 // Without a CPU there is nothing to refresh, and both outputs stay at -1.
                 if (_cpu_hw == null) return;
                 try { Invoke(_cpu_hw, "Update"); } catch { }   // sensors only refresh on Update()
-                object v = Get(_cpu, "Value");
+                object v = Get(_cpu_temp, "Value");
                 if (v != null) tempC = Convert.ToDouble(v);
                 if (_power != null)
                 {
