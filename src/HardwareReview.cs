@@ -10,12 +10,12 @@ namespace BeastTuner
     {
         // Human-readable review of profiles and the detected hardware. It deliberately does not claim the
         // imported profile was made for this hardware; the user must make that decision.
-        public static string Summary(BeastTuner.Engine engine, BeastTuner.AppConfig config)
+        public static string Summary(Engine engine, AppConfig config)
         {
-            BeastTuner.HwInfo info = null;
+            HwInfo info = null;
             string scanError = string.Empty;
             // A failed scan does not stop the review; the exception type is reported in its place.
-            try { info = BeastTuner.HardwareScan.Scan(engine != null ? engine.Gpu : null); }
+            try { info = HardwareScan.Scan(engine != null ? engine.Gpu : null); }
             catch (Exception ex) { scanError = "Hardware scan could not complete: " + ex.GetType().Name + ".\n"; }
             StringBuilder text = new StringBuilder();
             text.AppendLine("PROFILE / HARDWARE REVIEW");
@@ -32,8 +32,8 @@ namespace BeastTuner
             if (config != null)
             {
                 // The Desktop profile is not counted as a game profile.
-                int profiles = config.Profiles != null ? config.Profiles.Count(delegate(BeastTuner.Profile p) { return p != null && p != config.Desktop; }) : 0;
-                int nonStock = config.Stages == null ? 0 : config.Stages.Count(delegate(BeastTuner.StagePreset s)
+                int profiles = config.Profiles != null ? config.Profiles.Count(delegate(Profile p) { return p != null && p != config.Desktop; }) : 0;
+                int nonStock = config.Stages == null ? 0 : config.Stages.Count(delegate(StagePreset s)
                 {
                     // A stage counts as non-stock if any offset is nonzero, a clock cap is set or
                     // a CPU preset is named.
@@ -47,7 +47,7 @@ namespace BeastTuner
             return text.ToString();
         }
 
-        public static bool ConfirmImport(IWin32Window owner, BeastTuner.Engine engine, BeastTuner.AppConfig config)
+        public static bool ConfirmImport(IWin32Window owner, Engine engine, AppConfig config)
         {
             string prompt = "Profiles can contain GPU offsets, power limits, fan settings and CPU presets created for different hardware.\nThe source PC cannot be verified from an imported file. Review non-stock stages before running games.\n\n" + Summary(engine, config) + "\nImport and replace the current profiles?";
             // No is the default button, so pressing Enter does not replace the profiles.
@@ -55,11 +55,11 @@ namespace BeastTuner
         }
 
         /// <summary>Mark the fresh-install GPU as reviewed after the dashboard is ready. Imports never set this flag.</summary>
-        public static void MarkReviewed(BeastTuner.Engine engine)
+        public static void MarkReviewed(Engine engine)
         {
             // Only acts while a review is pending, so calling it repeatedly is harmless.
             if (engine == null || engine.State == null || !engine.State.HardwareReviewPending) return;
-            string fingerprint = BeastTuner.HardwareScan.Fingerprint(engine.Gpu);
+            string fingerprint = HardwareScan.Fingerprint(engine.Gpu);
             // An empty fingerprint keeps the old one, but the review is still completed.
             if (fingerprint.Length > 0) engine.State.HardwareFingerprint = fingerprint;
             engine.CompleteHardwareReview();

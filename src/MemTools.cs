@@ -162,15 +162,15 @@ namespace BeastTuner
             var byPid = new Dictionary<int, double>();
             try
             {
-                var cat = new System.Diagnostics.PerformanceCounterCategory("GPU Process Memory");
-                System.Diagnostics.InstanceDataCollectionCollection all = cat.ReadCategory();
-                System.Diagnostics.InstanceDataCollection dedicated = all["dedicated usage"];
+                var cat = new PerformanceCounterCategory("GPU Process Memory");
+                InstanceDataCollectionCollection all = cat.ReadCategory();
+                InstanceDataCollection dedicated = all["dedicated usage"];
                 if (dedicated == null)
                 {
                     error = "Windows has no 'Dedicated Usage' counter on this PC.";
                     return new List<VramUser>();
                 }
-                foreach (System.Diagnostics.InstanceData d in dedicated.Values)
+                foreach (InstanceData d in dedicated.Values)
                 {
                     // instance names are "pid_123_luid_0x…" with one row PER ENGINE — a
                     // game's 3D and copy engines are separate rows, so add them up.
@@ -217,11 +217,11 @@ namespace BeastTuner
         {
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            yield return System.IO.Path.Combine(local, @"NVIDIA\DXCache");
-            yield return System.IO.Path.Combine(local, @"NVIDIA\GLCache");
-            yield return System.IO.Path.Combine(local, @"NVIDIA Corporation\NV_Cache");
-            yield return System.IO.Path.Combine(common, @"NVIDIA Corporation\NV_Cache");
-            yield return System.IO.Path.Combine(local, @"D3DSCache");
+            yield return Path.Combine(local, @"NVIDIA\DXCache");
+            yield return Path.Combine(local, @"NVIDIA\GLCache");
+            yield return Path.Combine(local, @"NVIDIA Corporation\NV_Cache");
+            yield return Path.Combine(common, @"NVIDIA Corporation\NV_Cache");
+            yield return Path.Combine(local, @"D3DSCache");
         }
 
         public static string ClearShaderCache()

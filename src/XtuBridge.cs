@@ -69,7 +69,7 @@ namespace BeastTuner
 
         static string UnwrapMessage(Exception ex)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             for (Exception e = ex; e != null; e = e.InnerException)
                 sb.Append(e.GetType().Name + ": " + e.Message + "  ");
             return sb.ToString().Trim();
@@ -96,20 +96,20 @@ namespace BeastTuner
             IClientLibrary client = null;
             // An exception from Resolve is treated like no registration, and a new client library
             // is created and registered.
-            try { client = IronCity.Common.IoC.Resolve<IClientLibrary>(); } catch { client = null; }
+            try { client = IoC.Resolve<IClientLibrary>(); } catch { client = null; }
 
             if (client == null)
             {
                 var rl = new ClientLibrary();
                 rl.Initialize(false, "");
-                IronCity.Common.IoC.RegisterInstance(typeof(IClientLibrary), rl);
+                IoC.RegisterInstance(typeof(IClientLibrary), rl);
                 client = rl;
             }
 
             // These singletons are registered on every call, including when an existing client was
             // reused.
-            IronCity.Common.IoC.RegisterSingleton(typeof(IRegistryAbstraction), typeof(RegistryAbstraction));
-            IronCity.Common.IoC.RegisterSingleton(typeof(XtuCoreClient.IUiPlatformDetect), typeof(XtuCoreClient.UiPlatformDetect));
+            IoC.RegisterSingleton(typeof(IRegistryAbstraction), typeof(RegistryAbstraction));
+            IoC.RegisterSingleton(typeof(XtuCoreClient.IUiPlatformDetect), typeof(XtuCoreClient.UiPlatformDetect));
             _lib = client;
         }
 
@@ -351,7 +351,7 @@ namespace BeastTuner
         // ---------------- discovery dump (for building presets / debugging)
         public string Dump()
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("Intel XTU controls on this PC  (" + DateTime.Now + ")");
             sb.AppendLine("XTU folder: " + XtuPaths.Root);
             sb.AppendLine();
