@@ -203,7 +203,7 @@ namespace BeastTuner
                 }
             }
             // Windows gaming settings
-            h.Hags = Convert.ToInt32(DeepScan.R(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode") ?? (object)0) == 2;
+            h.Hags = Convert.ToInt32(DeepScan.R(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode") ?? 0) == 2;
             object gameMode = DeepScan.R(RegistryHive.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled");
             // A missing AutoGameModeEnabled value counts as Game Mode on; only an explicit 0 turns
             // it off.
