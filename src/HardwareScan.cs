@@ -29,12 +29,12 @@ namespace BeastTuner
             return IsAmdCpu() && !RyzenTune.On;
         }
         // CPU vendor check: PROCESSOR_IDENTIFIER first, RyzenCheck as the fallback; cached.
-        static int isAmdCachedCount = -1; // -1 unknown, 0 non-AMD, 1 AMD
+        static int isAmdCached = -1; // -1 unknown, 0 non-AMD, 1 AMD
         public static bool IsAmdCpu()
         {
             // The vendor is computed once per process; later calls return the cached result, so a
             // changed environment is not noticed.
-            if (isAmdCachedCount < 0)
+            if (isAmdCached < 0)
             {
                 bool amd = false;
                 try { amd = (Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? "").IndexOf("AuthenticAMD", StringComparison.OrdinalIgnoreCase) >= 0; }
@@ -42,9 +42,9 @@ namespace BeastTuner
                 // RyzenCheck is consulted only when the environment variable does not name
                 // AuthenticAMD, including when it is unset.
                 if (!amd) amd = RyzenCheck.IsAmd;
-                isAmdCachedCount = amd ? 1 : 0;
+                isAmdCached = amd ? 1 : 0;
             }
-            return isAmdCachedCount == 1;
+            return isAmdCached == 1;
         }
         // WMI query helper: query + optional \\root\... scope, returns results; never throws.
         internal static IEnumerable<ManagementObject> Wmi(string cls, string scope = null)
@@ -203,7 +203,7 @@ namespace BeastTuner
                 }
             }
             // Windows gaming settings
-            h.Hags = Convert.ToInt32(DeepScan.RegValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode") ?? (object)0) == 2;
+            h.Hags = Convert.ToInt32(DeepScan.RegValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode") ?? 0) == 2;
             object gameMode = DeepScan.RegValue(RegistryHive.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled");
             // A missing AutoGameModeEnabled value counts as Game Mode on; only an explicit 0 turns
             // it off.
@@ -294,7 +294,7 @@ namespace BeastTuner
         {
             try
             {
-                using (var g = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}"))
+                using (var g = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}"))
                 {
                     if (g == null) return 0;
                     double max = 0;
