@@ -236,10 +236,7 @@ namespace BeastTuner
             return string.Empty;
         }
     }
-}
 
-namespace BeastTuner
-{
     internal static class Ui
     {
         public static GraphicsPath RoundedRect(RectangleF rect, float radius)
@@ -365,10 +362,7 @@ namespace BeastTuner
         public static Color TrackBack = Color.FromArgb(21, 23, 27);
         public static Color Accent = Color.FromArgb(255, 205, 60);
     }
-}
 
-namespace BeastTuner
-{
     public class RoundPanel : Panel
     {
         public Color Fill = IconFactory.Surface;
